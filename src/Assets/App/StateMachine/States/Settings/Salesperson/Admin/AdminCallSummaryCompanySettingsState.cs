@@ -1,0 +1,121 @@
+using Aldalix.FiniteStateMachine;
+
+namespace App
+{
+	public class AdminCallSummaryCompanySettingsState : State
+	{
+		#region VARIABLES
+
+		private AppStateMachine _sm;
+		private bool _isChangeMade;
+		private Company _company;
+
+		#endregion
+
+		#region CONSTRUCTOR
+
+		public AdminCallSummaryCompanySettingsState(AppStateMachine stateMachine) : base("AdminCallSummaryCompanySettingsState", stateMachine)
+		{
+			_sm = stateMachine;
+		}
+
+		#endregion
+
+		#region STATE MACHINE
+
+		public override void Enter()
+		{
+			base.Enter();
+
+			AppManager.SetLoadingScreen(true);
+
+			_sm.AdminCallSummaryCompanySettings_Canvas.enabled = true;
+
+			_sm.AdminCallSummaryCompanySettings_EndbleToggle.onValueChanged.AddListener(OnToggleSelected);
+			_sm.AdminCallSummaryCompanySettings_BackButton.onClick.AddListener(OnButtonBackClicked);
+			_sm.AdminCallSummaryCompanySettings_SaveButton.onClick.AddListener(OnSaveClick);
+
+			_sm.AdminCallSummaryCompanySettings_EndbleToggle.isOn = false;
+			_company = new Company(_sm.AuthManager.User.CompanyId);
+			_sm.StartCoroutine(_company.GetWithTask<Company>(OnCompanyGet, OnFailure, false));
+		}
+		public override void Exit()
+		{
+			base.Exit();
+
+			_sm.AdminCallSummaryCompanySettings_Canvas.enabled = false;
+			_sm.AdminCallSummaryCompanySettings_BackButton.onClick.RemoveListener(OnButtonBackClicked);
+
+			_sm.AdminCallSummaryCompanySettings_EndbleToggle.onValueChanged.RemoveListener(OnToggleSelected);
+			_sm.AdminCallSummaryCompanySettings_SaveButton.onClick.RemoveListener(OnSaveClick);
+
+			AppManager.SetLoadingScreen(false);
+		}
+		public override bool Validate()
+		{
+			return true;
+		}
+		public override void Clear()
+		{
+			base.Clear();
+
+			_company = null;
+		}
+
+		#endregion
+
+		#region EVENTS
+
+		private void OnButtonBackClicked()
+		{
+			if (_isChangeMade == false)
+			{
+				_sm.Back();
+				return;
+			}
+
+			_sm.Popup_ConfirmationPopup_Title.Display(
+								false, false,
+								"Exit without saving",
+								"Save and exit",
+								"Are you sure you want to leave, you'll loose all the changes you've done so far",
+								_sm.Back, OnSaveClick);
+		}
+
+		private void OnToggleSelected(bool isOn)
+		{
+			_isChangeMade = true;
+			_sm.AdminCallSummaryCompanySettings_EnabledLabel.SetActive(isOn);
+			_sm.AdminCallSummaryCompanySettings_DisabledLabel.SetActive(!isOn);
+		}
+		private void OnSaveClick()
+		{
+			if (_isChangeMade == false)
+			{
+				_sm.Back();
+				return;
+			}
+
+			_company.IsCallSummaryEnabled = _sm.AdminCallSummaryCompanySettings_EndbleToggle.isOn;
+			_company.AddOrUpdateDb(_sm.Back, OnFailure);
+		}
+		private void OnFailure(string error)
+		{
+			UnityEngine.Debug.LogError(error);
+			_sm.Popup_ErrorMessagePopup.Display(error);
+
+			_sm.Back();
+		}
+
+		private void OnCompanyGet(Company company)
+		{
+			_company = company;
+			_sm.AdminCallSummaryCompanySettings_EndbleToggle.isOn = _company.IsCallSummaryEnabled;
+			_isChangeMade = false;
+
+			AppManager.SetLoadingScreen(false);
+		}
+
+		#endregion
+	}
+}

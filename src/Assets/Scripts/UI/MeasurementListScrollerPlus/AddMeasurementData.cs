@@ -1,0 +1,12 @@
+using UnityEngine;
+
+namespace ARMeasurementListScrollerPlus
+{
+    public class AddMeasurementData : Data
+    {
+        public AddMeasurementData()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using UnityEngine;
+using TMPro;
+
+public class VisualizeModelData : MonoBehaviour
+{
+    void Start()
+    {
+    }
+
+    void Update()
+    {
+    }
+}

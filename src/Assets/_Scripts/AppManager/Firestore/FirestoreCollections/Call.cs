@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using Firebase.Firestore;
+using Testing;
+using UnityEngine;
+
+namespace App
+{
+    [FirestoreData]
+    public class Call : FirestoreCollection
+    {
+        public const int CanBeginBeforeScheduledDatetimeMinutes = 0;
+        public const int ExpireAfterMinutes = 60; // 1 hour default
+        
+        object _expiryDateTime;
+
+        public Call(string id) : base(id)
+        {
+            Id = id;
+        }
+
+        public Call(DateTime scheduledDateTime, string companyID, string callerId, string calleeId)
+        {
+            Id = Guid.NewGuid().ToString().Replace("-", "");
+            ScheduledDateTime = scheduledDateTime;
+            CompanyId = companyID;
+            CallerId = callerId;
+            CalleeId = calleeId;
+        }
+
+        [FirestoreProperty] public DateTime ScheduledDateTime { get; set; }
+
+        [FirestoreProperty]
+        public object ExpireAt
+        {
+            get => ScheduledDateTime.AddMinutes(ExpireAfterMinutes);
+            set => _expiryDateTime = value;
+        }
+
+        [FirestoreProperty] public string CompanyId { get; set; }
+
+        [FirestoreProperty] public string CallerId { get; set; }
+
+        [FirestoreProperty] public string CalleeId { get; set; }
+
+        [FirestoreProperty] public string AgoraToken { get; set; }
+
+        [FirestoreProperty] public bool IsRecording { get; set; }
+
+        [FirestoreProperty] public Dictionary<string, CallParticipant> Participants { get; set; }
+
+        public DateTime CanBeginDateTime => ScheduledDateTime.AddMinutes(CanBeginBeforeScheduledDatetimeMinutes);
+
+        public DateTime ExpireAtDateTime => (DateTime)ExpireAt;
+
+        public bool HasExpired(User user)
+        {
+            if (ExpireAt == null) {
+                return false;
+            }
+            return DateTimeUtility.ToUniversalTime(DateTime.Now, user) > (DateTime)ExpireAt;
+        }
+
+        public bool CanBegin(User user) => DateTimeUtility.ToUniversalTime(DateTime.Now, user) > CanBeginDateTime;
+
+        public bool CanJoin(User user) => CanBegin(user) && !HasExpired(user);
+
+        public string GetScheduledDateTimeFormatted(User user)
+        {
+            string t = "";
+            if ((DateTimeUtility.ToUniversalTime(DateTime.Now, user) - DateTimeUtility.ToUniversalTime(ScheduledDateTime, user)).TotalDays <= 1)
+            {
+                if (DateTime.Now.Day == DateTimeUtility.ToLocalTime(ScheduledDateTime, user).Day)
+                {
+                    t = "Today " + DateTimeUtility.GetFormattedTime_UTCtoLocalTime(ScheduledDateTime, user);
+                }
+                else
+                {
+                    t = DateTimeUtility.GetFormattedDateTime_UTCtoLocalTime_LongNoYear(ScheduledDateTime, user);
+                }
+            }
+            else
+            {
+                t = DateTimeUtility.GetFormattedDateTime_UTCtoLocalTime_LongNoYear(ScheduledDateTime, user);
+            }
+
+            return t;
+        }
+
+        public string GetScheduledDateTimeFormattedFigures(User user)
+        {
+            string t = "";
+            t = DateTimeUtility.GetFormattedDateTime_UTCtoLocalTime(ScheduledDateTime, user);
+            
+            return t;
+        }
+        
+        public Call() {}
+    }
+}

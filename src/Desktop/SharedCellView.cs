@@ -1,0 +1,121 @@
+using App;
+using EnhancedUI.EnhancedScroller;
+using System.IO;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+
+namespace Desktop
+{
+	public class SharedCellView : EnhancedScrollerCellView, IPointerEnterHandler, IEventSystemHandler, IPointerExitHandler
+	{
+		public TMP_Text Name;
+		public TMP_Text Extension;
+		public ConfirmationPopup_ButtonsSharedFile actionPanel;
+		public RectTransform cellViewRect;
+
+		private System.Action Clicked;
+
+		private SharedData data;
+
+		private RectTransform viewPortRect;
+
+		private System.Action<SharedData, int> OnButtonClickedEvent;
+
+		private System.Action<string> OnFileRenamedEvent;
+
+		private bool _isPointerEntered;
+
+		public void SetData(SharedData data, System.Action<SharedData, int> onButtonClickedEvent, System.Action<string> onFileRenamed, RectTransform viewPortRectTransform)
+		{
+			this.data = data;
+			Name.text = Path.GetFileName(data.sharedFile.GenericFile.FileDisplayName);
+			Extension.text = Path.GetExtension(data.sharedFile.GenericFile.FileName);
+			OnButtonClickedEvent = onButtonClickedEvent;
+			OnFileRenamedEvent = onFileRenamed;
+			viewPortRect = viewPortRectTransform;
+		}
+
+		private void Update()
+		{
+			if (actionPanel.IsOpened && IsPartiallyHidden())
+			{
+				actionPanel.Close();
+			}
+			if (_isPointerEntered && !actionPanel.IsOpened && !IsPartiallyHidden())
+			{
+				ShowActionPanel();
+			}
+		}
+
+		private void OnDisable()
+		{
+			actionPanel.Close();
+			_isPointerEntered = false;
+		}
+
+		private void OnFileOptionButtonClicked(SharedData data, int buttonId)
+		{
+			OnButtonClickedEvent(data, buttonId);
+		}
+
+		public void OnPointerEnter(PointerEventData eventData)
+		{
+			_isPointerEntered = true;
+			if (!IsPartiallyHidden())
+			{
+				ShowActionPanel();
+			}
+		}
+
+		public void OnPointerExit(PointerEventData eventData)
+		{
+			_isPointerEntered = false;
+			actionPanel.Close();
+		}
+
+		private void ShowActionPanel()
+		{
+			actionPanel.Display(forceDisplay: true, false, "Cancel", "__notUsed__", null, null, null, delegate(int buttonID)
+			{
+				OnFileOptionButtonClicked(data, buttonID);
+			}, data.sharedFile, OnFileRenamedEvent, true);
+		}
+
+		private bool IsPartiallyHidden()
+		{
+			float num = 0.001f;
+			float num2 = VisibleHeight(cellViewRect, viewPortRect);
+			return num2 > num && num2 < 1f - num;
+		}
+
+		private float VisibleHeight(RectTransform item, RectTransform viewport)
+		{
+			if (!item || !viewport)
+			{
+				return 0f;
+			}
+			Vector3[] array = new Vector3[4];
+			Vector3[] array2 = new Vector3[4];
+			item.GetWorldCorners(array);
+			viewport.GetWorldCorners(array2);
+			Vector3[] array3 = new Vector3[4];
+			Vector3[] array4 = new Vector3[4];
+			for (int i = 0; i < 4; i++)
+			{
+				array3[i] = viewport.InverseTransformPoint(array[i]);
+				array4[i] = viewport.InverseTransformPoint(array2[i]);
+			}
+			float y = array3[0].y;
+			float y2 = array3[1].y;
+			float y3 = array4[0].y;
+			float y4 = array4[1].y;
+			float num = y2 - y;
+			if (num <= 0.0001f)
+			{
+				return 0f;
+			}
+			return Mathf.Clamp01((Mathf.Min(y2, y4) - Mathf.Max(y, y3)) / num);
+		}
+	}
+}

@@ -1,0 +1,8 @@
+namespace EmailScroller
+{
+    public class Data
+    {
+        public CellView CellView;
+        public string Email = "";
+    }
+}
