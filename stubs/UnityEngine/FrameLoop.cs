@@ -58,6 +58,25 @@ namespace UnityEngine
             }
         }
 
+        // Loads a scene of root objects, one per type: the roots first, then each one's wiring (so fields of
+        // a root type get that root), then `arrange` (the scene's layout), then Awake for all.
+        public static List<Component> LoadScene(IEnumerable<Type> rootTypes, Action<List<Component>> arrange = null)
+        {
+            var roots = new List<Component>();
+            LoadScene(() =>
+            {
+                foreach (var t in rootTypes)
+                {
+                    var c = new GameObject(t.Name).AddComponentInternal(t, false);
+                    roots.Add(c);
+                    Roots.Add(c);
+                }
+                foreach (var c in roots) Wiring.Wire(c);
+                arrange?.Invoke(roots);
+            });
+            return roots;
+        }
+
         public static void Reset()
         {
             foreach (var go in gameObjects.ToList()) if (go.transform.parent == null) go.DestroyNow();
@@ -65,7 +84,7 @@ namespace UnityEngine
             destroyQueue.Clear(); timers.Clear(); coroutines.Clear(); everyFrame.Clear(); Roots.Clear();
             while (posted.TryDequeue(out _)) { }
             Time.Reset();
-            QuitRequested = false;
+            QuitRequested = Application.quitRequested = false;
         }
 
         static void EnterMainThread()
@@ -196,6 +215,7 @@ namespace UnityEngine
                 destroyQueue.Remove(item);
                 if (item.obj) item.obj.DestroyNow();
             }
+            if (Application.quitRequested && !QuitRequested) Quit();
         }
 
         static void StepCoroutines(bool endOfFrame)

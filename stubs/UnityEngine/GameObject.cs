@@ -32,7 +32,7 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
         public bool activeSelf => activeSelfFlag;
-        public bool activeInHierarchy => activeSelfFlag && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => activeSelfFlag && !destroyed && (transform?.parent == null || transform.parent.gameObject.activeInHierarchy);
         public bool isStatic { get; set; }
 
         public bool CompareTag(string tag) => this.tag == tag;

@@ -1,0 +1,319 @@
+// Stand-in for UnityEngine.Application, Screen, SystemInfo and Input (Unity engine): the data folder is a setting
+// (environment variable ENTERPRISE_DATA, default ~/.enterprise-app), OpenURL prints the URL, the platform is set by the
+// player, and the console stands in for screen and touch (so Input reports nothing pressed).
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+
+namespace UnityEngine
+{
+    public enum RuntimePlatform
+    {
+        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, OSXWebPlayer = 3, OSXDashboardPlayer = 4, WindowsWebPlayer = 5,
+        WindowsEditor = 7, IPhonePlayer = 8, XBOX360 = 10, PS3 = 9, Android = 11, NaCl = 12, FlashPlayer = 15, LinuxPlayer = 13,
+        LinuxEditor = 16, WebGLPlayer = 17, MetroPlayerX86 = 18, WSAPlayerX86 = 18, MetroPlayerX64 = 19, WSAPlayerX64 = 19,
+        MetroPlayerARM = 20, WSAPlayerARM = 20, WP8Player = 21, BlackBerryPlayer = 22, TizenPlayer = 23, PSP2 = 24, PS4 = 25,
+        PSM = 26, XboxOne = 27, SamsungTVPlayer = 28, WiiU = 30, tvOS = 31, Switch = 32, Lumin = 33, Stadia = 34,
+        CloudRendering = 35, GameCoreXboxSeries = 36, GameCoreXboxOne = 37, PS5 = 38, EmbeddedLinuxArm64 = 39,
+        EmbeddedLinuxArm32 = 40, EmbeddedLinuxX64 = 41, EmbeddedLinuxX86 = 42, LinuxServer = 43, WindowsServer = 44,
+        OSXServer = 45, QNXArm32 = 46, QNXArm64 = 47, QNXX64 = 48, QNXX86 = 49, VisionOS = 50
+    }
+
+    public enum ApplicationInstallMode { Unknown = 0, Store = 1, DeveloperBuild = 2, Adhoc = 3, Enterprise = 4, Editor = 5 }
+    public enum ApplicationSandboxType { Unknown, NotSandboxed, Sandboxed, SandboxBroken }
+    public enum NetworkReachability { NotReachable = 0, ReachableViaCarrierDataNetwork = 1, ReachableViaLocalAreaNetwork = 2 }
+
+    public enum SystemLanguage
+    {
+        Afrikaans, Arabic, Basque, Belarusian, Bulgarian, Catalan, Chinese, Czech, Danish, Dutch, English, Estonian, Faroese,
+        Finnish, French, German, Greek, Hebrew, Hugarian, Icelandic, Indonesian, Italian, Japanese, Korean, Latvian, Lithuanian,
+        Norwegian, Polish, Portuguese, Romanian, Russian, SerboCroatian, Slovak, Slovenian, Spanish, Swedish, Thai, Turkish,
+        Ukrainian, Vietnamese, ChineseSimplified, ChineseTraditional, Unknown, Hungarian = 18
+    }
+
+    public static class Application
+    {
+        static string dataFolderMade;
+
+        // The folder named by ENTERPRISE_DATA, else ~/.enterprise-app; made on first use.
+        public static string persistentDataPath
+        {
+            get
+            {
+                var path = Environment.GetEnvironmentVariable("ENTERPRISE_DATA");
+                if (string.IsNullOrEmpty(path)) path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".enterprise-app");
+                path = Path.GetFullPath(path);
+                if (dataFolderMade != path) { Directory.CreateDirectory(path); dataFolderMade = path; }
+                return path;
+            }
+        }
+
+        public static string temporaryCachePath
+        {
+            get { var path = Path.Combine(persistentDataPath, "cache"); Directory.CreateDirectory(path); return path; }
+        }
+
+        public static string dataPath => AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
+        public static string consoleLogPath => "";
+
+        public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
+        public static bool isMobilePlatform { get; set; }
+        public static bool isEditor => false;
+        public static bool isConsolePlatform => false;
+        public static bool isPlaying => true;
+        public static bool isFocused { get; set; } = true;
+        public static ApplicationInstallMode installMode { get; set; } = ApplicationInstallMode.Unknown;
+        public static ApplicationSandboxType sandboxType => ApplicationSandboxType.NotSandboxed;
+        public static NetworkReachability internetReachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
+        public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
+
+        public static string version { get; set; } = "1.0.0";
+        public static string productName { get; set; } = "Enterprise";
+        public static string companyName { get; set; } = "Aldalix";
+        public static string identifier { get; set; } = "com.aldalix.enterprise";
+        public static string unityVersion => "2022.3.0f1";
+        public static string buildGUID => "";
+        public static string cloudProjectId => "";
+
+        public static int targetFrameRate { get; set; } = -1;
+        public static bool runInBackground { get; set; } = true;
+
+        // The deep link that started the app (set by the player or the deep-link stand-in).
+        public static string absoluteURL { get; set; } = "";
+        public static event Action<string> deepLinkActivated;
+
+        public static void ActivateDeepLink(string url)
+        {
+            absoluteURL = url;
+            deepLinkActivated?.Invoke(url);
+        }
+
+        public static event Action<string> UrlOpened;
+
+        public static void OpenURL(string url)
+        {
+            Console.WriteLine("[OpenURL] " + url);
+            UrlOpened?.Invoke(url);
+        }
+
+        public static event Action focusChanged = delegate { };
+        public static event Func<bool> wantsToQuit;
+        public static event Action quitting;
+
+        // Quit asks the frame loop to stop; it calls OnApplicationQuit and ends the run.
+        public static bool quitRequested { get; set; }
+        public static event Action QuitRequested;
+
+        public static void Quit() => Quit(0);
+
+        public static void Quit(int exitCode)
+        {
+            if (wantsToQuit != null)
+                foreach (Func<bool> f in wantsToQuit.GetInvocationList())
+                    if (!f()) return;
+            quitRequested = true;
+            quitting?.Invoke();
+            QuitRequested?.Invoke();
+        }
+
+        public static bool CanStreamedLevelBeLoaded(string levelName) => false;
+    }
+
+    public enum ScreenOrientation { Unknown = 0, Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, Landscape = 3, LandscapeRight = 4, AutoRotation = 5 }
+    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
+
+    public static class SleepTimeout
+    {
+        public const int NeverSleep = -1;
+        public const int SystemSetting = -2;
+    }
+
+    public struct Resolution
+    {
+        public int width { get; set; }
+        public int height { get; set; }
+        public int refreshRate { get; set; }
+        public override string ToString() => width + " x " + height + " @ " + refreshRate + "Hz";
+    }
+
+    public static class Screen
+    {
+        static Rect? safeAreaSet;
+
+        public static int width { get; set; } = 1080;
+        public static int height { get; set; } = 1920;
+        public static float dpi { get; set; } = 420f;
+        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.Portrait;
+        public static bool autorotateToPortrait { get; set; } = true;
+        public static bool autorotateToPortraitUpsideDown { get; set; }
+        public static bool autorotateToLandscapeLeft { get; set; }
+        public static bool autorotateToLandscapeRight { get; set; }
+        public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
+        public static bool fullScreen { get; set; } = true;
+        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
+        public static Rect safeArea { get => safeAreaSet ?? new Rect(0, 0, width, height); set => safeAreaSet = value; }
+        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
+        public static Resolution[] resolutions => new[] { currentResolution };
+
+        public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; fullScreen = fullscreen; }
+        public static void SetResolution(int width, int height, FullScreenMode mode) { Screen.width = width; Screen.height = height; fullScreenMode = mode; fullScreen = mode != FullScreenMode.Windowed; }
+    }
+
+    public enum DeviceType { Unknown = 0, Handheld = 1, Console = 2, Desktop = 3 }
+
+    public static class SystemInfo
+    {
+        public const string unsupportedIdentifier = "n/a";
+
+        // A GUID kept in the data folder, so it stays the same for that folder.
+        public static string deviceUniqueIdentifier
+        {
+            get
+            {
+                var file = Path.Combine(Application.persistentDataPath, "device-id");
+                if (File.Exists(file))
+                {
+                    var id = File.ReadAllText(file).Trim();
+                    if (id.Length > 0) return id;
+                }
+                var newId = Guid.NewGuid().ToString("N");
+                File.WriteAllText(file, newId);
+                return newId;
+            }
+        }
+
+        public static string deviceModel { get; set; } = "PC";
+        public static string deviceName { get; set; } = Environment.MachineName;
+        public static DeviceType deviceType => Application.isMobilePlatform ? DeviceType.Handheld : DeviceType.Desktop;
+        public static string operatingSystem { get; set; } = RuntimeInformation.OSDescription;
+        public static OperatingSystemFamily operatingSystemFamily =>
+            RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? OperatingSystemFamily.Windows :
+            RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? OperatingSystemFamily.MacOSX :
+            RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? OperatingSystemFamily.Linux : OperatingSystemFamily.Other;
+        public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
+        public static int processorCount => Environment.ProcessorCount;
+        public static string processorType => RuntimeInformation.ProcessArchitecture.ToString();
+        public static string graphicsDeviceName => "Null Device";
+        public static int graphicsMemorySize => 0;
+        public static bool supportsGyroscope => false;
+        public static bool supportsLocationService => false;
+        public static bool supportsVibration => false;
+        public static int maxTextureSize => 16384;
+    }
+
+    public enum OperatingSystemFamily { Other = 0, MacOSX = 1, Windows = 2, Linux = 3 }
+
+    public enum TouchPhase { Began = 0, Moved = 1, Stationary = 2, Ended = 3, Canceled = 4 }
+    public enum TouchType { Direct = 0, Indirect = 1, Stylus = 2 }
+
+    public struct Touch
+    {
+        public int fingerId { get; set; }
+        public Vector2 position { get; set; }
+        public Vector2 rawPosition { get; set; }
+        public Vector2 deltaPosition { get; set; }
+        public float deltaTime { get; set; }
+        public int tapCount { get; set; }
+        public TouchPhase phase { get; set; }
+        public float pressure { get; set; }
+        public float radius { get; set; }
+        public TouchType type { get; set; }
+    }
+
+    public enum LocationServiceStatus { Stopped = 0, Initializing = 1, Running = 2, Failed = 3 }
+
+    public struct LocationInfo
+    {
+        public float latitude { get; set; }
+        public float longitude { get; set; }
+        public float altitude { get; set; }
+        public float horizontalAccuracy { get; set; }
+        public float verticalAccuracy { get; set; }
+        public double timestamp { get; set; }
+    }
+
+    // No location device: the user has it switched off.
+    public class LocationService
+    {
+        public bool isEnabledByUser { get; set; }
+        public LocationServiceStatus status { get; private set; } = LocationServiceStatus.Stopped;
+        public LocationInfo lastData => default;
+        public void Start() { status = isEnabledByUser ? LocationServiceStatus.Running : LocationServiceStatus.Failed; }
+        public void Start(float desiredAccuracyInMeters, float updateDistanceInMeters) => Start();
+        public void Stop() { status = LocationServiceStatus.Stopped; }
+    }
+
+    // There is no touch screen, mouse or keyboard: the console stands in for them, so nothing is ever pressed.
+    public static class Input
+    {
+        public static int touchCount => 0;
+        public static Touch[] touches => new Touch[0];
+        public static bool touchSupported => Application.isMobilePlatform;
+        public static bool multiTouchEnabled { get; set; } = true;
+        public static bool mousePresent => !Application.isMobilePlatform;
+        public static Vector3 mousePosition => Vector3.zero;
+        public static Vector2 mouseScrollDelta => Vector2.zero;
+        public static bool anyKey => false;
+        public static bool anyKeyDown => false;
+        public static string inputString => "";
+        public static LocationService location { get; } = new LocationService();
+
+        public static Touch GetTouch(int index) => throw new ArgumentException("Index out of bounds.");
+        public static bool GetMouseButton(int button) => false;
+        public static bool GetMouseButtonDown(int button) => false;
+        public static bool GetMouseButtonUp(int button) => false;
+        public static bool GetKey(string name) => false;
+        public static bool GetKeyDown(string name) => false;
+        public static bool GetKeyUp(string name) => false;
+        public static bool GetButton(string buttonName) => false;
+        public static bool GetButtonDown(string buttonName) => false;
+        public static bool GetButtonUp(string buttonName) => false;
+        public static float GetAxis(string axisName) => 0f;
+        public static float GetAxisRaw(string axisName) => 0f;
+    }
+}
+
+namespace UnityEngine
+{
+    // No on-screen keyboard here.
+    public static class TouchScreenKeyboard
+    {
+        public static bool isSupported => false;
+        public static bool visible => false;
+        public static bool hideInput { get; set; }
+
+        public static class Android
+        {
+            public static bool consumesOutsideTouches { get; set; } = true;
+        }
+    }
+}
+
+// Unity's device-simulator aware versions of Application, Screen and SystemInfo; on a player they are the same.
+namespace UnityEngine.Device
+{
+    public static class Application
+    {
+        public static string persistentDataPath => UnityEngine.Application.persistentDataPath;
+        public static RuntimePlatform platform => UnityEngine.Application.platform;
+        public static bool isMobilePlatform => UnityEngine.Application.isMobilePlatform;
+        public static bool isEditor => UnityEngine.Application.isEditor;
+    }
+
+    public static class Screen
+    {
+        public static int width => UnityEngine.Screen.width;
+        public static int height => UnityEngine.Screen.height;
+        public static float dpi => UnityEngine.Screen.dpi;
+        public static Rect safeArea => UnityEngine.Screen.safeArea;
+    }
+
+    public static class SystemInfo
+    {
+        public static string deviceUniqueIdentifier => UnityEngine.SystemInfo.deviceUniqueIdentifier;
+        public static string deviceModel => UnityEngine.SystemInfo.deviceModel;
+        public static DeviceType deviceType => UnityEngine.SystemInfo.deviceType;
+        public static string operatingSystem => UnityEngine.SystemInfo.operatingSystem;
+    }
+}
