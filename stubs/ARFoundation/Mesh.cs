@@ -1,0 +1,17 @@
+// Stand-in for UnityEngine.Mesh and MeshFilter (Unity core), as AR Foundation's meshing and the Piglet importer hand them out: the geometry is kept, nothing is drawn.
+namespace UnityEngine
+{
+    public sealed class Mesh : Object
+    {
+        public Vector3[] vertices { get; set; } = new Vector3[0];
+        public int[] triangles { get; set; } = new int[0];
+        public int vertexCount => vertices.Length;
+    }
+
+    public sealed class MeshFilter : Component
+    {
+        [SerializeField] private Mesh m_Mesh;
+        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
+        public Mesh mesh { get => m_Mesh; set => m_Mesh = value; }
+    }
+}
