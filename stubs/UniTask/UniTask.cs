@@ -134,6 +134,15 @@ namespace Cysharp.Threading.Tasks
             return new UniTask(tcs.Task);
         }
 
+        // A coroutine that waits for the task; its exception goes to the handler, else is thrown in the coroutine.
+        public static IEnumerator ToCoroutine(this UniTask task, Action<Exception> exceptionHandler = null)
+        {
+            var t = task.AsTask();
+            while (!t.IsCompleted) yield return null;
+            try { t.GetAwaiter().GetResult(); }
+            catch (Exception e) when (exceptionHandler != null) { exceptionHandler(e); }
+        }
+
         public static UniTask AttachExternalCancellation(this UniTask task, CancellationToken cancellationToken) =>
             cancellationToken.CanBeCanceled ? new UniTask(task.AsTask().WaitAsync(cancellationToken)) : task;
 
