@@ -104,6 +104,8 @@ namespace EnhancedUI.EnhancedScroller
             container = (RectTransform)go.transform;
             container.SetParent(transform, false);
             scrollRect.content = container;
+            scrollRect.onValueChanged.AddListener(v => scrollPosition =
+                Mathf.Clamp((scrollDirection == ScrollDirectionEnum.Vertical ? 1f - v.y : v.x) * ScrollSize, 0, ScrollSize));
             var recycled = new GameObject("Recycled Cells");
             recycled.transform.SetParent(transform, false);
             recycled.SetActive(false);
