@@ -101,12 +101,9 @@ namespace Cysharp.Threading.Tasks
         readonly Task<T> task;
 
         public UniTask(Task<T> task) { this.task = task; }
-        public UniTask(T result) { task = Task.FromResult(result); }
 
         public TaskAwaiter<T> GetAwaiter() => AsTask().GetAwaiter();
         public Task<T> AsTask() => task ?? Task.FromResult(default(T));
-
-        public static implicit operator UniTask(UniTask<T> task) => new UniTask(task.AsTask());
     }
 
     // The result of an `async UniTaskVoid` method: it runs by itself; an exception is logged.
