@@ -116,7 +116,7 @@ namespace UnityEngine
                 return o;
             }
             var holder = new GameObject(fieldName + " (parent)");
-            var ownerTransform = (owner as Component)?.transform ?? (owner as GameObject)?.transform;
+            var ownerTransform = IsPrefab(type, fieldName) ? Prefabs : (owner as Component)?.transform ?? (owner as GameObject)?.transform;
             if (ownerTransform != null) holder.transform.SetParent(ownerTransform, false);
             var go = new GameObject(fieldName);
             go.transform.SetParent(holder.transform, false);
@@ -125,6 +125,26 @@ namespace UnityEngine
             var concrete = Concrete(type);
             if (concrete.IsAbstract || concrete.IsInterface) return null;
             return go.AddComponent(concrete);
+        }
+
+        // A prefab is an asset, not a scene object: it sits under an inactive root, so it never runs and
+        // isn't shown, while its copies (Instantiate) are active.
+        static bool IsPrefab(Type type, string fieldName) =>
+            fieldName.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0
+            || Ancestry(type).Any(t => t.Name == "EnhancedScrollerCellView");
+
+        static IEnumerable<Type> Ancestry(Type t) { for (; t != null; t = t.BaseType) yield return t; }
+
+        static Transform prefabs;
+        static Transform Prefabs
+        {
+            get
+            {
+                if (prefabs) return prefabs;
+                var root = new GameObject("Prefabs");
+                root.SetActive(false);
+                return prefabs = root.transform;
+            }
         }
 
         internal static void CopyFields(object source, object target)
