@@ -68,7 +68,7 @@ namespace App
             {
                 if (string.IsNullOrEmpty(_timeZoneId) || _timeZoneId == "Local")
                 {
-                    return TimeZoneConverter.TZConvert.WindowsToIana(TimeZoneInfo.Local.Id);
+                    return TimeZoneInfo.Local.HasIanaId ? TimeZoneInfo.Local.Id : TimeZoneConverter.TZConvert.WindowsToIana(TimeZoneInfo.Local.Id);
                 }
 
                 return _timeZoneId;
@@ -184,6 +184,8 @@ namespace App
             UserProfiles.Add($"{companyId}_{userType}", userProfile);
         }
 
+        public T Get<T>(string propertyName) => (T)GetType().GetProperty(propertyName).GetValue(this);
+
         public void AddNewProfile(User user)
         {
             AddNewProfile(user.Id, user.CompanyId, user.AssociatedUserId, user.UserType, user.UserRole);
@@ -191,12 +193,12 @@ namespace App
         
         public enum UserTypes
         {
-            Salesperson, Customer
+            Salesperson, Customer, HomeOwner, Fixed, Company
         }
 
         public enum UserRoles
         {
-            Regular, Admin
+            Regular, Admin, Invited
         }
     }
 }

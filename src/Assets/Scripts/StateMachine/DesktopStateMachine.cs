@@ -7,7 +7,6 @@ using UnityEngine.UI;
 using TMPro;
 using Aldalix.FiniteStateMachine;
 using App;
-using static App.ProjectOverviewItem;
 using Aldalix.UI.PDFRenderer;
 using Firebase.Firestore;
 using Firebase.Extensions;

@@ -1,5 +1,4 @@
 using App;
-using FirebaseWrapper;
 using Aldalix;
 using Aldalix.FiniteStateMachine;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using App;
-using FirebaseWrapper.FirestoreDocuments;
 using System;
 using System.Collections.Generic;
 using Aldalix.FiniteStateMachine;

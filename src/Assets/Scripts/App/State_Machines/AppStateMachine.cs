@@ -1,6 +1,5 @@
 using Crashlytics;
 using Firebase.Auth;
-using Player;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -15,6 +15,10 @@ namespace Aldalix
     /// </summary>
     public static class UniTaskUtility
     {
+        public enum ResponseCacheType { CacheOverrideResponse }
+
+        public enum LoadOrder { CompanyOnly, Both }
+
         private static readonly List<IEnumerator> pendingTasks = new List<IEnumerator>();
         private static readonly Dictionary<MonoBehaviour, Scope> scopes = new Dictionary<MonoBehaviour, Scope>();
 

@@ -4,7 +4,6 @@ using UnityEngine.Events;
 using TMPro;
 using App;
 using System.Collections.Generic;
-using App.Analytics;
 using Aldalix.FiniteStateMachine;
 
 namespace Desktop

@@ -3,8 +3,6 @@ using UnityEngine.UI;
 using UnityEngine.Events;
 using TMPro;
 using App;
-using ImportAPIs;
-using App.Analytics;
 using EnhancedScrollerDemos.SuperSimpleDemo;
 using Aldalix.FiniteStateMachine;
 

@@ -4,8 +4,6 @@ using UnityEngine.Events;
 using TMPro;
 using System;
 using App;
-using ImportAPIs;
-using App.Analytics;
 using Aldalix.FiniteStateMachine;
 
 /// <summary>

@@ -3,7 +3,6 @@ using TMPro;
 using Aldalix.FiniteStateMachine;
 using UnityEngine.UI;
 using App;
-using Salesperson;
 
 namespace Desktop {
     public class DesktopLoginStep2State : State

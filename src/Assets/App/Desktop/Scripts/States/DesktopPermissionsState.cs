@@ -2,7 +2,6 @@ using UnityEngine;
 using TMPro;
 using Aldalix.FiniteStateMachine;
 using UnityEngine.UI;
-using Salesperson;
 using Vuplex.WebView;
 using App;
 using Newtonsoft.Json;

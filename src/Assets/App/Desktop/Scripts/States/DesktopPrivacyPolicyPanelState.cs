@@ -1,7 +1,6 @@
 using Aldalix.FiniteStateMachine;
 using UnityEngine;
 using UnityEngine.UI;
-using Salesperson;
 
 namespace Desktop {
     public class DesktopPrivacyPolicyPanelState : State

@@ -5,9 +5,7 @@ using TMPro;
 using UnityEngine.UI;
 using App;
 using System;
-using Salesperson;
 using System.Linq;
-using static Salesperson.SalespersonProjectDetailsState;
 
 namespace Desktop {
     public class DesktopProcessQuotingState : State

@@ -11,9 +11,7 @@ using UnityEngine.Events;
 using Aldalix.FiniteStateMachine;
 using Aldalix;
 using B83.Unity.Attributes;
-using static App.Form;
 using static UnityEngine.InputSystem.Controls.AxisControl;
-using static MediaBatch;
 using static UnityEngine.Rendering.DebugUI;
 
 public class SalespersonAdminClientsProfileState : State

@@ -1,6 +1,5 @@
 using System;
 using Firebase.Firestore;
-using Testing;
 using UnityEngine;
 
 namespace App

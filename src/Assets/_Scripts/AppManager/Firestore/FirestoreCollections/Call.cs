@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Firebase.Firestore;
-using Testing;
 using UnityEngine;
 
 namespace App

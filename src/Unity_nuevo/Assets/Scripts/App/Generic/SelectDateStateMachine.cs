@@ -8,6 +8,9 @@ using Aldalix.FiniteStateMachine;
 
 namespace App
 {
+    public delegate void OnSelectDatePopup_SelectedDate(System.DateTime date);
+    public delegate void OnSelectDatePopup_Cancel();
+
     /// <summary>
     /// Select Date State Machine
     /// </summary>

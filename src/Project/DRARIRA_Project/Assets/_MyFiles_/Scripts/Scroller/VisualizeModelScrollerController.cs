@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using C4;
 using EnhancedUI.EnhancedScroller;
 using TMPro;
 using Aldalix;
-using UnreadNotificationSystem;
 using UnityEngine;
 using UnityEngine.UI;
 using File = System.IO.File;

@@ -6,6 +6,9 @@ using UnityEngine.UI.Extensions;
 
 namespace App
 {
+    public delegate void FilterActivities_OnFilterApplied(ActivityFilter filter);
+    public delegate void FilterActivities_OnCancel();
+
     public class FilterActivitiesStateMachine : StateMachine
     {
         private static FilterActivitiesStateMachine _instance;

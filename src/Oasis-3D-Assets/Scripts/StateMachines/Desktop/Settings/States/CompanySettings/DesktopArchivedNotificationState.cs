@@ -3,7 +3,6 @@ using Firebase.Firestore;
 using Piglet;
 using UnityEngine;
 using Aldalix.FiniteStateMachine;
-using static App.SubscriptionManager;
 
 namespace Desktop
 {

@@ -2,7 +2,6 @@ using App;
 using Firebase.Firestore;
 using UnityEngine;
 using Aldalix.FiniteStateMachine;
-using static App.SubscriptionManager;
 
 namespace Desktop
 {

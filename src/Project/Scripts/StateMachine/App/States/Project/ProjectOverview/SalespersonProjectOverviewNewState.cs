@@ -1,7 +1,6 @@
 using UnityEngine.UI;
 using TMPro;
 using UnityEngine;
-using Aldalix.Extensions;
 
 namespace App
 {

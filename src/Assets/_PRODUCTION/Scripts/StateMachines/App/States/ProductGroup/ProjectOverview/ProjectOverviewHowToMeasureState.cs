@@ -1,4 +1,5 @@
 using App;
+using Aldalix;
 using UnityEngine;
 using Aldalix.FiniteStateMachine;
 

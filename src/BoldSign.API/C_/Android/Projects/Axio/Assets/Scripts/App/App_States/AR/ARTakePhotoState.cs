@@ -10,7 +10,6 @@ using UnityEngine.UI;
 using UnityEngine.Networking;
 using UnityEngine.Events;
 using Lean.Touch;
-using Aldalix.Authentication;
 
 namespace App
 {       

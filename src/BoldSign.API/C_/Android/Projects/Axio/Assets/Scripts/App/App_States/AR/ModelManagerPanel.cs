@@ -6,7 +6,6 @@ using UnityEngine;
 using Aldalix.FiniteStateMachine;
 using System.Linq;
 using UnityEngine.Networking;
-using Aldalix.Authentication;
 using Firebase.Auth;
 using Firebase.Firestore;
 using Shapes;

@@ -8,7 +8,6 @@ using Niantic.Lightship.AR.XRSubsystems;
 using UnityEngine;
 using UnityEngine.UI;
 using Aldalix.FiniteStateMachine;
-using Aldalix.Authentication;
 using DG.Tweening;
 using Shapes;
 using UnityEngine.EventSystems;

@@ -5,7 +5,6 @@ using Firebase.Firestore;
 using Lean.Touch;
 using UnityEngine;
 using Aldalix.FiniteStateMachine;
-using Aldalix.Authentication;
 using DG.Tweening;
 using I2.Loc;
 using Newtonsoft.Json;

@@ -1,0 +1,6 @@
+namespace Aldalix.DataManagement
+{
+	public interface IControlData
+	{
+	}
+}

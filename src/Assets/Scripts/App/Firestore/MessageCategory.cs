@@ -1,0 +1,7 @@
+namespace App
+{
+    public enum MessageCategory
+    {
+        Text, Image, File, Document
+    }
+}

@@ -1,0 +1,7 @@
+namespace App
+{
+    public enum ProductVisualizationOptions
+    {
+        Static, Customizable
+    }
+}

@@ -1,0 +1,7 @@
+namespace App
+{
+    public enum FilePickerTypes
+    {
+        Image, Video, Extension, FileType
+    }
+}

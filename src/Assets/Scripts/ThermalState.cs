@@ -1,0 +1,4 @@
+public enum ThermalState
+{
+    Unknown = -1, Nominal, Fair, Serious, Critical
+}

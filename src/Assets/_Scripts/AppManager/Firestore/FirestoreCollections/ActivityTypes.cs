@@ -1,0 +1,7 @@
+namespace App
+{
+    public enum ActivityTypes
+    {
+        TASK, CALLSCHEDULED, QUOTE_REQUEST, DOCUMENT_SIGN
+    }
+}

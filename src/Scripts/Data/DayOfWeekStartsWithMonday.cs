@@ -1,0 +1,7 @@
+namespace App
+{
+    public enum DayOfWeekStartsWithMonday
+    {
+        Monday, Tuesday, Wednesday, Thursday, Friday, Saturday, Sunday
+    }
+}
