@@ -81,7 +81,7 @@ namespace App
             _onUserSelected = onUserSelected;
         }
 
-        public void SetListForInvite(List<User> users, List<string> selectedContributors)
+        public void SetListForInvite(List<User> users = null, List<string> selectedContributors = null)
         {
             _data.Clear();
             if (users != null && users.Count > 0)
@@ -104,7 +104,7 @@ namespace App
             scroller.ReloadData();
         }
         
-        public void SetList(List<User> users)
+        public void SetList(List<User> users = null)
         {
             _data.Clear();
             if( users != null && users.Count > 0)

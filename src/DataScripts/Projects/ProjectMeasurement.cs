@@ -10,7 +10,7 @@ namespace App
         {
         }
 
-        public ProjectMeasurement(string Name, float value, bool isRequired)
+        public ProjectMeasurement(string Name, float value = 0f, bool isRequired = true)
         {
             this.Name = Name;
             Value = value;

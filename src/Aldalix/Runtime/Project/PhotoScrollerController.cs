@@ -76,7 +76,7 @@ namespace App
         }
 
 
-        public void SetList(Project project, List<Texture2D> photos, Action displayViewRequested)
+        public void SetList(Project project = null, List<Texture2D> photos = null, Action displayViewRequested = null)
         {
             _displayViewRequested = displayViewRequested;
             _project = project;

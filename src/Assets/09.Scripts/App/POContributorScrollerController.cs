@@ -59,7 +59,7 @@ namespace App
             return cellView;
         }
 
-        public void SetList(List<User> users, Project project = null, Action onContributorRemoved = null)
+        public void SetList(List<User> users = null, Project project = null, Action onContributorRemoved = null)
         {
             _data.Clear();
             _project = project;

@@ -90,7 +90,7 @@ namespace App
             _db.Settings.PersistenceEnabled = false;
         }
 
-        public void ClearPersistentCache(Action onSuccess, Action<string> onFailure)
+        public void ClearPersistentCache(Action onSuccess = null, Action<string> onFailure = null)
         {
             _db ??= FirebaseFirestore.DefaultInstance;
             _db.ClearPersistenceAsync().ContinueWithOnMainThread(task =>
@@ -156,7 +156,7 @@ namespace App
             }
         }
 
-        public IEnumerator AddOrUpdateDbWithTask(OnAddedSuccess onAddedSuccess, OnAddedFailure onAddedFailure, SetOptions setOptions = null)
+        public IEnumerator AddOrUpdateDbWithTask(OnAddedSuccess onAddedSuccess = null, OnAddedFailure onAddedFailure = null, SetOptions setOptions = null)
         {
             OnFetch();
 
@@ -196,7 +196,7 @@ namespace App
             OnSuccess();
         }
 
-        public void AddOrUpdateDb(OnAddedSuccess onSuccess, OnAddedFailure onFailure, SetOptions setOptions = null, bool showLoadingScreen = true, bool waitForServerResponse = false)
+        public void AddOrUpdateDb(OnAddedSuccess onSuccess = null, OnAddedFailure onFailure = null, SetOptions setOptions = null, bool showLoadingScreen = true, bool waitForServerResponse = false)
         {
             OnFetch(showLoadingScreen);
             try
@@ -243,7 +243,7 @@ namespace App
             }
         }
 
-        public void UpdatePropertiesFromDb(Dictionary<string, object> properties, UpdateFromDbSuccess updateFromDbSuccess, UpdateFromDbFailure updateFromDbFailure, bool updateTimestamp = true)
+        public void UpdatePropertiesFromDb(Dictionary<string, object> properties, UpdateFromDbSuccess updateFromDbSuccess = null, UpdateFromDbFailure updateFromDbFailure = null, bool updateTimestamp = true)
         {
             OnFetch();
 
@@ -331,7 +331,7 @@ namespace App
             }
         }
 
-        public IEnumerator DeleteFromDbWithTask(OnDeleteSuccess onDeleteSuccess, OnDeleteFailure onDeleteFailure)
+        public IEnumerator DeleteFromDbWithTask(OnDeleteSuccess onDeleteSuccess = null, OnDeleteFailure onDeleteFailure = null)
         {
             OnFetch();
 
@@ -369,7 +369,7 @@ namespace App
             OnSuccess();
         }
 
-        public void DeleteFromDb(OnDeleteSuccess onDeleteSuccess, OnDeleteFailure onDeleteFailure, bool showLoadingScreen = false)
+        public void DeleteFromDb(OnDeleteSuccess onDeleteSuccess = null, OnDeleteFailure onDeleteFailure = null, bool showLoadingScreen = false)
         {
             OnFetch(showLoadingScreen);
             try

@@ -62,7 +62,7 @@ namespace App
             (cellView as MeasurementsCellView).WillRecycle();
         }
 
-        public void SetList(Project project, Action onDotMenuClicked = null, Action onDelete = null)
+        public void SetList(Project project = null, Action onDotMenuClicked = null, Action onDelete = null)
         {
             ClearList();
             _onDotMenuClicked = onDotMenuClicked;

@@ -15,7 +15,7 @@ namespace App
             this.Id = FirebaseUserID;
         }
         
-        public Invitation(string inviterId, string inviterCompanyId, string inviteeEmail, string inviteeFirstName, string inviteeLastName, PhoneNumber inviteePhoneNumber, User.UserTypes inviteeUserType, User.UserRoles inviteeUserRole ) {
+        public Invitation(string inviterId, string inviterCompanyId, string inviteeEmail, string inviteeFirstName = null, string inviteeLastName = null, PhoneNumber inviteePhoneNumber = null, User.UserTypes inviteeUserType = User.UserTypes.Salesperson, User.UserRoles inviteeUserRole = User.UserRoles.Regular) {
             this.InviterId = inviterId;
             this.InviterCompanyId = inviterCompanyId;
             this.InviteeEmail = inviteeEmail;

@@ -22,7 +22,7 @@ namespace App
         public delegate void CancelButtonPress();
         public delegate void ConfirmButtonPress();
 
-        public void Display(bool cancelButtonOutline, bool confirmButtonOutline, string cancelButtonText, string confirmButtonText, CancelButtonPress onCancelButtonClicked, ConfirmButtonPress onConfirmButtonClicked, bool showBackButton = true)
+        public void Display(bool cancelButtonOutline, bool confirmButtonOutline, string cancelButtonText, string confirmButtonText, CancelButtonPress onCancelButtonClicked, ConfirmButtonPress onConfirmButtonClicked = null, bool showBackButton = true)
         {
             //Close button clicked
             if (OutSideClickChecker)

@@ -10,7 +10,7 @@ namespace App
         public TMP_Text DateLabel;
         public TMP_Text TimeLabel;
 
-        public void Display(bool cancelButtonOutline, bool confirmButtonOutline, string cancelButtonText, string confirmButtonText, string title, string subtitle, DateTime date, DateTime time, User user, CancelButtonPress onCancelButtonClicked, ConfirmButtonPress onConfirmButtonClicked, bool showBackButton = true)
+        public void Display(bool cancelButtonOutline, bool confirmButtonOutline, string cancelButtonText, string confirmButtonText, string title, string subtitle, DateTime date, DateTime time, User user, CancelButtonPress onCancelButtonClicked, ConfirmButtonPress onConfirmButtonClicked = null, bool showBackButton = true)
         {
             Display(cancelButtonOutline, confirmButtonOutline, cancelButtonText, confirmButtonText, title, subtitle, onCancelButtonClicked, onConfirmButtonClicked, showBackButton);
 

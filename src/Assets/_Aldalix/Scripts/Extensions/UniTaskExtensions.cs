@@ -25,7 +25,7 @@ namespace Aldalix
         /// <summary>
         /// One UI/network operation per owner+key; older work is cancelled.
         /// </summary>
-        public static CancellationToken BeginExclusive(MonoBehaviour owner, string key)
+        public static CancellationToken BeginExclusive(this MonoBehaviour owner, string key)
         {
             var gate = (owner, key);
             if (exclusives.TryGetValue(gate, out var old))
@@ -75,7 +75,7 @@ namespace Aldalix
         /// Add an enumerator to the pending queue.
         /// The actual execution occurs with <see cref="WaitAllInSequence"/> (or the parallel call).
         /// </summary>
-        public static void AddToList(IEnumerator task)
+        public static void AddToList(this IEnumerator task)
         {
             if (task == null)
                 throw new ArgumentNullException(nameof(task));
@@ -96,11 +96,11 @@ namespace Aldalix
             => Run(owner, callback, true);
 
         /// <summary>
-        /// Run queued coroutines concurrently, then invoke <paramref name="callback"/>.
+        /// Run queued coroutines concurrently, then invoke <paramref name="onSuccess"/>.
         /// Any exception inside a coroutine propagates immediately.
         /// </summary>
-        public static UniTask WaitAllInParallel(MonoBehaviour owner, Action callback)
-            => Run(owner, callback, false);
+        public static UniTask WaitAllInParallel(this MonoBehaviour owner, Action onSuccess)
+            => Run(owner, onSuccess, false);
 
         /// <summary>
         /// Every <paramref name="seconds"/> seconds, run <paramref name="task"/>
@@ -115,7 +115,7 @@ namespace Aldalix
         /// Stop the existing *detached* operation.
         /// This doesn't *actually* stop any currently-running coroutine, only the completion callback.
         /// </summary>
-        public static void StopRun(MonoBehaviour owner)
+        public static void StopRun(this MonoBehaviour owner)
         {
             pendingTasks.Clear();
             if (!scopes.TryGetValue(owner, out Scope scope))

@@ -42,7 +42,7 @@ namespace Desktop.SideMenu
             versionText.text = "Version " + _sm.version;
         }
 
-        public void ShowMenu(bool show)
+        public void ShowMenu(bool show = true)
         {
             IsShown = show;
             canvas.enabled = show;

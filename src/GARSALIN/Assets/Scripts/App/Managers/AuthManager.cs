@@ -590,7 +590,7 @@ namespace App
             }
         }
 
-        public IEnumerator Reauthenticate(string email, string password, Action onComplete, Action<string> onError, bool showLoadingScreen = true)
+        public IEnumerator Reauthenticate(string email, string password, Action onComplete, Action<string> onError = null, bool showLoadingScreen = true)
         {
             OnFetch(showLoadingScreen);
 
@@ -703,7 +703,7 @@ namespace App
             }
         }
 
-        public IEnumerator UpdateEmail(string email, Action onComplete, Action<string> onError, Action onLoginRequired = null, bool showLoadingScreen = true)
+        public IEnumerator UpdateEmail(string email, Action onComplete, Action<string> onError = null, Action onLoginRequired = null, bool showLoadingScreen = true)
         {
             OnFetch(showLoadingScreen);
 
@@ -814,7 +814,7 @@ namespace App
             }
         }
 
-        public IEnumerator DeleteAccount(Action onComplete, Action<string> onError, bool showLoadingScreen = true)
+        public IEnumerator DeleteAccount(Action onComplete = null, Action<string> onError = null, bool showLoadingScreen = true)
         {
             OnFetch(showLoadingScreen);
 
