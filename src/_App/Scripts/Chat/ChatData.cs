@@ -26,7 +26,7 @@ namespace App
         public SharedFile SharedFile;
         public Texture Texture;
         
-        public ChatData(CellType cellType, Message message, float cellSize)
+        public ChatData(CellType cellType, Message message = null, float cellSize = 0f)
         {
             this.cellType = cellType;
             this.message = message;

@@ -8,7 +8,7 @@ namespace App
     {
         public TMP_Text TitleLabel;
 
-        public void Display(bool cancelButtonOutline, bool confirmButtonOutline, string cancelButtonText, string confirmButtonText, string title, CancelButtonPress onCancelButtonClicked, ConfirmButtonPress onConfirmButtonClicked, bool showBackButton = true)
+        public void Display(bool cancelButtonOutline, bool confirmButtonOutline, string cancelButtonText, string confirmButtonText, string title, CancelButtonPress onCancelButtonClicked, ConfirmButtonPress onConfirmButtonClicked = null, bool showBackButton = true)
         {
             Display(cancelButtonOutline, confirmButtonOutline, cancelButtonText, confirmButtonText, onCancelButtonClicked, onConfirmButtonClicked, showBackButton);
 

@@ -8,7 +8,7 @@ namespace App
     {
         public TMP_Text SubtitleLabel;
 
-        public void Display(bool cancelButtonOutline, bool confirmButtonOutline, string cancelButtonText, string confirmButtonText, string title, string subtitle, CancelButtonPress onCancelButtonClicked, ConfirmButtonPress onConfirmButtonClicked, bool showBackButton = true)
+        public void Display(bool cancelButtonOutline, bool confirmButtonOutline, string cancelButtonText, string confirmButtonText, string title, string subtitle, CancelButtonPress onCancelButtonClicked, ConfirmButtonPress onConfirmButtonClicked = null, bool showBackButton = true)
         {
             Display(cancelButtonOutline, confirmButtonOutline, cancelButtonText, confirmButtonText, title, onCancelButtonClicked, onConfirmButtonClicked, showBackButton);
 

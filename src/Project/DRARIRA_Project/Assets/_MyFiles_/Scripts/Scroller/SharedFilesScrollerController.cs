@@ -54,7 +54,7 @@ namespace App
             return cellView;
         }
 
-        public void SetList(List<SharedFile> sharedFiles, Project project, Action onDocumentStatusChanged)
+        public void SetList(List<SharedFile> sharedFiles, Project project = null, Action onDocumentStatusChanged = null)
         {
             _data.Clear();
 
