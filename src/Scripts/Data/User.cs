@@ -110,10 +110,10 @@ namespace App
         {
         }
         
-        public User(string firebaseUserID)
-            : base(firebaseUserID)
+        public User(string id)
+            : base(id)
         {
-            Id = firebaseUserID;
+            Id = id;
         }
 
         public User(string FirebaseUserID, string email, UserTypes userType, UserRoles userRole, string companyId)

@@ -243,7 +243,7 @@ namespace App
             }
         }
 
-        public void UpdatePropertiesFromDb(Dictionary<string, object> properties, UpdateFromDbSuccess updateFromDbSuccess = null, UpdateFromDbFailure updateFromDbFailure = null, bool updateTimestamp = true)
+        public void UpdatePropertiesFromDb(Dictionary<string, object> properties, UpdateFromDbSuccess onSuccess = null, UpdateFromDbFailure updateFromDbFailure = null, bool updateTimestamp = true)
         {
             OnFetch();
 
@@ -282,7 +282,7 @@ namespace App
                     }
                 });
 
-                updateFromDbSuccess?.Invoke();
+                onSuccess?.Invoke();
                 OnSuccess();
             }
             catch (Exception e)
@@ -404,9 +404,9 @@ namespace App
             }
         }
 
-        public IEnumerator GetWithTask<T>(Action<T> onGetSuccess, Action<string> onGetFailure = null, bool showLoadingScreen = false, bool suppressErrorPopup = false, bool canUseCache = true, int maxRetries = 3) where T : FirestoreCollection
+        public IEnumerator GetWithTask<T>(Action<T> onGetSuccess, Action<string> onFailure = null, bool showLoadingScreen = false, bool suppressErrorPopup = false, bool canUseCache = true, int maxRetries = 3) where T : FirestoreCollection
         {
-            return GetWithTaskAsync(onGetSuccess, onGetFailure, showLoadingScreen, suppressErrorPopup, canUseCache, maxRetries, CancellationToken.None).ToCoroutine();
+            return GetWithTaskAsync(onGetSuccess, onFailure, showLoadingScreen, suppressErrorPopup, canUseCache, maxRetries, CancellationToken.None).ToCoroutine();
         }
 
         public async UniTask GetWithTaskAsync<T>(Action<T> onGetSuccess, Action<string> onGetFailure, bool showLoadingScreen, bool suppressErrorPopup, bool canUseCache, int maxRetries, CancellationToken cancellationToken = default) where T : FirestoreCollection
@@ -804,7 +804,7 @@ namespace App
             });
         }
         
-        public void GetAndListenForUpdates<T>(Action<T> onGetAllSuccess, Action<string> onGetAllFailure) where T: FirestoreCollection
+        public void GetAndListenForUpdates<T>(Action<T> onSuccess, Action<string> onFailure) where T: FirestoreCollection
         {
             _db ??= FirebaseFirestore.DefaultInstance;
 
@@ -816,13 +816,13 @@ namespace App
                 {
                     var error = "Could not find document in collection :" + collectionID + " with Id: " + Id;
                     Debug.LogError(error);
-                    onGetAllFailure(error);
+                    onFailure(error);
                     return;
                 }
                 
                 var document = snapshot.ConvertTo<T>();
                 Task.FromResult(0).ContinueWithOnMainThread(_ => {
-                    onGetAllSuccess(document);
+                    onSuccess(document);
                 });
             });
         }

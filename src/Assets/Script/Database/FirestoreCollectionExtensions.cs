@@ -8,8 +8,8 @@ namespace App
     // collection type from the receiver; C# cannot infer it from a method group or an untyped lambda.
     public static class FirestoreCollectionExtensions
     {
-        public static IEnumerator GetWithTask<T>(this T collection, Action<T> onGetSuccess, Action<string> onGetFailure = null, bool showLoadingScreen = false, bool suppressErrorPopup = false, bool canUseCache = true, int maxRetries = 3) where T : FirestoreCollection
-            => collection.GetWithTask<T>(onGetSuccess, onGetFailure, showLoadingScreen, suppressErrorPopup, canUseCache, maxRetries);
+        public static IEnumerator GetWithTask<T>(this T collection, Action<T> onGetSuccess, Action<string> onFailure = null, bool showLoadingScreen = false, bool suppressErrorPopup = false, bool canUseCache = true, int maxRetries = 3) where T : FirestoreCollection
+            => collection.GetWithTask<T>(onGetSuccess, onFailure, showLoadingScreen, suppressErrorPopup, canUseCache, maxRetries);
 
         public static IEnumerator GetAllWithTask<T>(this T collection, Action<List<T>> onGetAllSuccess, Action<string> onGetAllFailure = null,
             string filterIdValue = null, string filterIdName = "CompanyId", bool showLoadingScreen = false, int retryAttempts = 3, int limit = 0) where T : FirestoreCollection

@@ -7,7 +7,6 @@ using UnityEngine.UI;
 using TMPro;
 using Aldalix.FiniteStateMachine;
 using App;
-using Aldalix.UI.PDFRenderer;
 using Firebase.Firestore;
 using Firebase.Extensions;
 using System;

@@ -303,7 +303,7 @@ namespace App
             }
         }
 
-        public IEnumerator Upload(byte[] file,string path,string fileName, Action onFileUploadSuccess=null, Action<string> onFileUploadError=null, Action<float> onFileUploading=null, bool showLoadingScreen = false, bool showPopupError = false)
+        public IEnumerator Upload(byte[] file,string path,string fileName, Action onSuccess=null, Action<string> onFileUploadError=null, Action<float> onFileUploading=null, bool showLoadingScreen = false, bool showPopupError = false)
         {
             OnFetch(showLoadingScreen, fileName);
             
@@ -371,7 +371,7 @@ namespace App
             }
             else
             {
-                onFileUploadSuccess?.Invoke();
+                onSuccess?.Invoke();
                 OnSuccess();
             }
         }

@@ -55,15 +55,15 @@ namespace ProjectListScroller
         }
         #endregion
 
-        public void SetList(List<App.Project> projects)
+        public void SetList(List<App.Project> data)
         {
             _data.Clear();
 
-            if (projects != null && projects.Count > 0)
+            if (data != null && data.Count > 0)
             {
-                for (int i = 0; i < projects.Count; i++)
+                for (int i = 0; i < data.Count; i++)
                 {
-                    _data.Add(new Data(projects[i]));
+                    _data.Add(new Data(data[i]));
                 }
             }
             scroller.ReloadData(0);

@@ -40,7 +40,7 @@ namespace App
             base.Start();
         }
 
-        public void Display(string errorMessage, float duration = 3.0f)
+        public void Display(string errorMessage, float displayTime = 3.0f)
         {
             if (ErrorMessageText)
             {
@@ -71,7 +71,7 @@ namespace App
                 return;
             }
 
-            StartCoroutine(DisplayCor(duration));
+            StartCoroutine(DisplayCor(displayTime));
         }
 
         private void ApplyDynamicSize(string message)
