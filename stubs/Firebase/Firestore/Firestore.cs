@@ -40,7 +40,7 @@ namespace Firebase.Firestore
         public static FirebaseFirestore DefaultInstance => ForFolder(FirebaseApp.DataFolder);
         public static FirebaseFirestore GetInstance(FirebaseApp app) => DefaultInstance;
         public FirebaseApp App => FirebaseApp.DefaultInstance;
-        public FirebaseFirestoreSettings Settings { get; } = new FirebaseFirestoreSettings();
+        public FirebaseFirestoreSettings Settings { get; set; } = new FirebaseFirestoreSettings();
 
         internal Store Store
         {

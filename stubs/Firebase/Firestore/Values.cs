@@ -21,7 +21,8 @@ namespace Firebase.Firestore
 
         public static Timestamp FromDateTime(DateTime date)
         {
-            if (date.Kind != DateTimeKind.Utc) date = date.ToUniversalTime();
+            // The SDK asks for UTC; a local time is converted and an unspecified one taken as UTC.
+            date = date.Kind == DateTimeKind.Local ? date.ToUniversalTime() : DateTime.SpecifyKind(date, DateTimeKind.Utc);
             long ticks = date.Ticks - Epoch.Ticks;
             long seconds = Math.DivRem(ticks, TicksPerSecond, out long rest);
             if (rest < 0) { seconds--; rest += TicksPerSecond; }
