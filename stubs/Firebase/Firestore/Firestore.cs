@@ -15,8 +15,6 @@ namespace Firebase.Firestore
     {
         public bool PersistenceEnabled { get; set; } = true;
         public long CacheSizeBytes { get; set; } = 100 * 1024 * 1024;
-        public string Host { get; set; } = "firestore.googleapis.com";
-        public bool SslEnabled { get; set; } = true;
     }
 
     public sealed class FirebaseFirestore

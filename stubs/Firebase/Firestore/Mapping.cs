@@ -29,9 +29,11 @@ namespace Firebase.Firestore
         static object ConverterOf(Type converterType)
         {
             lock (converters)
+            {
                 if (!converters.TryGetValue(converterType, out var c))
                     converters[converterType] = c = Activator.CreateInstance(converterType, true);
-            lock (converters) return converters[converterType];
+                return c;
+            }
         }
 
         static object ToFirestore(object converter, object value) => converter.GetType().GetMethod("ToFirestore").Invoke(converter, new[] { value });

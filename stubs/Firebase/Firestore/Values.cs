@@ -128,11 +128,7 @@ namespace Firebase.Firestore
         }
     }
 
-    public enum FirestoreError
-    {
-        Ok, Cancelled, Unknown, InvalidArgument, DeadlineExceeded, NotFound, AlreadyExists, PermissionDenied,
-        ResourceExhausted, FailedPrecondition, Aborted, OutOfRange, Unimplemented, Internal, Unavailable, DataLoss, Unauthenticated
-    }
+    public enum FirestoreError { Ok = 0, NotFound = 5, Unavailable = 14 }
 
     public sealed class FirestoreException : FirebaseException
     {

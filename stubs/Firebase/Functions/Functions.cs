@@ -12,11 +12,7 @@ using UnityEngine;
 
 namespace Firebase.Functions
 {
-    public enum FunctionsErrorCode
-    {
-        None, Cancelled, Unknown, InvalidArgument, DeadlineExceeded, NotFound, AlreadyExists, PermissionDenied,
-        ResourceExhausted, FailedPrecondition, Aborted, OutOfRange, Unimplemented, Internal, Unavailable, DataLoss, Unauthenticated
-    }
+    public enum FunctionsErrorCode { None = 0, Unknown = 2, InvalidArgument = 3, NotFound = 5, PermissionDenied = 7, FailedPrecondition = 9, Internal = 13, Unauthenticated = 16 }
 
     public sealed class FunctionsException : FirebaseException
     {

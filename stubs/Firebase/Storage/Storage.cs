@@ -11,9 +11,7 @@ namespace Firebase.Storage
 {
     public sealed class StorageException : Exception
     {
-        public const int ErrorUnknown = -13000, ErrorObjectNotFound = -13010, ErrorBucketNotFound = -13011, ErrorProjectNotFound = -13012,
-            ErrorQuotaExceeded = -13013, ErrorNotAuthenticated = -13020, ErrorNotAuthorized = -13021, ErrorRetryLimitExceeded = -13030,
-            ErrorNonMatchingChecksum = -13031, ErrorDownloadSizeExceeded = -13032, ErrorCanceled = -13040;
+        public const int ErrorUnknown = -13000, ErrorObjectNotFound = -13010, ErrorDownloadSizeExceeded = -13032, ErrorCanceled = -13040;
 
         public int ErrorCode { get; }
         public int HttpResultCode { get; }
