@@ -42,12 +42,17 @@ namespace Firebase.Firestore
             Folder = folder;
             file = Path.Combine(folder, "firestore.json");
             lock (this) ReloadIfChanged();
-            watcher = new FileSystemWatcher(folder, "firestore.json") { NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName | NotifyFilters.Size };
-            FileSystemEventHandler changed = (s, e) => Refresh();
-            watcher.Changed += changed;
-            watcher.Created += changed;
-            watcher.Renamed += (s, e) => Refresh();
-            watcher.EnableRaisingEvents = true;
+            // Watching may be refused (the system's limit on watchers); then changes from elsewhere are seen at the next read or write.
+            try
+            {
+                watcher = new FileSystemWatcher(folder, "firestore.json") { NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName | NotifyFilters.Size };
+                FileSystemEventHandler changed = (s, e) => Refresh();
+                watcher.Changed += changed;
+                watcher.Created += changed;
+                watcher.Renamed += (s, e) => Refresh();
+                watcher.EnableRaisingEvents = true;
+            }
+            catch (IOException) { watcher?.Dispose(); watcher = null; }
         }
 
         public void Close() { watcher?.Dispose(); watcher = null; lock (this) listeners.Clear(); }
@@ -135,7 +140,7 @@ namespace Firebase.Firestore
         {
             lock (this)
             {
-                ReloadIfChanged();
+                if (ReloadIfChanged()) Notify();
                 return docs.TryGetValue(path, out var d) ? d : null;
             }
         }
@@ -144,7 +149,7 @@ namespace Firebase.Firestore
         {
             lock (this)
             {
-                ReloadIfChanged();
+                if (ReloadIfChanged()) Notify();
                 return query.Evaluate(docs);
             }
         }
@@ -157,7 +162,7 @@ namespace Firebase.Firestore
             {
                 using (SharedFile.Lock(file))
                 {
-                    ReloadIfChanged();
+                    if (ReloadIfChanged()) Notify();
                     var time = Timestamp.GetCurrentTimestamp();
                     if (time.CompareTo(lastCommit) <= 0) time = new Timestamp(lastCommit.Seconds, lastCommit.Nanoseconds + 1000);
                     lastCommit = time;
@@ -299,7 +304,7 @@ namespace Firebase.Firestore
         {
             lock (this)
             {
-                ReloadIfChanged();
+                if (ReloadIfChanged()) Notify();
                 listeners.Add(listener);
                 Evaluate(listener, true);
             }
