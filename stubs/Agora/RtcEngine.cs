@@ -167,7 +167,9 @@ namespace Agora.Rtc
             try
             {
                 File.Delete(PresenceFile);
-                if (!Directory.EnumerateFiles(channelDir, "*.json").Any()) Directory.Delete(channelDir, true);
+                if (Directory.EnumerateFiles(channelDir, "*.json").Any()) return;
+                File.Delete(MessagesFile);
+                Directory.Delete(channelDir);
             }
             catch (IOException) { }
         }
@@ -217,6 +219,7 @@ namespace Agora.Rtc
             if (streamId <= 0 || streamId > nextStreamId) return -2;
             var sent = (ulong)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             var line = Encoding.UTF8.GetBytes($"{connection.localUid} {streamId} {sent} {Convert.ToBase64String(data, 0, (int)length)}\n");
+            Directory.CreateDirectory(channelDir);
             using (var f = new FileStream(MessagesFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
                 f.Write(line, 0, line.Length);
             return 0;
@@ -244,6 +247,7 @@ namespace Agora.Rtc
             var size = SendsScreen ? screenSize : cameraSize;
             var json = JsonConvert.SerializeObject(new Presence { uid = connection.localUid, video = SendsCamera || SendsScreen, width = size.width, height = size.height });
             var temp = PresenceFile + ".tmp";
+            Directory.CreateDirectory(channelDir);
             File.WriteAllText(temp, json);
             File.Move(temp, PresenceFile, true);
         }
