@@ -10,6 +10,7 @@ using UnityEngine.Events;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Aldalix;
+using ViewerImage = App.ViewerImagePopup;
 
 namespace App
 {

@@ -5,6 +5,8 @@ using Desktop;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using ConfirmationPopup_Viewer = App.ViewerImagePopup;
+using ConfirmationPopup_ViewerPDF = App.ViewerPdfPopup;
 
 namespace App
 {

@@ -5,6 +5,7 @@ using UnityEngine;
 using System.Collections.Generic;
 using Vuplex.WebView;
 using BoldSign.Model;
+using PopupManager = App.ErrorMessagePopup;
 
 namespace App
 {
