@@ -26,6 +26,14 @@ namespace App
             Show();
         }
 
+        public void Display(byte[] pdf, Action onClose = null, string title = null)
+        {
+            var filePath = System.IO.Path.Combine(UnityEngine.Application.temporaryCachePath, (title ?? "Document") + ".pdf");
+            System.IO.File.WriteAllBytes(filePath, pdf);
+
+            Display(filePath, onClose, title);
+        }
+
         protected override void Hide()
         {
             base.Hide();

@@ -1,0 +1,8 @@
+using Agora.Rtc;
+
+namespace App
+{
+    public class CustomVideoSurface : VideoSurface
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using UnityEngine.UI;
+
+namespace Aldalix
+{
+    public class ToggleGroupExtension : ToggleGroup
+    {
+    }
+}

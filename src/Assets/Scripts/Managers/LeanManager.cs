@@ -1,0 +1,9 @@
+using Lean.Touch;
+
+namespace App
+{
+    public class LeanManager : AppComponent
+    {
+        public LeanMultiUpdate leanMultiUpdate;
+    }
+}
