@@ -1,5 +1,6 @@
 using Aldalix.FiniteStateMachine;
 using Aldalix;
+using App;
 using UnityEngine.UI;
 using UnityEngine;
 using static UnityEngine.UI.Button;
