@@ -9,7 +9,7 @@ using UnityEngine.UI;
 using Aldalix;
 using Aldalix.FiniteStateMachine;
 
-namespace Desktop;
+namespace Desktop {
 
 public class DesktopSalespersonHomeState : State
 {
@@ -419,4 +419,5 @@ public class DesktopSalespersonHomeState : State
 		}
 		ShowActivities();
 	}
+}
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Aldalix.FiniteStateMachine;
 
-namespace Desktop;
+namespace Desktop {
 
 public class DesktopSalespersonProductsListState : State
 {
@@ -50,4 +50,5 @@ public class DesktopSalespersonProductsListState : State
 	{
 		_sm.Back();
 	}
+}
 }

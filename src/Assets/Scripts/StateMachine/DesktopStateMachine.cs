@@ -11,6 +11,7 @@ using Firebase.Firestore;
 using Firebase.Extensions;
 using System;
 using Firebase.Auth;
+using UserProfile = App.UserProfile;
 using Vuplex.WebView;
 using Firebase.Storage;
 using Firebase.Messaging;

@@ -1,6 +1,6 @@
 using App;
 using System;
-using App.FirestoreCollection;
+using static App.FirestoreCollection;
 using Firebase.Firestore;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using App;
-using App.FirestoreCollection;
+using static App.FirestoreCollection;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 using Aldalix;

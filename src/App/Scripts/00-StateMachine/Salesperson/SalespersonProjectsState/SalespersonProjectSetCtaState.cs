@@ -1,5 +1,5 @@
 using App;
-using App.FirestoreCollection;
+using static App.FirestoreCollection;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 using Aldalix;

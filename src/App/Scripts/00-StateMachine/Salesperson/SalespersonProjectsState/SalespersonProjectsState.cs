@@ -1,5 +1,5 @@
 using App;
-using App.FirestoreCollection;
+using static App.FirestoreCollection;
 using Firebase.Firestore;
 using System.Collections.Generic;
 using System;

@@ -1,4 +1,3 @@
-using DateTimePicker;
 using UnityEngine;
 using UnityEngine.UI;
 using App;

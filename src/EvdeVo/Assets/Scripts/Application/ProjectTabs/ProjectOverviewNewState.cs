@@ -6,7 +6,6 @@ using Aldalix;
 using Aldalix.FiniteStateMachine;
 using UnityEngine;
 using UnityEngine.UI;
-using static BoldSignManager;
 
 namespace App
 {
