@@ -50,6 +50,7 @@ namespace Cysharp.Threading.Tasks
 
         // Completes on a later frame than the one it was called in.
         public static UniTask NextFrame(CancellationToken cancellationToken = default) => NextFrame(PlayerLoopTiming.Update, cancellationToken);
+        public static UniTask Yield() => NextFrame();
 
         public static UniTask NextFrame(PlayerLoopTiming timing, CancellationToken cancellationToken = default)
         {

@@ -408,3 +408,12 @@ namespace UnityEngine.Rendering
 
     public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
 }
+
+namespace UnityEngine
+{
+    // Nothing is drawn: a screenshot is a blank picture of the screen's size.
+    public static class ScreenCapture
+    {
+        public static Texture2D CaptureScreenshotAsTexture() => new Texture2D(Screen.width, Screen.height);
+    }
+}

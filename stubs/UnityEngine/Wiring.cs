@@ -24,7 +24,7 @@ namespace UnityEngine
         };
 
         static readonly string[] uiNamespaces = { "UnityEngine.UI", "TMPro" };
-        static readonly string[] uiTypes = { "UnityEngine.Canvas", "UnityEngine.CanvasGroup", "UnityEngine.CanvasRenderer" };
+        static readonly string[] uiTypes = { "UnityEngine.Canvas", "UnityEngine.CanvasGroup", "UnityEngine.CanvasRenderer", "UnityEngine.EventSystems.EventTrigger" };
         static readonly Dictionary<Type, FieldInfo[]> fieldCache = new Dictionary<Type, FieldInfo[]>();
         static readonly Stack<object> chain = new Stack<object>();
 

@@ -1,0 +1,151 @@
+// Stand-in for the Unity player's screen and touch: the console's commands (screen, click, type, pick,
+// file, wait, quit) on the objects of the loaded scene.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using Aldalix.FiniteStateMachine;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Player
+{
+    public static class PlayerConsole
+    {
+        // Runs one command line; returns what it prints (the state and popups after it).
+        public static string Run(string line, StateMachine machine)
+        {
+            var parts = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0) return "";
+            var output = new StringBuilder();
+            switch (parts[0])
+            {
+                case "screen":
+                    return Screen(machine);
+                case "click":
+                    Click(Find(parts.ElementAtOrDefault(1), output), output);
+                    break;
+                case "type":
+                    var input = Get<TMP_InputField>(Find(parts.ElementAtOrDefault(1), output));
+                    if (input != null)
+                    {
+                        input.text = parts.ElementAtOrDefault(2) ?? "";
+                        input.onEndEdit.Invoke(input.text);
+                    }
+                    break;
+                case "pick":
+                    var dropdown = Get<TMP_Dropdown>(Find(parts.ElementAtOrDefault(1), output));
+                    if (dropdown != null && int.TryParse(parts.ElementAtOrDefault(2), out var index)) dropdown.value = index;
+                    break;
+                case "file":
+                    StandIns.PickerAnswers.Enqueue(line.Trim().Substring(4).Trim());
+                    return "";
+                case "wait":
+                    FrameLoop.RunFor(float.Parse(parts.ElementAtOrDefault(1) ?? "1", CultureInfo.InvariantCulture));
+                    break;
+                case "quit":
+                    FrameLoop.Quit();
+                    return "";
+                default:
+                    return "commands: screen, click NAME, type NAME TEXT, pick NAME INDEX, file PATH, wait SECONDS, quit\n";
+            }
+            FrameLoop.RunUntilIdle();
+            return output + Status(machine);
+        }
+
+        public static string Status(StateMachine machine)
+        {
+            var s = new StringBuilder("state: " + machine.GetCurrentState()?.name + "\n");
+            foreach (var popup in Objects().Where(g => g.activeInHierarchy && g.name.Contains("Popup") && IsShown(g)))
+                s.Append("popup: " + popup.name + Labels(popup) + "\n");
+            return s.ToString();
+        }
+
+        static bool IsShown(GameObject g)
+        {
+            var canvas = g.GetComponentsInChildren<Canvas>().FirstOrDefault();
+            return g.GetComponents<MonoBehaviour>().Any(c => c.GetType().Name.Contains("Popup")) && (canvas == null || canvas.enabled);
+        }
+
+        static string Labels(GameObject g) =>
+            string.Concat(g.GetComponentsInChildren<TMP_Text>().Where(t => !string.IsNullOrEmpty(t.text)).Select(t => " | " + t.text));
+
+        // Looks a component up without adding it (GetComponent adds a missing UI component, as the scene would hold it).
+        static T Get<T>(GameObject g) where T : Component => g == null ? null : g.GetComponents<T>().FirstOrDefault();
+
+        static IEnumerable<GameObject> Objects() => UnityEngine.Object.FindObjectsOfType<Transform>(true).Select(t => t.gameObject);
+
+        static GameObject Find(string name, StringBuilder output)
+        {
+            if (string.IsNullOrEmpty(name)) { output.Append("which object?\n"); return null; }
+            var path = name.Split('/');
+            var found = Objects().Where(g => g.name == path[^1] && Matches(g.transform.parent, path, path.Length - 2)).ToList();
+            var shown = found.Where(g => g.activeInHierarchy).ToList();
+            if (shown.Count > 0) found = shown;
+            if (found.Count == 1) return found[0];
+            output.Append(found.Count == 0 ? "no object " + name + "\n" : found.Count + " objects named " + name + ": give a path a/b/" + path[^1] + "\n");
+            return null;
+        }
+
+        // Each earlier part of a path names an ancestor, in order.
+        static bool Matches(Transform t, string[] path, int i)
+        {
+            if (i < 0) return true;
+            for (; t != null; t = t.parent)
+                if (t.name == path[i]) return Matches(t.parent, path, i - 1);
+            return false;
+        }
+
+        static void Click(GameObject g, StringBuilder output)
+        {
+            if (g == null) return;
+            var toggle = Get<Toggle>(g);
+            var button = g.GetComponents<Button>().FirstOrDefault();
+            if (toggle != null && button == null) { toggle.isOn = !toggle.isOn; return; }
+            if (button == null) { output.Append(g.name + " is no button\n"); return; }
+            if (!button.interactable || !button.isActiveAndEnabled) { output.Append(g.name + " can't be pressed now\n"); return; }
+            button.onClick.Invoke();
+        }
+
+        public static string Screen(StateMachine machine)
+        {
+            var s = new StringBuilder(Status(machine));
+            foreach (var canvas in UnityEngine.Object.FindObjectsOfType<Canvas>().Where(c => c.enabled && c.isActiveAndEnabled))
+            {
+                s.Append("[" + canvas.name + "]\n");
+                Describe(canvas.transform, s, "  ");
+            }
+            return s.ToString();
+        }
+
+        static void Describe(Transform t, StringBuilder s, string indent)
+        {
+            foreach (Transform child in t)
+            {
+                var g = child.gameObject;
+                if (!g.activeSelf) continue;
+                if (Get<Canvas>(g) is Canvas inner && !inner.enabled) continue;
+                var line = Line(g);
+                if (line != null) s.Append(indent + line + "\n");
+                Describe(child, s, line != null ? indent + "  " : indent);
+            }
+        }
+
+        static string Line(GameObject g)
+        {
+            foreach (var c in g.GetComponents<Component>())
+                switch (c)
+                {
+                    case TMP_InputField i: return "input " + g.name + ": " + i.text;
+                    case TMP_Dropdown d: return "dropdown " + g.name + ": " + string.Join(", ", d.options.Select((o, n) => (n == d.value ? "*" : "") + n + "=" + o.text));
+                    case Toggle tg: return "toggle " + g.name + ": " + (tg.isOn ? "on" : "off");
+                    case Button b: return "button " + g.name + (b.interactable ? "" : " (disabled)");
+                    case TMP_Text l when !string.IsNullOrEmpty(l.text) && g.GetComponentInParent<TMP_InputField>() == null: return "label " + g.name + ": " + l.text;
+                    case EnhancedUI.EnhancedScroller.EnhancedScrollerCellView cell: return "row " + cell.dataIndex + " " + g.name;
+                }
+            return null;
+        }
+    }
+}

@@ -1,0 +1,72 @@
+// Stand-in for the Unity scenes of the two apps and for the player's start: the root objects each scene
+// holds, their wiring (stubs/UnityEngine/Wiring.cs), the layout the scene gives the state machine's
+// canvases, and the [RuntimeInitializeOnLoadMethod] calls Unity makes around the scene load.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Aldalix.FiniteStateMachine;
+using UnityEngine;
+
+namespace Player
+{
+    public static class Scenes
+    {
+        // The root objects of each scene, by type name: the state machine first, then the managers and the
+        // components that the code reaches through a static Instance and that nothing creates.
+        static readonly Dictionary<string, string[]> roots = new Dictionary<string, string[]>
+        {
+            ["mobile"] = new[] { "App.AppStateMachine" },
+            ["desktop"] = new[] { "Desktop.DesktopStateMachine" },
+        };
+
+        public static StateMachine Load(string scene)
+        {
+            FrameLoop.Reset();
+            bool mobile = scene == "mobile";
+            Application.platform = mobile ? RuntimePlatform.Android : RuntimePlatform.WindowsPlayer;
+            Application.isMobilePlatform = mobile;
+            var app = typeof(StateMachine).Assembly;
+            RuntimeInitialize(RuntimeInitializeLoadType.BeforeSceneLoad);
+            var types = roots[scene].Select(n => app.GetType(n, true));
+            var loaded = FrameLoop.LoadScene(types, l => Arrange(l, !mobile));
+            RuntimeInitialize(RuntimeInitializeLoadType.AfterSceneLoad);
+            return loaded.OfType<StateMachine>().First();
+        }
+
+        // As Unity does for the game's and the plug-ins' assemblies.
+        public static void RuntimeInitialize(RuntimeInitializeLoadType when)
+        {
+            var methods = new[] { typeof(StateMachine).Assembly, typeof(FrameLoop).Assembly }.SelectMany(a => a.GetTypes()).SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                .Where(m => m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() is { } a
+                    && (a.loadType == when || when == RuntimeInitializeLoadType.BeforeSceneLoad && a.loadType < RuntimeInitializeLoadType.AfterSceneLoad));
+            foreach (var m in methods)
+            {
+                try { m.Invoke(null, null); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            }
+        }
+
+        // As the scenes hold them: each canvas of the state machine starts disabled (its state's Enter shows
+        // it), and the controls named after it (homeState_Button_Login for homeState_Canvas) sit under it.
+        // The desktop scene's AppManager has isDesktop on.
+        static void Arrange(List<Component> loaded, bool desktop)
+        {
+            var machine = loaded.OfType<StateMachine>().First();
+            if (desktop) foreach (var m in UnityEngine.Object.FindObjectsOfType<App.AppManager>(true)) m.isDesktop = true;
+            var fields = Wiring.SerializedFields(machine.GetType()).ToList();
+            var canvases = fields.Where(f => f.FieldType == typeof(Canvas) && f.Name.Contains("_Canvas"))
+                .Select(f => (prefix: f.Name.Substring(0, f.Name.LastIndexOf("_Canvas")) + "_", canvas: (Canvas)f.GetValue(machine)))
+                .Where(c => c.canvas != null).OrderByDescending(c => c.prefix.Length).ToList();
+            foreach (var (_, canvas) in canvases) canvas.enabled = false;
+            foreach (var f in fields)
+            {
+                if (!(f.GetValue(machine) is UnityEngine.Object o) || !o || FrameLoop.Roots.Contains(o)) continue;
+                var t = (o as GameObject)?.transform ?? (o as Component)?.transform;
+                var owner = canvases.FirstOrDefault(c => f.Name.StartsWith(c.prefix) && c.canvas.transform != t);
+                if (t != null && owner.canvas != null && t.parent != null && t.parent.parent == machine.transform)
+                    t.parent.SetParent(owner.canvas.transform, false);
+            }
+        }
+    }
+}
