@@ -450,7 +450,7 @@ namespace App
             }));
         }
         
-        public void AddPhoto(string fileNameWithoutExtension, Texture2D texture, StorageManager storageManager, Action<ProjectPhoto> onSuccess, Action<string> onFailure)
+        public void AddPhoto(string fileNameWithoutExtension, Texture2D texture, StorageManager storageManager, Action<ProjectPhoto> onSuccess, Action<string> onFailure = null)
         {
             onProjectPhotoAddedSuccess = onSuccess;
             onProjectPhotoAddedFailure = onFailure;

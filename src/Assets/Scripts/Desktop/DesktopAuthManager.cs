@@ -105,7 +105,7 @@ namespace Desktop
         }
 
         #region REGISTERING AND LOGGING & RELOADING OF PROFILE
-        public IEnumerator Register(string email, string password, App.User.UserTypes userType, App.User.UserRoles userRole, string companyId, Action onComplete, Action<string> onError, bool showLoadingScreen = true)
+        public IEnumerator Register(string email, string password, App.User.UserTypes userType, App.User.UserRoles userRole, string companyId, Action onComplete, Action<string> onError = null, bool showLoadingScreen = true)
         {
             OnFetch(showLoadingScreen);
 
@@ -198,7 +198,7 @@ namespace Desktop
         }
 
         #region EMAIL AND PASSWORD LOGIN
-        public IEnumerator Login(string email, string password, Action<App.User> onComplete, Action<string> onError, bool showLoadingScreen = true)
+        public IEnumerator Login(string email, string password, Action<App.User> onComplete, Action<string> onError = null, bool showLoadingScreen = true)
         {
             OnFetch(showLoadingScreen);
 
@@ -593,7 +593,7 @@ namespace Desktop
         {
             OnFetch(showLoadingScreen);
 
-            UserProfile userProfile = new UserProfile
+            Firebase.Auth.UserProfile userProfile = new Firebase.Auth.UserProfile
             {
                 DisplayName = displayName,
                 PhotoUrl = photoUrl

@@ -13,5 +13,13 @@ namespace Aldalix
             rectTransform.GetWorldCorners(corners);
             return RectTransformUtility.WorldToScreenPoint(null, corners[0]).y < screenBottomOffset;
         }
+
+        /// <summary>
+        /// Set the distance of the rect's bottom edge from its parent's bottom anchor
+        /// </summary>
+        public static void SetBottom(this RectTransform rectTransform, float bottom)
+        {
+            rectTransform.offsetMin = new Vector2(rectTransform.offsetMin.x, bottom);
+        }
     }
 }

@@ -44,12 +44,12 @@ namespace Aldalix
         /// Fire-and-forget await with a completion callback. Cancellation and errors do not
         /// run the callback; UI code should normally check its own cancellation token first.
         /// </summary>
-        public static void Notify(UniTask task, Action completed)
+        public static void Notify(this UniTask task, Action completed)
         {
             NotifyAsync(task, completed).Forget();
         }
 
-        public static void Notify<T>(UniTask<T> task, Action<T> completed)
+        public static void Notify<T>(this UniTask<T> task, Action<T> completed)
         {
             NotifyAsync(task, completed).Forget();
         }
@@ -75,7 +75,7 @@ namespace Aldalix
         /// Add an enumerator to the pending queue.
         /// The actual execution occurs with <see cref="WaitAllInSequence"/> (or the parallel call).
         /// </summary>
-        public static void AddToList(this IEnumerator task)
+        public static void AddToList(IEnumerator task)
         {
             if (task == null)
                 throw new ArgumentNullException(nameof(task));
@@ -99,7 +99,7 @@ namespace Aldalix
         /// Run queued coroutines concurrently, then invoke <paramref name="onSuccess"/>.
         /// Any exception inside a coroutine propagates immediately.
         /// </summary>
-        public static UniTask WaitAllInParallel(this MonoBehaviour owner, Action onSuccess)
+        public static UniTask WaitAllInParallel(MonoBehaviour owner, Action onSuccess)
             => Run(owner, onSuccess, false);
 
         /// <summary>
@@ -115,7 +115,7 @@ namespace Aldalix
         /// Stop the existing *detached* operation.
         /// This doesn't *actually* stop any currently-running coroutine, only the completion callback.
         /// </summary>
-        public static void StopRun(this MonoBehaviour owner)
+        public static void StopRun(MonoBehaviour owner)
         {
             pendingTasks.Clear();
             if (!scopes.TryGetValue(owner, out Scope scope))
@@ -201,5 +201,18 @@ namespace Aldalix
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// The queue helpers of <see cref="UniTaskUtility"/> in extension form (task.AddToList(), owner.StopRun()).
+    /// Kept apart so that files importing UniTaskUtility with <c>using static</c> can still call them bare.
+    /// </summary>
+    public static class UniTaskUtilityExtensions
+    {
+        public static void AddToList(this IEnumerator task) => UniTaskUtility.AddToList(task);
+
+        public static UniTask WaitAllInParallel(this MonoBehaviour owner, Action onSuccess) => UniTaskUtility.WaitAllInParallel(owner, onSuccess);
+
+        public static void StopRun(this MonoBehaviour owner) => UniTaskUtility.StopRun(owner);
     }
 }

@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using System;
 using Aldalix;
+using Cysharp.Threading.Tasks;
 
 namespace Desktop
 {

@@ -5,6 +5,7 @@ using App;
 using UnityEngine;
 using UnityEngine.UI;
 using Aldalix;
+using Cysharp.Threading.Tasks;
 
 namespace Desktop
 {

@@ -126,7 +126,7 @@ namespace App
             }
         }
 
-        public IEnumerator Register(string email, string password, User.UserTypes userType, User.UserRoles userRole, string companyId, Action onComplete, Action<string> onError, bool showLoadingScreen = true)
+        public IEnumerator Register(string email, string password, User.UserTypes userType, User.UserRoles userRole, string companyId, Action onComplete, Action<string> onError = null, bool showLoadingScreen = true)
         {
             OnFetch(showLoadingScreen);
 
@@ -248,7 +248,7 @@ namespace App
             }
         }
 
-        public IEnumerator Login(string email, string password, Action<User> onComplete, Action<string> onError, bool showLoadingScreen = true)
+        public IEnumerator Login(string email, string password, Action<User> onComplete, Action<string> onError = null, bool showLoadingScreen = true)
         {
             OnFetch(showLoadingScreen);
 
@@ -662,7 +662,7 @@ namespace App
         {
             OnFetch(showLoadingScreen);
 
-            UserProfile userProfile = new UserProfile {DisplayName = displayName, PhotoUrl = photoUrl};
+            Firebase.Auth.UserProfile userProfile = new Firebase.Auth.UserProfile {DisplayName = displayName, PhotoUrl = photoUrl};
 
             Task task = FirebaseUser.UpdateUserProfileAsync(userProfile);
             yield return new WaitUntil(() => task.IsCompleted);

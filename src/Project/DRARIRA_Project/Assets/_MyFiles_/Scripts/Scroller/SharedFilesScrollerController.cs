@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using EnhancedUI.EnhancedScroller;
 using UnityEngine;
 using EnhancedUI;
+using BoldSign.Model;
 
 namespace App
 {
