@@ -198,4 +198,10 @@ namespace Desktop
             _sm.SalespersonViewsCreateActivity_Button_CreateActivity.interactable = true;
         }
     }
+
+    public static class DesktopSalespersonCreateActivityPanelCallForms
+    {
+        // instant: the panel has no close animation, it always closes at once
+        public static void Close(this DesktopSalespersonCreateActivityPanel panel, bool instant) => panel.Close();
+    }
 }

@@ -637,6 +637,12 @@ namespace App
             }
         }
         
+        // Only filters given, possibly as a target-typed new(): this form is preferred over the two optional-parameter ones, which both take it
+        public IEnumerator GetAllWithTask<T>(Action<List<T>> onGetAllSuccess, Action<string> onGetAllFailure, Dictionary<string, string> filters) where T: FirestoreCollection
+        {
+            return GetAllWithTask(onGetAllSuccess, onGetAllFailure, filters, null);
+        }
+
         public IEnumerator GetAllWithTask<T>(Action<List<T>> onGetAllSuccess, Action<string> onGetAllFailure, Dictionary<string, string> filters = null, Dictionary<string, string> arrayContainsFilters = null, bool orderByDescending = true, bool showLoadingScreen = false, int retryAttempts = 3, int limit = 0) where T: FirestoreCollection
         {
             return GetAllWithTaskAsync(onGetAllSuccess, onGetAllFailure, filters, arrayContainsFilters, orderByDescending, showLoadingScreen, retryAttempts, limit, CancellationToken.None).ToCoroutine();

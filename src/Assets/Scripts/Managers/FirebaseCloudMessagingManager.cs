@@ -49,19 +49,19 @@ namespace App
             });
         }
 
-        public void RemoveDevice(Action onSuccess, Action<string> onFailure)
+        public void RemoveDevice(Action OnSuccess, Action<string> OnFailure)
         {
             if (_device == null)
             {
-                onSuccess?.Invoke();
+                OnSuccess?.Invoke();
                 return;
             }
 
             _device.DeleteFromDb(() =>
             {
                 _device = null;
-                onSuccess?.Invoke();
-            }, error => onFailure?.Invoke(error));
+                OnSuccess?.Invoke();
+            }, error => OnFailure?.Invoke(error));
         }
 
         // The app icon's badge shows the signed-in user's unread messages.

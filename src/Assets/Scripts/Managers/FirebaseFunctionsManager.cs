@@ -103,4 +103,11 @@ namespace App
 
         #endregion
     }
+
+    public static class FirebaseFunctionsManagerCallForms
+    {
+        // _isAssociatedUser: the cloud function works from the user id alone (accepted and ignored)
+        public static void ArchiveUserData(this FirebaseFunctionsManager manager, string userId, Action onSuccess, Action<string> onFailure, bool _isAssociatedUser)
+            => manager.ArchiveUserData(userId, onSuccess, onFailure);
+    }
 }

@@ -21,9 +21,9 @@ namespace App
             base.Start();
         }
 
-        public void Display(bool cancelButtonOutline, bool confirmButtonOutline, string cancelButtonText, string confirmButtonText, List<string> buttonsLabelText, CancelButtonPress onCancelButtonClicked, ConfirmButtonPress onConfirmButtonClicked, ButtonPress onButtonClicked, SharedFile sharedFile, Action<string> onFileRenamed, bool showBackButton = true)
+        public void Display(bool forceDisplay, bool confirmButtonOutline, string cancelButtonText, string confirmButtonText, List<string> buttonsLabelText, CancelButtonPress onCancelButtonClicked, ConfirmButtonPress onConfirmButtonClicked, ButtonPress onButtonClicked, SharedFile sharedFile, Action<string> onFileRenamed, bool showBackButton = true)
         {
-            Display(cancelButtonOutline, confirmButtonOutline, cancelButtonText, confirmButtonText, buttonsLabelText, onCancelButtonClicked, onConfirmButtonClicked, onButtonClicked, showBackButton);
+            Display(forceDisplay, confirmButtonOutline, cancelButtonText, confirmButtonText, buttonsLabelText, onCancelButtonClicked, onConfirmButtonClicked, onButtonClicked, showBackButton);
             this.sharedFile = sharedFile;
             this.OnFileRenamed = onFileRenamed;
 

@@ -10,7 +10,7 @@ namespace Aldalix
         /// <summary>
         /// Load a texture from a local file without keeping a CPU-readable copy; null when it fails
         /// </summary>
-        public static IEnumerator LoadTextureFromFileNonReadable(string filePath, Action<Texture2D> onTextureLoaded)
+        public static IEnumerator LoadTextureFromFileNonReadable(string filePath, Action<Texture2D> onSuccess)
         {
             using (UnityWebRequest request = UnityWebRequestTexture.GetTexture("file://" + filePath, true))
             {
@@ -19,11 +19,11 @@ namespace Aldalix
                 if (request.result != UnityWebRequest.Result.Success)
                 {
                     Debug.LogWarning("Could not load texture from " + filePath + ": " + request.error);
-                    onTextureLoaded?.Invoke(null);
+                    onSuccess?.Invoke(null);
                     yield break;
                 }
 
-                onTextureLoaded?.Invoke(DownloadHandlerTexture.GetContent(request));
+                onSuccess?.Invoke(DownloadHandlerTexture.GetContent(request));
             }
         }
     }

@@ -434,4 +434,38 @@ namespace App
         
         public void DestroyTexture(Texture2D tex) { Destroy(tex); }
     }
+
+    // Call forms of other versions of Download / Upload; being extensions, they only take calls that no StorageManager method takes.
+    public static class StorageManagerCallForms
+    {
+        // isUnityADB: not used by this project (accepted and ignored)
+        public static IEnumerator Download(this StorageManager storageManager, string sourceFilePath, string destinationFilePath, string fileName, Action<string> onFileDownloadSuccess, Action<string> onFileDownloadError, bool isUnityADB)
+            => storageManager.Download(sourceFilePath, destinationFilePath, fileName, onFileDownloadSuccess, onFileDownloadError);
+
+        public static IEnumerator Download(this StorageManager storageManager, string sourceFilePath, string destinationFilePath, string fileName, Action<string> onDownloadCallback, Action<string> onFailCallback = null, Action<string, float> onUpdateCallback = null)
+            => storageManager.Download(sourceFilePath, destinationFilePath, fileName, onDownloadCallback, onFailCallback, onUpdateCallback);
+
+        // reloadGeneratedFile (false at every call) and reloadFile (Download always fetches the file) are ignored
+        public static IEnumerator Download(this StorageManager storageManager, string sourceFilePath, string destinationFilePath, string fileName, Action<string> onFileDownloadSuccess, Action<string> onFileDownloadError, bool reloadGeneratedFile, bool reloadFile)
+            => storageManager.Download(sourceFilePath, destinationFilePath, fileName, onFileDownloadSuccess, onFileDownloadError);
+
+        public static IEnumerator Download(this StorageManager storageManager, string sourceFilePath, string destinationFilePath, string fileName, Action<string> onFileDownloadSuccess = null, Action<string> errorCallback = null, Action<string> onSuccess = null, Action<string> onFailed = null)
+            => storageManager.Download(sourceFilePath, destinationFilePath, fileName, onFileDownloadSuccess ?? onSuccess, errorCallback ?? onFailed);
+
+        // fireForAll: not used by this project (accepted and ignored)
+        public static IEnumerator Download(this StorageManager storageManager, string sourceFilePath, string destinationFilePath, string fileName, Action<string> onFileDownloadSuccess, bool fireForAll)
+            => storageManager.Download(sourceFilePath, destinationFilePath, fileName, onFileDownloadSuccess);
+
+        // all named at its only call; listed callback first so that its signature stays distinct
+        public static IEnumerator Download(this StorageManager storageManager, Action<string> downloadSuccess, string path, string localFilepath, string displayName, Action<string> downloadFailed, Action<string, float> progress)
+            => storageManager.Download(path, localFilepath, displayName, downloadSuccess, downloadFailed, progress);
+
+        // forceFirebaseUpload: Upload always uploads to Firebase Storage (ignored)
+        public static IEnumerator Upload(this StorageManager storageManager, byte[] file, string path, string fileName, Action onSuccess, Action<string> onFileUploadError, Action<float> onFileUploading, bool forceFirebaseUpload)
+            => storageManager.Upload(file, path, fileName, onSuccess, onFileUploadError, onFileUploading);
+
+        // interferingMenusToCheck: not used by this project (accepted and ignored)
+        public static IEnumerator Upload(this StorageManager storageManager, byte[] file, string path, string fileName, Action onSuccess, Action<string> onFileUploadError, bool interferingMenusToCheck, bool showLoading)
+            => storageManager.Upload(file, path, fileName, onSuccess, onFileUploadError, showLoadingScreen: showLoading);
+    }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using EnhancedUI.EnhancedScroller;
 using UnityEngine;
 using UnityEngine.UI;
+using App;
 
 namespace PhotoListScrollerPlus
 {

@@ -2,6 +2,7 @@ using System;
 using EnhancedUI.EnhancedScroller;
 using TMPro;
 using UnityEngine;
+using App;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
 

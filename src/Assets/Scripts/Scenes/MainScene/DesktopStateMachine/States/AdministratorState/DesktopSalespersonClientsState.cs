@@ -3,6 +3,7 @@ using DG.Tweening;
 using Newtonsoft.Json;
 using UnityEngine;
 using Aldalix;
+using App;
 
 namespace Desktop
 {
