@@ -29,11 +29,7 @@ namespace Player
                     break;
                 case "type":
                     var input = Get<TMP_InputField>(Find(parts.ElementAtOrDefault(1), output));
-                    if (input != null)
-                    {
-                        input.text = parts.ElementAtOrDefault(2) ?? "";
-                        input.onEndEdit.Invoke(input.text);
-                    }
+                    input?.Type(parts.ElementAtOrDefault(2) ?? "");
                     break;
                 case "pick":
                     var dropdown = Get<TMP_Dropdown>(Find(parts.ElementAtOrDefault(1), output));
@@ -103,10 +99,10 @@ namespace Player
             if (g == null) return;
             var toggle = Get<Toggle>(g);
             var button = g.GetComponents<Button>().FirstOrDefault();
-            if (toggle != null && button == null) { toggle.isOn = !toggle.isOn; return; }
+            if (toggle != null && button == null) { toggle.Press(); return; }
             if (button == null) { output.Append(g.name + " is no button\n"); return; }
-            if (!button.interactable || !button.isActiveAndEnabled) { output.Append(g.name + " can't be pressed now\n"); return; }
-            button.onClick.Invoke();
+            if (!button.IsInteractable() || !button.isActiveAndEnabled) output.Append(g.name + " can't be pressed now\n");
+            button.Press();
         }
 
         public static string Screen(StateMachine machine)

@@ -1,5 +1,7 @@
 // Stand-in for the Unity player: `mobile` or `desktop [link]` loads that app's scene, runs the frame
 // loop and takes the console's commands from standard input (a terminal or a pipe) until `quit` or its end.
+// `open URL` stands in for the user's browser: it follows a link that an email or a page gave
+// (email verification, password reset, a signing link) against the same data folder.
 using System;
 using UnityEngine;
 
@@ -10,9 +12,16 @@ namespace Player
         public static int Main(string[] args)
         {
             var scene = args.Length > 0 ? args[0] : "";
+            if (scene == "open" && args.Length > 1)
+            {
+                Scenes.RuntimeInitialize(RuntimeInitializeLoadType.AfterSceneLoad);
+                Console.WriteLine(Firebase.Auth.FirebaseAuth.FollowLink(args[1]) ? "followed" : "opened");
+                Application.OpenURL(args[1]);
+                return 0;
+            }
             if (scene != "mobile" && scene != "desktop")
             {
-                Console.Error.WriteLine("usage: Player mobile | desktop [link]");
+                Console.Error.WriteLine("usage: Player mobile | desktop [link] | open URL");
                 return 2;
             }
             if (args.Length > 1) Branch.StartLink = args[1];

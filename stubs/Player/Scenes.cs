@@ -16,8 +16,21 @@ namespace Player
         // components that the code reaches through a static Instance and that nothing creates.
         static readonly Dictionary<string, string[]> roots = new Dictionary<string, string[]>
         {
-            ["mobile"] = new[] { "App.AppStateMachine" },
-            ["desktop"] = new[] { "Desktop.DesktopStateMachine" },
+            ["mobile"] = new[]
+            {
+                "App.AppStateMachine", "App.AppManager", "App.AuthManager", "App.PermissionManager", "App.ARManager", "App.CacheManager",
+                "App.StorageManager", "App.ImageOrVideoPicker", "App.AgoraManager", "App.LeanManager", "App.PigletManager",
+                "App.FirebaseFunctionsManager", "App.ScreenManager", "App.BoldSignManager", "App.FirebaseCloudMessagingManager",
+                "App.BranchManager", "Crashlytics.CrashlyticsLogger", "App.WebViewManager", "App.DocumentSignManager",
+                "App.MessageListener", "App.FilterActivitiesStateMachine", "App.SelectDateStateMachine", "App.ThermalStateListener",
+            },
+            ["desktop"] = new[]
+            {
+                "Desktop.DesktopStateMachine", "App.AppManager", "Desktop.DesktopAuthManager", "App.PermissionManager", "App.CacheManager",
+                "App.StorageManager", "App.AgoraManager", "App.LeanManager", "App.PigletManager", "App.FirebaseFunctionsManager",
+                "App.ScreenManager", "App.BoldSignManager", "App.WebViewManager", "App.FirebaseCloudMessagingManager",
+                "App.DocumentSignManager", "Desktop.AutoLogoutManager", "Desktop.SideMenu.SideMenuController", "Desktop.DesktopBranchManager",
+            },
         };
 
         public static StateMachine Load(string scene)
