@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace BoldSign.Model
 {
-    public enum DocumentStatus { Undefined, NotStarted, InProgress, Completed, Declined, Expired, Revoked, Draft, Scheduled }
+    public enum DocumentStatus { NotStarted, InProgress, Completed, Declined, Expired, Revoked, Draft, Scheduled }
     public enum SignerStatus { None, NotCompleted, Completed, Declined, Revoked, Expired }
     public enum SignerType { Signer, Reviewer, InPersonSigner }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using EnhancedUI.EnhancedScroller;
 using UnityEngine;
 using EnhancedUI;
-using BoldSign.Model;
 
 namespace App
 {
@@ -42,7 +41,7 @@ namespace App
 
         public float GetCellViewSize(EnhancedScroller scroller, int dataIndex)
         {
-            return _data[dataIndex].SharedFile.Status != DocumentStatus.Undefined ? cellStatusHeight : cellNoStatusHeight;
+            return _data[dataIndex].SharedFile.Status != SharedFile.BoldSignStatus.None ? cellStatusHeight : cellNoStatusHeight;
         }
 
         public EnhancedScrollerCellView GetCellView(EnhancedScroller scroller, int dataIndex, int cellIndex)
