@@ -54,15 +54,10 @@ namespace Player
         public static string Status(StateMachine machine)
         {
             var s = new StringBuilder("state: " + machine.GetCurrentState()?.name + "\n");
-            foreach (var popup in Objects().Where(g => g.activeInHierarchy && g.name.Contains("Popup") && IsShown(g)))
+            var popups = UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Where(p => p.GetType().Name.Contains("Popup")).Select(p => p.gameObject);
+            foreach (var popup in popups.Distinct().Where(g => Get<Canvas>(g) is not Canvas c || c.enabled))
                 s.Append("popup: " + popup.name + Labels(popup) + "\n");
             return s.ToString();
-        }
-
-        static bool IsShown(GameObject g)
-        {
-            var canvas = g.GetComponentsInChildren<Canvas>().FirstOrDefault();
-            return g.GetComponents<MonoBehaviour>().Any(c => c.GetType().Name.Contains("Popup")) && (canvas == null || canvas.enabled);
         }
 
         static string Labels(GameObject g) =>
