@@ -91,4 +91,29 @@ namespace App
             OnButtonClicked?.Invoke(buttonID);
         }
     }
+
+    // Call forms of other versions, tried only when no Display above takes the call (see ConfirmationPopup_TitleExtensions).
+    // useRedForDelete, destroyOnDisable, showProgressBar and keepOpenOnButtonClicked: the popup has none of these (accepted and ignored)
+    public static class ConfirmationPopup_ButtonsExtensions
+    {
+        public static void Display(this ConfirmationPopup_Buttons popup, bool displayCancelAndConfirmButtons, bool useRedForDelete, string cancelButtonText, string confirmButtonText, List<string> buttons,
+            ConfirmationPopup.CancelButtonPress onCancelPress, ConfirmationPopup.ConfirmButtonPress onConfirmPress, ConfirmationPopup_Buttons.ButtonPress onButtonDown, bool destroyOnDisable)
+            => popup.Display(displayCancelAndConfirmButtons, useRedForDelete, cancelButtonText, confirmButtonText, buttons, onCancelPress, onConfirmPress, onButtonDown);
+
+        public static void Display(this ConfirmationPopup_Buttons popup, bool showCancelButton, bool showConfirmButton, string cancelButtonText, string confirmButtonText, List<string> buttonText,
+            ConfirmationPopup.CancelButtonPress cancelCallback, ConfirmationPopup.ConfirmButtonPress confirmCallback, ConfirmationPopup_Buttons.ButtonPress onButtonClicked, bool showProgressBar, bool keepOpenOnButtonClicked = false)
+            => popup.Display(showCancelButton, showConfirmButton, cancelButtonText, confirmButtonText, buttonText, cancelCallback, confirmCallback, onButtonClicked);
+
+        public static void Display(this ConfirmationPopup_Buttons popup, bool showCancelButton, bool showConfirmButton, string cancelButtonText, string confirmButtonText, string buttonText,
+            ConfirmationPopup.CancelButtonPress cancelCallback, ConfirmationPopup.ConfirmButtonPress confirmCallback, ConfirmationPopup_Buttons.ButtonPress onButtonClicked, bool showProgressBar, bool keepOpenOnButtonClicked = false)
+            => popup.Display(showCancelButton, showConfirmButton, cancelButtonText, confirmButtonText, buttonText, cancelCallback, confirmCallback, onButtonClicked);
+
+        public static void Display(this ConfirmationPopup_Buttons popup, bool showCancelButton, bool showCloseButton, string cancelButtonText, string confirmButtonText, List<string> actionButtonTexts,
+            ConfirmationPopup.CancelButtonPress onCancel, ConfirmationPopup.ConfirmButtonPress onConfirm, ConfirmationPopup_Buttons.ButtonPress onButtonPressed)
+            => popup.Display(showCancelButton, showCloseButton, cancelButtonText, confirmButtonText, actionButtonTexts, onCancel, onConfirm, onButtonPressed);
+
+        public static void Display(this ConfirmationPopup_Buttons popup, ConfirmationPopup.CancelButtonPress onCancelButtonPress, ConfirmationPopup.ConfirmButtonPress onConfirmButtonPress, ConfirmationPopup_Buttons.ButtonPress onButtonPress,
+            bool isOneButtonEnable, bool isOpenFromRight, string cancelButtonString, string confirmButtonString, List<string> buttonList)
+            => popup.Display(isOneButtonEnable, isOpenFromRight, cancelButtonString, confirmButtonString, buttonList, onCancelButtonPress, onConfirmButtonPress, onButtonPress);
+    }
 }

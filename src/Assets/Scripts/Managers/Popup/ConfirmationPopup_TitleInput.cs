@@ -25,4 +25,17 @@ namespace App
             onConfirmButtonClickedWithValue(InputField.text);
         }
     }
+
+    // Call form of another version, tried only when no Display above takes the call (see ConfirmationPopup_TitleExtensions);
+    // _closePopupWhenClickButtons: the popup always closes on a button press (accepted and ignored)
+    public static class ConfirmationPopup_TitleInputExtensions
+    {
+        public static void Display(this ConfirmationPopup_TitleInput popup, bool _isCancelable, bool _textAsTitle, string _leftLabel, string _rightLabel, string _title, string _defaultText, string _placeholder,
+            ConfirmationPopup.CancelButtonPress _onCancelButtonPress, ConfirmationPopup_TitleInput.ConfirmButtonPressWithValue _onProceedButtonPress, bool _closePopupWhenClickButtons = true, int _charCountLimit = 0)
+        {
+            popup.Display(_isCancelable, _textAsTitle, _leftLabel, _rightLabel, _title, _defaultText, _onCancelButtonPress, null, _onProceedButtonPress, true, _charCountLimit);
+            if (_placeholder != null)
+                ((TMP_Text)popup.InputField.placeholder).text = _placeholder;
+        }
+    }
 }

@@ -33,4 +33,12 @@ namespace App
             onConfirmButtonClickedWithValue(InputField.text, InputFieldPassword.text);
         }
     }
+
+    // Call form of another version, tried only when no Display above takes the call (see ConfirmationPopup_TitleExtensions)
+    public static class ConfirmationPopup_TitleInputPasswordExtensions
+    {
+        public static void Display(this ConfirmationPopup_TitleInputPassword popup, bool cancelButtonOutline, bool confirmButtonOutline, string cancelButtonText, string confirmButtonText, string title, string inputField, string inputFieldPassword,
+            ConfirmationPopup.CancelButtonPress onCancelButtonPress, ConfirmationPopup_TitleInputPassword.ConfirmButtonPressWithValue onConfirmButtonPress, bool showBackButton = true)
+            => popup.Display(cancelButtonOutline, confirmButtonOutline, cancelButtonText, confirmButtonText, title, inputField, inputFieldPassword, onCancelButtonPress, null, onConfirmButtonPress, showBackButton);
+    }
 }

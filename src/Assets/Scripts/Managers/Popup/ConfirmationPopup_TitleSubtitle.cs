@@ -15,4 +15,11 @@ namespace App
             SubtitleLabel.text = subtitle;
         }
     }
+
+    // Call forms of other versions, tried only when no Display above takes the call (see ConfirmationPopup_TitleExtensions)
+    public static class ConfirmationPopup_TitleSubtitleExtensions
+    {
+        public static void Display(this ConfirmationPopup_TitleSubtitle popup, bool _isCancelable, bool confirmButtonOutline, string _leftLabel, string _rightLabel, string _title, string _subtitle, ConfirmationPopup.CancelButtonPress _onCancelButtonPress, ConfirmationPopup.ConfirmButtonPress _onProceedButtonPress, bool showCloseButton = true)
+            => popup.Display(_isCancelable, confirmButtonOutline, _leftLabel, _rightLabel, _title, _subtitle, _onCancelButtonPress, _onProceedButtonPress, showCloseButton);
+    }
 }

@@ -1,4 +1,5 @@
 using System;
+using App;
 using System.Linq;
 using TMPro;
 using UnityEngine;

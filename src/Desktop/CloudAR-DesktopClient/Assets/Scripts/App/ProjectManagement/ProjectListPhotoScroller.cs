@@ -1,4 +1,5 @@
 using System;
+using App;
 using System.Collections.Generic;
 using EnhancedUI.EnhancedScroller;
 using UnityEngine;
