@@ -55,7 +55,7 @@ namespace Player
         {
             var s = new StringBuilder("state: " + machine.GetCurrentState()?.name + "\n");
             var popups = UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Where(p => p.GetType().Name.Contains("Popup")).Select(p => p.gameObject);
-            foreach (var popup in popups.Distinct().Where(g => Get<Canvas>(g) is not Canvas c || c.enabled))
+            foreach (var popup in popups.Distinct().Where(g => g.GetComponentsInChildren<Canvas>(true).FirstOrDefault() is not Canvas c || c.enabled))
                 s.Append("popup: " + popup.name + Labels(popup) + "\n");
             return s.ToString();
         }
@@ -103,7 +103,8 @@ namespace Player
         public static string Screen(StateMachine machine)
         {
             var s = new StringBuilder(Status(machine));
-            foreach (var canvas in UnityEngine.Object.FindObjectsOfType<Canvas>().Where(c => c.enabled && c.isActiveAndEnabled))
+            // The canvases that no other canvas holds; a nested one shows within its parent.
+            foreach (var canvas in UnityEngine.Object.FindObjectsOfType<Canvas>().Where(c => c.enabled && c.transform.parent?.GetComponentInParent<Canvas>(true) == null))
             {
                 s.Append("[" + canvas.name + "]\n");
                 Describe(canvas.transform, s, "  ");

@@ -22,7 +22,7 @@ namespace Player
                 "App.StorageManager", "App.ImageOrVideoPicker", "App.AgoraManager", "App.LeanManager", "App.PigletManager",
                 "App.FirebaseFunctionsManager", "App.ScreenManager", "App.BoldSignManager", "App.FirebaseCloudMessagingManager",
                 "App.BranchManager", "Crashlytics.CrashlyticsLogger", "App.WebViewManager", "App.DocumentSignManager",
-                "App.MessageListener", "App.FilterActivitiesStateMachine", "App.SelectDateStateMachine", "App.ThermalStateListener",
+                "App.FilterActivitiesStateMachine", "App.SelectDateStateMachine", "App.ThermalStateListener",
             },
             ["desktop"] = new[]
             {
@@ -60,15 +60,22 @@ namespace Player
             }
         }
 
-        // As the scenes hold them: each canvas of the state machine starts disabled (its state's Enter shows
-        // it), and the controls named after it (homeState_Button_Login for homeState_Canvas) sit under it.
-        // The desktop scene's AppManager has isDesktop on.
+        // As the scenes hold them: the desktop scene's AppManager has isDesktop on; popups and panels start hidden
+        // (the canvases they show are disabled); each screen canvas of a state machine starts disabled (its state's
+        // Enter shows it), and the controls named after it (homeState_Button_Login for homeState_Canvas) sit under it.
         static void Arrange(List<Component> loaded, bool desktop)
         {
-            var machine = loaded.OfType<StateMachine>().First();
             if (desktop) foreach (var m in UnityEngine.Object.FindObjectsOfType<App.AppManager>(true)) m.isDesktop = true;
+            foreach (var component in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true).Where(p => !(p is StateMachine)))
+                foreach (var f in Wiring.SerializedFields(component.GetType()).Where(f => f.FieldType == typeof(Canvas)))
+                    if (f.GetValue(component) is Canvas c && c.gameObject != component.gameObject) c.enabled = false;
+            foreach (var machine in loaded.OfType<StateMachine>()) ArrangeScreens(machine);
+        }
+
+        static void ArrangeScreens(StateMachine machine)
+        {
             var fields = Wiring.SerializedFields(machine.GetType()).ToList();
-            var canvases = fields.Where(f => f.FieldType == typeof(Canvas) && f.Name.Contains("_Canvas"))
+            var canvases = fields.Where(f => f.FieldType == typeof(Canvas) && f.Name.EndsWith("_Canvas"))
                 .Select(f => (prefix: f.Name.Substring(0, f.Name.LastIndexOf("_Canvas")) + "_", canvas: (Canvas)f.GetValue(machine)))
                 .Where(c => c.canvas != null).OrderByDescending(c => c.prefix.Length).ToList();
             foreach (var (_, canvas) in canvases) canvas.enabled = false;

@@ -25,7 +25,8 @@ namespace UnityEngine
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            if (p == this || p == parentTransform) return;
+            if (p == parentTransform) return;
+            if (p != null && p.IsChildOf(this)) { Debug.LogError("Cannot set the parent of " + name + " to itself or one of its children"); return; }
             var position = this.position;
             var rotation = this.rotation;
             bool wasActive = gameObject.activeInHierarchy;

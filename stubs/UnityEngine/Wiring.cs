@@ -122,9 +122,22 @@ namespace UnityEngine
             go.transform.SetParent(holder.transform, false);
             if (type == typeof(GameObject)) return go;
             if (typeof(Transform).IsAssignableFrom(type)) return go.transform;
-            var concrete = Concrete(type);
+            var concrete = Concrete(SceneType(type, owner));
             if (concrete.IsAbstract || concrete.IsInterface) return null;
             return go.AddComponent(concrete);
+        }
+
+        // A field typed with a library base class (a scroller's cell view prefab) holds, in the scene, the project's
+        // subclass that the owner's other fields name.
+        static Type SceneType(Type type, object owner)
+        {
+            if (type.Assembly != typeof(Wiring).Assembly) return type;
+            foreach (var f in SerializedFields(owner.GetType()))
+            {
+                var t = f.FieldType.IsArray ? f.FieldType.GetElementType() : f.FieldType.IsGenericType ? f.FieldType.GetGenericArguments()[0] : f.FieldType;
+                if (t != type && type.IsAssignableFrom(t) && t.Assembly != type.Assembly && !t.IsAbstract) return t;
+            }
+            return type;
         }
 
         // A prefab is an asset, not a scene object: it sits under an inactive root, so it never runs and

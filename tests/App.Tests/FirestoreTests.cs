@@ -21,7 +21,7 @@ namespace App.Tests
             FrameLoop.RunUntilIdle();
 
             Activity byId = null;
-            sm.StartCoroutine(new Activity(saved.Id).GetWithTask<Activity>(a => byId = a));
+            sm.StartCoroutine(new Activity { Id = saved.Id }.GetWithTask<Activity>(a => byId = a));
             List<Activity> latest = null;
             sm.StartCoroutine(new Activity().GetAllWithTask<Activity>(list => latest = list, null,
                 new Dictionary<string, string> { ["CompanyId"] = "c1" }, null, orderByDescending: true, limit: 2));
@@ -37,7 +37,7 @@ namespace App.Tests
             var sm = TestData.Start<AppStateMachine>("mobile");
             string error = null;
             Activity found = null;
-            sm.StartCoroutine(new Activity("no-such-id").GetWithTask<Activity>(a => found = a, e => error = e, maxRetries: 1));
+            sm.StartCoroutine(new Activity { Id = "no-such-id" }.GetWithTask<Activity>(a => found = a, e => error = e, maxRetries: 1));
             FrameLoop.RunUntilIdle();
 
             Assert.Null(found);
