@@ -47,13 +47,18 @@ namespace Player
             return loaded.OfType<StateMachine>().First();
         }
 
-        // As Unity does for the game's and the plug-ins' assemblies.
+        // As Unity does for the game's and the plug-ins' assemblies: before the scene, in Unity's order, the methods of
+        // every load type but AfterSceneLoad; after it, those.
         public static void RuntimeInitialize(RuntimeInitializeLoadType when)
         {
-            var methods = new[] { typeof(StateMachine).Assembly, typeof(FrameLoop).Assembly }.SelectMany(a => a.GetTypes()).SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                .Where(m => m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() is { } a
-                    && (a.loadType == when || when == RuntimeInitializeLoadType.BeforeSceneLoad && a.loadType < RuntimeInitializeLoadType.AfterSceneLoad));
-            foreach (var m in methods)
+            var order = new[] { RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
+                RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad, RuntimeInitializeLoadType.AfterSceneLoad };
+            var methods = new[] { typeof(StateMachine).Assembly, typeof(FrameLoop).Assembly }.SelectMany(a => a.GetTypes())
+                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                .Select(m => (method: m, attribute: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()))
+                .Where(m => m.attribute != null && (m.attribute.loadType == RuntimeInitializeLoadType.AfterSceneLoad) == (when == RuntimeInitializeLoadType.AfterSceneLoad))
+                .OrderBy(m => Array.IndexOf(order, m.attribute.loadType));
+            foreach (var (m, _) in methods)
             {
                 try { m.Invoke(null, null); }
                 catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
