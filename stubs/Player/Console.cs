@@ -55,7 +55,7 @@ namespace Player
         {
             var s = new StringBuilder("state: " + machine.GetCurrentState()?.name + "\n");
             var popups = UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Where(p => p.GetType().Name.Contains("Popup")).Select(p => p.gameObject);
-            foreach (var popup in popups.Distinct().Where(g => g.GetComponentsInChildren<Canvas>(true).FirstOrDefault() is not Canvas c || c.enabled))
+            foreach (var popup in popups.Distinct().Where(g => g.GetComponentsInChildren<Canvas>(true).FirstOrDefault() is Canvas c && c.enabled))
                 s.Append("popup: " + popup.name + Labels(popup) + "\n");
             return s.ToString();
         }

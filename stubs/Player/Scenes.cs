@@ -67,7 +67,8 @@ namespace Player
 
         // As the scenes hold them: the desktop scene's AppManager has isDesktop on; popups and panels start hidden
         // (the canvases they show are disabled); each screen canvas of a state machine starts disabled (its state's
-        // Enter shows it), and the controls named after it (homeState_Button_Login for homeState_Canvas) sit under it.
+        // Enter shows it), and the controls named after it (homeState_Button_Login for homeState_Canvas,
+        // ProjectOverviewButtonBack for ProjectOverviewCanvas) sit under it.
         static void Arrange(List<Component> loaded, bool desktop)
         {
             if (desktop) foreach (var m in UnityEngine.Object.FindObjectsOfType<App.AppManager>(true)) m.isDesktop = true;
@@ -80,8 +81,8 @@ namespace Player
         static void ArrangeScreens(StateMachine machine)
         {
             var fields = Wiring.SerializedFields(machine.GetType()).ToList();
-            var canvases = fields.Where(f => f.FieldType == typeof(Canvas) && f.Name.EndsWith("_Canvas"))
-                .Select(f => (prefix: f.Name.Substring(0, f.Name.LastIndexOf("_Canvas")) + "_", canvas: (Canvas)f.GetValue(machine)))
+            var canvases = fields.Where(f => f.FieldType == typeof(Canvas) && f.Name.Length > 6 && f.Name.EndsWith("Canvas"))
+                .Select(f => (prefix: f.Name.Substring(0, f.Name.Length - 6), canvas: (Canvas)f.GetValue(machine)))
                 .Where(c => c.canvas != null).OrderByDescending(c => c.prefix.Length).ToList();
             foreach (var (_, canvas) in canvases) canvas.enabled = false;
             foreach (var f in fields)
