@@ -14,9 +14,8 @@ namespace Player
             var scene = args.Length > 0 ? args[0] : "";
             if (scene == "open" && args.Length > 1)
             {
-                Scenes.RuntimeInitialize(RuntimeInitializeLoadType.AfterSceneLoad);
-                Console.WriteLine(Firebase.Auth.FirebaseAuth.FollowLink(args[1]) ? "followed" : "opened");
-                Application.OpenURL(args[1]);
+                Scenes.RuntimeInitialize(RuntimeInitializeLoadType.AfterSceneLoad, false);
+                if (!Firebase.Auth.FirebaseAuth.FollowLink(args[1])) Application.OpenURL(args[1]);
                 return 0;
             }
             if (scene != "mobile" && scene != "desktop")

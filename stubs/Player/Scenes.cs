@@ -40,22 +40,24 @@ namespace Player
             Application.platform = mobile ? RuntimePlatform.Android : RuntimePlatform.WindowsPlayer;
             Application.isMobilePlatform = mobile;
             var app = typeof(StateMachine).Assembly;
-            RuntimeInitialize(RuntimeInitializeLoadType.BeforeSceneLoad);
+            RuntimeInitialize(RuntimeInitializeLoadType.BeforeSceneLoad, !mobile);
             var types = roots[scene].Select(n => app.GetType(n, true));
             var loaded = FrameLoop.LoadScene(types, l => Arrange(l, !mobile));
-            RuntimeInitialize(RuntimeInitializeLoadType.AfterSceneLoad);
+            RuntimeInitialize(RuntimeInitializeLoadType.AfterSceneLoad, !mobile);
             return loaded.OfType<StateMachine>().First();
         }
 
         // As Unity does for the game's and the plug-ins' assemblies: before the scene, in Unity's order, the methods of
-        // every load type but AfterSceneLoad; after it, those.
-        public static void RuntimeInitialize(RuntimeInitializeLoadType when)
+        // every load type but AfterSceneLoad; after it, those. The code under UNITY_STANDALONE_WIN (App.BranchWindows)
+        // is only in the Windows build, the desktop app's.
+        public static void RuntimeInitialize(RuntimeInitializeLoadType when, bool windowsBuild)
         {
             var order = new[] { RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
                 RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad, RuntimeInitializeLoadType.AfterSceneLoad };
             var methods = new[] { typeof(StateMachine).Assembly, typeof(FrameLoop).Assembly }.SelectMany(a => a.GetTypes())
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 .Select(m => (method: m, attribute: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()))
+                .Where(m => windowsBuild || m.method.DeclaringType.Namespace != "App.BranchWindows")
                 .Where(m => m.attribute != null && (m.attribute.loadType == RuntimeInitializeLoadType.AfterSceneLoad) == (when == RuntimeInitializeLoadType.AfterSceneLoad))
                 .OrderBy(m => Array.IndexOf(order, m.attribute.loadType));
             foreach (var (m, _) in methods)
