@@ -16,6 +16,7 @@ namespace App
         {
             base.Start();
             _sm = AppStateMachine.Instance;
+            InitSession();
         }
 
         protected override IEnumerator LogOutAndCreateUserCor(string token)
