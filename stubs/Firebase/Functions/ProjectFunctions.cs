@@ -1,7 +1,8 @@
 // Stand-in for the project's Cloud Functions (server side): the callable functions that the app's
 // FirebaseFunctionsManager invokes by name, doing their work on the Firestore and Auth stand-ins' data.
 // Each handler takes the call's data (a map) and returns the result's data (a map); a thrown exception fails the call.
-// Emails that the server would send are printed, with their link.
+// Emails that the server would send are printed, with their link. The HTTPS endpoint that redeems a sign-in link's
+// token (its deployment host in BranchManagerBase) is served in-process through UnityWebRequest.Servers.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,6 +18,8 @@ namespace Firebase.Functions
     {
         // The Branch link of the app that the login email carries (action=login, token, remember).
         public const string LoginLinkBase = "https://enterprise.app.link/login";
+        const string LoginLinks = "LOGINLINK";
+        static readonly TimeSpan LoginLinkLifetime = TimeSpan.FromMinutes(15);
 
         static readonly Dictionary<string, Func<IDictionary<string, object>, Task<object>>> Functions =
             new Dictionary<string, Func<IDictionary<string, object>, Task<object>>>
@@ -36,6 +39,7 @@ namespace Firebase.Functions
         {
             foreach (var function in Functions)
                 FirebaseFunctions.Handlers[function.Key] = data => function.Value((IDictionary<string, object>)data);
+            UnityEngine.Networking.UnityWebRequest.Servers["redeemdeeplinklogin.backend.example"] = RedeemDeepLinkLogin;
         }
 
         static FirebaseFirestore Db => FirebaseFirestore.DefaultInstance;
@@ -106,7 +110,7 @@ namespace Firebase.Functions
             }
         }
 
-        // Emails a sign-in link whose token is a custom token of the user's account.
+        // Emails a sign-in link whose token, good once for 15 minutes, the redeem endpoint exchanges for a custom token.
         static async Task<object> RequestDeepLinkLogin(IDictionary<string, object> data)
         {
             var email = ((string)data["email"]).Trim();
@@ -116,10 +120,28 @@ namespace Firebase.Functions
                 return new Dictionary<string, object> { ["userExists"] = false };
 
             var uid = user.TryGetValue("FirebaseUserId", out string firebaseUserId) && !string.IsNullOrEmpty(firebaseUserId) ? firebaseUserId : user.Id;
-            var token = FirebaseAuth.CreateCustomToken(uid, TimeSpan.FromMinutes(15));
-            var link = LoginLinkBase + "?action=login&token=" + Uri.EscapeDataString(token) + "&remember=" + ((bool)data["remember"] ? "true" : "false");
+            var token = Guid.NewGuid().ToString("N");
+            await Db.Collection(LoginLinks).Document(token).SetAsync(new Dictionary<string, object>
+            {
+                ["Uid"] = uid, ["Expires"] = Timestamp.FromDateTime(DateTime.UtcNow + LoginLinkLifetime), ["Used"] = false,
+            });
+            var link = LoginLinkBase + "?action=login&token=" + token + "&remember=" + ((bool)data["remember"] ? "true" : "false");
             Debug.Log("[Cloud Functions email] To: " + email + "\nSubject: Your sign-in link\nFollow this link to sign in (valid for 15 minutes):\n  " + link);
             return new Dictionary<string, object> { ["userExists"] = true };
+        }
+
+        // POST {"token"} -> 200 {"customToken", "uid"}, or 400 {"error": "invalid" | "used" | "expired"}.
+        static async Task<(long, string)> RedeemDeepLinkLogin(string method, byte[] body)
+        {
+            var token = (string)Newtonsoft.Json.Linq.JObject.Parse(System.Text.Encoding.UTF8.GetString(body ?? new byte[0]))["token"];
+            var link = string.IsNullOrEmpty(token) ? null : await Db.Collection(LoginLinks).Document(token).GetSnapshotAsync();
+            string Error(string error) => "{\"error\":\"" + error + "\"}";
+            if (link == null || !link.Exists) return (400, Error("invalid"));
+            if (link.GetValue<bool>("Used")) return (400, Error("used"));
+            if (link.GetValue<Timestamp>("Expires").ToDateTime() < DateTime.UtcNow) return (400, Error("expired"));
+            await link.Reference.UpdateAsync("Used", true);
+            var uid = link.GetValue<string>("Uid");
+            return (200, Newtonsoft.Json.JsonConvert.SerializeObject(new { customToken = FirebaseAuth.CreateCustomToken(uid), uid }));
         }
 
         // The project of a shared file that waits for the user's signature, or "" when there is none.
