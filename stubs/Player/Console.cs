@@ -71,8 +71,13 @@ namespace Player
         static GameObject Find(string name, StringBuilder output)
         {
             if (string.IsNullOrEmpty(name)) { output.Append("which object?\n"); return null; }
+            // A part rowN names the list row (scroller cell) of data index N.
             var path = name.Split('/');
-            var found = Objects().Where(g => g.name == path[^1] && Matches(g.transform.parent, path, path.Length - 2)).ToList();
+            int row = -1;
+            var rowPart = path.FirstOrDefault(p => p.StartsWith("row") && int.TryParse(p.Substring(3), out row));
+            if (rowPart != null) path = path.Where(p => p != rowPart).ToArray();
+            var found = Objects().Where(g => g.name == path[^1] && Matches(g.transform.parent, path, path.Length - 2)
+                && (rowPart == null || g.GetComponentsInParent<EnhancedUI.EnhancedScroller.EnhancedScrollerCellView>(true).Any(c => c.dataIndex == row && c.gameObject.activeInHierarchy))).ToList();
             var shown = found.Where(g => g.activeInHierarchy).ToList();
             if (shown.Count > 0) found = shown;
             if (found.Count == 1) return found[0];

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using Aldalix.FiniteStateMachine;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Player
 {
@@ -31,6 +32,13 @@ namespace Player
                 "App.ScreenManager", "App.BoldSignManager", "App.WebViewManager", "App.FirebaseCloudMessagingManager",
                 "App.DocumentSignManager", "Desktop.AutoLogoutManager", "Desktop.SideMenu.SideMenuController", "Desktop.DesktopBranchManager",
             },
+        };
+
+        // The toggles the scenes hold on: the filters the screens start from (their states' first appliedFilters).
+        static readonly string[] togglesOn =
+        {
+            "ProjectsFilterPanel_Toggle_Active", "SalespersonViewsProjects_Toggle_ActiveProjects", "SalespersonViewsClients_Toggle_ActiveClients",
+            "SalespersonViewsChatList_Toggle_Customers", "SalespersonViewsChatList_Toggle_Projects", "SalespersonViewsChatList_Toggle_Team",
         };
 
         public static StateMachine Load(string scene)
@@ -83,6 +91,8 @@ namespace Player
         static void ArrangeScreens(StateMachine machine)
         {
             var fields = Wiring.SerializedFields(machine.GetType()).ToList();
+            foreach (var f in fields.Where(f => togglesOn.Contains(f.Name)))
+                ((Toggle)f.GetValue(machine)).SetIsOnWithoutNotify(true);
             var canvases = fields.Where(f => f.FieldType == typeof(Canvas) && f.Name.Length > 6 && f.Name.EndsWith("Canvas"))
                 .Select(f => (prefix: f.Name.Substring(0, f.Name.Length - 6), canvas: (Canvas)f.GetValue(machine)))
                 .Where(c => c.canvas != null).OrderByDescending(c => c.prefix.Length).ToList();
