@@ -35,7 +35,7 @@ namespace Desktop
             AppManager.SetLoadingScreen(true);
 
             _projectId = (string)parameters[0];
-            _contributorsType = (bool) parameters[1] ? User.UserTypes.Customer : User.UserTypes.Salesperson;
+            _contributorsType = (bool) parameters[1] ? User.UserTypes.Salesperson : User.UserTypes.Customer;
             
             _sm.SalespersonProjectContributors_Label_None.gameObject.SetActive(false);
             _sm.SalespersonProjectContributors_Label_None.text = _contributorsType == User.UserTypes.Customer
@@ -127,7 +127,7 @@ namespace Desktop
             _selectionCounter = _contributors.Where(c => _selectedContributors.Contains(c.Id) && !c.Id.Equals(_sm.AuthManager.User.Id)).ToList().Count;
 
             _sm.SalespersonProjectContributors_Scroller_Controller.SetListForInvite(_contributors, _selectedContributors);
-            int minQualificationCount = _contributorsType == User.UserTypes.Customer ? 2 : 1;
+            int minQualificationCount = _contributorsType == User.UserTypes.Salesperson ? 2 : 1;
             _sm.SalespersonProjectContributors_Label_None.gameObject.SetActive(_contributors == null || _contributors.Count < minQualificationCount);
         }
 
@@ -167,7 +167,7 @@ namespace Desktop
         private void OnPreviousStepButtonClicked()
         {
             _project.Contributors = _selectedContributors;
-            if (_contributorsType == User.UserTypes.Customer)
+            if (_contributorsType == User.UserTypes.Salesperson)
             {
                 _project.AddOrUpdateDb(_sm.Back);
             }
