@@ -1,6 +1,7 @@
 // Stand-in for the Cloud Firestore backend (Firebase Unity SDK): the documents of one data folder, kept in memory and
 // saved whole to <data folder>/firestore.json after each commit, under a lock file. When another process (the other
 // app) changes the file it is read again, and listeners whose results changed get new snapshots on the main thread.
+// A document that a commit creates is handed to the project's triggers (FirebaseFunctions.OnDocumentCreated).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -158,6 +159,7 @@ namespace Firebase.Firestore
 
         public void Commit(List<Write> writes)
         {
+            var created = new List<string>();
             lock (this)
             {
                 using (SharedFile.Lock(file))
@@ -173,6 +175,7 @@ namespace Firebase.Firestore
                         if (w.Kind == WriteKind.Update && old == null)
                             throw new FirestoreException(FirestoreError.NotFound, "No document to update: " + w.Path);
                         changed[w.Path] = w.Kind == WriteKind.Delete ? null : Apply(w, old, time);
+                        if (old == null && w.Kind != WriteKind.Delete) created.Add(w.Path);
                     }
                     foreach (var e in changed)
                         if (e.Value == null) docs.Remove(e.Key); else docs[e.Key] = e.Value;
@@ -180,6 +183,7 @@ namespace Firebase.Firestore
                 }
                 Notify();
             }
+            foreach (var path in created) Functions.FirebaseFunctions.DocumentCreated(FirebaseFirestore.ForFolder(Folder).Document(path));
         }
 
         static StoredDocument Apply(Write w, StoredDocument old, Timestamp time)

@@ -25,6 +25,16 @@ namespace Firebase.Functions
         // The project's function handlers: name -> handler(data) returning the result (or a Task of it).
         public static readonly Dictionary<string, Func<object, object>> Handlers = new Dictionary<string, Func<object, object>>();
 
+        // The project's Firestore triggers (onDocumentCreated): collection path -> handler of a document created in it,
+        // run after the write, between frames, as the backend runs it.
+        public static readonly Dictionary<string, Func<Firestore.DocumentReference, Task>> OnDocumentCreated = new Dictionary<string, Func<Firestore.DocumentReference, Task>>();
+
+        internal static void DocumentCreated(Firestore.DocumentReference document)
+        {
+            if (!OnDocumentCreated.TryGetValue(document.Parent.Path, out var handler)) return;
+            FrameLoop.Post(() => handler(document).ContinueWith(t => Debug.LogException(t.Exception.GetBaseException()), TaskContinuationOptions.OnlyOnFaulted));
+        }
+
         static FirebaseFunctions instance;
         public static FirebaseFunctions DefaultInstance => instance ??= new FirebaseFunctions();
         public static FirebaseFunctions GetInstance(string region) => DefaultInstance;

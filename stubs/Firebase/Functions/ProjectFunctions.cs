@@ -3,6 +3,8 @@
 // Each handler takes the call's data (a map) and returns the result's data (a map); a thrown exception fails the call.
 // Emails that the server would send are printed, with their link. The HTTPS endpoint that redeems a sign-in link's
 // token (its deployment host in BranchManagerBase) is served in-process through UnityWebRequest.Servers.
+// A created INVITATION document is emailed (a Firestore trigger) with a Branch link whose token the invitation keeps;
+// the redeem-invitation endpoint exchanges that token, once, for a custom token that the invitation then keeps as its Token.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,6 +21,8 @@ namespace Firebase.Functions
         // The Branch link of the app that the login email carries (action=login, token, remember).
         public const string LoginLinkBase = "https://enterprise.app.link/login";
         const string LoginLinks = "LOGINLINK";
+        // The Branch link of the app that the invitation email carries (token, use_jwt).
+        public const string InviteLinkBase = "https://enterprise.app.link/invite";
         static readonly TimeSpan LoginLinkLifetime = TimeSpan.FromMinutes(15);
 
         static readonly Dictionary<string, Func<IDictionary<string, object>, Task<object>>> Functions =
@@ -40,6 +44,8 @@ namespace Firebase.Functions
             foreach (var function in Functions)
                 FirebaseFunctions.Handlers[function.Key] = data => function.Value((IDictionary<string, object>)data);
             UnityEngine.Networking.UnityWebRequest.Servers["redeemdeeplinklogin.backend.example"] = RedeemDeepLinkLogin;
+            FirebaseFunctions.OnDocumentCreated["INVITATION"] = SendInvitation;
+            UnityEngine.Networking.UnityWebRequest.Servers["redeeminvitation.backend.example"] = RedeemInvitation;
         }
 
         static FirebaseFirestore Db => FirebaseFirestore.DefaultInstance;
@@ -142,6 +148,33 @@ namespace Firebase.Functions
             await link.Reference.UpdateAsync("Used", true);
             var uid = link.GetValue<string>("Uid");
             return (200, Newtonsoft.Json.JsonConvert.SerializeObject(new { customToken = FirebaseAuth.CreateCustomToken(uid), uid }));
+        }
+
+        // Emails the invitee a link whose token, good until the invitation expires, the redeem endpoint exchanges.
+        static async Task SendInvitation(DocumentReference invitation)
+        {
+            var token = Guid.NewGuid().ToString("N");
+            await invitation.UpdateAsync("Token", token);
+            var email = (await invitation.GetSnapshotAsync()).GetValue<string>("InviteeEmail");
+            var link = InviteLinkBase + "?token=" + token + "&use_jwt=true";
+            Debug.Log("[Cloud Functions email] To: " + email + "\nSubject: You have been invited\nFollow this link to accept the invitation:\n  " + link);
+        }
+
+        // POST {"token"} -> 200 {"customToken"} for a new account (with the invitee's email unless an account has it already),
+        // or 400 {"error": "invalid" | "expired"}.
+        static async Task<(long, string)> RedeemInvitation(string method, byte[] body)
+        {
+            var token = (string)Newtonsoft.Json.Linq.JObject.Parse(System.Text.Encoding.UTF8.GetString(body ?? new byte[0]))["token"];
+            var invitation = string.IsNullOrEmpty(token) ? null : (await Db.Collection("INVITATION").WhereEqualTo("Token", token).GetSnapshotAsync()).Documents.FirstOrDefault();
+            string Error(string error) => "{\"error\":\"" + error + "\"}";
+            if (invitation == null) return (400, Error("invalid"));
+            var expires = invitation.GetValue<Timestamp>("Timestamp").ToDateTime().AddMinutes(invitation.GetValue<long>("ExpireAfterMinutes"));
+            if (expires < DateTime.UtcNow) return (400, Error("expired"));
+            var email = invitation.GetValue<string>("InviteeEmail");
+            var known = (await FirebaseAuth.DefaultInstance.FetchProvidersForEmailAsync(email)).Any();
+            var customToken = FirebaseAuth.CreateCustomToken(Guid.NewGuid().ToString("N").Substring(0, 28), TimeSpan.FromHours(1), known ? null : email);
+            await invitation.Reference.UpdateAsync(new Dictionary<string, object> { ["Token"] = customToken, ["LastRedeemedAt"] = Timestamp.GetCurrentTimestamp() });
+            return (200, Newtonsoft.Json.JsonConvert.SerializeObject(new { customToken }));
         }
 
         // The project of a shared file that waits for the user's signature, or "" when there is none.
