@@ -1017,7 +1017,7 @@ namespace Desktop
             }
             else
             {
-                ChangeState(selectCompanyState, false);
+                ChangeState(selectCompanyState, new object[] { false });
             }            
         }
 

@@ -2050,11 +2050,11 @@ namespace App
 				}
 				else if (hasSalespersonType)
 				{
-					ChangeState(selectCompanyState, false);
+					ChangeState(selectCompanyState, new object[] { false });
 				}
 				else
 				{
-					ChangeState(selectCompanyState, true);
+					ChangeState(selectCompanyState, new object[] { true });
 				}
 			}
 		}

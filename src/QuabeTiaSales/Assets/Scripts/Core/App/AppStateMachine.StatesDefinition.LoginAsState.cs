@@ -73,7 +73,7 @@ namespace App
 		{
 			if (MoreThanOneCompany(_users, User.UserTypes.Salesperson))
 			{				
-				_sm.ChangeState(_sm.selectCompanyState, false);
+				_sm.ChangeState(_sm.selectCompanyState, new object[] { false });
 				return;
 			}
 
@@ -105,7 +105,7 @@ namespace App
 		{
 			if (MoreThanOneCompany(_users, User.UserTypes.Customer))
 			{				
-				_sm.ChangeState(_sm.selectCompanyState, true);
+				_sm.ChangeState(_sm.selectCompanyState, new object[] { true });
 				return;
 			}
 
