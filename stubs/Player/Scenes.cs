@@ -8,6 +8,7 @@ using System.Reflection;
 using Aldalix.FiniteStateMachine;
 using UnityEngine;
 using UnityEngine.UI;
+using TMPro;
 
 namespace Player
 {
@@ -86,6 +87,12 @@ namespace Player
                 foreach (var f in Wiring.SerializedFields(component.GetType()).Where(f => f.FieldType == typeof(Canvas)))
                     if (f.GetValue(component) is Canvas c && c.gameObject != component.gameObject) c.enabled = false;
             foreach (var machine in loaded.OfType<StateMachine>()) ArrangeScreens(machine);
+            // The phone number dropdowns hold the supported countries, in the order Country.GetSupportedCountryByIndex reads them.
+            var countries = App.Country.GetSupportedCountries().Select(c => new TMP_Dropdown.OptionData(c.CountryCode + " " + c.DisplayName)).ToList();
+            foreach (var component in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true))
+                foreach (var f in Wiring.SerializedFields(component.GetType()).Where(f => f.FieldType == typeof(TMP_Dropdown)
+                    && (f.Name.Contains("Dropdown_Phone") || f.Name.Contains("CountryCode") || f.Name == "dropdownPhone")))
+                    if (f.GetValue(component) is TMP_Dropdown d && d.options.Count == 0) d.options.AddRange(countries);
         }
 
         static void ArrangeScreens(StateMachine machine)
@@ -102,6 +109,11 @@ namespace Player
                 if (!(f.GetValue(machine) is UnityEngine.Object o) || !o || FrameLoop.Roots.Contains(o)) continue;
                 var t = (o as GameObject)?.transform ?? (o as Component)?.transform;
                 var owner = canvases.FirstOrDefault(c => f.Name.StartsWith(c.prefix) && c.canvas.transform != t);
+                // Else the one screen whose name begins with the control's first word (ArchivedNotification_Email_Text
+                // for ArchivedNotificationState_Canvas).
+                var word = f.Name.Split('_')[0];
+                var named = canvases.Where(c => c.prefix.StartsWith(word) && c.canvas.transform != t).ToList();
+                if (owner.canvas == null && f.Name.Contains('_') && named.Count == 1) owner = named[0];
                 if (t != null && owner.canvas != null && t.parent != null && t.parent.parent == machine.transform)
                     t.parent.SetParent(owner.canvas.transform, false);
             }
