@@ -138,9 +138,10 @@ namespace UnityEngine.XR.ARFoundation
         public List<MeshFilter> removed { get; }
     }
 
-    // Meshes what the device sees: the floor, as one mesh a few frames after tracking starts.
+    // Meshes what the device sees: the floor of a room (20 m across, at y=0), as one mesh with its collider a few frames after tracking starts.
     public class ARMeshManager : MonoBehaviour
     {
+        const float FloorHalfSize = 10f;
         [SerializeField] private MeshFilter m_MeshPrefab;
         [SerializeField] private float m_Density = 0.5f;
         readonly List<MeshFilter> list = new List<MeshFilter>();
@@ -170,7 +171,14 @@ namespace UnityEngine.XR.ARFoundation
             var filter = m_MeshPrefab ? Instantiate(m_MeshPrefab) : new GameObject().AddComponent<MeshFilter>();
             filter.gameObject.name = "Mesh " + ARPlaneManager.FloorId;
             filter.transform.SetParent(ARPlaneManager.TrackablesParent(this), false);
-            filter.sharedMesh = new Mesh { name = "Mesh " + ARPlaneManager.FloorId };
+            filter.sharedMesh = new Mesh
+            {
+                name = "Mesh " + ARPlaneManager.FloorId,
+                vertices = new[] { new Vector3(-FloorHalfSize, 0f, -FloorHalfSize), new Vector3(-FloorHalfSize, 0f, FloorHalfSize), new Vector3(FloorHalfSize, 0f, FloorHalfSize), new Vector3(FloorHalfSize, 0f, -FloorHalfSize) },
+                triangles = new[] { 0, 1, 2, 0, 2, 3 },
+            };
+            var collider = filter.GetComponent<MeshCollider>() ?? filter.gameObject.AddComponent<MeshCollider>();
+            collider.sharedMesh = filter.sharedMesh;
             list.Add(filter);
             meshesChanged?.Invoke(new ARMeshesChangedEventArgs(new List<MeshFilter> { filter }, new List<MeshFilter>(), new List<MeshFilter>()));
         }

@@ -244,11 +244,31 @@ namespace UnityEngine
         public void Stop() { status = LocationServiceStatus.Stopped; }
     }
 
-    // There is no touch screen, mouse or keyboard: the console stands in for them, so nothing is ever pressed.
+    // There is no mouse or keyboard: the console stands in for them, so no key or button is ever pressed. The
+    // phone's touch screen is touched only by a tap (Pointer.current.Press): its finger is down (Began) in the
+    // first frame that reads the touches after the tap, and up (Ended) in the frame after that.
     public static class Input
     {
-        public static int touchCount => 0;
-        public static Touch[] touches => new Touch[0];
+        static Vector2 tapPosition;
+        static int tapFrame = -1;
+        static bool tapPending;
+
+        internal static void Tap(Vector2 position) { tapPosition = position; tapPending = true; tapFrame = Time.frameCount; }
+
+        static bool Touching
+        {
+            get
+            {
+                if (!touchSupported) return false;
+                int frame = Time.frameCount;
+                if (frame < tapFrame) { tapPending = false; tapFrame = -1; }
+                if (tapPending && frame > tapFrame) { tapPending = false; tapFrame = frame; }
+                return !tapPending && tapFrame >= 0 && frame - tapFrame <= 1;
+            }
+        }
+
+        public static int touchCount => Touching ? 1 : 0;
+        public static Touch[] touches => Touching ? new[] { GetTouch(0) } : new Touch[0];
         public static bool touchSupported => Application.isMobilePlatform;
         public static bool multiTouchEnabled { get; set; } = true;
         public static bool mousePresent => !Application.isMobilePlatform;
@@ -259,7 +279,11 @@ namespace UnityEngine
         public static string inputString => "";
         public static LocationService location { get; } = new LocationService();
 
-        public static Touch GetTouch(int index) => throw new ArgumentException("Index out of bounds.");
+        public static Touch GetTouch(int index)
+        {
+            if (index != 0 || !Touching) throw new ArgumentException("Index out of bounds.");
+            return new Touch { position = tapPosition, rawPosition = tapPosition, tapCount = 1, phase = Time.frameCount == tapFrame ? TouchPhase.Began : TouchPhase.Ended };
+        }
         public static bool GetMouseButton(int button) => false;
         public static bool GetMouseButtonDown(int button) => false;
         public static bool GetMouseButtonUp(int button) => false;

@@ -1,7 +1,9 @@
 // Stand-in for UnityEngine.Vector2/3/4, Quaternion, Mathf, Color, Color32, Rect, RectOffset, Ray, RaycastHit and
-// Physics (Unity engine math): value types with Unity's fields, operators and formulas. Physics has no scene here.
+// Physics (Unity engine math): value types with Unity's fields, operators and formulas. Physics casts rays against the mesh colliders.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -708,15 +710,44 @@ namespace UnityEngine
         public Transform transform { get; set; }
     }
 
-    // There is no physics scene: nothing is ever hit.
+    // The physics scene holds only the mesh colliders (the AR device's scanned meshes): rays hit their triangles.
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo) { hitInfo = default; return false; }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
-        public static bool Raycast(Ray ray, float maxDistance) => false;
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance) => new RaycastHit[0];
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo) => Raycast(ray, out hitInfo, float.PositiveInfinity);
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) => Raycast(ray, out hitInfo, maxDistance);
+        public static bool Raycast(Ray ray, float maxDistance) => Raycast(ray, out _, maxDistance);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) => Raycast(new Ray(origin, direction), out hitInfo, maxDistance);
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance) => Hits(ray, maxDistance).ToArray();
+
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = Hits(ray, maxDistance).OrderBy(h => h.distance).FirstOrDefault();
+            return hitInfo.transform != null;
+        }
+
+        static IEnumerable<RaycastHit> Hits(Ray ray, float maxDistance)
+        {
+            foreach (var collider in Object.FindObjectsOfType<MeshCollider>())
+            {
+                var mesh = collider.sharedMesh;
+                if (!collider.enabled || mesh == null) continue;
+                var t = collider.transform;
+                var v = mesh.vertices;
+                var tri = mesh.triangles;
+                for (int i = 0; i + 2 < tri.Length; i += 3)
+                {
+                    Vector3 a = t.TransformPoint(v[tri[i]]), b = t.TransformPoint(v[tri[i + 1]]), c = t.TransformPoint(v[tri[i + 2]]);
+                    // Moller-Trumbore, both faces
+                    Vector3 e1 = b - a, e2 = c - a, p = Vector3.Cross(ray.direction, e2);
+                    float det = Vector3.Dot(e1, p);
+                    if (Mathf.Abs(det) < 1e-8f) continue;
+                    Vector3 s = ray.origin - a, q = Vector3.Cross(s, e1);
+                    float u = Vector3.Dot(s, p) / det, w = Vector3.Dot(ray.direction, q) / det, d = Vector3.Dot(e2, q) / det;
+                    if (u < 0f || w < 0f || u + w > 1f || d < 0f || d > maxDistance) continue;
+                    yield return new RaycastHit { point = ray.GetPoint(d), normal = Vector3.Cross(e1, e2).normalized, distance = d, transform = t };
+                }
+            }
+        }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.InputSystem (Unity Input System package): InputAction with its performed
 // callback and the pointer. There is no mouse or touch screen: Pointer.current.Press(position) is a
 // tap (the Player calls it) that moves the pointer there and performs every enabled action bound to
-// "<Pointer>/press".
+// "<Pointer>/press"; on the phone it touches the screen for the old Input manager too (Input.GetTouch).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -69,6 +69,7 @@ namespace UnityEngine.InputSystem
         public void Press(Vector2 screenPosition)
         {
             position.value = screenPosition;
+            Input.Tap(screenPosition);
             InputAction.Trigger("<Pointer>/press");
         }
     }
