@@ -38,6 +38,11 @@ namespace Player
                 case "file":
                     StandIns.PickerAnswers.Enqueue(line.Trim().Substring(4).Trim());
                     return "";
+                case "tap":
+                    if (float.TryParse(parts.ElementAtOrDefault(1), NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
+                        && float.TryParse(parts.ElementAtOrDefault(2), NumberStyles.Float, CultureInfo.InvariantCulture, out var y))
+                        UnityEngine.InputSystem.Pointer.current.Press(new Vector2(x, y));
+                    break;
                 case "wait":
                     FrameLoop.RunFor(float.Parse(parts.ElementAtOrDefault(1) ?? "1", CultureInfo.InvariantCulture));
                     break;
@@ -45,7 +50,7 @@ namespace Player
                     FrameLoop.Quit();
                     return "";
                 default:
-                    return "commands: screen, click NAME, type NAME TEXT, pick NAME INDEX, file PATH, wait SECONDS, quit\n";
+                    return "commands: screen, click NAME, type NAME TEXT, pick NAME INDEX, tap X Y, file PATH, wait SECONDS, quit\n";
             }
             FrameLoop.RunUntilIdle();
             return output + Status(machine);

@@ -14,13 +14,13 @@ namespace Player
 {
     public static class Scenes
     {
-        // The root objects of each scene, by type name: the state machine first, then the managers and the
-        // components that the code reaches through a static Instance and that nothing creates.
+        // The root objects of each scene, by type name: the state machine first, the main camera, then the managers
+        // and the components that the code reaches through a static Instance and that nothing creates.
         static readonly Dictionary<string, string[]> roots = new Dictionary<string, string[]>
         {
             ["mobile"] = new[]
             {
-                "App.AppStateMachine", "App.AppManager", "App.AuthManager", "App.PermissionManager", "App.ARManager", "App.CacheManager",
+                "App.AppStateMachine", "UnityEngine.Camera", "App.AppManager", "App.AuthManager", "App.PermissionManager", "App.ARManager", "App.CacheManager",
                 "App.StorageManager", "App.ImageOrVideoPicker", "App.AgoraManager", "App.LeanManager", "App.PigletManager",
                 "App.FirebaseFunctionsManager", "App.ScreenManager", "App.BoldSignManager", "App.FirebaseCloudMessagingManager",
                 "App.BranchManager", "Crashlytics.CrashlyticsLogger", "App.WebViewManager", "App.DocumentSignManager",
@@ -28,7 +28,7 @@ namespace Player
             },
             ["desktop"] = new[]
             {
-                "Desktop.DesktopStateMachine", "App.AppManager", "Desktop.DesktopAuthManager", "App.PermissionManager", "App.CacheManager",
+                "Desktop.DesktopStateMachine", "UnityEngine.Camera", "App.AppManager", "Desktop.DesktopAuthManager", "App.PermissionManager", "App.CacheManager",
                 "App.StorageManager", "App.AgoraManager", "App.LeanManager", "App.PigletManager", "App.FirebaseFunctionsManager",
                 "App.ScreenManager", "App.BoldSignManager", "App.WebViewManager", "App.FirebaseCloudMessagingManager",
                 "App.DocumentSignManager", "Desktop.AutoLogoutManager", "Desktop.SideMenu.SideMenuController", "Desktop.DesktopBranchManager",
@@ -50,7 +50,7 @@ namespace Player
             Application.isMobilePlatform = mobile;
             var app = typeof(StateMachine).Assembly;
             RuntimeInitialize(RuntimeInitializeLoadType.BeforeSceneLoad, !mobile);
-            var types = roots[scene].Select(n => app.GetType(n, true));
+            var types = roots[scene].Select(n => app.GetType(n) ?? typeof(FrameLoop).Assembly.GetType(n, true));
             var loaded = FrameLoop.LoadScene(types, l => Arrange(l, !mobile));
             RuntimeInitialize(RuntimeInitializeLoadType.AfterSceneLoad, !mobile);
             return loaded.OfType<StateMachine>().First();
@@ -83,6 +83,8 @@ namespace Player
         static void Arrange(List<Component> loaded, bool desktop)
         {
             if (desktop) foreach (var m in UnityEngine.Object.FindObjectsOfType<App.AppManager>(true)) m.isDesktop = true;
+            // The scene's one camera, that every Camera field refers to (the AR camera on the phone), is the main camera.
+            foreach (var camera in loaded.OfType<Camera>()) { camera.name = "Main Camera"; camera.tag = "MainCamera"; }
             foreach (var component in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true).Where(p => !(p is StateMachine)))
                 foreach (var f in Wiring.SerializedFields(component.GetType()).Where(f => f.FieldType == typeof(Canvas)))
                     if (f.GetValue(component) is Canvas c && c.gameObject != component.gameObject) c.enabled = false;

@@ -142,8 +142,9 @@ namespace UnityEngine
 
         // A prefab is an asset, not a scene object: it sits under an inactive root, so it never runs and
         // isn't shown, while its copies (Instantiate) are active.
+        // (A component type named ...Prefab, such as a web view's CanvasWebViewPrefab, is a scene object.)
         static bool IsPrefab(Type type, string fieldName) =>
-            fieldName.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0
+            fieldName.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0 && type.Name.IndexOf("Prefab", StringComparison.Ordinal) < 0
             || Ancestry(type).Any(t => t.Name == "EnhancedScrollerCellView");
 
         static IEnumerable<Type> Ancestry(Type t) { for (; t != null; t = t.BaseType) yield return t; }

@@ -18,6 +18,13 @@ namespace App.Tests
             Environment.SetEnvironmentVariable("FIREBASE_DATA", Path.Combine(folder, "firebase"));
         }
 
+        // The app started with nobody signed in on this device (another test may have left someone signed in).
+        public static T StartSignedOut<T>(string scene) where T : StateMachine
+        {
+            Firebase.Auth.FirebaseAuth.DefaultInstance.SignOut();
+            return Start<T>(scene);
+        }
+
         // The scene loaded as the Player loads it, run until the app is idle.
         public static T Start<T>(string scene) where T : StateMachine
         {

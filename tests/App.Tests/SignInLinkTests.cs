@@ -12,7 +12,7 @@ namespace App.Tests
         [Fact]
         public void TheEmailedLinkSignsInOnceAndOnlyOnce()
         {
-            var sm = TestData.Start<AppStateMachine>("mobile");
+            var sm = TestData.StartSignedOut<AppStateMachine>("mobile");
             foreach (var line in new[] { "click homeState_Button_Register", "type SalespersonRegister_InputField_Email link@example.com",
                 "type SalespersonRegister_InputField_Password secret123", "type SalespersonRegister_InputField_PasswordConfirm secret123",
                 "click SalespersonRegister_Toggle_Agreement", "click SalespersonRegister_Button_Register" })

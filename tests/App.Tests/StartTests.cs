@@ -10,7 +10,7 @@ namespace App.Tests
         [Fact]
         public void MobileAppReachesHomeAndItsLoginButtonLeadsToLogin()
         {
-            var sm = TestData.Start<AppStateMachine>("mobile");
+            var sm = TestData.StartSignedOut<AppStateMachine>("mobile");
             Assert.Same(sm.homeState, sm.GetCurrentState());
             Assert.True(sm.homeState_Canvas.enabled);
 
@@ -25,7 +25,7 @@ namespace App.Tests
         [Fact]
         public void DesktopAppReachesHomeAndItsLoginButtonLeadsToLogin()
         {
-            var sm = TestData.Start<DesktopStateMachine>("desktop");
+            var sm = TestData.StartSignedOut<DesktopStateMachine>("desktop");
             Assert.Same(sm.homeState, sm.GetCurrentState());
 
             PlayerConsole.Run("click homeState_Button_Login", sm);
