@@ -1,0 +1,87 @@
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Player;
+using UnityEngine;
+using Xunit;
+
+namespace App.Tests
+{
+    // Jobs M20-M28 and D11-D17: a company admin registered through the console as the app does, then its screens.
+    public class AccountJobTests
+    {
+        // Register (Register → verify the emailed link → Proceed → personal information → Skip invites): at SalespersonHomeState.
+        static AppStateMachine RegisterAdmin(string email, string company)
+        {
+            var sm = TestData.Start<AppStateMachine>("mobile");
+            var printed = "";
+            var log = Debug.LogHandler;
+            Debug.LogHandler = (type, message) => printed += message + "\n";
+            try
+            {
+                Run(sm, "click homeState_Button_Register", $"type SalespersonRegister_InputField_Email {email}",
+                    "type SalespersonRegister_InputField_Password secret123", "type SalespersonRegister_InputField_PasswordConfirm secret123",
+                    "click SalespersonRegister_Toggle_Agreement", "click SalespersonRegister_Button_Register");
+            }
+            finally { Debug.LogHandler = log; }
+            Firebase.Auth.FirebaseAuth.FollowLink(Regex.Match(printed, @"https://\S+mode=verifyEmail\S+").Value);
+            Run(sm, "click bothUserViewsEmailVerification_Button_Proceed", "type SalespersonRegisterInformation_InputField_Firstname Sam",
+                "type SalespersonRegisterInformation_InputField_Lastname Seller", "type SalespersonRegisterInformation_InputField_Phone 5551234",
+                $"type SalespersonRegisterInformation_InputField_CompanyName {company}", "click SalespersonRegisterInformation_Button_Continue",
+                "click SalespersonViewsSendInvites_Button_SkipForNow");
+            Assert.Same(sm.salespersonHomeState, sm.GetCurrentState());
+            return sm;
+        }
+
+        static void Run(Aldalix.FiniteStateMachine.StateMachine sm, params string[] lines)
+        {
+            foreach (var line in lines) PlayerConsole.Run(line, sm);
+        }
+
+        // A client of this salesperson, as accepting an invitation leaves it (the invitation link is job M3's).
+        static User AddClient(AppStateMachine sm, string email, string first)
+        {
+            var me = sm.AuthManager.User;
+            var client = new User { Id = Guid.NewGuid().ToString("N"), CompanyId = me.CompanyId, AssociatedUserId = me.Id,
+                UserType = User.UserTypes.Customer, UserRole = User.UserRoles.Regular, FirstName = first, LastName = "Client", Email = email };
+            client.FirebaseUserId = client.Id;
+            client.AddOrUpdateDb();
+            FrameLoop.RunUntilIdle();
+            return client;
+        }
+
+        // The scene's activity list holds its three row prefabs (task, scheduled call, action); the Player's scene leaves the list empty.
+        static void GiveActivityRowPrefabs(SalespersonActivityListScroller.ScrollerController list)
+        {
+            if (list.CellViewPrefabs != null && list.CellViewPrefabs.Count >= 3) return;
+            list.CellViewPrefabs = new System.Collections.Generic.List<SalespersonActivityListScroller.CellViewActivity>
+            {
+                new GameObject("TaskCell").AddComponent<SalespersonActivityListScroller.CellViewActivityTask>(),
+                new GameObject("CallCell").AddComponent<SalespersonActivityListScroller.CellViewActivityScheduledCall>(),
+                new GameObject("ActionCell").AddComponent<SalespersonActivityListScroller.CellViewActivityAction>(),
+            };
+        }
+
+        [Fact]
+        public void M20_CreateATaskForAClientShowsItOnHomeAndTickingCompletesIt()
+        {
+            var sm = RegisterAdmin("m20-admin@example.com", "M20Co");
+            AddClient(sm, "m20-client@example.com", "Carla");
+            GiveActivityRowPrefabs(sm.SalespersonActivityListScroller_Scroller_Controller);
+
+            Run(sm, "click SalespersonViewsHome_Button_CreateNewActivity", "pick SalespersonViewsCreateActivity_Dropdown_AssociatedCustomer 1",
+                "type SalespersonViewsCreateActivity_InputField_NameOfActivity Call back Carla", "click SalespersonViewsCreateActivity_Toggle_Today",
+                "click SalespersonViewsCreateActivity_Button_CreateActivity");
+
+            Assert.Same(sm.salespersonHomeState, sm.GetCurrentState());
+            Assert.Equal("1", sm.SalespersonViewsHome_Text_ActivityCount.text);
+            var row = sm.SalespersonActivityListScroller_Scroller_Controller.scroller.GetComponentsInChildren<SalespersonActivityListScroller.CellViewActivityTask>().Single();
+            Assert.Equal("Call back Carla", row.TaskDescriptionLabel.text);
+            Assert.Equal("Carla Client", row.CustomerNameLabel.text);
+
+            row.Checkmark.isOn = true;
+            FrameLoop.RunUntilIdle();
+            Assert.Equal("0", sm.SalespersonViewsHome_Text_ActivityCount.text); // the default filter shows uncompleted tasks
+        }
+    }
+}
