@@ -50,6 +50,22 @@ namespace App.Tests
             return client;
         }
 
+        static T Load<T>(AppStateMachine sm, T model) where T : FirestoreCollection
+        {
+            T found = null;
+            sm.StartCoroutine(model.GetWithTask<T>(x => found = x, canUseCache: false));
+            FrameLoop.RunUntilIdle();
+            return found;
+        }
+
+        static System.Collections.Generic.List<T> Query<T>(AppStateMachine sm, string field, string value) where T : FirestoreCollection, new()
+        {
+            System.Collections.Generic.List<T> found = null;
+            sm.StartCoroutine(new T().GetAllWithTask<T>(x => found = x, null, new System.Collections.Generic.Dictionary<string, string> { [field] = value }, null));
+            FrameLoop.RunUntilIdle();
+            return found;
+        }
+
         // The scene's activity list holds its three row prefabs (task, scheduled call, action); the Player's scene leaves the list empty.
         static void GiveActivityRowPrefabs(SalespersonActivityListScroller.ScrollerController list)
         {
@@ -82,6 +98,31 @@ namespace App.Tests
             row.Checkmark.isOn = true;
             FrameLoop.RunUntilIdle();
             Assert.Equal("0", sm.SalespersonViewsHome_Text_ActivityCount.text); // the default filter shows uncompleted tasks
+        }
+            [Fact]
+        public void M21_InviteAClientThenArchiveAClientFromItsProfile()
+        {
+            var sm = RegisterAdmin("m21-admin@example.com", "M21Co");
+            Run(sm, "click SalespersonViewsMain_Button_Clients", "click SalespersonViewsClients_Button_InviteClients",
+                "type salespersonViewsInviteNewClients_InputField_Email m21-new@example.com", "type salespersonViewsInviteNewClients_InputField_Firstname Nina",
+                "type salespersonViewsInviteNewClients_InputField_Lastname New", "type salespersonViewsInviteNewClients_InputField_Phone 5559876",
+                "click salespersonViewsInviteNewClients_Button_SendInvites");
+            Assert.Same(sm.salespersonClientsState, sm.GetCurrentState());
+            Assert.Equal("Nina", Query<Invitation>(sm, "InviteeEmail", "m21-new@example.com").Single().InviteeFirstName);
+
+            var client = AddClient(sm, "m21-client@example.com", "Cleo");
+            Run(sm, "click SalespersonViewsMain_Button_Home", "click SalespersonViewsMain_Button_Clients", "click SalespersonViewsClients_Button_Filters",
+                "click SalespersonViewsClients_Toggle_ActiveClients", "click SalespersonViewsClients_Button_Apply");
+            var row = sm.CustomersListScroller_Scroller_Controller.scroller.GetComponentsInChildren<CustomersListScroller.CellView>().Single();
+            Assert.Equal("Cleo Client", row.Label.text);
+            row.button.Press();
+            FrameLoop.RunUntilIdle();
+            Assert.Same(sm.salespersonClientProfileState, sm.GetCurrentState());
+            Assert.Equal("Cleo Client", sm.SalespersonViewsClients_Text_ClientName.text);
+
+            Run(sm, "click SalespersonViewsClients_Button_Archive");
+            Run(sm, "click Popup_ConfirmationPopup_Title_ColorsReverted/ConfirmButtonDesign2");
+            Assert.True(Load(sm, new User(client.Id)).IsArchived);
         }
     }
 }
