@@ -124,5 +124,32 @@ namespace App.Tests
             Run(sm, "click Popup_ConfirmationPopup_Title_ColorsReverted/ConfirmButtonDesign2");
             Assert.True(Load(sm, new User(client.Id)).IsArchived);
         }
+            [Fact]
+        public void M22_InviteATeamMemberThenArchiveAMemberFromItsProfile()
+        {
+            var sm = RegisterAdmin("m22-admin@example.com", "M22Co");
+            Run(sm, "click SalespersonViewsMain_Button_Team", "click SalespersonViewsTeamList_Button_AddTeamMember",
+                "type InputField_Email m22-new@example.com", "click SalespersonViewsSendInvitesEmailListState_Button_SendInvites",
+                "click SalespersonViewsTeamList_Button_Invitations");
+            Assert.Same(sm.salespersonInvitationsState, sm.GetCurrentState());
+            Assert.Equal(User.UserTypes.Salesperson, Query<Invitation>(sm, "InviteeEmail", "m22-new@example.com").Single().InviteeUserType);
+            Assert.Single(sm.InvitationsListScroller_Scroller_Controller.GetComponentsInChildren<EnhancedUI.EnhancedScroller.EnhancedScrollerCellView>());
+
+            var me = sm.AuthManager.User;
+            var mate = new User { Id = Guid.NewGuid().ToString("N"), CompanyId = me.CompanyId, UserType = User.UserTypes.Salesperson,
+                UserRole = User.UserRoles.Regular, FirstName = "Mia", LastName = "Mate", Email = "m22-mate@example.com" };
+            mate.FirebaseUserId = mate.Id;
+            mate.AddOrUpdateDb();
+            FrameLoop.RunUntilIdle();
+            Run(sm, "click SalespersonViewsInvitations_Button_Back");
+            Run(sm, "click SalespersonViewsMain_Button_Home", "click SalespersonViewsMain_Button_Team");
+            var row = sm.TeamListScroller_Scroller_Controller.GetComponentsInChildren<MembersListScroller.CellView>().Single(r => r.Label.text == "Mia Mate");
+            row.Button.Press();
+            FrameLoop.RunUntilIdle();
+            Assert.Same(sm.salespersonAdminTeamMembersProfileState, sm.GetCurrentState());
+            Assert.Equal("m22-mate@example.com", sm.SalespersonViewsAdminTeamMembersProfileInformation_Text_SalespersonEmail.text);
+            Run(sm, "click SalespersonViewsAdminTeamMembersProfileInformation_Button_Archive", "click Popup_ConfirmationPopup_Title_ColorsReverted/ConfirmButtonDesign2");
+            Assert.True(Load(sm, new User(mate.Id)).IsArchived);
+        }
     }
 }
