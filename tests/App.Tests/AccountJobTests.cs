@@ -151,5 +151,35 @@ namespace App.Tests
             Run(sm, "click SalespersonViewsAdminTeamMembersProfileInformation_Button_Archive", "click Popup_ConfirmationPopup_Title_ColorsReverted/ConfirmButtonDesign2");
             Assert.True(Load(sm, new User(mate.Id)).IsArchived);
         }
+            // The scene's ListViewer holds its row prefab apart (the Player's scene puts it under the list, whose Display destroys it).
+        static void GiveListRowPrefab(ListViewer list)
+        {
+            if (list.Item) return;
+            var prefab = new GameObject("ListViewerItem");
+            prefab.SetActive(false);
+            list.Item = prefab.AddComponent<ListViewerItem>();
+        }
+
+        [Fact]
+        public void M23_AdminAddsAProductWithAMeasurementAndAnIcon()
+        {
+            var sm = RegisterAdmin("m23-admin@example.com", "M23Co");
+            GiveListRowPrefab(sm.SalespersonViewsAdminAddEditProductsPanel_ListViewer_Measurements);
+            var icon = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "m23-icon.png");
+            System.IO.File.WriteAllBytes(icon, new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 });
+            Run(sm, "click SalespersonViewsHome_Button_Settings", "click SalespersonViewsAdminSettings_Button_AdminsPanel",
+                "click SalespersonViewsAdminPanel_Button_CompanyProducts", "click SalespersonViewsAdminProductsPanel_Button_AddProduct",
+                "type SalespersonViewsAdminAddEditProductsPanel_InputField_ProductName Window", $"file {icon}",
+                "click SalespersonViewsAdminAddEditProductsPanel_FilePicker_Icon/UploadFileButton",
+                "click SalespersonViewsAdminAddEditProductsPanel_Button_AddMeasurement", "click Popup_ConfirmationPopup_Title/ConfirmButtonDesign2",
+                "type SalespersonViewsAdminProductMeasurementPanel_InputField_MeasurementName Width", "click SalespersonViewsAdminProductMeasurementPanel_Button_Save",
+                "click SalespersonViewsAdminAddEditProductsPanel_Button_MainAction");
+
+            Assert.Same(sm.salespersonAdminProductsState, sm.GetCurrentState());
+            var product = Query<Product>(sm, "CompanyId", sm.AuthManager.User.CompanyId).Single();
+            Assert.Equal("Window", product.Name);
+            Assert.Equal("Width", product.RequiredMeasurements.Single().Name);
+            Assert.NotNull(product.Icon);
+        }
     }
 }
