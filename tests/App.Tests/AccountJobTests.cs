@@ -181,5 +181,30 @@ namespace App.Tests
             Assert.Equal("Width", product.RequiredMeasurements.Single().Name);
             Assert.NotNull(product.Icon);
         }
+            [Fact]
+        public void M24_AdminRenamesTheCompanyGivesALogoAndChoosesCompanySettings()
+        {
+            var sm = RegisterAdmin("m24-admin@example.com", "M24Co");
+            var logo = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "m24-logo.png");
+            System.IO.File.WriteAllBytes(logo, new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 });
+            Run(sm, "click SalespersonViewsHome_Button_Settings", "click SalespersonViewsAdminSettings_Button_AdminsPanel",
+                "click SalespersonViewsAdminPanel_Button_CompanyName", "type SalespersonViewsAdminAddCompanyNamePanel_Input_Name M24 Windows",
+                $"file {logo}", "click SalespersonViewsAdminAddCompanyNamePanel_FilePicker_Icon/UploadFileButton",
+                "click SalespersonViewsAdminAddCompanyNamePanel_Button_SaveChanges");
+            Assert.Equal("M24 Windows", sm.SalespersonViewsAdminPanel_Text_CompanyName.text);
+
+            Run(sm, "click SalespersonViewsAdminPanel_Button_CompanySettings",
+                "click AdminCompanySettings_AutoLogoutButton", "click AdminAutoLogoutSettings_30MinToggle", "click AdminAutoLogoutSettings_SaveButton",
+                "click AdminCompanySettings_LateActivityButton", "click AdminLateActivitySettings_48HToggle", "click AdminLateActivitySettings_SaveButton",
+                "click AdminCompanySettings_AITranscriptButton", "click AdminCallSummaryCompanySettings_EndbleToggle", "click AdminCallSummaryCompanySettings_SaveButton");
+            Assert.Same(sm.adminCompanySettingsState, sm.GetCurrentState());
+
+            var company = Load(sm, new Company { Id = sm.AuthManager.User.CompanyId });
+            Assert.Equal("M24 Windows", company.Name);
+            Assert.Equal("m24-logo.png", company.Icon.FileName);
+            Assert.Equal("Minutes30", company.AutoLogoutTime.ToString());
+            Assert.Equal("Hours48", company.ActivityLateTime.ToString());
+            Assert.True(company.IsCallSummaryEnabled);
+        }
     }
 }
