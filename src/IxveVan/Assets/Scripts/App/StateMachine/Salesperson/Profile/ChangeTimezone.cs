@@ -85,7 +85,7 @@ public class ChangeTimezone : State
             }
         }
 
-        var localIana = TZConvert.WindowsToIana(TimeZoneInfo.Local.Id);
+        var localIana = (TimeZoneInfo.Local.HasIanaId ? TimeZoneInfo.Local.Id : TZConvert.WindowsToIana(TimeZoneInfo.Local.Id));
         if (!timeZones.Any(t => t.Iana == localIana))
         {
             timeZones.Add((localIana, TimeZoneInfo.Local));
@@ -112,7 +112,7 @@ public class ChangeTimezone : State
     {
         var userIana = _sm.AuthManager.User.TimeZoneId;
         if (userIana == "Local") 
-            userIana = TZConvert.WindowsToIana(TimeZoneInfo.Local.Id);
+            userIana = (TimeZoneInfo.Local.HasIanaId ? TimeZoneInfo.Local.Id : TZConvert.WindowsToIana(TimeZoneInfo.Local.Id));
 
         int index = timeZones.FindIndex(t => t.Iana == userIana);
         if (index < 0)
