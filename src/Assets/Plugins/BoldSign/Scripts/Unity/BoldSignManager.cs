@@ -70,7 +70,9 @@ namespace App
 
         public IEnumerator DeleteSenderIdentity(string email, Action onSuccess, Action<string> onFailure = null, bool showLoadingScreen = false)
         {
-            return Run(() => Done(_senderIdentityClient.DeleteSenderIdentitiesAsync(email)), _ => onSuccess?.Invoke(), onFailure, showLoadingScreen);
+            // No identity for that email (a customer's, a salesperson who never sent a document) is nothing to delete: the email change goes on
+            return Run(async () => (await _senderIdentityClient.ListSenderIdentitiesAsync(1, null, email)).Result.Any(sender => string.Equals(sender.Email, email, StringComparison.OrdinalIgnoreCase))
+                && await Done(_senderIdentityClient.DeleteSenderIdentitiesAsync(email)), _ => onSuccess?.Invoke(), onFailure, showLoadingScreen);
         }
 
         public IEnumerator RerequestSenderIdentity(string email, Action onSuccess, Action<string> onFailure = null, bool showLoadingScreen = false)
