@@ -206,5 +206,27 @@ namespace App.Tests
             Assert.Equal("Hours48", company.ActivityLateTime.ToString());
             Assert.True(company.IsCallSummaryEnabled);
         }
+            [Fact]
+        public void M25_ChangeNameTimezoneAndEmailWhichSignsOut()
+        {
+            var sm = RegisterAdmin("m25-admin@example.com", "M25Co");
+            Run(sm, "click SalespersonViewsHome_Button_Settings", "click SalespersonViewsAdminSettings_Button_ProfileInformation",
+                "click SalespersonViewsProfileInformation_Button_ChangeInformation", "type SalespersonViewsChangeInformation_Input_FirstName Samuel",
+                "click SalespersonViewsChangeInformation_Button_SaveChanges", "click SalespersonViewsProfileInformation_Button_ChangeTimezone");
+            var berlin = sm.SalespersonViewsChangeTimezone_Dropdown.options.FindIndex(o => o.text.EndsWith("Europe/Berlin"));
+            Run(sm, $"pick SalespersonViewsChangeTimezone_Dropdown {berlin}", "click SalespersonViewsChangeTimezone_Button_SaveChanges");
+            Assert.Same(sm.salespersonProfileInformation, sm.GetCurrentState());
+            Assert.Equal("Samuel Seller", sm.SalespersonViewsProfileInformation_Text_ChangeInformationLabel.text);
+            var id = sm.AuthManager.User.Id;
+            Assert.Equal("Europe/Berlin", Load(sm, new User(id)).TimeZoneId);
+
+            Run(sm, "click SalespersonViewsProfileInformation_Button_ChangeEmail", "type Popup_ConfirmationPopup_TitleInputPassword/InputField m25-admin@example.com",
+                "type Popup_ConfirmationPopup_TitleInputPassword/InputFieldPassword secret123", "click Popup_ConfirmationPopup_TitleInputPassword/ConfirmButtonDesign2",
+                "type SalespersonViewsChangeEmail_Input_Email m25-new@example.com", "click SalespersonViewsChangeEmail_Button_SaveChanges",
+                "click Popup_ConfirmationPopup_Title/ConfirmButtonDesign2");
+            Assert.Same(sm.homeState, sm.GetCurrentState());
+            Assert.Null(sm.AuthManager.User);
+            Assert.Equal("m25-new@example.com", Load(sm, new User(id)).Email);
+        }
     }
 }
