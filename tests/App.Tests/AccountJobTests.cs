@@ -228,5 +228,41 @@ namespace App.Tests
             Assert.Null(sm.AuthManager.User);
             Assert.Equal("m25-new@example.com", Load(sm, new User(id)).Email);
         }
+            // The scene's schedule editor holds one panel, toggle, "disabled" cover and slot list per weekday; the Player's scene leaves the lists empty.
+        static void GiveScheduleWeekdays(AppStateMachine sm)
+        {
+            if (sm.SalespersonViewsEditSchedule_Toggle_DayEnabled.Count == 7) return;
+            for (int i = 0; i < 7; i++)
+            {
+                var day = new GameObject("Day" + i);
+                day.transform.SetParent(sm.SalespersonViewsEditSchedule_Canvas.transform, false);
+                sm.SalespersonViewsEditSchedule_Panel_Days.Add(day);
+                sm.SalespersonViewsEditSchedule_Toggle_DayEnabled.Add(new GameObject("DayEnabled" + i).AddComponent<UnityEngine.UI.Toggle>());
+                sm.SalespersonViewsEditSchedule_Panel_DisabledDays.Add(new GameObject("DisabledDay" + i));
+                var slots = new GameObject("Timeslots" + i).AddComponent<ListViewer>();
+                slots.gameObject.AddComponent<RectTransform>();
+                GiveListRowPrefab(slots);
+                sm.SalespersonViewsEditSchedule_ListViewer_DayTimeslots.Add(slots);
+            }
+        }
+
+        [Fact]
+        public void M26_AddAScheduleWithWeekdaysAndMakeItActive()
+        {
+            var sm = RegisterAdmin("m26-admin@example.com", "M26Co");
+            GiveScheduleWeekdays(sm);
+            Run(sm, "click SalespersonViewsHome_Button_Settings", "click SalespersonViewsAdminSettings_Button_ProfileInformation",
+                "click SalespersonViewsProfileInformation_Button_ChangeAvailability", "click SalespersonViewsAvailability_Button_AddSchedule",
+                "type SalespersonViewsEditSchedule_InputField_Description Mornings");
+            sm.SalespersonViewsEditSchedule_Toggle_DayEnabled[0].isOn = true; // Monday
+            Run(sm, "click SalespersonViewsEditSchedule_Button_MainAction");
+            Assert.Same(sm.salespersonAvailabilityState, sm.GetCurrentState());
+            Assert.Equal(new[] { "9-to-5 work schedule", "Mornings" }, sm.SalespersonViewsAvailability_Dropdown_Availabilities.options.Select(o => o.text));
+
+            Run(sm, "pick SalespersonViewsAvailability_Dropdown_Availabilities 1");
+            var saved = Load(sm, new User(sm.AuthManager.User.Id));
+            Assert.Equal("Mornings", saved.ActiveSchedule.Description);
+            Assert.True(saved.ActiveSchedule.ScheduleDays[0].IsEnabled);
+        }
     }
 }
