@@ -264,5 +264,21 @@ namespace App.Tests
             Assert.Equal("Mornings", saved.ActiveSchedule.Description);
             Assert.True(saved.ActiveSchedule.ScheduleDays[0].IsEnabled);
         }
+            [Fact]
+        public void M27_DeletingTheAccountArchivesItsProfileAndCompanyAndSignsOut()
+        {
+            var sm = RegisterAdmin("m27-admin@example.com", "M27Co");
+            var me = sm.AuthManager.User;
+            Run(sm, "click SalespersonViewsHome_Button_Settings", "click SalespersonViewsAdminSettings_Button_ProfileInformation",
+                "click SalespersonViewsProfileInformation_Button_ChangeDeleteAccount", "type Popup_ConfirmationPopup_TitleInputPassword/InputField m27-admin@example.com",
+                "type Popup_ConfirmationPopup_TitleInputPassword/InputFieldPassword secret123", "click Popup_ConfirmationPopup_TitleInputPassword/ConfirmButtonDesign2",
+                "click SalespersonViewsDeleteConfirmation_Button_Delete");
+            Assert.Contains("All your profiles have been deactivated", PlayerConsole.Status(sm));
+            Run(sm, "click GotIt_Popup/closeButton");
+            Assert.Same(sm.homeState, sm.GetCurrentState());
+            Assert.Null(sm.AuthManager.User);
+            Assert.True(Load(sm, new User(me.Id)).IsArchived);
+            Assert.True(Load(sm, new Company { Id = me.CompanyId }).IsArchived);
+        }
     }
 }
