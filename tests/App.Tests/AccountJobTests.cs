@@ -280,5 +280,20 @@ namespace App.Tests
             Assert.True(Load(sm, new User(me.Id)).IsArchived);
             Assert.True(Load(sm, new Company { Id = me.CompanyId }).IsArchived);
         }
+            [Fact]
+        public void M28_AllowCallRecordingIsSavedAndLogOutLeadsHome()
+        {
+            var sm = RegisterAdmin("m28-admin@example.com", "M28Co");
+            var id = sm.AuthManager.User.Id;
+            Run(sm, "click SalespersonViewsHome_Button_Settings", "click SalespersonViewsAdminSettings_Button_CallRecording",
+                "click permissions_AllowRecordToggle/toggle", "click permissions_SaveButton");
+            Assert.Same(sm.salespersonAdminSettingsState, sm.GetCurrentState());
+            Assert.True(Load(sm, new User(id)).IsAllowedAudioRecording);
+
+            Run(sm, "click SalespersonViewsAdminSettings_Button_TermsOfUse", "click SalespersonViewsTermsOfUse_Button_Back",
+                "click SalespersonViewsAdminSettings_Button_Logout", "click Popup_ConfirmationPopup_Title/CancelButtonDesign1" /* the "Log out" button */);
+            Assert.Same(sm.homeState, sm.GetCurrentState());
+            Assert.Null(sm.AuthManager.User);
+        }
     }
 }
