@@ -33,6 +33,17 @@ namespace App.Tests
             return sm;
         }
 
+        // The desktop app, signed in with the password through its login screens (the person registered on the phone).
+        static Desktop.DesktopStateMachine StartDesktop(AppStateMachine phone, string email)
+        {
+            phone.AuthManager.SignOut();
+            var sm = TestData.Start<Desktop.DesktopStateMachine>("desktop");
+            Run(sm, "click homeState_Button_Login", "click loginStep2Link_Button_LoginWithPassword", $"type loginStep2_InputField_Email {email}",
+                "type loginStep2_InputField_Password secret123", "click loginStep2_Button_Login");
+            Assert.Same(sm.salespersonHomeState, sm.GetCurrentState());
+            return sm;
+        }
+
         static void Run(Aldalix.FiniteStateMachine.StateMachine sm, params string[] lines)
         {
             foreach (var line in lines) PlayerConsole.Run(line, sm);
@@ -43,14 +54,15 @@ namespace App.Tests
         {
             var me = sm.AuthManager.User;
             var client = new User { Id = Guid.NewGuid().ToString("N"), CompanyId = me.CompanyId, AssociatedUserId = me.Id,
-                UserType = User.UserTypes.Customer, UserRole = User.UserRoles.Regular, FirstName = first, LastName = "Client", Email = email };
+                UserType = User.UserTypes.Customer, UserRole = User.UserRoles.Regular, FirstName = first, LastName = "Client", Email = email,
+                PhoneNumber = new PhoneNumber { Value = "5550000" } };
             client.FirebaseUserId = client.Id;
             client.AddOrUpdateDb();
             FrameLoop.RunUntilIdle();
             return client;
         }
 
-        static T Load<T>(AppStateMachine sm, T model) where T : FirestoreCollection
+        static T Load<T>(MonoBehaviour sm, T model) where T : FirestoreCollection
         {
             T found = null;
             sm.StartCoroutine(model.GetWithTask<T>(x => found = x, canUseCache: false));
@@ -58,7 +70,7 @@ namespace App.Tests
             return found;
         }
 
-        static System.Collections.Generic.List<T> Query<T>(AppStateMachine sm, string field, string value) where T : FirestoreCollection, new()
+        static System.Collections.Generic.List<T> Query<T>(MonoBehaviour sm, string field, string value) where T : FirestoreCollection, new()
         {
             System.Collections.Generic.List<T> found = null;
             sm.StartCoroutine(new T().GetAllWithTask<T>(x => found = x, null, new System.Collections.Generic.Dictionary<string, string> { [field] = value }, null));
@@ -294,6 +306,27 @@ namespace App.Tests
                 "click SalespersonViewsAdminSettings_Button_Logout", "click Popup_ConfirmationPopup_Title/CancelButtonDesign1" /* the "Log out" button */);
             Assert.Same(sm.homeState, sm.GetCurrentState());
             Assert.Null(sm.AuthManager.User);
+        }
+            [Fact]
+        public void D11_DesktopInvitesAClientThenArchivesAClientFromItsProfile()
+        {
+            var phone = RegisterAdmin("d11-admin@example.com", "D11Co");
+            var client = AddClient(phone, "d11-client@example.com", "Dina");
+            var sm = StartDesktop(phone, "d11-admin@example.com");
+            Run(sm, "click clientsButton/button", "click SalespersonViewsClients_Button_InviteClients",
+                "type salespersonViewsInviteNewClients_InputField_Email d11-new@example.com", "type salespersonViewsInviteNewClients_InputField_Firstname Nora",
+                "type salespersonViewsInviteNewClients_InputField_Lastname New", "click salespersonViewsInviteNewClients_Button_SendInvites");
+            Assert.Equal("Nora", Query<Invitation>(sm, "InviteeEmail", "d11-new@example.com").Single().InviteeFirstName);
+
+            Run(sm, "click SalespersonViewsClients_Toggle_ActiveClients");
+            var row = sm.CustomersListScroller_Scroller_Controller.scroller.GetComponentsInChildren<CustomersListScroller.CellView>().Single();
+            Assert.Equal("Dina Client", row.Label.text);
+            row.button.Press();
+            FrameLoop.RunUntilIdle();
+            Assert.Same(sm.salespersonClientProfileState, sm.GetCurrentState());
+            Assert.Equal("d11-client@example.com", sm.SalespersonViewsClients_Text_CustomerEmail.text);
+            Run(sm, "click SalespersonViewsClients_Button_Archive", "click Popup_ConfirmationPopup_Title_ColorsReverted/ConfirmButtonDesign2");
+            Assert.True(Load(sm, new User(client.Id)).IsArchived);
         }
     }
 }
