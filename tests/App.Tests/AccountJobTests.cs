@@ -328,5 +328,31 @@ namespace App.Tests
             Run(sm, "click SalespersonViewsClients_Button_Archive", "click Popup_ConfirmationPopup_Title_ColorsReverted/ConfirmButtonDesign2");
             Assert.True(Load(sm, new User(client.Id)).IsArchived);
         }
+            [Fact]
+        public void D12_DesktopInvitesATeamMemberThenArchivesAMember()
+        {
+            var phone = RegisterAdmin("d12-admin@example.com", "D12Co");
+            var me = phone.AuthManager.User;
+            var mate = new User { Id = Guid.NewGuid().ToString("N"), CompanyId = me.CompanyId, UserType = User.UserTypes.Salesperson,
+                UserRole = User.UserRoles.Regular, FirstName = "Max", LastName = "Mate", Email = "d12-mate@example.com", PhoneNumber = new PhoneNumber { Value = "5550001" } };
+            mate.FirebaseUserId = mate.Id;
+            mate.AddOrUpdateDb();
+            FrameLoop.RunUntilIdle();
+            var sm = StartDesktop(phone, "d12-admin@example.com");
+            Run(sm, "click teamsButton/button", "click SalespersonViewsTeam_Button_AddTeamMember", "type InputField_Email d12-new@example.com",
+                "click SalespersonViewsSendInvitesEmailListState_Button_SendInvites", "click SalespersonViewsTeam_Button_Invitations");
+            Assert.Same(sm.salespersonInvitationsState, sm.GetCurrentState());
+            Assert.Equal(User.UserTypes.Salesperson, Query<Invitation>(sm, "InviteeEmail", "d12-new@example.com").Single().InviteeUserType);
+            Assert.Single(sm.InvitationsListScroller_Scroller_Controller.GetComponentsInChildren<EnhancedUI.EnhancedScroller.EnhancedScrollerCellView>());
+
+            Run(sm, "click teamsButton/button");
+            var row = sm.TeamListScroller_Scroller_Controller.GetComponentsInChildren<MembersListScroller.CellView>().Single(r => r.Label.text == "Max Mate");
+            row.Button.Press();
+            FrameLoop.RunUntilIdle();
+            Assert.Same(sm.salespersonAdminTeamMembersProfileState, sm.GetCurrentState());
+            Assert.Equal("d12-mate@example.com", sm.SalespersonViewsAdminTeamMembersProfileInformation_Text_SalespersonEmail.text);
+            Run(sm, "click SalespersonViewsAdminTeamMembersProfileInformation_Button_Archive", "click Popup_ConfirmationPopup_Title_ColorsReverted/ConfirmButtonDesign2");
+            Assert.True(Load(sm, new User(mate.Id)).IsArchived);
+        }
     }
 }
