@@ -354,5 +354,22 @@ namespace App.Tests
             Run(sm, "click SalespersonViewsAdminTeamMembersProfileInformation_Button_Archive", "click Popup_ConfirmationPopup_Title_ColorsReverted/ConfirmButtonDesign2");
             Assert.True(Load(sm, new User(mate.Id)).IsArchived);
         }
+            [Fact]
+        public void D13_DesktopAdminAddsAProductWithAMeasurement()
+        {
+            var phone = RegisterAdmin("d13-admin@example.com", "D13Co");
+            var sm = StartDesktop(phone, "d13-admin@example.com");
+            GiveListRowPrefab(sm.SalespersonViewsAdminAddEditProductsPanel_ListViewer_Measurements);
+            Run(sm, "click settingsButton/button", "click SalespersonViewsAdminSettings_Button_AdminsPanel",
+                "click SalespersonViewsAdminPanel_Button_CompanyProducts", "click SalespersonViewsAdminProductsPanel_Button_AddProduct",
+                "type SalespersonViewsAdminAddEditProductsPanel_InputField_ProductName Door", "click SalespersonViewsAdminAddEditProductsPanel_Button_AddMeasurement",
+                "type SalespersonViewsAdminProductMeasurementPanel_InputField_MeasurementName Height", "click SalespersonViewsAdminProductMeasurementPanel_Button_Save",
+                "click SalespersonViewsAdminAddEditProductsPanel_Button_SaveButton");
+
+            Assert.Same(sm.salespersonAdminProductsState, sm.GetCurrentState());
+            var product = Query<Product>(sm, "CompanyId", sm.AuthManager.User.CompanyId).Single();
+            Assert.Equal("Door", product.Name);
+            Assert.Equal("Height", product.RequiredMeasurements.Single().Name);
+        }
     }
 }
