@@ -206,9 +206,9 @@ namespace App.Tests
             Assert.Equal("M24 Windows", sm.SalespersonViewsAdminPanel_Text_CompanyName.text);
 
             Run(sm, "click SalespersonViewsAdminPanel_Button_CompanySettings",
-                "click AdminCompanySettings_AutoLogoutButton", "click AdminAutoLogoutSettings_30MinToggle", "click AdminAutoLogoutSettings_SaveButton",
+                "click AdminCompanySettings_AutoLogoutButton", "click AdminAutoLogoutSettings_30MinToggle", "click AdminAutoLogoutSettings_SaveButton", "click AdminAutoLogoutSettings_BackButton",
                 "click AdminCompanySettings_LateActivityButton", "click AdminLateActivitySettings_48HToggle", "click AdminLateActivitySettings_SaveButton",
-                "click AdminCompanySettings_AITranscriptButton", "click AdminCallSummaryCompanySettings_EndbleToggle", "click AdminCallSummaryCompanySettings_SaveButton");
+                "click AdminCompanySettings_AITranscriptButton", "click AdminCallSummaryCompanySettings_EndbleToggle", "click AdminCallSummaryCompanySettings_SaveButton", "click AdminCallSummaryCompanySettings_BackButton");
             Assert.Same(sm.adminCompanySettingsState, sm.GetCurrentState());
 
             var company = Load(sm, new Company { Id = sm.AuthManager.User.CompanyId });
@@ -370,6 +370,26 @@ namespace App.Tests
             var product = Query<Product>(sm, "CompanyId", sm.AuthManager.User.CompanyId).Single();
             Assert.Equal("Door", product.Name);
             Assert.Equal("Height", product.RequiredMeasurements.Single().Name);
+        }
+            [Fact]
+        public void D14_DesktopAdminRenamesTheCompanyAndChoosesCompanySettings()
+        {
+            var phone = RegisterAdmin("d14-admin@example.com", "D14Co");
+            var sm = StartDesktop(phone, "d14-admin@example.com");
+            Run(sm, "click settingsButton/button", "click SalespersonViewsAdminSettings_Button_AdminsPanel",
+                "click SalespersonViewsAdminPanel_Button_CompanyName", "type SalespersonViewsAdminAddCompanyNamePanel_Input_Name D14 Doors",
+                "click SalespersonViewsAdminAddCompanyNamePanel_Button_SaveChanges", "click SalespersonViewsAdminPanel_Button_CompanySettings",
+                "click AdminCompanySettings_AutoLogout_Button", "click AdminAutoLogoutSettings_15MinToggle", "click AdminAutoLogoutSettings_SaveButton", "click AdminAutoLogoutSettings_BackButton",
+                "click AdminCompanySettings_OverdueActivities_Button", "click AdminOverdueActivitiesSettings_72HToggle", "click AdminOverdueActivitiesSettings_SaveButton", "click AdminOverdueActivitiesSettings_BackButton",
+                "click AdminCompanySettings_CallSummary_Button", "click AdminCallSummaryCompanySettings_EndbleToggle", "click AdminCallSummaryCompanySettings_SaveButton", "click AdminCallSummaryCompanySettings_BackButton");
+            Assert.Equal("15 min of inactivity", sm.AdminCompanySettings_AutoLogout_Label.text);
+            Assert.Equal("72 hr", sm.AdminCompanySettings_OverdueActivities_Label.text);
+
+            var company = Load(sm, new Company { Id = sm.AuthManager.User.CompanyId });
+            Assert.Equal("D14 Doors", company.Name);
+            Assert.Equal("Minutes15", company.AutoLogoutTime.ToString());
+            Assert.Equal("Hours72", company.ActivityLateTime.ToString());
+            Assert.True(company.IsCallSummaryEnabled);
         }
     }
 }
