@@ -391,5 +391,28 @@ namespace App.Tests
             Assert.Equal("Hours72", company.ActivityLateTime.ToString());
             Assert.True(company.IsCallSummaryEnabled);
         }
+            [Fact]
+        public void D15_DesktopChangesNameThenPasswordWhichSignsOut()
+        {
+            var phone = RegisterAdmin("d15-admin@example.com", "D15Co");
+            var sm = StartDesktop(phone, "d15-admin@example.com");
+            var id = sm.AuthManager.User.Id;
+            Run(sm, "click settingsButton/button", "click SalespersonViewsSettings_Button_ProfileInformation", "click SalespersonViewsProfileInformation_Button_ChangeInformation",
+                "type ChangeUserInformationPanel/firstNameInput Dana", "click ChangeUserInformationPanel/saveChangesButton");
+            Assert.Equal("Dana", Load(sm, new User(id)).FirstName);
+            Assert.Equal("Dana Seller", sm.SalespersonViewsProfileInformation_Text_ChangeInformationLabel.text);
+
+            Run(sm, "click SalespersonViewsProfileInformation_Button_ChangePassword", "type Popup_ConfirmationPopup_TitleInputPassword/InputField d15-admin@example.com",
+                "type Popup_ConfirmationPopup_TitleInputPassword/InputFieldPassword secret123", "click Popup_ConfirmationPopup_TitleInputPassword/ConfirmButtonDesign2",
+                "type ChangeUserPasswordPanel/currentPasswordInputField secret123", "type ChangeUserPasswordPanel/newPasswordInputField secret456",
+                "type ChangeUserPasswordPanel/confirmNewPasswordInputField secret456", "click ChangeUserPasswordPanel/saveButton",
+                "click Popup_ConfirmationPopup_Title/ConfirmButtonDesign2");
+            Assert.Same(sm.homeState, sm.GetCurrentState());
+
+            sm = TestData.Start<Desktop.DesktopStateMachine>("desktop");
+            Run(sm, "click homeState_Button_Login", "click loginStep2Link_Button_LoginWithPassword", "type loginStep2_InputField_Email d15-admin@example.com",
+                "type loginStep2_InputField_Password secret456", "click loginStep2_Button_Login");
+            Assert.Same(sm.salespersonHomeState, sm.GetCurrentState());
+        }
     }
 }
