@@ -241,20 +241,21 @@ namespace App.Tests
             Assert.Equal("m25-new@example.com", Load(sm, new User(id)).Email);
         }
             // The scene's schedule editor holds one panel, toggle, "disabled" cover and slot list per weekday; the Player's scene leaves the lists empty.
-        static void GiveScheduleWeekdays(AppStateMachine sm)
+        static void GiveScheduleWeekdays(Canvas canvas, System.Collections.Generic.List<GameObject> days, System.Collections.Generic.List<UnityEngine.UI.Toggle> enabled,
+            System.Collections.Generic.List<GameObject> disabled, System.Collections.Generic.List<ListViewer> timeslots)
         {
-            if (sm.SalespersonViewsEditSchedule_Toggle_DayEnabled.Count == 7) return;
+            if (enabled.Count == 7) return;
             for (int i = 0; i < 7; i++)
             {
                 var day = new GameObject("Day" + i);
-                day.transform.SetParent(sm.SalespersonViewsEditSchedule_Canvas.transform, false);
-                sm.SalespersonViewsEditSchedule_Panel_Days.Add(day);
-                sm.SalespersonViewsEditSchedule_Toggle_DayEnabled.Add(new GameObject("DayEnabled" + i).AddComponent<UnityEngine.UI.Toggle>());
-                sm.SalespersonViewsEditSchedule_Panel_DisabledDays.Add(new GameObject("DisabledDay" + i));
+                day.transform.SetParent(canvas.transform, false);
+                days.Add(day);
+                enabled.Add(new GameObject("DayEnabled" + i).AddComponent<UnityEngine.UI.Toggle>());
+                disabled.Add(new GameObject("DisabledDay" + i));
                 var slots = new GameObject("Timeslots" + i).AddComponent<ListViewer>();
                 slots.gameObject.AddComponent<RectTransform>();
                 GiveListRowPrefab(slots);
-                sm.SalespersonViewsEditSchedule_ListViewer_DayTimeslots.Add(slots);
+                timeslots.Add(slots);
             }
         }
 
@@ -262,7 +263,8 @@ namespace App.Tests
         public void M26_AddAScheduleWithWeekdaysAndMakeItActive()
         {
             var sm = RegisterAdmin("m26-admin@example.com", "M26Co");
-            GiveScheduleWeekdays(sm);
+            GiveScheduleWeekdays(sm.SalespersonViewsEditSchedule_Canvas, sm.SalespersonViewsEditSchedule_Panel_Days, sm.SalespersonViewsEditSchedule_Toggle_DayEnabled,
+                sm.SalespersonViewsEditSchedule_Panel_DisabledDays, sm.SalespersonViewsEditSchedule_ListViewer_DayTimeslots);
             Run(sm, "click SalespersonViewsHome_Button_Settings", "click SalespersonViewsAdminSettings_Button_ProfileInformation",
                 "click SalespersonViewsProfileInformation_Button_ChangeAvailability", "click SalespersonViewsAvailability_Button_AddSchedule",
                 "type SalespersonViewsEditSchedule_InputField_Description Mornings");
@@ -413,6 +415,28 @@ namespace App.Tests
             Run(sm, "click homeState_Button_Login", "click loginStep2Link_Button_LoginWithPassword", "type loginStep2_InputField_Email d15-admin@example.com",
                 "type loginStep2_InputField_Password secret456", "click loginStep2_Button_Login");
             Assert.Same(sm.salespersonHomeState, sm.GetCurrentState());
+        }
+            [Fact]
+        public void D16_DesktopAddsADefaultScheduleThenDeletesTheAccount()
+        {
+            var phone = RegisterAdmin("d16-admin@example.com", "D16Co");
+            var sm = StartDesktop(phone, "d16-admin@example.com");
+            var id = sm.AuthManager.User.Id;
+            GiveScheduleWeekdays(sm.SalespersonViewsEditSchedule_Canvas, sm.SalespersonViewsEditSchedule_Panel_Days, sm.SalespersonViewsEditSchedule_Toggle_DayEnabled,
+                sm.SalespersonViewsEditSchedule_Panel_DisabledDays, sm.SalespersonViewsEditSchedule_ListViewer_DayTimeslots);
+            Run(sm, "click settingsButton/button", "click SalespersonViewsSettings_Button_ProfileInformation", "click SalespersonViewsProfileInformation_Button_ChangeAvailability",
+                "click SalespersonViewsAvailability_Button_AddSchedule", "type SalespersonViewsEditSchedule_InputField_Description Evenings");
+            sm.SalespersonViewsEditSchedule_Toggle_DayEnabled[4].isOn = true; // Friday
+            Run(sm, "click SalespersonViewsEditSchedule_Button_SetDefault");
+            var saved = Load(sm, new User(id));
+            Assert.Equal("Evenings", saved.ActiveSchedule.Description);
+            Assert.True(saved.ActiveSchedule.ScheduleDays[4].IsEnabled);
+
+            Run(sm, "click SalespersonViewsAvailability_Button_Back", "click SalespersonViewsProfileInformation_Button_ArchiveAccount",
+                "type Popup_ConfirmationPopup_TitleInputPassword/InputField d16-admin@example.com", "type Popup_ConfirmationPopup_TitleInputPassword/InputFieldPassword secret123",
+                "click Popup_ConfirmationPopup_TitleInputPassword/ConfirmButtonDesign2", "click SalespersonViewsDeleteConfirmation_Button_Delete");
+            Assert.Same(sm.homeState, sm.GetCurrentState());
+            Assert.True(Load(sm, new User(id)).IsArchived);
         }
     }
 }
