@@ -438,5 +438,22 @@ namespace App.Tests
             Assert.Same(sm.homeState, sm.GetCurrentState());
             Assert.True(Load(sm, new User(id)).IsArchived);
         }
+            [Fact]
+        public void D17_DesktopAllowsCallRecordingReadsTheTermsAndLogsOut()
+        {
+            var phone = RegisterAdmin("d17-admin@example.com", "D17Co");
+            var sm = StartDesktop(phone, "d17-admin@example.com");
+            var id = sm.AuthManager.User.Id;
+            Run(sm, "click settingsButton/button", "click SalespersonViewsAdminSettings_Button_Permissions", "click SalespersonPermissionSettings_Button_CallRecording",
+                "click CallRecording_AllowRecordToggle", "click CallRecording_SaveButton");
+            Assert.Same(sm.permissionsState, sm.GetCurrentState());
+            Assert.True(Load(sm, new User(id)).IsAllowedAudioRecording);
+
+            Run(sm, "click settingsButton/button", "click SalespersonViewsSettings_Button_TermsOfUse");
+            Assert.Same(sm.salespersonTermsOfUsePanelState, sm.GetCurrentState());
+            Run(sm, "click settingsButton/button", "click SalespersonViewsSettings_Button_Logout", "click Popup_ConfirmationPopup_Title/CancelButtonDesign1" /* the "Log out" button */);
+            Assert.Same(sm.homeState, sm.GetCurrentState());
+            Assert.Null(sm.AuthManager.User);
+        }
     }
 }
