@@ -13,6 +13,7 @@ namespace App.Tests
         // Register (Register → verify the emailed link → Proceed → personal information → Skip invites): at SalespersonHomeState.
         static AppStateMachine RegisterAdmin(string email, string company)
         {
+            Firebase.Auth.FirebaseAuth.DefaultInstance.SignOut(); // no one signed in on this device from an earlier test
             var sm = TestData.Start<AppStateMachine>("mobile");
             var printed = "";
             var log = Debug.LogHandler;
