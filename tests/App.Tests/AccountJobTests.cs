@@ -111,6 +111,9 @@ namespace App.Tests
             row.Checkmark.isOn = true;
             FrameLoop.RunUntilIdle();
             Assert.Equal("0", sm.SalespersonViewsHome_Text_ActivityCount.text); // the default filter shows uncompleted tasks
+
+            Run(sm, "click SalespersonViewsHome_Button_FilterActivities", "click SalespersonFilterActivities_Toggle_Completed", "click SalespersonFilterActivities_Button_Apply");
+            Assert.Equal("1", sm.SalespersonViewsHome_Text_ActivityCount.text);
         }
             [Fact]
         public void M21_InviteAClientThenArchiveAClientFromItsProfile()
