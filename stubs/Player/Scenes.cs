@@ -2,6 +2,7 @@
 // holds, their wiring (stubs/UnityEngine/Wiring.cs), the layout the scene gives the state machine's
 // canvases, and the [RuntimeInitializeOnLoadMethod] calls Unity makes around the scene load.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -40,6 +41,20 @@ namespace Player
         {
             "ProjectsFilterPanel_Toggle_Active", "SalespersonViewsProjects_Toggle_ActiveProjects", "SalespersonViewsClients_Toggle_ActiveClients",
             "SalespersonViewsChatList_Toggle_Customers", "SalespersonViewsChatList_Toggle_Projects", "SalespersonViewsChatList_Toggle_Team",
+        };
+
+        // The single-choice toggles the scenes hold in one ToggleGroup, by their common name start (...Toggle).
+        static readonly string[] toggleGroups =
+        {
+            "AdminAutoLogoutSettings_", "AdminLateActivitySettings_", "AdminOverdueActivitiesSettings_", "ProjectOverview",
+        };
+
+        // The lists the scenes fill: the row prefabs an activity scroller picks from (task, scheduled call, action), and
+        // the schedule editor's days of the week.
+        static readonly Dictionary<string, int> lists = new Dictionary<string, int>
+        {
+            ["CellViewPrefabs"] = 3, ["SalespersonViewsEditSchedule_Panel_Days"] = 7, ["SalespersonViewsEditSchedule_Toggle_DayEnabled"] = 7,
+            ["SalespersonViewsEditSchedule_Panel_DisabledDays"] = 7, ["SalespersonViewsEditSchedule_ListViewer_DayTimeslots"] = 7,
         };
 
         public static StateMachine Load(string scene)
@@ -88,6 +103,7 @@ namespace Player
             foreach (var component in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true).Where(p => !(p is StateMachine)))
                 foreach (var f in Wiring.SerializedFields(component.GetType()).Where(f => f.FieldType == typeof(Canvas)))
                     if (f.GetValue(component) is Canvas c && c.gameObject != component.gameObject) c.enabled = false;
+            FillLists();
             foreach (var machine in loaded.OfType<StateMachine>()) ArrangeScreens(machine);
             // The phone number dropdowns hold the supported countries, in the order Country.GetSupportedCountryByIndex reads them.
             var countries = App.Country.GetSupportedCountries().Select(c => new TMP_Dropdown.OptionData(c.CountryCode + " " + c.DisplayName)).ToList();
@@ -97,18 +113,54 @@ namespace Player
                     if (f.GetValue(component) is TMP_Dropdown d && d.options.Count == 0) d.options.AddRange(countries);
         }
 
+        static void FillLists()
+        {
+            var prefabs = new GameObject("Scene prefabs");
+            prefabs.SetActive(false);
+            foreach (var component in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true))
+                foreach (var f in Wiring.SerializedFields(component.GetType()).Where(f => lists.ContainsKey(f.Name)))
+                {
+                    if (!(f.GetValue(component) is IList list) || list.Count > 0) continue;
+                    var type = f.FieldType.IsArray ? f.FieldType.GetElementType() : f.FieldType.GetGenericArguments()[0];
+                    var holder = new GameObject(f.Name + " (parent)");
+                    holder.transform.SetParent(f.Name.Contains("Prefab") ? prefabs.transform : component.transform, false);
+                    for (int i = 0; i < lists[f.Name]; i++)
+                    {
+                        var element = new GameObject(f.Name + i);
+                        element.transform.SetParent(holder.transform, false);
+                        list.Add(type == typeof(GameObject) ? element : (object)element.AddComponent(RowType(type, i, f.Name)));
+                    }
+                }
+            // A list viewer's Item is the prefab of its rows (it clears its own children when it redraws).
+            foreach (var viewer in UnityEngine.Object.FindObjectsOfType<App.ListViewer>(true))
+                if (viewer.Item && viewer.Item.transform.parent?.parent == viewer.transform) viewer.Item.transform.parent.SetParent(prefabs.transform, false);
+        }
+
+        // An activity row prefab is the cell view of its kind: the task, scheduled-call and action subclasses, in that order.
+        static Type RowType(Type type, int index, string field) => field != "CellViewPrefabs" ? type :
+            type.Assembly.GetTypes().First(t => type.IsAssignableFrom(t) && t.Name.Contains(new[] { "Task", "ScheduledCall", "Action" }[index]));
+
         static void ArrangeScreens(StateMachine machine)
         {
             var fields = Wiring.SerializedFields(machine.GetType()).ToList();
             foreach (var f in fields.Where(f => togglesOn.Contains(f.Name)))
                 ((Toggle)f.GetValue(machine)).SetIsOnWithoutNotify(true);
+            foreach (var prefix in toggleGroups)
+            {
+                var group = new GameObject(prefix + "ToggleGroup").AddComponent<ToggleGroup>();
+                group.transform.SetParent(machine.transform, false);
+                foreach (var f in fields.Where(f => f.FieldType == typeof(Toggle) && f.Name.StartsWith(prefix) && f.Name.EndsWith("Toggle")))
+                    ((Toggle)f.GetValue(machine)).group = group;
+            }
             var canvases = fields.Where(f => f.FieldType == typeof(Canvas) && f.Name.Length > 6 && f.Name.EndsWith("Canvas"))
                 .Select(f => (prefix: f.Name.Substring(0, f.Name.Length - 6), canvas: (Canvas)f.GetValue(machine)))
                 .Where(c => c.canvas != null).OrderByDescending(c => c.prefix.Length).ToList();
             foreach (var (_, canvas) in canvases) canvas.enabled = false;
             foreach (var f in fields)
             {
-                if (!(f.GetValue(machine) is UnityEngine.Object o) || !o || FrameLoop.Roots.Contains(o)) continue;
+                var value = f.GetValue(machine);
+                if (value is IList list && list.Count > 0) value = list[0];
+                if (!(value is UnityEngine.Object o) || !o || FrameLoop.Roots.Contains(o)) continue;
                 var t = (o as GameObject)?.transform ?? (o as Component)?.transform;
                 var owner = canvases.FirstOrDefault(c => f.Name.StartsWith(c.prefix) && c.canvas.transform != t);
                 // Else the one screen whose name begins with the control's first word (ArchivedNotification_Email_Text

@@ -79,24 +79,11 @@ namespace App.Tests
             return found;
         }
 
-        // The scene's activity list holds its three row prefabs (task, scheduled call, action); the Player's scene leaves the list empty.
-        static void GiveActivityRowPrefabs(SalespersonActivityListScroller.ScrollerController list)
-        {
-            if (list.CellViewPrefabs != null && list.CellViewPrefabs.Count >= 3) return;
-            list.CellViewPrefabs = new System.Collections.Generic.List<SalespersonActivityListScroller.CellViewActivity>
-            {
-                new GameObject("TaskCell").AddComponent<SalespersonActivityListScroller.CellViewActivityTask>(),
-                new GameObject("CallCell").AddComponent<SalespersonActivityListScroller.CellViewActivityScheduledCall>(),
-                new GameObject("ActionCell").AddComponent<SalespersonActivityListScroller.CellViewActivityAction>(),
-            };
-        }
-
         [Fact]
         public void M20_CreateATaskForAClientShowsItOnHomeAndTickingCompletesIt()
         {
             var sm = RegisterAdmin("m20-admin@example.com", "M20Co");
             AddClient(sm, "m20-client@example.com", "Carla");
-            GiveActivityRowPrefabs(sm.SalespersonActivityListScroller_Scroller_Controller);
 
             Run(sm, "click SalespersonViewsHome_Button_CreateNewActivity", "pick SalespersonViewsCreateActivity_Dropdown_AssociatedCustomer 1",
                 "type SalespersonViewsCreateActivity_InputField_NameOfActivity Call back Carla", "click SalespersonViewsCreateActivity_Toggle_Today",
@@ -127,8 +114,7 @@ namespace App.Tests
             Assert.Equal("Nina", Query<Invitation>(sm, "InviteeEmail", "m21-new@example.com").Single().InviteeFirstName);
 
             var client = AddClient(sm, "m21-client@example.com", "Cleo");
-            Run(sm, "click SalespersonViewsMain_Button_Home", "click SalespersonViewsMain_Button_Clients", "click SalespersonViewsClients_Button_Filters",
-                "click SalespersonViewsClients_Toggle_ActiveClients", "click SalespersonViewsClients_Button_Apply");
+            Run(sm, "click SalespersonViewsMain_Button_Home", "click SalespersonViewsMain_Button_Clients");
             var row = sm.CustomersListScroller_Scroller_Controller.scroller.GetComponentsInChildren<CustomersListScroller.CellView>().Single();
             Assert.Equal("Cleo Client", row.Label.text);
             row.button.Press();
@@ -167,20 +153,11 @@ namespace App.Tests
             Run(sm, "click SalespersonViewsAdminTeamMembersProfileInformation_Button_Archive", "click Popup_ConfirmationPopup_Title_ColorsReverted/ConfirmButtonDesign2");
             Assert.True(Load(sm, new User(mate.Id)).IsArchived);
         }
-            // The scene's ListViewer holds its row prefab apart (the Player's scene puts it under the list, whose Display destroys it).
-        static void GiveListRowPrefab(ListViewer list)
-        {
-            if (list.Item) return;
-            var prefab = new GameObject("ListViewerItem");
-            prefab.SetActive(false);
-            list.Item = prefab.AddComponent<ListViewerItem>();
-        }
 
         [Fact]
         public void M23_AdminAddsAProductWithAMeasurementAndAnIcon()
         {
             var sm = RegisterAdmin("m23-admin@example.com", "M23Co");
-            GiveListRowPrefab(sm.SalespersonViewsAdminAddEditProductsPanel_ListViewer_Measurements);
             var icon = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "m23-icon.png");
             System.IO.File.WriteAllBytes(icon, new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 });
             Run(sm, "click SalespersonViewsHome_Button_Settings", "click SalespersonViewsAdminSettings_Button_AdminsPanel",
@@ -244,31 +221,11 @@ namespace App.Tests
             Assert.Null(sm.AuthManager.User);
             Assert.Equal("m25-new@example.com", Load(sm, new User(id)).Email);
         }
-            // The scene's schedule editor holds one panel, toggle, "disabled" cover and slot list per weekday; the Player's scene leaves the lists empty.
-        static void GiveScheduleWeekdays(Canvas canvas, System.Collections.Generic.List<GameObject> days, System.Collections.Generic.List<UnityEngine.UI.Toggle> enabled,
-            System.Collections.Generic.List<GameObject> disabled, System.Collections.Generic.List<ListViewer> timeslots)
-        {
-            if (enabled.Count == 7) return;
-            for (int i = 0; i < 7; i++)
-            {
-                var day = new GameObject("Day" + i);
-                day.transform.SetParent(canvas.transform, false);
-                days.Add(day);
-                enabled.Add(new GameObject("DayEnabled" + i).AddComponent<UnityEngine.UI.Toggle>());
-                disabled.Add(new GameObject("DisabledDay" + i));
-                var slots = new GameObject("Timeslots" + i).AddComponent<ListViewer>();
-                slots.gameObject.AddComponent<RectTransform>();
-                GiveListRowPrefab(slots);
-                timeslots.Add(slots);
-            }
-        }
 
         [Fact]
         public void M26_AddAScheduleWithWeekdaysAndMakeItActive()
         {
             var sm = RegisterAdmin("m26-admin@example.com", "M26Co");
-            GiveScheduleWeekdays(sm.SalespersonViewsEditSchedule_Canvas, sm.SalespersonViewsEditSchedule_Panel_Days, sm.SalespersonViewsEditSchedule_Toggle_DayEnabled,
-                sm.SalespersonViewsEditSchedule_Panel_DisabledDays, sm.SalespersonViewsEditSchedule_ListViewer_DayTimeslots);
             Run(sm, "click SalespersonViewsHome_Button_Settings", "click SalespersonViewsAdminSettings_Button_ProfileInformation",
                 "click SalespersonViewsProfileInformation_Button_ChangeAvailability", "click SalespersonViewsAvailability_Button_AddSchedule",
                 "type SalespersonViewsEditSchedule_InputField_Description Mornings");
@@ -324,7 +281,6 @@ namespace App.Tests
                 "type salespersonViewsInviteNewClients_InputField_Lastname New", "click salespersonViewsInviteNewClients_Button_SendInvites");
             Assert.Equal("Nora", Query<Invitation>(sm, "InviteeEmail", "d11-new@example.com").Single().InviteeFirstName);
 
-            Run(sm, "click SalespersonViewsClients_Toggle_ActiveClients");
             var row = sm.CustomersListScroller_Scroller_Controller.scroller.GetComponentsInChildren<CustomersListScroller.CellView>().Single();
             Assert.Equal("Dina Client", row.Label.text);
             row.button.Press();
@@ -365,7 +321,6 @@ namespace App.Tests
         {
             var phone = RegisterAdmin("d13-admin@example.com", "D13Co");
             var sm = StartDesktop(phone, "d13-admin@example.com");
-            GiveListRowPrefab(sm.SalespersonViewsAdminAddEditProductsPanel_ListViewer_Measurements);
             Run(sm, "click settingsButton/button", "click SalespersonViewsAdminSettings_Button_AdminsPanel",
                 "click SalespersonViewsAdminPanel_Button_CompanyProducts", "click SalespersonViewsAdminProductsPanel_Button_AddProduct",
                 "type SalespersonViewsAdminAddEditProductsPanel_InputField_ProductName Door", "click SalespersonViewsAdminAddEditProductsPanel_Button_AddMeasurement",
@@ -426,8 +381,6 @@ namespace App.Tests
             var phone = RegisterAdmin("d16-admin@example.com", "D16Co");
             var sm = StartDesktop(phone, "d16-admin@example.com");
             var id = sm.AuthManager.User.Id;
-            GiveScheduleWeekdays(sm.SalespersonViewsEditSchedule_Canvas, sm.SalespersonViewsEditSchedule_Panel_Days, sm.SalespersonViewsEditSchedule_Toggle_DayEnabled,
-                sm.SalespersonViewsEditSchedule_Panel_DisabledDays, sm.SalespersonViewsEditSchedule_ListViewer_DayTimeslots);
             Run(sm, "click settingsButton/button", "click SalespersonViewsSettings_Button_ProfileInformation", "click SalespersonViewsProfileInformation_Button_ChangeAvailability",
                 "click SalespersonViewsAvailability_Button_AddSchedule", "type SalespersonViewsEditSchedule_InputField_Description Evenings");
             sm.SalespersonViewsEditSchedule_Toggle_DayEnabled[4].isOn = true; // Friday
