@@ -1,0 +1,127 @@
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Aldalix.FiniteStateMachine;
+using Player;
+using UnityEngine;
+using Xunit;
+
+namespace App.Tests
+{
+    // Jobs M11-M15, D7, D8: quotes, shared files, e-signatures and project contributors.
+    public class DocumentJobTests
+    {
+        static string Run(StateMachine sm, params string[] lines) => string.Concat(lines.Select(l => PlayerConsole.Run(l, sm)));
+
+        // Runs the app while collecting what it prints.
+        static string Printed(Func<string> run)
+        {
+            var printed = "";
+            var log = Debug.LogHandler;
+            Debug.LogHandler = (type, message) => printed += message + "\n";
+            try { return run() + printed; }
+            finally { Debug.LogHandler = log; }
+        }
+
+        // A company admin registered, verified and onboarded through the console, left signed in on the home screen.
+        static AppStateMachine Admin(string email)
+        {
+            var sm = TestData.Start<AppStateMachine>("mobile");
+            var printed = Printed(() => Run(sm, "click homeState_Button_Register", "type SalespersonRegister_InputField_Email " + email,
+                "type SalespersonRegister_InputField_Password secret123", "type SalespersonRegister_InputField_PasswordConfirm secret123",
+                "click SalespersonRegister_Toggle_Agreement", "click SalespersonRegister_Button_Register"));
+            Firebase.Auth.FirebaseAuth.FollowLink(Regex.Match(printed, @"https://\S+mode=verifyEmail\S+").Value);
+            Run(sm, "click bothUserViewsEmailVerification_Button_Proceed");
+            Run(sm, "type SalespersonRegisterInformation_InputField_Firstname Ada", "type SalespersonRegisterInformation_InputField_Lastname Admin",
+                "type SalespersonRegisterInformation_InputField_Phone 5551234", "type SalespersonRegisterInformation_InputField_CompanyName Acme",
+                "click SalespersonRegisterInformation_Button_Continue", "click SalespersonViewsSendInvites_Button_SkipForNow");
+            return sm;
+        }
+
+        // A project made through the salesperson's wizard (product, name, call to action, no colleagues, no clients): its overview shows.
+        static void NewProject(AppStateMachine sm, string name) =>
+            Run(sm, "click SalespersonViewsMain_Button_Projects", "click SalespersonViewsProjects_Button_CreateNewProject", "click Button",
+                "type NameYourProject_InputField_ProjectName " + name, "click NameYourProject_Button_Next", "click SalespersonProjectSetCta_NextButton",
+                "click SalespersonProjectContributors_Button_Skip", "click SalespersonProjectContributors_Button_Skip");
+
+        // A client the salesperson invites through the console, who accepts the invitation: the invitation backend (a cloud
+        // function, not in this tree) would give it a custom token and email its link; here the test does that, and the client
+        // opens the app with the link, sets a password and lands on the customer home.
+        static AppStateMachine Client(AppStateMachine salesperson, string email)
+        {
+            Run(salesperson, "click SalespersonViewsMain_Button_Clients", "click SalespersonViewsClients_Button_InviteClients",
+                "type salespersonViewsInviteNewClients_InputField_Email " + email, "type salespersonViewsInviteNewClients_InputField_Firstname Carl",
+                "type salespersonViewsInviteNewClients_InputField_Lastname Client", "type salespersonViewsInviteNewClients_InputField_Phone 5550000",
+                "click salespersonViewsInviteNewClients_Button_SendInvites", "click SalespersonViewsMain_Button_Home");
+            var db = Firebase.Firestore.FirebaseFirestore.DefaultInstance;
+            var invitation = db.Collection("INVITATION").WhereEqualTo("InviteeEmail", email).GetSnapshotAsync().Result.Documents.First();
+            var token = Firebase.Auth.FirebaseAuth.CreateCustomToken(Guid.NewGuid().ToString("N"), TimeSpan.FromHours(1), email);
+            invitation.Reference.UpdateAsync(new System.Collections.Generic.Dictionary<string, object> { ["Token"] = token, ["UseJWT"] = false }).Wait();
+            salesperson.AuthManager.SignOut();
+
+            Branch.StartLink = "https://enterprise.app.link/invite?token=" + Uri.EscapeDataString(token) + "&use_jwt=false";
+            try
+            {
+                var sm = TestData.Start<AppStateMachine>("mobile");
+                Run(sm, "wait 2");
+                return sm;
+            }
+            finally { Branch.StartLink = null; }
+        }
+
+        // WORKAROUND until the scene wiring is mended: the wiring takes the web view manager's CanvasWebViewPrefab (a scene
+        // object) for a prefab and puts it under the inactive Prefabs root, so it never starts; here it is moved into the scene.
+        static void ShowWebView(StateMachine sm)
+        {
+            var manager = UnityEngine.Object.FindObjectsOfType<WebViewManager>(true).First();
+            var prefab = (Component)typeof(WebViewManager).GetField("webViewPrefab", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(manager);
+            if (!prefab.gameObject.activeInHierarchy) prefab.transform.parent.SetParent(manager.transform, false);
+            FrameLoop.RunUntilIdle();
+        }
+
+        static Firebase.Firestore.DocumentSnapshot Doc(string collection, string field, object value) =>
+            Firebase.Firestore.FirebaseFirestore.DefaultInstance.Collection(collection).WhereEqualTo(field, value).GetSnapshotAsync().Result.Documents.Single();
+
+        // The client makes a project (first product, a name) and requests a quote from its overview's action button.
+        static void RequestQuote(AppStateMachine client, string project) =>
+            Run(client, "click CustomerViewsHome_Button_CreateFirstProject", "click Button", "type NameYourProject_InputField_ProjectName " + project,
+                "click NameYourProject_Button_Next", "click CustomerProjectOverviewNew_Button_ActionButton", "click Popup_ConfirmationPopup_TitleSubtitle/ConfirmButtonDesign2");
+
+        [Fact]
+        public void M11_ClientRequestsAQuoteAndCancelsIt()
+        {
+            var client = Client(Admin("m11-sales@example.com"), "m11-client@example.com");
+            RequestQuote(client, "M11Bath");
+            var project = Doc("PROJECT", "Name", "M11Bath");
+            Assert.Equal("QuoteRequested", project.GetValue<string>("Status"));
+            var activity = Doc("ACTIVITY", "ProjectId", project.Id);
+            Assert.Equal("QUOTE_REQUEST", activity.GetValue<string>("Type"));
+            Assert.False(activity.GetValue<bool>("IsCompleted"));
+            Assert.True(client.CustomerProjectOverviewNew_LockPanel.activeSelf);
+
+            Run(client, "click CustomerProjectOverviewNew_Button_CancelRequest", "click Popup_ConfirmationPopup_TitleSubtitle/CancelButtonDesign2");
+            project = Doc("PROJECT", "Name", "M11Bath");
+            Assert.Equal("Complete", project.GetValue<string>("Status"));
+            Assert.Equal("Cancelled", project.GetValue<string>("SubStatus"));
+            Assert.True(Doc("ACTIVITY", "ProjectId", project.Id).GetValue<bool>("IsCompleted"));
+            Assert.False(client.CustomerProjectOverviewNew_LockPanel.activeSelf);
+            Assert.Equal("Request a quote", client.CustomerProjectOverviewNew_Label_ActionLabel.text);
+        }
+        [Fact]
+        public void Debugging()
+        {
+            var sm = Admin("dbg@example.com");
+            var c = Client(sm, "dbgc@example.com");
+            System.IO.File.WriteAllText("/tmp/j4/out.txt", Printed(() => Run(c, "click CustomerViewsHome_Button_CreateFirstProject", "screen", "click Button", "type NameYourProject_InputField_ProjectName Bath", "click NameYourProject_Button_Next", "screen",
+                "click CustomerProjectOverviewNew_Button_ActionButton", "click Popup_ConfirmationPopup_TitleSubtitle/ConfirmButtonDesign2", "screen")) + System.IO.File.ReadAllText(System.IO.Path.Combine(Environment.GetEnvironmentVariable("FIREBASE_DATA"), "firestore.json")));
+            return;
+            NewProject(sm, "Kitchen");
+            System.IO.File.WriteAllText("/tmp/j4/quote.pdf", "%PDF-1.4\n%%EOF\n");
+            var o = Printed(() => Run(sm, "click SalespersonProjectOverviewNew_Button_FilesShared", "file /tmp/j4/quote.pdf", "click ProjectSharedFiles_FilePicker_AddSharedFile/UploadFileButton",
+              "click requestSignatureButton", "click ProjectRequestSignature_Canvas/Toggle", "click ProjectRequestSignature_Button_Request", "click Popup_ConfirmationPopup_TitleSubtitle/ConfirmButtonDesign2", "wait 1", "screen", "click signButton", "wait 1", "screen"));
+            o += System.IO.File.ReadAllText(System.IO.Path.Combine(Environment.GetEnvironmentVariable("FIREBASE_DATA"), "firestore.json"));
+            var f = typeof(WebViewManager).GetField("_initialized", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            System.IO.File.WriteAllText("/tmp/j4/out.txt", f.GetValue(sm.WebViewManager) + o);
+        }
+    }
+}
