@@ -26,6 +26,7 @@ namespace App.Tests
         // A company admin registered, verified and onboarded through the console, left signed in on the home screen.
         static AppStateMachine Admin(string email)
         {
+            Firebase.Auth.FirebaseAuth.DefaultInstance.SignOut(); // whoever an earlier test left signed in
             var sm = TestData.Start<AppStateMachine>("mobile");
             var printed = Printed(() => Run(sm, "click homeState_Button_Register", "type SalespersonRegister_InputField_Email " + email,
                 "type SalespersonRegister_InputField_Password secret123", "type SalespersonRegister_InputField_PasswordConfirm secret123",
@@ -43,6 +44,15 @@ namespace App.Tests
             Run(sm, "click SalespersonViewsMain_Button_Projects", "click SalespersonViewsProjects_Button_CreateNewProject", "click Button",
                 "type NameYourProject_InputField_ProjectName " + name, "click NameYourProject_Button_Next", "click SalespersonProjectSetCta_NextButton",
                 "click SalespersonProjectContributors_Button_Skip", "click SalespersonProjectContributors_Button_Skip");
+
+        // A registered person signs in with email and password and reaches the home screen.
+        static AppStateMachine SignIn(string email)
+        {
+            var sm = TestData.Start<AppStateMachine>("mobile");
+            Run(sm, "click homeState_Button_Login", "click loginStep2Link_Button_LoginWithPassword", "type loginStep2_InputField_Email " + email,
+                "type loginStep2_InputField_Password secret123", "click loginStep2_Button_Login");
+            return sm;
+        }
 
         // A client the salesperson invites through the console, who accepts the invitation: the invitation backend (a cloud
         // function, not in this tree) would give it a custom token and email its link; here the test does that, and the client
@@ -107,21 +117,52 @@ namespace App.Tests
             Assert.False(client.CustomerProjectOverviewNew_LockPanel.activeSelf);
             Assert.Equal("Request a quote", client.CustomerProjectOverviewNew_Label_ActionLabel.text);
         }
-        [Fact]
-        public void Debugging()
+        // The salesperson signs in again and opens the client's project from the Projects tab (filter: active projects).
+        static AppStateMachine SalespersonOpensProject(AppStateMachine client, string salesperson)
         {
-            var sm = Admin("dbg@example.com");
-            var c = Client(sm, "dbgc@example.com");
-            System.IO.File.WriteAllText("/tmp/j4/out.txt", Printed(() => Run(c, "click CustomerViewsHome_Button_CreateFirstProject", "screen", "click Button", "type NameYourProject_InputField_ProjectName Bath", "click NameYourProject_Button_Next", "screen",
-                "click CustomerProjectOverviewNew_Button_ActionButton", "click Popup_ConfirmationPopup_TitleSubtitle/ConfirmButtonDesign2", "screen")) + System.IO.File.ReadAllText(System.IO.Path.Combine(Environment.GetEnvironmentVariable("FIREBASE_DATA"), "firestore.json")));
-            return;
-            NewProject(sm, "Kitchen");
-            System.IO.File.WriteAllText("/tmp/j4/quote.pdf", "%PDF-1.4\n%%EOF\n");
-            var o = Printed(() => Run(sm, "click SalespersonProjectOverviewNew_Button_FilesShared", "file /tmp/j4/quote.pdf", "click ProjectSharedFiles_FilePicker_AddSharedFile/UploadFileButton",
-              "click requestSignatureButton", "click ProjectRequestSignature_Canvas/Toggle", "click ProjectRequestSignature_Button_Request", "click Popup_ConfirmationPopup_TitleSubtitle/ConfirmButtonDesign2", "wait 1", "screen", "click signButton", "wait 1", "screen"));
-            o += System.IO.File.ReadAllText(System.IO.Path.Combine(Environment.GetEnvironmentVariable("FIREBASE_DATA"), "firestore.json"));
-            var f = typeof(WebViewManager).GetField("_initialized", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-            System.IO.File.WriteAllText("/tmp/j4/out.txt", f.GetValue(sm.WebViewManager) + o);
+            client.AuthManager.SignOut();
+            var sm = SignIn(salesperson);
+            Run(sm, "click SalespersonViewsMain_Button_Projects", "click SalespersonViewsProjects_Button_Filters", "click ProjectsFilterPanel_Toggle_Active",
+                "click ProjectsFilterPanel_Button_Apply", "click buttonMain");
+            return sm;
+        }
+
+        [Fact]
+        public void M12_SalespersonWorksThroughTheChecklistAndCompletesTheRequest()
+        {
+            var client = Client(Admin("m12-sales@example.com"), "m12-client@example.com");
+            RequestQuote(client, "M12Deck");
+            var sm = SalespersonOpensProject(client, "m12-sales@example.com");
+            Assert.Equal("Start quoting process", sm.SalespersonProjectOverviewNew_Label_ActionLabel.text);
+
+            Run(sm, "click SalespersonProjectOverviewNew_Button_ActionButton", "click SalespersonProcessQuoting_Toggle_UploadDocument", "click SalespersonProcessQuoting_Button_UploadDocument");
+            Assert.Same(sm.projectFilesState, sm.GetCurrentState());
+            Assert.True(Doc("PROJECT", "Name", "M12Deck").GetValue<bool>("ProjectRequest_IsDocumentUploaded"));
+            Run(sm, "click ProjectSharedFiles_Button_Back");
+            Assert.Same(sm.salespersonProcessQuotingState, sm.GetCurrentState());
+            Assert.True(sm.SalespersonProcessQuoting_Toggle_UploadDocument.isOn);
+
+            Run(sm, "click SalespersonProcessQuoting_Button_CompleteRequest", "click Popup_ConfirmationPopup_TitleSubtitle/ConfirmButtonDesign2");
+            var project = Doc("PROJECT", "Name", "M12Deck");
+            Assert.Equal("Complete", project.GetValue<string>("Status"));
+            Assert.True(Doc("ACTIVITY", "ProjectId", project.Id).GetValue<bool>("IsCompleted"));
+            Assert.Same(sm.salespersonProjectOverviewNewState, sm.GetCurrentState());
+            Assert.False(sm.SalespersonProjectOverviewNew_ActionPanel.activeSelf);
+        }
+
+        [Fact]
+        public void M12_SalespersonAsksTheClientForMoreInformation()
+        {
+            var client = Client(Admin("m12b-sales@example.com"), "m12b-client@example.com");
+            RequestQuote(client, "M12Roof");
+            var sm = SalespersonOpensProject(client, "m12b-sales@example.com");
+            var printed = Printed(() => Run(sm, "click SalespersonProjectOverviewNew_Button_ActionButton", "click SalespersonProcessQuoting_Button_RequestMoreInformation",
+                "type SalespersonRequestMoreInformation_InputField Which colour?", "click SalespersonRequestMoreInformation_Button_RequestMoreInformation"));
+            Assert.Contains("You've successfully requested additional information!", printed);
+            var project = Doc("PROJECT", "Name", "M12Roof");
+            Assert.Equal("AdditionalInfoRequested", project.GetValue<string>("SubStatus"));
+            Assert.True(Doc("ACTIVITY", "ProjectId", project.Id).GetValue<bool>("IsCompleted"));
+            Assert.Equal(project.Id, Doc("MESSAGE", "Text", "Which colour?").GetValue<string>("ProjectId"));
         }
     }
 }
