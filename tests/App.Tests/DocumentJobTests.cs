@@ -54,6 +54,19 @@ namespace App.Tests
             return sm;
         }
 
+        // A client (who has no password: the invitation signed them in) signs in with the link the app emails them.
+        static AppStateMachine SignInWithLink(string email)
+        {
+            var sm = TestData.Start<AppStateMachine>("mobile");
+            var printed = Printed(() => Run(sm, "click homeState_Button_Login", "type loginStep2Link_InputField_Email " + email, "click loginStep2Link_Button_Login"));
+            Branch.StartLink = Regex.Match(printed, @"https://\S+action=login\S+").Value;
+            try { sm = TestData.Start<AppStateMachine>("mobile"); }
+            finally { Branch.StartLink = null; }
+            if (sm.GetCurrentState() == sm.setPasswordState)
+                Run(sm, "type SetPassword_Input_NewPassword secret123", "type SetPassword_Input_ConfirmPassword secret123", "click SetPassword_Button_SaveChanges");
+            return sm;
+        }
+
         // A client the salesperson invites through the console, who accepts the invitation: the invitation backend (a cloud
         // function, not in this tree) would give it a custom token and email its link; here the test does that, and the client
         // opens the app with the link, sets a password and lands on the customer home.
@@ -86,6 +99,16 @@ namespace App.Tests
             var manager = UnityEngine.Object.FindObjectsOfType<WebViewManager>(true).First();
             var prefab = (Component)typeof(WebViewManager).GetField("webViewPrefab", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(manager);
             if (!prefab.gameObject.activeInHierarchy) prefab.transform.parent.SetParent(manager.transform, false);
+            FrameLoop.RunUntilIdle();
+        }
+
+        // Ticks the toggle of the list row that shows this label (rows are all named alike, so the console can't tell them apart).
+        static void Tick(string label)
+        {
+            var row = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().Where(t => t.text == label)
+                .Select(t => t.GetComponentInParent<EnhancedUI.EnhancedScroller.EnhancedScrollerCellView>()).First(r => r != null && r.GetComponentsInChildren<UnityEngine.UI.Toggle>().Any());
+            var toggle = row.GetComponentsInChildren<UnityEngine.UI.Toggle>().First();
+            toggle.isOn = !toggle.isOn;
             FrameLoop.RunUntilIdle();
         }
 
@@ -163,6 +186,58 @@ namespace App.Tests
             Assert.Equal("AdditionalInfoRequested", project.GetValue<string>("SubStatus"));
             Assert.True(Doc("ACTIVITY", "ProjectId", project.Id).GetValue<bool>("IsCompleted"));
             Assert.Equal(project.Id, Doc("MESSAGE", "Text", "Which colour?").GetValue<string>("ProjectId"));
+        }
+
+        // From a project's overview: Files shared -> the picker gives a PDF -> its row -> Request signature.
+        static void UploadAndOpenRequestSignature(AppStateMachine sm, string overview, string fileName)
+        {
+            var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), fileName);
+            System.IO.File.WriteAllText(path, "%PDF-1.4\n%%EOF\n");
+            Run(sm, "click " + overview + "_Button_FilesShared", "file " + path, "click ProjectSharedFiles_FilePicker_AddSharedFile/UploadFileButton", "click requestSignatureButton");
+        }
+
+        [Fact]
+        public void M13_SalespersonSharesAFileAndRequestsASignature()
+        {
+            var sm = Admin("m13-sales@example.com");
+            ShowWebView(sm);
+            NewProject(sm, "M13Garage");
+            UploadAndOpenRequestSignature(sm, "SalespersonProjectOverviewNew", "m13-offer.pdf");
+            var file = Doc("SHAREDFILE", "ProjectId", Doc("PROJECT", "Name", "M13Garage").Id);
+            Assert.Equal("m13-offer.pdf", file.GetValue<string>("GenericFile.FileDisplayName"));
+            Assert.Same(sm.requestSignatureState, sm.GetCurrentState());
+
+            Tick("Ada Admin");
+            // First request: BoldSign asks the sender to approve their identity by email, then to press Request signature again.
+            var printed = Printed(() => Run(sm, "click ProjectRequestSignature_Button_Request", "click Popup_ConfirmationPopup_TitleSubtitle/ConfirmButtonDesign2"));
+            Assert.Contains("[BoldSign] email to m13-sales@example.com: Ada Admin sent you \"m13-offer.pdf\" to sign", printed);
+            file = Doc("SHAREDFILE", "ProjectId", file.GetValue<string>("ProjectId"));
+            Assert.Equal("InProgress", file.GetValue<string>("Status"));
+            Assert.Equal("Pending", file.GetValue<System.Collections.Generic.Dictionary<string, string>>("Signers")["m13-sales@example.com"]);
+            Assert.Same(sm.projectFilesState, sm.GetCurrentState());
+        }
+
+        [Fact]
+        public void M14_ClientSignsTheQuoteFromTheHomeBanner()
+        {
+            var client = Client(Admin("m14-sales@example.com"), "m14-client@example.com");
+            Run(client, "click CustomerViewsHome_Button_CreateFirstProject", "click Button", "type NameYourProject_InputField_ProjectName M14Pool", "click NameYourProject_Button_Next");
+            var sm = SalespersonOpensProject(client, "m14-sales@example.com");
+            ShowWebView(sm);
+            UploadAndOpenRequestSignature(sm, "SalespersonProjectOverviewNew", "m14-quote.pdf");
+            Tick("Carl Client");
+            Run(sm, "click ProjectRequestSignature_Button_Request", "click Popup_ConfirmationPopup_TitleSubtitle/ConfirmButtonDesign2");
+            sm.AuthManager.SignOut();
+
+            client = SignInWithLink("m14-client@example.com");
+            ShowWebView(client);
+            Run(client, "click CustomerViewsHome_Button_ViewDocumentButton");
+            Assert.Same(client.projectFilesState, client.GetCurrentState());
+            var printed = Printed(() => Run(client, "click signButton"));
+            Assert.Contains("The document has been successfully signed", printed);
+            var file = Doc("SHAREDFILE", "ProjectId", Doc("PROJECT", "Name", "M14Pool").Id);
+            Assert.Equal("Completed", file.GetValue<System.Collections.Generic.Dictionary<string, string>>("Signers")["m14-client@example.com"]);
+            Assert.Equal("Completed", file.GetValue<string>("Status"));
         }
     }
 }
