@@ -103,9 +103,9 @@ namespace App.Tests
         }
 
         // Ticks the toggle of the list row that shows this label (rows are all named alike, so the console can't tell them apart).
-        static void Tick(string label)
+        static void Tick(Canvas canvas, string label)
         {
-            var row = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().Where(t => t.text == label)
+            var row = canvas.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.text == label)
                 .Select(t => t.GetComponentInParent<EnhancedUI.EnhancedScroller.EnhancedScrollerCellView>()).First(r => r != null && r.GetComponentsInChildren<UnityEngine.UI.Toggle>().Any());
             var toggle = row.GetComponentsInChildren<UnityEngine.UI.Toggle>().First();
             toggle.isOn = !toggle.isOn;
@@ -207,7 +207,7 @@ namespace App.Tests
             Assert.Equal("m13-offer.pdf", file.GetValue<string>("GenericFile.FileDisplayName"));
             Assert.Same(sm.requestSignatureState, sm.GetCurrentState());
 
-            Tick("Ada Admin");
+            Tick(sm.ProjectRequestSignature_Canvas, "Ada Admin");
             // First request: BoldSign asks the sender to approve their identity by email, then to press Request signature again.
             var printed = Printed(() => Run(sm, "click ProjectRequestSignature_Button_Request", "click Popup_ConfirmationPopup_TitleSubtitle/ConfirmButtonDesign2"));
             Assert.Contains("[BoldSign] email to m13-sales@example.com: Ada Admin sent you \"m13-offer.pdf\" to sign", printed);
@@ -225,7 +225,7 @@ namespace App.Tests
             var sm = SalespersonOpensProject(client, "m14-sales@example.com");
             ShowWebView(sm);
             UploadAndOpenRequestSignature(sm, "SalespersonProjectOverviewNew", "m14-quote.pdf");
-            Tick("Carl Client");
+            Tick(sm.ProjectRequestSignature_Canvas, "Carl Client");
             Run(sm, "click ProjectRequestSignature_Button_Request", "click Popup_ConfirmationPopup_TitleSubtitle/ConfirmButtonDesign2");
             sm.AuthManager.SignOut();
 
@@ -238,6 +238,32 @@ namespace App.Tests
             var file = Doc("SHAREDFILE", "ProjectId", Doc("PROJECT", "Name", "M14Pool").Id);
             Assert.Equal("Completed", file.GetValue<System.Collections.Generic.Dictionary<string, string>>("Signers")["m14-client@example.com"]);
             Assert.Equal("Completed", file.GetValue<string>("Status"));
+        }
+
+        [Fact]
+        public void M15_ContributorsOfAProject()
+        {
+            // The client sees the salesperson among their project's contributors and emails them from the card.
+            var client = Client(Admin("m15-sales@example.com"), "m15-client@example.com");
+            Run(client, "click CustomerViewsHome_Button_CreateFirstProject", "click Button", "type NameYourProject_InputField_ProjectName M15Hall",
+                "click NameYourProject_Button_Next", "click CustomerProjectOverviewNew_Button_Contributors", "click ProfileButton");
+            Assert.Same(client.customerProjectOverviewSalesProfileState, client.GetCurrentState());
+            Assert.Equal("m15-sales@example.com", client.CustomerProjectOverviewSalesProfile_Label_Email.text);
+            Assert.Contains("Opening URL: mailto:m15-sales@example.com", Printed(() => Run(client, "click CustomerProjectOverviewSalesProfile_Button_Email")));
+
+            // The salesperson adds the client to another project and opens the client's profile from its contributors.
+            client.AuthManager.SignOut();
+            var sm = SignIn("m15-sales@example.com");
+            NewProject(sm, "M15Shed");
+            Run(sm, "click SalespersonProjectOverviewNew_Button_Contributors", "click ProjectContributors_Button_AddСontributor", "click SalespersonInviteContributors_Toggle_Clients");
+            Tick(sm.SalespersonInviteContributors_Canvas, "Carl Client");
+            Run(sm, "click SalespersonInviteContributors_Button_Invite");
+            Assert.Same(sm.projectContributorsState, sm.GetCurrentState());
+            var clientId = Doc("USER", "Email", "m15-client@example.com").Id;
+            Assert.Contains(clientId, Doc("PROJECT", "Name", "M15Shed").GetValue<System.Collections.Generic.List<string>>("Contributors"));
+            Run(sm, "click ProfileButton");
+            Assert.Same(sm.salespersonClientProfileState, sm.GetCurrentState());
+            Assert.Equal("Carl Client", sm.SalespersonViewsClients_Text_ClientName.text);
         }
     }
 }
