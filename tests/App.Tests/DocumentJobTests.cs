@@ -103,9 +103,9 @@ namespace App.Tests
         }
 
         // Ticks the toggle of the list row that shows this label (rows are all named alike, so the console can't tell them apart).
-        static void Tick(Canvas canvas, string label)
+        static void Tick(Component screen, string label)
         {
-            var row = canvas.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.text == label)
+            var row = screen.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.text == label)
                 .Select(t => t.GetComponentInParent<EnhancedUI.EnhancedScroller.EnhancedScrollerCellView>()).First(r => r != null && r.GetComponentsInChildren<UnityEngine.UI.Toggle>().Any());
             var toggle = row.GetComponentsInChildren<UnityEngine.UI.Toggle>().First();
             toggle.isOn = !toggle.isOn;
@@ -264,6 +264,63 @@ namespace App.Tests
             Run(sm, "click ProfileButton");
             Assert.Same(sm.salespersonClientProfileState, sm.GetCurrentState());
             Assert.Equal("Carl Client", sm.SalespersonViewsClients_Text_ClientName.text);
+        }
+
+        // The salesperson signs in on the desktop and opens their only project: side menu Projects, Active projects, its row.
+        static Desktop.DesktopStateMachine DesktopSalespersonOpensProject(string email)
+        {
+            Firebase.Auth.FirebaseAuth.DefaultInstance.SignOut();
+            var sm = TestData.Start<Desktop.DesktopStateMachine>("desktop");
+            ShowWebView(sm);
+            Run(sm, "click homeState_Button_Login", "click loginStep2Link_Button_LoginWithPassword", "type loginStep2_InputField_Email " + email,
+                "type loginStep2_InputField_Password secret123", "click loginStep2_Button_Login", "click projectsButton/button",
+                "click SalespersonViewsProjects_Toggle_ActiveProjects", "click buttonMain");
+            return sm;
+        }
+
+        [Fact]
+        public void D7_DesktopSalespersonSharesAFileAndSignsIt()
+        {
+            var client = Client(Admin("d7-sales@example.com"), "d7-client@example.com");
+            Run(client, "click CustomerViewsHome_Button_CreateFirstProject", "click Button",
+                "type NameYourProject_InputField_ProjectName D7Porch", "click NameYourProject_Button_Next");
+            var sm = DesktopSalespersonOpensProject("d7-sales@example.com");
+            Assert.Same(sm.projectOverviewState, sm.GetCurrentState());
+
+            var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "d7-quote.pdf");
+            System.IO.File.WriteAllText(path, "%PDF-1.4\n%%EOF\n");
+            Run(sm, "click ProjectOverviewFilesSharedToggle", "file " + path, "click ProjectSharedFiles_FilePicker/UploadFileButton", "click requestSignatureButton");
+            Assert.Equal("1", sm.ProjectOverviewFilesCounter.text);
+            Tick(sm.ProjectRequestToSignPanel, "Ada Admin");
+            var printed = Printed(() => Run(sm, "click requestToSignButton", "click Popup_ConfirmationPopup_TitleSubtitle/ConfirmButtonDesign2"));
+            Assert.Contains("[BoldSign] email to d7-sales@example.com: Ada Admin sent you \"d7-quote.pdf\" to sign", printed);
+            Assert.Equal("InProgress", Doc("SHAREDFILE", "ProjectId", Doc("PROJECT", "Name", "D7Porch").Id).GetValue<string>("Status"));
+
+            Assert.Contains("The document has been successfully signed", Printed(() => Run(sm, "click signButton")));
+            var file = Doc("SHAREDFILE", "ProjectId", Doc("PROJECT", "Name", "D7Porch").Id);
+            Assert.Equal("Completed", file.GetValue<System.Collections.Generic.Dictionary<string, string>>("Signers")["d7-sales@example.com"]);
+            Assert.Equal("Completed", file.GetValue<string>("Status"));
+        }
+
+        [Fact]
+        public void D8_DesktopSalespersonProcessesAQuoteRequest()
+        {
+            var client = Client(Admin("d8-sales@example.com"), "d8-client@example.com");
+            RequestQuote(client, "D8Loft");
+            var sm = DesktopSalespersonOpensProject("d8-sales@example.com");
+            Assert.Equal("Start quoting process", sm.ProjectOverviewActionLabel.text);
+
+            Run(sm, "click ProjectActionButton", "click SalespersonProcessQuoting_Toggle_UploadDocument", "click SalespersonProcessQuoting_Button_UploadDocument");
+            Assert.Same(sm.projectOverviewState, sm.GetCurrentState());
+            Assert.True(sm.ProjectOverviewFilesSharedToggle.isOn);
+            Assert.True(Doc("PROJECT", "Name", "D8Loft").GetValue<bool>("ProjectRequest_IsDocumentUploaded"));
+
+            Run(sm, "click ProjectActionButton");
+            Assert.True(sm.SalespersonProcessQuoting_Toggle_UploadDocument.isOn);
+            Run(sm, "click SalespersonProcessQuoting_Button_CompleteRequest", "click Popup_ConfirmationPopup_TitleSubtitle/ConfirmButtonDesign2");
+            var project = Doc("PROJECT", "Name", "D8Loft");
+            Assert.Equal("Complete", project.GetValue<string>("Status"));
+            Assert.True(Doc("ACTIVITY", "ProjectId", project.Id).GetValue<bool>("IsCompleted"));
         }
     }
 }
