@@ -130,6 +130,7 @@ namespace App.Tests
             var activity = Doc("ACTIVITY", "ProjectId", project.Id);
             Assert.Equal("QUOTE_REQUEST", activity.GetValue<string>("Type"));
             Assert.False(activity.GetValue<bool>("IsCompleted"));
+            Assert.InRange(activity.GetValue<DateTime>("ScheduledDateTime"), DateTime.UtcNow.AddHours(23), DateTime.UtcNow.AddHours(25)); // the company's late time: 24 h
             Assert.True(client.CustomerProjectOverviewNew_LockPanel.activeSelf);
 
             Run(client, "click CustomerProjectOverviewNew_Button_CancelRequest", "click Popup_ConfirmationPopup_TitleSubtitle/CancelButtonDesign2");
