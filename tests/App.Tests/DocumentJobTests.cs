@@ -9,8 +9,11 @@ using Xunit;
 namespace App.Tests
 {
     // Jobs M11-M15, D7, D8: quotes, shared files, e-signatures and project contributors.
-    public class DocumentJobTests
+    public class DocumentJobTests : IDisposable
     {
+        // Nobody stays signed in for the tests that come next.
+        public void Dispose() => Firebase.Auth.FirebaseAuth.DefaultInstance.SignOut();
+
         static string Run(StateMachine sm, params string[] lines) => string.Concat(lines.Select(l => PlayerConsole.Run(l, sm)));
 
         // Runs the app while collecting what it prints.
