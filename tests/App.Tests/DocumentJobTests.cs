@@ -72,7 +72,7 @@ namespace App.Tests
 
         // A client the salesperson invites through the console, who accepts the invitation: the invitation backend (a cloud
         // function, not in this tree) would give it a custom token and email its link; here the test does that, and the client
-        // opens the app with the link, sets a password and lands on the customer home.
+        // opens the app with the link and lands on the customer home.
         static AppStateMachine Client(AppStateMachine salesperson, string email)
         {
             Run(salesperson, "click SalespersonViewsMain_Button_Clients", "click SalespersonViewsClients_Button_InviteClients",
