@@ -49,12 +49,20 @@ namespace Player
             "AdminAutoLogoutSettings_", "AdminLateActivitySettings_", "AdminOverdueActivitiesSettings_", "ProjectOverview",
         };
 
-        // The lists the scenes fill: the row prefabs an activity scroller picks from (task, scheduled call, action), and
-        // the schedule editor's days of the week.
+        // The lists the scenes fill (by field, or Type.field): the row prefabs an activity scroller picks from (task,
+        // scheduled call, action), the schedule editor's days of the week, the buttons and labels of the file and
+        // measurement menus (one of each), and the colours of the group chat's members.
         static readonly Dictionary<string, int> lists = new Dictionary<string, int>
         {
             ["CellViewPrefabs"] = 3, ["SalespersonViewsEditSchedule_Panel_Days"] = 7, ["SalespersonViewsEditSchedule_Toggle_DayEnabled"] = 7,
             ["SalespersonViewsEditSchedule_Panel_DisabledDays"] = 7, ["SalespersonViewsEditSchedule_ListViewer_DayTimeslots"] = 7,
+            ["SharedFilesCellView.panels"] = 1, ["SharedFilesCellView.renameButtons"] = 1, ["SharedFilesCellView.viewButtons"] = 1,
+            ["SharedFilesCellView.downloadButtons"] = 1, ["SharedFilesCellView.deleteButtons"] = 1, ["SharedFilesCellView.infoButtons"] = 1,
+            ["SharedFilesCellView.auditTrailButtons"] = 1, ["DeleteDownloadViewPopup.nameLabels"] = 1, ["DeleteDownloadViewPopup.cancelButtons"] = 1,
+            ["DeleteDownloadViewPopup.viewButtons"] = 1, ["DeleteDownloadViewPopup.downloadButtons"] = 1, ["DeleteDownloadViewPopup.deleteButtons"] = 1,
+            ["DeleteDownloadViewPopup.renameButtons"] = 1, ["DeleteDownloadViewPopup.infoButtons"] = 1, ["MeasurementDescriptionPopup.nameLabels"] = 1,
+            ["MeasurementDescriptionPopup.descriptionLabels"] = 1, ["MeasurementDescriptionPopup.closeButtons"] = 1, ["MeasurementDescriptionPopup.watchButtons"] = 1,
+            ["chatColors"] = 2,
         };
 
         public static StateMachine Load(string scene)
@@ -118,14 +126,16 @@ namespace Player
             var prefabs = new GameObject("Scene prefabs");
             prefabs.SetActive(false);
             foreach (var component in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true))
-                foreach (var f in Wiring.SerializedFields(component.GetType()).Where(f => lists.ContainsKey(f.Name)))
+                foreach (var f in Wiring.SerializedFields(component.GetType()))
                 {
+                    if (!lists.TryGetValue(component.GetType().Name + "." + f.Name, out var count) && !lists.TryGetValue(f.Name, out count)) continue;
                     if (!(f.GetValue(component) is IList list) || list.Count > 0) continue;
                     var type = f.FieldType.IsArray ? f.FieldType.GetElementType() : f.FieldType.GetGenericArguments()[0];
                     var holder = new GameObject(f.Name + " (parent)");
                     holder.transform.SetParent(f.Name.Contains("Prefab") ? prefabs.transform : component.transform, false);
-                    for (int i = 0; i < lists[f.Name]; i++)
+                    for (int i = 0; i < count; i++)
                     {
+                        if (type == typeof(Color)) { list.Add(i == 0 ? Color.white : Color.gray); continue; }
                         var element = new GameObject(f.Name + i);
                         element.transform.SetParent(holder.transform, false);
                         list.Add(type == typeof(GameObject) ? element : (object)element.AddComponent(RowType(type, i, f.Name)));

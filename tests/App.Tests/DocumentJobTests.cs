@@ -95,16 +95,6 @@ namespace App.Tests
             finally { Branch.StartLink = null; }
         }
 
-        // WORKAROUND until the scene wiring is mended: the wiring takes the web view manager's CanvasWebViewPrefab (a scene
-        // object) for a prefab and puts it under the inactive Prefabs root, so it never starts; here it is moved into the scene.
-        static void ShowWebView(StateMachine sm)
-        {
-            var manager = UnityEngine.Object.FindObjectsOfType<WebViewManager>(true).First();
-            var prefab = (Component)typeof(WebViewManager).GetField("webViewPrefab", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(manager);
-            if (!prefab.gameObject.activeInHierarchy) prefab.transform.parent.SetParent(manager.transform, false);
-            FrameLoop.RunUntilIdle();
-        }
-
         // Ticks the toggle of the list row that shows this label (rows are all named alike, so the console can't tell them apart).
         static void Tick(Component screen, string label)
         {
@@ -149,8 +139,7 @@ namespace App.Tests
         {
             client.AuthManager.SignOut();
             var sm = SignIn(salesperson);
-            Run(sm, "click SalespersonViewsMain_Button_Projects", "click SalespersonViewsProjects_Button_Filters", "click ProjectsFilterPanel_Toggle_Active",
-                "click ProjectsFilterPanel_Button_Apply", "click buttonMain");
+            Run(sm, "click SalespersonViewsMain_Button_Projects", "click buttonMain");
             return sm;
         }
 
@@ -204,7 +193,6 @@ namespace App.Tests
         public void M13_SalespersonSharesAFileAndRequestsASignature()
         {
             var sm = Admin("m13-sales@example.com");
-            ShowWebView(sm);
             NewProject(sm, "M13Garage");
             UploadAndOpenRequestSignature(sm, "SalespersonProjectOverviewNew", "m13-offer.pdf");
             var file = Doc("SHAREDFILE", "ProjectId", Doc("PROJECT", "Name", "M13Garage").Id);
@@ -227,14 +215,12 @@ namespace App.Tests
             var client = Client(Admin("m14-sales@example.com"), "m14-client@example.com");
             Run(client, "click CustomerViewsHome_Button_CreateFirstProject", "click Button", "type NameYourProject_InputField_ProjectName M14Pool", "click NameYourProject_Button_Next");
             var sm = SalespersonOpensProject(client, "m14-sales@example.com");
-            ShowWebView(sm);
             UploadAndOpenRequestSignature(sm, "SalespersonProjectOverviewNew", "m14-quote.pdf");
             Tick(sm.ProjectRequestSignature_Canvas, "Carl Client");
             Run(sm, "click ProjectRequestSignature_Button_Request", "click Popup_ConfirmationPopup_TitleSubtitle/ConfirmButtonDesign2");
             sm.AuthManager.SignOut();
 
             client = SignInWithLink("m14-client@example.com");
-            ShowWebView(client);
             Run(client, "click CustomerViewsHome_Button_ViewDocumentButton");
             Assert.Same(client.projectFilesState, client.GetCurrentState());
             var printed = Printed(() => Run(client, "click signButton"));
@@ -275,10 +261,9 @@ namespace App.Tests
         {
             Firebase.Auth.FirebaseAuth.DefaultInstance.SignOut();
             var sm = TestData.Start<Desktop.DesktopStateMachine>("desktop");
-            ShowWebView(sm);
             Run(sm, "click homeState_Button_Login", "click loginStep2Link_Button_LoginWithPassword", "type loginStep2_InputField_Email " + email,
                 "type loginStep2_InputField_Password secret123", "click loginStep2_Button_Login", "click projectsButton/button",
-                "click SalespersonViewsProjects_Toggle_ActiveProjects", "click buttonMain");
+                "click buttonMain");
             return sm;
         }
 
