@@ -19,12 +19,7 @@ namespace App.Tests
             foreach (var line in lines) PlayerConsole.Run(line, sm);
         }
 
-        // A tap of the phone's screen (the console has no command for it yet).
-        static void Tap(float x, float y)
-        {
-            UnityEngine.InputSystem.Pointer.current.Press(new Vector2(x, y));
-            FrameLoop.RunUntilIdle();
-        }
+        static void Tap(float x, float y) => PlayerConsole.Run(FormattableString.Invariant($"tap {x} {y}"), AppStateMachine.Instance);
 
         // Every cell is named CellViewPrefab(Clone), so the console cannot name a row: press the button or toggle of the shown row.
         static void ClickRow(int index, string name)
@@ -35,21 +30,6 @@ namespace App.Tests
             if (toggle != null) toggle.Press();
             else cell.GetComponentsInChildren<UnityEngine.UI.Button>().First(b => b.name == name).Press();
             FrameLoop.RunUntilIdle();
-        }
-
-        // The photo popup's buttons are kept in lists (viewButtons, infoButtons...) that the Player's scene leaves empty: do what the button does.
-        static void PhotoPopup(AppStateMachine sm, string handler)
-        {
-            typeof(DeleteDownloadViewPopup).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(sm.deleteDownloadViewPopup, null);
-            FrameLoop.RunUntilIdle();
-        }
-
-        // The scene's AR camera is the main camera that the phone's pose moves; the Player's scene has no such camera yet.
-        static void UseArCamera(AppStateMachine sm)
-        {
-            var cam = sm.ARManager.Camera;
-            cam.gameObject.tag = "MainCamera";
-            if (!cam.GetComponent<UnityEngine.InputSystem.XR.TrackedPoseDriver>()) cam.gameObject.AddComponent<UnityEngine.InputSystem.XR.TrackedPoseDriver>();
         }
 
         static string Label(string name) => UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().First(t => t.name == name && t.gameObject.activeInHierarchy).text;
@@ -84,7 +64,6 @@ namespace App.Tests
                 "type SalespersonRegisterInformation_InputField_Phone 5551234567", "type SalespersonRegisterInformation_InputField_CompanyName ArCo",
                 "click SalespersonRegisterInformation_Button_Continue", "click SalespersonViewsSendInvites_Button_SkipForNow");
             Assert.Same(sm.salespersonHomeState, sm.GetCurrentState());
-            UseArCamera(sm);
             return sm;
         }
 
@@ -134,7 +113,7 @@ namespace App.Tests
             Assert.Same(sm.howToMeasureState, sm.GetCurrentState());
             Run(sm, "click ProjectHowToMeasure_Button_StartMeasure");
             Assert.Same(sm.ARSingleMeasurementState, sm.GetCurrentState());
-            sm.AR_Popup_MeasurementDescription.Close();   // its close buttons are in a list the Player's scene leaves empty
+            Run(sm, "click closeButtons0");
             Tap(540, 600);
             Tap(700, 600);
             Assert.Matches(@"^\d+\.\d\d in\.$", Label(sm.CustomerViewsMeasurementAR_Popup_Measurement, "SubtitleLabel"));
@@ -180,14 +159,14 @@ namespace App.Tests
             Assert.Equal(2, All<Project>("CompanyId", project.CompanyId).Single(p => p.Id == project.Id).Photos.Count);
 
             ClickRow(1, "buttonMain");
-            PhotoPopup(sm, "InfoButtonClicked");
+            Run(sm, "click infoButtons0");
             Assert.Same(sm.photoInfoState, sm.GetCurrentState());
             Assert.StartsWith("Hall_photo_", Label("ProjectPhotoInfo_Label_FileName"));
             Assert.Equal("Jay Three", Label("ProjectPhotoInfo_Label_Creator"));
 
             Run(sm, "click ProjectPhotoInfo_Button_Back");
             ClickRow(0, "buttonMain");
-            PhotoPopup(sm, "OnDeleteClicked");
+            Run(sm, "click deleteButtons0");
             Run(sm, "click Popup_ConfirmationPopup_Title_ColorsReverted/ConfirmButtonDesign2");
             Assert.StartsWith("Hall_photo_", All<Project>("CompanyId", project.CompanyId).Single(p => p.Id == project.Id).Photos.Single().FileDisplayName);
         }
