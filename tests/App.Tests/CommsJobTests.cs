@@ -1,0 +1,167 @@
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Firebase.Auth;
+using Player;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace App.Tests
+{
+    // Jobs M16-M19, D4, D9, D10: chat, calls and scheduled calls between a salesperson and a customer.
+    // The salesperson registers through the console; the customer (whose invitation email no backend sends here)
+    // is made with the project's own User class, as AuthManager makes an invited user.
+    public class CommsJobTests
+    {
+        readonly ITestOutputHelper output;
+        public CommsJobTests(ITestOutputHelper output) { this.output = output; }
+
+        static string Run(AppStateMachine sm, params string[] lines) => string.Concat(lines.Select(l => PlayerConsole.Run(l, sm)));
+
+        // A salesperson registered and set up through the app, and an invited customer of the company; both verified.
+        // Returns the salesperson's and the customer's user ids; nobody is signed in afterwards.
+        internal static (string salesperson, string customer) World(string tag)
+        {
+            string sp = tag + "-sp@j5.test", cu = tag + "-cu@j5.test";
+            var printed = "";
+            var log = Debug.LogHandler;
+            Debug.LogHandler = (type, message) => { printed += message + "\n"; log?.Invoke(type, message); };
+            try
+            {
+                var sm = TestData.Start<AppStateMachine>("mobile");
+                Run(sm, "click homeState_Button_Register", "type SalespersonRegister_InputField_Email " + sp,
+                    "type SalespersonRegister_InputField_Password secret123", "type SalespersonRegister_InputField_PasswordConfirm secret123",
+                    "click SalespersonRegister_Toggle_Agreement", "click SalespersonRegister_Button_Register");
+                FirebaseAuth.FollowLink(Regex.Match(printed, @"https://\S+mode=verifyEmail\S+").Value);
+                Run(sm, "click bothUserViewsEmailVerification_Button_Proceed",
+                    "type SalespersonRegisterInformation_InputField_Firstname Sam", "type SalespersonRegisterInformation_InputField_Lastname " + tag,
+                    "type SalespersonRegisterInformation_InputField_Phone 5551234", "type SalespersonRegisterInformation_InputField_CompanyName Co" + tag,
+                    "click SalespersonRegisterInformation_Button_Continue", "click SalespersonViewsSendInvites_Button_SkipForNow");
+                Assert.Same(sm.salespersonHomeState, sm.GetCurrentState());
+                var salesperson = sm.AuthManager.User;
+
+                var auth = FirebaseAuth.DefaultInstance;
+                var account = auth.CreateUserWithEmailAndPasswordAsync(cu, "secret123").Result.User;
+                account.SendEmailVerificationAsync().Wait();
+                FirebaseAuth.FollowLink(Regex.Matches(printed, @"https://\S+mode=verifyEmail\S+").Last().Value);
+                var customer = new User(account.UserId, cu, User.UserTypes.Customer, User.UserRoles.Regular, salesperson.CompanyId)
+                {
+                    AssociatedUserId = salesperson.Id, FirstName = "Cora", LastName = tag, HasSetPassword = true,
+                    PhoneNumber = new PhoneNumber("5557654", Country.GetSupportedCountryByIndex(0)),
+                };
+                customer.AddNewProfile(customer.Id, customer.CompanyId, salesperson.Id, User.UserTypes.Customer, User.UserRoles.Regular);
+                sm.StartCoroutine(customer.AddOrUpdateDbWithTask());
+                FrameLoop.RunUntilIdle();
+                auth.SignOut();
+                sm.AuthManager.SignOut();
+                return (salesperson.Id, customer.Id);
+            }
+            finally { Debug.LogHandler = log; }
+        }
+
+        // Starts the mobile app and logs in with a password.
+        internal static AppStateMachine LogIn(string email)
+        {
+            var sm = TestData.Start<AppStateMachine>("mobile");
+            Run(sm, "click homeState_Button_Login", "click loginStep2Link_Button_LoginWithPassword", "type loginStep2_InputField_Email " + email,
+                "type loginStep2_InputField_Password secret123", "click loginStep2_Button_Login");
+            return sm;
+        }
+
+        // The scene's time-slot list: its row prefab (two toggles, each with its on/off labels) lies outside the list, and
+        // the list sits under the toggle group. The scene stand-in lacks both (see the report); given here as the scene holds them.
+        internal static void SceneTimeSlots(ListViewer list, ToggleGroup group)
+        {
+            var item = new GameObject("TimeSlotRow").AddComponent<ListViewerItem>();
+            for (int t = 0; t < 2; t++)
+            {
+                var toggle = new GameObject("Slot" + t).AddComponent<Toggle>();
+                toggle.transform.SetParent(item.transform, false);
+                item.Toggles.Add(toggle);
+                for (int l = 0; l < 2; l++)
+                {
+                    var holder = new GameObject("Background");
+                    holder.transform.SetParent(toggle.transform, false);
+                    var label = new GameObject("Label").AddComponent<TMPro.TextMeshProUGUI>();
+                    label.transform.SetParent(holder.transform, false);
+                    item.Labels.Add(label);
+                }
+            }
+            list.Item = item;
+            list.transform.SetParent(group.transform, false);
+        }
+
+        static DateTime NextWeekday()
+        {
+            var day = DateTime.Today.AddDays(1);
+            while (day.DayOfWeek == DayOfWeek.Saturday || day.DayOfWeek == DayOfWeek.Sunday) day = day.AddDays(1);
+            return day;
+        }
+
+        // M19: the customer picks a day and a time of the salesperson's schedule, sees the confirmation, and the call is booked.
+        [Fact]
+        public void CustomerSchedulesACallOnTheCalendar()
+        {
+            var (sp, cu) = World("sched");
+            var sm = LogIn("sched-cu@j5.test");
+            SceneTimeSlots(sm.CustomerViewsScheduleCall_ListViewer_AvailableTimes, sm.CustomerViewsScheduleCall_ToggleGroup_TimeSlots);
+            Run(sm, "click CustomerViewsHome_Button_ScheduleCall");
+            Assert.Same(sm.customerScheduleState, sm.GetCurrentState());
+            var day = NextWeekday();
+            if (day.Month != DateTime.Today.Month) Run(sm, "click CustomerViewsScheduleCall_CalendarPicker_Calendar/NextMonthButton");
+            output.WriteLine(Run(sm, "click CustomerViewsScheduleCall_CalendarPicker_Calendar/" + day.Day));
+            var rows = sm.CustomerViewsScheduleCall_ListViewer_AvailableTimes.GetComponentsInChildren<ListViewerItem>();
+            Assert.NotEmpty(rows);
+            var first = rows[0].Toggles[0];
+            output.WriteLine(string.Join(", ", rows.SelectMany(r => r.Labels).Select(l => l.text)));
+            first.isOn = true;
+            FrameLoop.RunUntilIdle();
+            output.WriteLine(Run(sm, "click CustomerViewsScheduleCall_Button_Schedule"));
+            Assert.Same(sm.customerScheduleToHomeState, sm.GetCurrentState());
+            output.WriteLine(sm.CustomerViewsScheduleToHome_Text.text);
+            Assert.Contains(day.DayOfWeek + ", " + day.Day + " of", sm.CustomerViewsScheduleToHome_Text.text);
+            Run(sm, "click CustomerViewsScheduleToHome_Button");
+            Assert.Same(sm.customerHomeState, sm.GetCurrentState());
+            var booked = Docs<Call>(sm, "CallerId", cu).Single();
+            Assert.Equal(sp, booked.CalleeId);
+            Assert.Equal(booked.Id, Docs<Activity>(sm, "CallId", booked.Id).Single().CallId);
+            Assert.Contains(booked.ScheduledDateTime.ToString("hh:mm tt", System.Globalization.CultureInfo.InvariantCulture), sm.CustomerViewsHome_Text_Date.text);
+
+            // Reschedule: the same call moves to the day's second time.
+            Run(sm, "click CustomerViewsHome_Canvas_Button_CallExists_Reschedule");
+            Assert.Same(sm.customerScheduleState, sm.GetCurrentState());
+            if (day.Month != DateTime.Today.Month) Run(sm, "click CustomerViewsScheduleCall_CalendarPicker_Calendar/NextMonthButton");
+            Run(sm, "click CustomerViewsScheduleCall_CalendarPicker_Calendar/" + day.Day);
+            sm.CustomerViewsScheduleCall_ListViewer_AvailableTimes.GetComponentsInChildren<ListViewerItem>()[0].Toggles[1].isOn = true;
+            Run(sm, "click CustomerViewsScheduleCall_Button_Schedule", "click CustomerViewsScheduleToHome_Button");
+            var moved = Docs<Call>(sm, "CallerId", cu).Single();
+            Assert.Equal(booked.Id, moved.Id);
+            Assert.Equal(booked.ScheduledDateTime.AddHours(1), moved.ScheduledDateTime);
+            Assert.Equal(moved.ScheduledDateTime, Docs<Activity>(sm, "CallId", booked.Id).Single().ScheduledDateTime);
+
+            // Cancel, confirmed in the popup: the call and its activity are gone.
+            Run(sm, "click CustomerViewsHome_Canvas_Button_CallExists_CancelCall", "click Popup_ConfirmationPopup_TitleSubtitleDatetime/CancelButtonDesign1");
+            Assert.Empty(Docs<Call>(sm, "CallerId", cu));
+            Assert.Empty(Docs<Activity>(sm, "CallId", booked.Id));
+        }
+
+        internal static System.Collections.Generic.List<T> Docs<T>(Aldalix.FiniteStateMachine.StateMachine sm, string field, string value) where T : FirestoreCollection, new()
+        {
+            System.Collections.Generic.List<T> found = null;
+            sm.StartCoroutine(new T().GetAllWithTask<T>(list => found = list, null, new System.Collections.Generic.Dictionary<string, string> { { field, value } }));
+            FrameLoop.RunUntilIdle();
+            return found;
+        }
+
+        [Fact]
+        public void Setup()
+        {
+            var (sp, cu) = World("setup");
+            var sm = LogIn("setup-cu@j5.test");
+            output.WriteLine(PlayerConsole.Screen(sm));
+            output.WriteLine(Environment.GetEnvironmentVariable("ENTERPRISE_DATA"));
+        }
+    }
+}
