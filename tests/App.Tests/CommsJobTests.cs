@@ -64,7 +64,7 @@ namespace App.Tests
         // Starts the mobile app and logs in with a password.
         internal static AppStateMachine LogIn(string email)
         {
-            var sm = TestData.Start<AppStateMachine>("mobile");
+            var sm = StartWithChatPrefabs<AppStateMachine>("mobile");
             Run(sm, "click homeState_Button_Login", "click loginStep2Link_Button_LoginWithPassword", "type loginStep2_InputField_Email " + email,
                 "type loginStep2_InputField_Password secret123", "click loginStep2_Button_Login");
             return sm;
@@ -91,6 +91,38 @@ namespace App.Tests
             }
             list.Item = item;
             list.transform.SetParent(group.transform, false);
+        }
+
+        // The scene's chat scrollers hold one message-cell prefab per kind of message (ChatData.CellType order: sender/receiver
+        // text, file, image, service message); the scene stand-in leaves these lists empty (see the report). Loads the scene
+        // as TestData.Start does, with them given before the scrollers start.
+        internal static T StartWithChatPrefabs<T>(string scene) where T : Aldalix.FiniteStateMachine.StateMachine
+        {
+            var machine = (T)Scenes.Load(scene);
+            var assets = new GameObject("ChatPrefabs");
+            assets.SetActive(false);
+            System.Collections.Generic.List<ChatCellView> Prefabs() => Enumerable.Range(0, 7).Select(n =>
+            {
+                var cell = new GameObject(((ChatData.CellType)n).ToString()).AddComponent<ChatCellView>();
+                cell.transform.SetParent(assets.transform, false);
+                return cell;
+            }).ToList();
+            foreach (var s in UnityEngine.Object.FindObjectsOfType<ChatScroller.ScrollerController>(true)) if (s.prefabs.Count == 0) s.prefabs = Prefabs();
+            foreach (var s in UnityEngine.Object.FindObjectsOfType<GroupChatScrollerController>(true)) if (s.prefabs.Count == 0) s.prefabs = Prefabs();
+            // A serialized component field that the code initializes with `new` (ChatSystem's `= new RectTransform()`) is
+            // Unity's null and the scene's object replaces it; the stand-in keeps the bare component (see the report).
+            foreach (var owner in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true))
+                foreach (var f in Wiring.SerializedFields(owner.GetType()).Where(f => typeof(RectTransform) == f.FieldType))
+                    if (f.GetValue(owner) is RectTransform r && r.gameObject == null)
+                    {
+                        var holder = new GameObject(f.Name + " (parent)");
+                        holder.transform.SetParent(owner.transform, false);
+                        var go = new GameObject(f.Name, typeof(RectTransform));
+                        go.transform.SetParent(holder.transform, false);
+                        f.SetValue(owner, go.GetComponent<RectTransform>());
+                    }
+            FrameLoop.RunUntilIdle();
+            return machine;
         }
 
         static DateTime NextWeekday()
@@ -153,6 +185,39 @@ namespace App.Tests
             sm.StartCoroutine(new T().GetAllWithTask<T>(list => found = list, null, new System.Collections.Generic.Dictionary<string, string> { { field, value } }));
             FrameLoop.RunUntilIdle();
             return found;
+        }
+
+        // M17: the customer writes to the salesperson from Chat; the salesperson sees the unread badge and the conversation,
+        // opens it and answers.
+        [Fact]
+        public void CustomerAndSalespersonChatOneToOne()
+        {
+            var (sp, cu) = World("chat");
+            var sm = LogIn("chat-cu@j5.test");
+            Run(sm, "click CustomerViewsMain_Button_Chat");
+            var cell = sm.CustomerChatListConversationScrollerController.GetComponentsInChildren<ConversationCellView>().Single();
+            Assert.Equal("Sam chat", cell.Name.text);
+            Run(sm, "click ChatBtn", "type CustomerViewsChat_ChatSystem/Message_InputField Hello Sam", "click CustomerViewsChat_ChatSystem/Button_Send");
+            Assert.Same(sm.customerChatState, sm.GetCurrentState());
+            Assert.Contains("label message: Hello Sam", PlayerConsole.Screen(sm));
+            sm.AuthManager.SignOut();
+
+            sm = LogIn("chat-sp@j5.test");
+            Assert.Same(sm.salespersonHomeState, sm.GetCurrentState());
+            output.WriteLine(PlayerConsole.Screen(sm));
+            Assert.Equal("1", sm.SalespersonViewsMain_Label_MessagesCounter.text);
+            Run(sm, "click SalespersonViewsMain_Button_Chat");
+            cell = sm.salespersonViewsChatListConversationScrollerController.GetComponentsInChildren<ConversationCellView>().Single();
+            Assert.Equal(("Cora chat", "Hello Sam"), (cell.Name.text, cell.Message.text));
+            Run(sm, "click ChatBtn");
+            Assert.Same(sm.salespersonChatState, sm.GetCurrentState());
+            Assert.Contains("label message: Hello Sam", PlayerConsole.Screen(sm));
+            Run(sm, "type SalespersonViewsChat_ChatSystem/Message_InputField Hi Cora", "click SalespersonViewsChat_ChatSystem/Button_Send");
+            Assert.Contains("label message: Hi Cora", PlayerConsole.Screen(sm));
+            Run(sm, "click SalespersonViewsChat_Button_Back");
+            Assert.Same(sm.salespersonChatListState, sm.GetCurrentState());
+            Assert.Equal("0", sm.SalespersonViewsMain_Label_MessagesCounter.text);
+            Assert.Equal("Hi Cora", sm.salespersonViewsChatListConversationScrollerController.GetComponentsInChildren<ConversationCellView>().Single().Message.text);
         }
 
         [Fact]
