@@ -94,7 +94,7 @@ namespace App.Tests
         }
 
         // The scene's chat scrollers hold one message-cell prefab per kind of message (ChatData.CellType order: sender/receiver
-        // text, file, image, service message); the scene stand-in leaves these lists empty (see the report). Loads the scene
+        // text, file, image, service message) and the group chat's colours per person; the scene stand-in leaves these lists empty (see the report). Loads the scene
         // as TestData.Start does, with them given before the scrollers start.
         internal static T StartWithChatPrefabs<T>(string scene) where T : Aldalix.FiniteStateMachine.StateMachine
         {
@@ -108,7 +108,11 @@ namespace App.Tests
                 return cell;
             }).ToList();
             foreach (var s in UnityEngine.Object.FindObjectsOfType<ChatScroller.ScrollerController>(true)) if (s.prefabs.Count == 0) s.prefabs = Prefabs();
-            foreach (var s in UnityEngine.Object.FindObjectsOfType<GroupChatScrollerController>(true)) if (s.prefabs.Count == 0) s.prefabs = Prefabs();
+            foreach (var s in UnityEngine.Object.FindObjectsOfType<GroupChatScrollerController>(true))
+            {
+                if (s.prefabs.Count == 0) s.prefabs = Prefabs();
+                if (s.chatColors.Count == 0) s.chatColors = new System.Collections.Generic.List<Color> { Color.white, Color.red, Color.green, Color.blue };
+            }
             // A serialized component field that the code initializes with `new` (ChatSystem's `= new RectTransform()`) is
             // Unity's null and the scene's object replaces it; the stand-in keeps the bare component (see the report).
             foreach (var owner in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true))
@@ -218,6 +222,40 @@ namespace App.Tests
             Assert.Same(sm.salespersonChatListState, sm.GetCurrentState());
             Assert.Equal("0", sm.SalespersonViewsMain_Label_MessagesCounter.text);
             Assert.Equal("Hi Cora", sm.salespersonViewsChatListConversationScrollerController.GetComponentsInChildren<ConversationCellView>().Single().Message.text);
+        }
+
+        // M16: the customer makes a project (the salesperson is added to it) and writes in its group chat; the
+        // salesperson finds the project's conversation in Chat and sees the message among the group's.
+        [Fact]
+        public void ProjectGroupChat()
+        {
+            World("group");
+            var sm = LogIn("group-cu@j5.test");
+            Run(sm, "click CustomerViewsHome_Button_CreateFirstProject", "click CustomerViewsProductsList_Canvas/Button",
+                "type NameYourProject_InputField_ProjectName Kitchen", "click NameYourProject_Button_Next");
+            Run(sm, "click CustomerProjectOverviewNew_Button_GroupChat", "type ProjectGroupChat_ChatSystem/messageInputField Hi all", "click ProjectGroupChat_ChatSystem/buttonSend");
+            Assert.Same(sm.projectGroupChatState, sm.GetCurrentState());
+            Assert.Contains("SenderText", PlayerConsole.Screen(sm));
+            Assert.Contains("label message: Hi all", PlayerConsole.Screen(sm));
+            sm.AuthManager.SignOut();
+
+            sm = LogIn("group-sp@j5.test");
+            Run(sm, "click SalespersonViewsMain_Button_Chat");
+            var project = sm.salespersonViewsChatListConversationScrollerController.GetComponentsInChildren<ConversationCellView>().Single(c => c.Name.text == "Kitchen");
+            Assert.Equal("Hi all", project.Message.text);
+            project.ChatBtn.Press();
+            FrameLoop.RunUntilIdle();
+            Assert.Same(sm.projectGroupChatState, sm.GetCurrentState());
+            Assert.Contains("label message: Hi all", PlayerConsole.Screen(sm));
+
+            // A photo from the gallery goes to the group as an image message, its file shared with the project.
+            var png = System.IO.Path.Combine(Environment.GetEnvironmentVariable("ENTERPRISE_DATA"), "tile.png");
+            System.IO.File.WriteAllBytes(png, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="));
+            Run(sm, "click ProjectGroupChat_ChatSystem/attachmentButton", "file " + png, "click ProjectGroupChat_ChatSystem/panelGalleryButton",
+                "click ProjectGroupChat_ChatSystem/buttonSend");
+            Assert.Contains("SenderImage", PlayerConsole.Screen(sm));
+            var shared = Docs<SharedFile>(sm, "ProjectId", Docs<Project>(sm, "Name", "Kitchen").Single().Id).Single();
+            Assert.Equal(MessageCategory.Image, Docs<Message>(sm, "SharedFileId", shared.Id).Single().Category);
         }
 
         [Fact]
