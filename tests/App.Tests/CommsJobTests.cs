@@ -258,6 +258,47 @@ namespace App.Tests
             Assert.Equal(MessageCategory.Image, Docs<Message>(sm, "SharedFileId", shared.Id).Single().Category);
         }
 
+        // M18: the salesperson calls the customer from the client's profile; the customer's home shows the incoming call,
+        // Accept opens the call (Call document, Agora channel), the in-call tools work and Stop call ends it.
+        [Fact]
+        public void SalespersonCallsTheCustomerViaTheApp()
+        {
+            var (sp, cu) = World("call");
+            var sm = LogIn("call-sp@j5.test");
+            // The Active filter is on in the scene; the stand-in's toggles start off, so it is ticked through the filter panel.
+            Run(sm, "click SalespersonViewsMain_Button_Clients", "click SalespersonViewsClients_Button_Filters", "click SalespersonViewsClients_Toggle_ActiveClients",
+                "click SalespersonViewsClients_Button_Apply");
+            var client = sm.CustomersListScroller_Scroller_Controller.GetComponentsInChildren<CustomersListScroller.CellView>().Single();
+            Assert.Equal("Cora call", client.Label.text);
+            client.button.Press();
+            FrameLoop.RunUntilIdle();
+            Assert.Same(sm.salespersonClientProfileState, sm.GetCurrentState());
+            Run(sm, "click SalespersonViewsClients_Button_CallViaApp");
+            Assert.Contains("popup: SalespersonViewsClients_ConfirmationPopup_CallRequest", PlayerConsole.Screen(sm));
+            var request = Docs<CallRequest>(sm, "CalleeId", cu).Single();
+            sm.AuthManager.SignOut();
+
+            sm = LogIn("call-cu@j5.test");
+            Assert.Contains("popup: Popup_ConfirmationPopup_TitleCall | Sam call", PlayerConsole.Screen(sm));
+            Run(sm, "click Popup_ConfirmationPopup_TitleCall/ConfirmButtonDesign2");
+            Assert.Same(sm.callState, sm.GetCurrentState());
+            var call = Docs<Call>(sm, "CallerId", sp).Single();
+            Assert.Equal((request.Id, cu), (call.Id, call.CalleeId));
+            Assert.False(call.Participants[cu].HasLeft);
+            Assert.True(Docs<CallRequest>(sm, "CalleeId", cu).Single().Accepted);
+            var channel = System.IO.Path.Combine(Environment.GetEnvironmentVariable("FIREBASE_DATA"), "agora", call.Id);
+            var presence = System.IO.Path.Combine(channel, call.Participants[cu].AgoraUid + ".json");
+            Assert.Contains("\"video\":true", System.IO.File.ReadAllText(presence));
+
+            // Camera off, microphone muted, then Stop call (confirmed): back home, the channel left.
+            Run(sm, "click SalespersonCall_Toggle_VideoControl", "click SalespersonCall_Toggle_AudioControl");
+            Assert.Contains("\"video\":false", System.IO.File.ReadAllText(presence));
+            Run(sm, "click SalespersonCall_Button_StopCall", "click Popup_ConfirmationPopup_Title/CancelButtonDesign2");
+            Assert.Same(sm.customerHomeState, sm.GetCurrentState());
+            Assert.False(System.IO.File.Exists(presence));
+            Assert.True(Docs<Call>(sm, "CallerId", sp).Single().Participants[cu].HasLeft);
+        }
+
         [Fact]
         public void Setup()
         {
