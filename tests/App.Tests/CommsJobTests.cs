@@ -72,10 +72,10 @@ namespace App.Tests
 
         // The scene's time-slot list: its row prefab (two toggles, each with its on/off labels) lies outside the list, and
         // the list sits under the toggle group. The scene stand-in lacks both (see the report); given here as the scene holds them.
-        internal static void SceneTimeSlots(ListViewer list, ToggleGroup group)
+        internal static void SceneTimeSlots(ListViewer list, ToggleGroup group, int columns = 2)
         {
             var item = new GameObject("TimeSlotRow").AddComponent<ListViewerItem>();
-            for (int t = 0; t < 2; t++)
+            for (int t = 0; t < columns; t++)
             {
                 var toggle = new GameObject("Slot" + t).AddComponent<Toggle>();
                 toggle.transform.SetParent(item.transform, false);
@@ -113,6 +113,16 @@ namespace App.Tests
                 if (s.prefabs.Count == 0) s.prefabs = Prefabs();
                 if (s.chatColors.Count == 0) s.chatColors = new System.Collections.Generic.List<Color> { Color.white, Color.red, Color.green, Color.blue };
             }
+            // The activity lists hold one cell prefab per kind of activity (task, scheduled call, quote/signature action).
+            foreach (var a in UnityEngine.Object.FindObjectsOfType<SalespersonActivityListScroller.ScrollerController>(true))
+                if (a.CellViewPrefabs == null || a.CellViewPrefabs.Count == 0)
+                    a.CellViewPrefabs = new System.Collections.Generic.List<SalespersonActivityListScroller.CellViewActivity> {
+                        Prefab<SalespersonActivityListScroller.CellViewActivityTask>(assets), Prefab<SalespersonActivityListScroller.CellViewActivityScheduledCall>(assets),
+                        Prefab<SalespersonActivityListScroller.CellViewActivityAction>(assets) };
+            foreach (var a in UnityEngine.Object.FindObjectsOfType<Desktop.ActivityScrollerControllerDesktop>(true))
+                if (a.CellViewPrefabs == null || a.CellViewPrefabs.Count == 0)
+                    a.CellViewPrefabs = new System.Collections.Generic.List<Desktop.CellViewActivityDesktop> {
+                        Prefab<Desktop.CellViewActivityTaskDesktop>(assets), Prefab<Desktop.CellViewActivityScheduledCallDesktop>(assets), Prefab<Desktop.CellViewActivityActionDesktop>(assets) };
             // A serialized component field that the code initializes with `new` (ChatSystem's `= new RectTransform()`) is
             // Unity's null and the scene's object replaces it; the stand-in keeps the bare component (see the report).
             foreach (var owner in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true))
@@ -127,6 +137,13 @@ namespace App.Tests
                     }
             FrameLoop.RunUntilIdle();
             return machine;
+        }
+
+        static T Prefab<T>(GameObject assets) where T : Component
+        {
+            var cell = new GameObject(typeof(T).Name).AddComponent<T>();
+            cell.transform.SetParent(assets.transform, false);
+            return cell;
         }
 
         static DateTime NextWeekday()
@@ -297,6 +314,67 @@ namespace App.Tests
             Assert.Same(sm.customerHomeState, sm.GetCurrentState());
             Assert.False(System.IO.File.Exists(presence));
             Assert.True(Docs<Call>(sm, "CallerId", sp).Single().Participants[cu].HasLeft);
+        }
+
+        internal static Desktop.DesktopStateMachine LogInDesktop(string email)
+        {
+            var sm = StartWithChatPrefabs<Desktop.DesktopStateMachine>("desktop");
+            foreach (var line in new[] { "click homeState_Button_Login", "click loginStep2Link_Button_LoginWithPassword", "type loginStep2_InputField_Email " + email,
+                "type loginStep2_InputField_Password secret123", "click loginStep2_Button_Login" })
+                PlayerConsole.Run(line, sm);
+            return sm;
+        }
+
+        // The customer books a call for the next weekday's first time (as in CustomerSchedulesACallOnTheCalendar) and signs out.
+        internal static Call BookCall(string customerEmail)
+        {
+            var sm = LogIn(customerEmail);
+            SceneTimeSlots(sm.CustomerViewsScheduleCall_ListViewer_AvailableTimes, sm.CustomerViewsScheduleCall_ToggleGroup_TimeSlots);
+            Run(sm, "click CustomerViewsHome_Button_ScheduleCall");
+            var day = NextWeekday();
+            if (day.Month != DateTime.Today.Month) Run(sm, "click CustomerViewsScheduleCall_CalendarPicker_Calendar/NextMonthButton");
+            Run(sm, "click CustomerViewsScheduleCall_CalendarPicker_Calendar/" + day.Day);
+            sm.CustomerViewsScheduleCall_ListViewer_AvailableTimes.GetComponentsInChildren<ListViewerItem>()[0].Toggles[0].isOn = true;
+            Run(sm, "click CustomerViewsScheduleCall_Button_Schedule", "click CustomerViewsScheduleToHome_Button");
+            var call = Docs<Call>(sm, "CallerId", sm.AuthManager.User.Id).Single();
+            sm.AuthManager.SignOut();
+            return call;
+        }
+
+        // D4: the desktop home lists the salesperson's activities; the scheduled call's cell offers Reschedule (calendar and
+        // time from the salesperson's schedule, then the success panel) and Cancel.
+        [Fact]
+        public void DesktopHomeListsTheScheduledCall()
+        {
+            var (sp, cu) = World("dhome");
+            var call = BookCall("dhome-cu@j5.test");
+            var sm = LogInDesktop("dhome-sp@j5.test");
+            Assert.Equal("1", sm.SalespersonViewsHome_Text_ActivityCount.text);
+            var cell = sm.GetComponentsInChildren<Desktop.CellViewActivityScheduledCallDesktop>().Single();
+            Assert.Equal("Call with <b>Cora dhome</b>", cell.CustomerNameLabel.text);
+
+            // Reschedule to the day's fifth time (second row of four, first column).
+            SceneTimeSlots(sm.SalespersonScheduleCall_ListViewer_AvailableTimes, sm.SalespersonScheduleCall_ToggleGroup_TimeSlots, 4);
+            cell.RescheduleCallButton.Press();
+            FrameLoop.RunUntilIdle();
+            var day = NextWeekday();
+            if (day.Month != DateTime.Today.Month) PlayerConsole.Run("click SalespersonScheduleCall_CalendarPicker_Calendar/NextMonthButton", sm);
+            PlayerConsole.Run("click SalespersonScheduleCall_CalendarPicker_Calendar/" + day.Day, sm);
+            var rows = sm.SalespersonScheduleCall_ListViewer_AvailableTimes.GetComponentsInChildren<ListViewerItem>();
+            Assert.Equal("01:00 PM", rows[1].Labels[0].text);
+            rows[1].Toggles[0].isOn = true;
+            PlayerConsole.Run("click SalespersonScheduleCall_Button_Schedule", sm);
+            Assert.Contains("Be here at 01:00 PM.", sm.SalespersonScheduleToHome_Text.text);
+            var moved = Docs<Call>(sm, "CallerId", cu).Single();
+            Assert.Equal(call.ScheduledDateTime.AddHours(4), moved.ScheduledDateTime);
+            PlayerConsole.Run("click SalespersonScheduleToHome_Button", sm);
+
+            // Cancel, confirmed: the call and its activity are gone.
+            cell.CancelCallButton.Press();
+            FrameLoop.RunUntilIdle();
+            PlayerConsole.Run("click Popup_ConfirmationPopup_TitleSubtitleDatetime/CancelButtonDesign1", sm);
+            Assert.Empty(Docs<Call>(sm, "CallerId", cu));
+            Assert.Empty(Docs<Activity>(sm, "CallId", call.Id));
         }
 
         [Fact]

@@ -181,7 +181,7 @@ namespace Desktop
         {
             if(value)
             {
-                selectedTime = availableTimes[index * 2 + toggleId].Start;
+                selectedTime = availableTimes[index * _timeSlotColumns + toggleId].Start;
             }
 
             if (toggleGroup_TimeSlots.AnyTogglesOn())
