@@ -377,6 +377,34 @@ namespace App.Tests
             Assert.Empty(Docs<Activity>(sm, "CallId", call.Id));
         }
 
+        // D9: on the desktop the salesperson opens Conversations, picks the customer and writes; the customer's mobile chat shows it.
+        [Fact]
+        public void DesktopChat()
+        {
+            var (sp, cu) = World("dchat");
+            var sm = LogInDesktop("dchat-sp@j5.test");
+            PlayerConsole.Run("click conversationsButton/button", sm);
+            Assert.Equal("DesktopChatListState", sm.GetCurrentState().name);
+            // The scene has the filter toggles on; the stand-in's start off, so Customers is ticked here as a person would.
+            PlayerConsole.Run("click SalespersonViewsChatList_Toggle_Customers", sm);
+            var cell = sm.salespersonViewsChatListConversationScrollerController.GetComponentsInChildren<ConversationCellView>().Single();
+            Assert.Equal(("Cora dchat", "No messages..."), (cell.Name.text, cell.Message.text));
+            cell.ChatBtn.Press();
+            FrameLoop.RunUntilIdle();
+            Assert.Equal("DesktopChatState", sm.GetCurrentState().name);
+            // The first message of a conversation shows at once (the list was emptied when the chat was last hidden).
+            PlayerConsole.Run("type SalespersonViewsChat_ChatSystem/messageInputField Hello from the office", sm);
+            PlayerConsole.Run("click SalespersonViewsChat_ChatSystem/buttonSend", sm);
+            Assert.Contains("label message: Hello from the office", PlayerConsole.Screen(sm));
+            PlayerConsole.Run("click SalespersonViewsChat_CustomerProfile", sm);
+            Assert.Equal("DesktopClientProfileState", sm.GetCurrentState().name);
+            sm.AuthManager.SignOut();
+
+            var mobile = LogIn("dchat-cu@j5.test");
+            Run(mobile, "click CustomerViewsMain_Button_Chat", "click ChatBtn");
+            Assert.Contains("label message: Hello from the office", PlayerConsole.Screen(mobile));
+        }
+
         [Fact]
         public void Setup()
         {

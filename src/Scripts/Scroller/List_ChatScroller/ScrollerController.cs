@@ -52,7 +52,7 @@ namespace ChatScroller
 
         public void SetList(List<Message> messages, string senderId)
         {
-            _messages = messages;
+            _messages = messages ?? new List<Message>();
             _senderId = senderId;
             BuildMessages(messages, senderId);
             ResizeScroller();
