@@ -13,10 +13,13 @@ namespace App.Tests
     // Jobs M16-M19, D4, D9, D10: chat, calls and scheduled calls between a salesperson and a customer.
     // The salesperson registers through the console; the customer (whose invitation email no backend sends here)
     // is made with the project's own User class, as AuthManager makes an invited user.
-    public class CommsJobTests
+    public class CommsJobTests : IDisposable
     {
         readonly ITestOutputHelper output;
         public CommsJobTests(ITestOutputHelper output) { this.output = output; }
+
+        // The next test's app starts signed out, as each of these does.
+        public void Dispose() => FirebaseAuth.DefaultInstance.SignOut();
 
         static string Run(AppStateMachine sm, params string[] lines) => string.Concat(lines.Select(l => PlayerConsole.Run(l, sm)));
 
@@ -98,6 +101,9 @@ namespace App.Tests
         // as TestData.Start does, with them given before the scrollers start.
         internal static T StartWithChatPrefabs<T>(string scene) where T : Aldalix.FiniteStateMachine.StateMachine
         {
+            // A new start of the app is a new process: the customer home's once-per-run call-request listener is not there yet.
+            CustomerHomeState.CallRequestListener.StopListening();
+            CustomerHomeState.HasRegisteredForCallRequest = false;
             var machine = (T)Scenes.Load(scene);
             var assets = new GameObject("ChatPrefabs");
             assets.SetActive(false);
@@ -405,13 +411,46 @@ namespace App.Tests
             Assert.Contains("label message: Hello from the office", PlayerConsole.Screen(mobile));
         }
 
+        // D10: on the desktop the salesperson calls the customer from the client's profile; when the customer accepts (done
+        // here as the customer's app does it: the Call document, then the request marked accepted), the desktop joins the
+        // call; the in-call tools work and Stop call leaves the channel.
         [Fact]
-        public void Setup()
+        public void DesktopCallViaApp()
         {
-            var (sp, cu) = World("setup");
-            var sm = LogIn("setup-cu@j5.test");
-            output.WriteLine(PlayerConsole.Screen(sm));
-            output.WriteLine(Environment.GetEnvironmentVariable("ENTERPRISE_DATA"));
+            var (sp, cu) = World("dcall");
+            var sm = LogInDesktop("dcall-sp@j5.test");
+            // The Active filter is on in the scene; the stand-in's toggles start off, so it is ticked here.
+            PlayerConsole.Run("click clientsButton/button", sm);
+            PlayerConsole.Run("click SalespersonViewsClients_Toggle_ActiveClients", sm);
+            var client = sm.CustomersListScroller_Scroller_Controller.GetComponentsInChildren<CustomersListScroller.CellView>().Single();
+            client.button.Press();
+            FrameLoop.RunUntilIdle();
+            Assert.Equal("DesktopClientProfileState", sm.GetCurrentState().name);
+            PlayerConsole.Run("click SalespersonViewsClients_Button_CallViaApp", sm);
+            var request = Docs<CallRequest>(sm, "CalleeId", cu).Single();
+
+            var call = new Call(DateTime.UtcNow, request.CompanyId, request.CallerId, request.CalleeId) { Id = request.Id };
+            call.AgoraToken = sm.AgoraManager.GenerateToken(call.Id, DateTime.UtcNow, 24 * 60 * 60);
+            sm.StartCoroutine(call.AddOrUpdateDbWithTask(() => { request.Accepted = true; sm.StartCoroutine(request.AddOrUpdateDbWithTask()); }));
+            FrameLoop.RunUntilIdle();
+            Assert.Equal("DesktopCallState", sm.GetCurrentState().name);
+            var joined = Docs<Call>(sm, "CallerId", sp).Single().Participants[sp];
+            var presence = System.IO.Path.Combine(Environment.GetEnvironmentVariable("FIREBASE_DATA"), "agora", call.Id, joined.AgoraUid + ".json");
+            Assert.True(System.IO.File.Exists(presence));
+
+            // Camera off, then Message opens the chat with the customer under the minimized call, and back to the call.
+            PlayerConsole.Run("click SalespersonCall_Toggle_VideoControl", sm);
+            Assert.Contains("\"video\":false", System.IO.File.ReadAllText(presence));
+            PlayerConsole.Run("click SalespersonCall_Button_Message", sm);
+            Assert.Equal("DesktopChatState", sm.GetCurrentState().name);
+            Assert.Equal("Cora dcall", sm.SalespersonViewsChat_CustomerName.text);
+            PlayerConsole.Run("click SalespersonCall_Button_MinimizedOverlay", sm);
+            Assert.Equal("DesktopCallState", sm.GetCurrentState().name);
+            PlayerConsole.Run("click SalespersonCall_Button_StopCall", sm);
+            PlayerConsole.Run("click Popup_FullSize_ConfirmationPopup_Title/CancelButtonDesign2", sm);
+            Assert.NotEqual("DesktopCallState", sm.GetCurrentState().name);
+            Assert.False(System.IO.File.Exists(presence));
+            Assert.True(Docs<Call>(sm, "CallerId", sp).Single().Participants[sp].HasLeft);
         }
     }
 }
