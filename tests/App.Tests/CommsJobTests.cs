@@ -206,6 +206,31 @@ namespace App.Tests
             Assert.Empty(Docs<Activity>(sm, "CallId", booked.Id));
         }
 
+        // M19, salesperson side: the scheduled call's cell on the home activity list → Reschedule → another time.
+        [Fact]
+        public void SalespersonReschedulesFromTheActivityList()
+        {
+            var (sp, cu) = World("resched");
+            var call = BookCall("resched-cu@j5.test");
+            var sm = LogIn("resched-sp@j5.test");
+            SceneTimeSlots(sm.SalespersonScheduleCall_ListViewer_AvailableTimes, sm.SalespersonScheduleCall_ToggleGroup_TimeSlots);
+            var cell = sm.GetComponentsInChildren<SalespersonActivityListScroller.CellViewActivityScheduledCall>().Single();
+            cell.RescheduleCallButton.Press();
+            FrameLoop.RunUntilIdle();
+            Assert.Same(sm.salespersonScheduleState, sm.GetCurrentState());
+            var day = NextWeekday();
+            if (day.Month != DateTime.Today.Month) Run(sm, "click SalespersonScheduleCall_CalendarPicker_Calendar/NextMonthButton");
+            output.WriteLine(Run(sm, "click SalespersonScheduleCall_CalendarPicker_Calendar/" + day.Day));
+            var rows = sm.SalespersonScheduleCall_ListViewer_AvailableTimes.GetComponentsInChildren<ListViewerItem>();
+            rows[1].Toggles[1].isOn = true;
+            output.WriteLine(Run(sm, "click SalespersonScheduleCall_Button_Schedule"));
+            Assert.Same(sm.salespersonScheduleToHomeState, sm.GetCurrentState());
+            Assert.Contains("Be here at 12:00 PM.", sm.SalespersonScheduleToHome_Text.text);
+            var moved = Docs<Call>(sm, "CallerId", cu).Single();
+            Assert.Equal((call.Id, call.ScheduledDateTime.AddHours(3)), (moved.Id, moved.ScheduledDateTime));
+            Assert.Equal(moved.ScheduledDateTime, Docs<Activity>(sm, "CallId", call.Id).Single().ScheduledDateTime);
+        }
+
         internal static System.Collections.Generic.List<T> Docs<T>(Aldalix.FiniteStateMachine.StateMachine sm, string field, string value) where T : FirestoreCollection, new()
         {
             System.Collections.Generic.List<T> found = null;
