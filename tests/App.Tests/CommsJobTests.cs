@@ -231,6 +231,49 @@ namespace App.Tests
             Assert.Equal(moved.ScheduledDateTime, Docs<Activity>(sm, "CallId", call.Id).Single().ScheduledDateTime);
         }
 
+        // M18 (project call) and D4 (incoming call on the desktop home): the customer calls the salesperson from the project
+        // overview (Call → pick the participant → Start call); the salesperson's desktop home shows the request, Accept opens
+        // the desktop call for that project.
+        [Fact]
+        public void ProjectCallReachesTheDesktopHome()
+        {
+            var (sp, cu) = World("pcall");
+            var sm = LogIn("pcall-cu@j5.test");
+            Run(sm, "click CustomerViewsHome_Button_CreateFirstProject", "click CustomerViewsProductsList_Canvas/Button",
+                "type NameYourProject_InputField_ProjectName Patio", "click NameYourProject_Button_Next");
+            Run(sm, "click CustomerProjectOverviewNew_Button_CallViaApp");
+            var person = sm.ProjectSelectCallParticipant_ScrollerController.GetComponentsInChildren<ContributorCellView>().Single();
+            Assert.Equal("Sam pcall", person.Label.text);
+            person.Toggle.isOn = true;
+            Run(sm, "click ProjectSelectCallParticipant_Button_StartCall");
+            var request = Docs<CallRequest>(sm, "CalleeId", sp).Single();
+            Assert.Equal(Docs<Project>(sm, "Name", "Patio").Single().Id, request.ProjectId);
+            sm.AuthManager.SignOut();
+
+            var desktop = LogInDesktop("pcall-sp@j5.test");
+            Assert.Contains("popup: Popup_ConfirmationPopup_TitleCall | Cora pcall", PlayerConsole.Screen(desktop));
+            PlayerConsole.Run("click Popup_ConfirmationPopup_TitleCall/ConfirmButtonDesign2", desktop);
+            Assert.Equal("DesktopCallState", desktop.GetCurrentState().name);
+            var call = Docs<Call>(desktop, "CallerId", cu).Single();
+            Assert.Equal((request.Id, sp), (call.Id, call.CalleeId));
+            Assert.False(call.Participants[sp].HasLeft);
+            Assert.True(Docs<CallRequest>(desktop, "CalleeId", sp).Single().Accepted);
+
+            PlayerConsole.Run("click SalespersonCall_Button_StopCall", desktop);
+            PlayerConsole.Run("click Popup_FullSize_ConfirmationPopup_Title/CancelButtonDesign2", desktop);
+
+            // D9: the project's group chat from the desktop's project overview.
+            PlayerConsole.Run("click projectsButton/button", desktop);
+            PlayerConsole.Run("click SalespersonViewsProjects_Toggle_ActiveProjects", desktop);
+            PlayerConsole.Run("click buttonMain", desktop);
+            PlayerConsole.Run("click ProjectOverviewGroupChatButton", desktop);
+            Assert.Equal("DesktopProjectGroupChatState", desktop.GetCurrentState().name);
+            PlayerConsole.Run("type ProjectGroupChat_ChatSystem/messageInputField See you on site", desktop);
+            PlayerConsole.Run("click ProjectGroupChat_ChatSystem/buttonSend", desktop);
+            Assert.Contains("label message: See you on site", PlayerConsole.Screen(desktop));
+            Assert.Equal("See you on site", Docs<Message>(desktop, "ProjectId", request.ProjectId).Single(m => m.SenderId == sp).Text);
+        }
+
         internal static System.Collections.Generic.List<T> Docs<T>(Aldalix.FiniteStateMachine.StateMachine sm, string field, string value) where T : FirestoreCollection, new()
         {
             System.Collections.Generic.List<T> found = null;
