@@ -309,7 +309,9 @@ namespace App.Tests
             Assert.Contains("label message: Hello Sam", PlayerConsole.Screen(sm));
             Run(sm, "type SalespersonViewsChat_ChatSystem/Message_InputField Hi Cora", "click SalespersonViewsChat_ChatSystem/Button_Send");
             Assert.Contains("label message: Hi Cora", PlayerConsole.Screen(sm));
-            Run(sm, "click SalespersonViewsChat_Button_Back");
+            Run(sm, "click SalespersonViewsChat_CustomerProfile");
+            Assert.Same(sm.salespersonClientProfileState, sm.GetCurrentState());
+            Run(sm, "click SalespersonViewsClients_Button_Back", "click SalespersonViewsChat_Button_Back");
             Assert.Same(sm.salespersonChatListState, sm.GetCurrentState());
             Assert.Equal("0", sm.SalespersonViewsMain_Label_MessagesCounter.text);
             Assert.Equal("Hi Cora", sm.salespersonViewsChatListConversationScrollerController.GetComponentsInChildren<ConversationCellView>().Single().Message.text);
