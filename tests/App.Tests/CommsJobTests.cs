@@ -386,6 +386,10 @@ namespace App.Tests
             // Camera off, microphone muted, then Stop call (confirmed): back home, the channel left.
             Run(sm, "click SalespersonCall_Toggle_VideoControl", "click SalespersonCall_Toggle_AudioControl");
             Assert.Contains("\"video\":false", System.IO.File.ReadAllText(presence));
+            // A screenshot shared goes to the files shared with the salesperson.
+            Run(sm, "click SalespersonCall_Button_TakeScreenshot", "click Popup_Screenshot/ShareButton");
+            var shot = Docs<SharedFile>(sm, "CollaboratorId", sp).Single();
+            Assert.StartsWith("Screenshot_", shot.GenericFile.FileDisplayName);
             Run(sm, "click SalespersonCall_Button_StopCall", "click Popup_ConfirmationPopup_Title/CancelButtonDesign2");
             Assert.Same(sm.customerHomeState, sm.GetCurrentState());
             Assert.False(System.IO.File.Exists(presence));
