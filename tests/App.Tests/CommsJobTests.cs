@@ -274,6 +274,28 @@ namespace App.Tests
             Assert.Equal("See you on site", Docs<Message>(desktop, "ProjectId", request.ProjectId).Single(m => m.SenderId == sp).Text);
         }
 
+        // D4: Create new activity (a task for the customer, tomorrow) appears on the desktop home list.
+        [Fact]
+        public void DesktopCreatesATask()
+        {
+            var (sp, cu) = World("dtask");
+            var sm = LogInDesktop("dtask-sp@j5.test");
+            foreach (var line in new[] { "click SalespersonViewsHome_Button_CreateNewActivity", "type SalespersonViewsCreateActivity_InputField_NameOfActivity Send brochure",
+                "pick SalespersonViewsCreateActivity_Dropdown_AssociatedCustomer 1", "click SalespersonViewsCreateActivity_Toggle_Tomorrow",
+                "click SalespersonViewsCreateActivity_Button_CreateActivity" })
+                PlayerConsole.Run(line, sm);
+            var task = Docs<Activity>(sm, "CustomerId", cu).Single();
+            Assert.Equal(("Send brochure", ActivityTypes.TASK), (task.Name, task.Type));
+            Assert.Equal("1", sm.SalespersonViewsHome_Text_ActivityCount.text);
+            var cell = sm.GetComponentsInChildren<Desktop.CellViewActivityTaskDesktop>().Single();
+            Assert.Equal("Send brochure <b>Cora dtask</b>", cell.TaskDescriptionLabel.text);
+            Assert.Contains(DateTime.Today.AddDays(1).ToString("MMMM d, yyyy", System.Globalization.CultureInfo.InvariantCulture), cell.DueToLabel.text);
+            cell.Checkmark.isOn = true;
+            FrameLoop.RunUntilIdle();
+            Assert.True(Docs<Activity>(sm, "CustomerId", cu).Single().IsCompleted);
+            Assert.Equal("0", sm.SalespersonViewsHome_Text_ActivityCount.text);
+        }
+
         internal static System.Collections.Generic.List<T> Docs<T>(Aldalix.FiniteStateMachine.StateMachine sm, string field, string value) where T : FirestoreCollection, new()
         {
             System.Collections.Generic.List<T> found = null;
