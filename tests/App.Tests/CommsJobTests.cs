@@ -344,7 +344,7 @@ namespace App.Tests
         [Fact]
         public void ProjectGroupChat()
         {
-            World("group");
+            var (sp, cu) = World("group");
             var sm = LogIn("group-cu@j5.test");
             Run(sm, "click CustomerViewsHome_Button_CreateFirstProject", "click CustomerViewsProductsList_Canvas/Button",
                 "type NameYourProject_InputField_ProjectName Kitchen", "click NameYourProject_Button_Next");
@@ -369,7 +369,13 @@ namespace App.Tests
             Run(sm, "click ProjectGroupChat_ChatSystem/attachmentButton", "file " + png, "click ProjectGroupChat_ChatSystem/panelGalleryButton",
                 "click ProjectGroupChat_ChatSystem/buttonSend");
             Assert.Contains("SenderImage", PlayerConsole.Screen(sm));
-            var shared = Docs<SharedFile>(sm, "ProjectId", Docs<Project>(sm, "Name", "Kitchen").Single().Id).Single();
+
+            // The camera (TakePhotoState): the photo, named, is sent the same way.
+            Run(sm, "click ProjectGroupChat_ChatSystem/buttonCamera", "wait 1", "click bothUserViewsTakePhoto_Button", "click Popup_ConfirmationPopup_Photo/ConfirmButtonDesign2",
+                "type Popup_ConfirmationPopup_TitleInput/InputField Site", "click Popup_ConfirmationPopup_TitleInput/ConfirmButtonDesign2", "click ProjectGroupChat_ChatSystem/buttonSend");
+            Assert.Same(sm.projectGroupChatState, sm.GetCurrentState());
+            Assert.Equal(MessageCategory.Image, Docs<Message>(sm, "SenderId", sp).Single(m => m.Text == "Site.jpg").Category);
+            var shared = Docs<SharedFile>(sm, "ProjectId", Docs<Project>(sm, "Name", "Kitchen").Single().Id).Single(f => f.GenericFile.FileDisplayName.StartsWith("photo_"));
             Assert.Equal(MessageCategory.Image, Docs<Message>(sm, "SharedFileId", shared.Id).Single().Category);
         }
 
