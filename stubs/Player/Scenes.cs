@@ -62,7 +62,7 @@ namespace Player
             ["DeleteDownloadViewPopup.viewButtons"] = 1, ["DeleteDownloadViewPopup.downloadButtons"] = 1, ["DeleteDownloadViewPopup.deleteButtons"] = 1,
             ["DeleteDownloadViewPopup.renameButtons"] = 1, ["DeleteDownloadViewPopup.infoButtons"] = 1, ["MeasurementDescriptionPopup.nameLabels"] = 1,
             ["MeasurementDescriptionPopup.descriptionLabels"] = 1, ["MeasurementDescriptionPopup.closeButtons"] = 1, ["MeasurementDescriptionPopup.watchButtons"] = 1,
-            ["chatColors"] = 2,
+            ["chatColors"] = 2, ["ChatScroller.ScrollerController.prefabs"] = 7, ["App.GroupChatScrollerController.prefabs"] = 7,
         };
 
         public static StateMachine Load(string scene)
@@ -128,7 +128,9 @@ namespace Player
             foreach (var component in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true))
                 foreach (var f in Wiring.SerializedFields(component.GetType()))
                 {
-                    if (!lists.TryGetValue(component.GetType().Name + "." + f.Name, out var count) && !lists.TryGetValue(f.Name, out count)) continue;
+                    var type0 = component.GetType();
+                    if (!lists.TryGetValue(type0.FullName + "." + f.Name, out var count) && !lists.TryGetValue(type0.Name + "." + f.Name, out count)
+                        && !lists.TryGetValue(f.Name, out count)) continue;
                     if (!(f.GetValue(component) is IList list) || list.Count > 0) continue;
                     var type = f.FieldType.IsArray ? f.FieldType.GetElementType() : f.FieldType.GetGenericArguments()[0];
                     var holder = new GameObject(f.Name + " (parent)");
@@ -144,6 +146,29 @@ namespace Player
             // A list viewer's Item is the prefab of its rows (it clears its own children when it redraws).
             foreach (var viewer in UnityEngine.Object.FindObjectsOfType<App.ListViewer>(true))
                 if (viewer.Item && viewer.Item.transform.parent?.parent == viewer.transform) viewer.Item.transform.parent.SetParent(prefabs.transform, false);
+            // A call schedule's time slots: a row of toggles (two on the phone, four on the desktop), each with its two labels
+            // under Background, in a list that sits under the slots' toggle group.
+            foreach (var machine in UnityEngine.Object.FindObjectsOfType<StateMachine>(true))
+                foreach (var f in Wiring.SerializedFields(machine.GetType()).Where(f => f.Name.EndsWith("ScheduleCall_ListViewer_AvailableTimes")))
+                {
+                    var list = (App.ListViewer)f.GetValue(machine);
+                    var group = (Component)Wiring.SerializedFields(machine.GetType()).First(g => g.Name == f.Name.Replace("ListViewer_AvailableTimes", "ToggleGroup_TimeSlots")).GetValue(machine);
+                    for (int t = 0; t < (machine is App.AppStateMachine ? 2 : 4); t++)
+                    {
+                        var toggle = new GameObject("Slot" + t).AddComponent<Toggle>();
+                        toggle.transform.SetParent(list.Item.transform, false);
+                        list.Item.Toggles.Add(toggle);
+                        var background = new GameObject("Background");
+                        background.transform.SetParent(toggle.transform, false);
+                        for (int l = 0; l < 2; l++)
+                        {
+                            var label = new GameObject("Label" + l).AddComponent<TextMeshProUGUI>();
+                            label.transform.SetParent(background.transform, false);
+                            list.Item.Labels.Add(label);
+                        }
+                    }
+                    list.transform.parent.SetParent(group.transform, false);
+                }
         }
 
         // An activity row prefab is the cell view of its kind: the task, scheduled-call and action subclasses, in that order.
@@ -177,7 +202,7 @@ namespace Player
                 // for ArchivedNotificationState_Canvas).
                 var word = f.Name.Split('_')[0];
                 var named = canvases.Where(c => c.prefix.StartsWith(word) && c.canvas.transform != t).ToList();
-                if (owner.canvas == null && f.Name.Contains('_') && named.Count == 1) owner = named[0];
+                if (owner.canvas == null && f.Name.Contains('_') && !f.Name.EndsWith("Canvas") && named.Count == 1) owner = named[0];
                 if (t != null && owner.canvas != null && t.parent != null && t.parent.parent == machine.transform)
                     t.parent.SetParent(owner.canvas.transform, false);
             }

@@ -77,7 +77,8 @@ namespace UnityEngine
                     if (f.IsDefined(typeof(HideInInspector), true)) continue;
                     var value = f.GetValue(owner);
                     var ft = f.FieldType;
-                    if (value is Object uo) { if (!uo) f.SetValue(owner, Resolve(ft, f.Name, owner)); continue; }
+                    // A component the code made with `new` has no object: Unity's null, that the scene replaces.
+                    if (value is Object uo) { if (!uo || uo is Component c && c.gameObject == null) f.SetValue(owner, Resolve(ft, f.Name, owner)); continue; }
                     if (value != null)
                     {
                         if (ft.IsClass && ft != typeof(string) && !(value is IEnumerable) && ft.IsSerializable) Wire(value);

@@ -73,84 +73,15 @@ namespace App.Tests
             return sm;
         }
 
-        // The scene's time-slot list: its row prefab (two toggles, each with its on/off labels) lies outside the list, and
-        // the list sits under the toggle group. The scene stand-in lacks both (see the report); given here as the scene holds them.
-        internal static void SceneTimeSlots(ListViewer list, ToggleGroup group, int columns = 2)
-        {
-            var item = new GameObject("TimeSlotRow").AddComponent<ListViewerItem>();
-            for (int t = 0; t < columns; t++)
-            {
-                var toggle = new GameObject("Slot" + t).AddComponent<Toggle>();
-                toggle.transform.SetParent(item.transform, false);
-                item.Toggles.Add(toggle);
-                for (int l = 0; l < 2; l++)
-                {
-                    var holder = new GameObject("Background");
-                    holder.transform.SetParent(toggle.transform, false);
-                    var label = new GameObject("Label").AddComponent<TMPro.TextMeshProUGUI>();
-                    label.transform.SetParent(holder.transform, false);
-                    item.Labels.Add(label);
-                }
-            }
-            list.Item = item;
-            list.transform.SetParent(group.transform, false);
-        }
-
-        // The scene's chat scrollers hold one message-cell prefab per kind of message (ChatData.CellType order: sender/receiver
-        // text, file, image, service message) and the group chat's colours per person; the scene stand-in leaves these lists empty (see the report). Loads the scene
-        // as TestData.Start does, with them given before the scrollers start.
+        // Loads the scene as the Player does. A new start of the app is a new process: the customer home's once-per-run
+        // call-request listener is not there yet.
         internal static T StartWithChatPrefabs<T>(string scene) where T : Aldalix.FiniteStateMachine.StateMachine
         {
-            // A new start of the app is a new process: the customer home's once-per-run call-request listener is not there yet.
             CustomerHomeState.CallRequestListener.StopListening();
             CustomerHomeState.HasRegisteredForCallRequest = false;
-            var machine = (T)Scenes.Load(scene);
-            var assets = new GameObject("ChatPrefabs");
-            assets.SetActive(false);
-            System.Collections.Generic.List<ChatCellView> Prefabs() => Enumerable.Range(0, 7).Select(n =>
-            {
-                var cell = new GameObject(((ChatData.CellType)n).ToString()).AddComponent<ChatCellView>();
-                cell.transform.SetParent(assets.transform, false);
-                return cell;
-            }).ToList();
-            foreach (var s in UnityEngine.Object.FindObjectsOfType<ChatScroller.ScrollerController>(true)) if (s.prefabs.Count == 0) s.prefabs = Prefabs();
-            foreach (var s in UnityEngine.Object.FindObjectsOfType<GroupChatScrollerController>(true))
-            {
-                if (s.prefabs.Count == 0) s.prefabs = Prefabs();
-                if (s.chatColors.Count == 0) s.chatColors = new System.Collections.Generic.List<Color> { Color.white, Color.red, Color.green, Color.blue };
-            }
-            // The activity lists hold one cell prefab per kind of activity (task, scheduled call, quote/signature action).
-            foreach (var a in UnityEngine.Object.FindObjectsOfType<SalespersonActivityListScroller.ScrollerController>(true))
-                if (a.CellViewPrefabs == null || a.CellViewPrefabs.Count == 0)
-                    a.CellViewPrefabs = new System.Collections.Generic.List<SalespersonActivityListScroller.CellViewActivity> {
-                        Prefab<SalespersonActivityListScroller.CellViewActivityTask>(assets), Prefab<SalespersonActivityListScroller.CellViewActivityScheduledCall>(assets),
-                        Prefab<SalespersonActivityListScroller.CellViewActivityAction>(assets) };
-            foreach (var a in UnityEngine.Object.FindObjectsOfType<Desktop.ActivityScrollerControllerDesktop>(true))
-                if (a.CellViewPrefabs == null || a.CellViewPrefabs.Count == 0)
-                    a.CellViewPrefabs = new System.Collections.Generic.List<Desktop.CellViewActivityDesktop> {
-                        Prefab<Desktop.CellViewActivityTaskDesktop>(assets), Prefab<Desktop.CellViewActivityScheduledCallDesktop>(assets), Prefab<Desktop.CellViewActivityActionDesktop>(assets) };
-            // A serialized component field that the code initializes with `new` (ChatSystem's `= new RectTransform()`) is
-            // Unity's null and the scene's object replaces it; the stand-in keeps the bare component (see the report).
-            foreach (var owner in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true))
-                foreach (var f in Wiring.SerializedFields(owner.GetType()).Where(f => typeof(RectTransform) == f.FieldType))
-                    if (f.GetValue(owner) is RectTransform r && r.gameObject == null)
-                    {
-                        var holder = new GameObject(f.Name + " (parent)");
-                        holder.transform.SetParent(owner.transform, false);
-                        var go = new GameObject(f.Name, typeof(RectTransform));
-                        go.transform.SetParent(holder.transform, false);
-                        f.SetValue(owner, go.GetComponent<RectTransform>());
-                    }
-            FrameLoop.RunUntilIdle();
-            return machine;
+            return TestData.Start<T>(scene);
         }
 
-        static T Prefab<T>(GameObject assets) where T : Component
-        {
-            var cell = new GameObject(typeof(T).Name).AddComponent<T>();
-            cell.transform.SetParent(assets.transform, false);
-            return cell;
-        }
 
         static DateTime NextWeekday()
         {
@@ -165,7 +96,6 @@ namespace App.Tests
         {
             var (sp, cu) = World("sched");
             var sm = LogIn("sched-cu@j5.test");
-            SceneTimeSlots(sm.CustomerViewsScheduleCall_ListViewer_AvailableTimes, sm.CustomerViewsScheduleCall_ToggleGroup_TimeSlots);
             Run(sm, "click CustomerViewsHome_Button_ScheduleCall");
             Assert.Same(sm.customerScheduleState, sm.GetCurrentState());
             var day = NextWeekday();
@@ -213,7 +143,6 @@ namespace App.Tests
             var (sp, cu) = World("resched");
             var call = BookCall("resched-cu@j5.test");
             var sm = LogIn("resched-sp@j5.test");
-            SceneTimeSlots(sm.SalespersonScheduleCall_ListViewer_AvailableTimes, sm.SalespersonScheduleCall_ToggleGroup_TimeSlots);
             var cell = sm.GetComponentsInChildren<SalespersonActivityListScroller.CellViewActivityScheduledCall>().Single();
             cell.RescheduleCallButton.Press();
             FrameLoop.RunUntilIdle();
@@ -240,14 +169,14 @@ namespace App.Tests
             var (sp, cu) = World("pcall");
             var sm = LogIn("pcall-cu@j5.test");
             Run(sm, "click CustomerViewsHome_Button_CreateFirstProject", "click CustomerViewsProductsList_Canvas/Button",
-                "type NameYourProject_InputField_ProjectName Patio", "click NameYourProject_Button_Next");
+                "type NameYourProject_InputField_ProjectName PcallPatio", "click NameYourProject_Button_Next");
             Run(sm, "click CustomerProjectOverviewNew_Button_CallViaApp");
             var person = sm.ProjectSelectCallParticipant_ScrollerController.GetComponentsInChildren<ContributorCellView>().Single();
             Assert.Equal("Sam pcall", person.Label.text);
             person.Toggle.isOn = true;
             Run(sm, "click ProjectSelectCallParticipant_Button_StartCall");
             var request = Docs<CallRequest>(sm, "CalleeId", sp).Single();
-            Assert.Equal(Docs<Project>(sm, "Name", "Patio").Single().Id, request.ProjectId);
+            Assert.Equal(Docs<Project>(sm, "Name", "PcallPatio").Single().Id, request.ProjectId);
             sm.AuthManager.SignOut();
 
             var desktop = LogInDesktop("pcall-sp@j5.test");
@@ -264,7 +193,6 @@ namespace App.Tests
 
             // D9: the project's group chat from the desktop's project overview.
             PlayerConsole.Run("click projectsButton/button", desktop);
-            PlayerConsole.Run("click SalespersonViewsProjects_Toggle_ActiveProjects", desktop);
             PlayerConsole.Run("click buttonMain", desktop);
             PlayerConsole.Run("click ProjectOverviewGroupChatButton", desktop);
             Assert.Equal("DesktopProjectGroupChatState", desktop.GetCurrentState().name);
@@ -386,9 +314,7 @@ namespace App.Tests
         {
             var (sp, cu) = World("call");
             var sm = LogIn("call-sp@j5.test");
-            // The Active filter is on in the scene; the stand-in's toggles start off, so it is ticked through the filter panel.
-            Run(sm, "click SalespersonViewsMain_Button_Clients", "click SalespersonViewsClients_Button_Filters", "click SalespersonViewsClients_Toggle_ActiveClients",
-                "click SalespersonViewsClients_Button_Apply");
+            Run(sm, "click SalespersonViewsMain_Button_Clients");
             var client = sm.CustomersListScroller_Scroller_Controller.GetComponentsInChildren<CustomersListScroller.CellView>().Single();
             Assert.Equal("Cora call", client.Label.text);
             client.button.Press();
@@ -437,7 +363,6 @@ namespace App.Tests
         internal static Call BookCall(string customerEmail)
         {
             var sm = LogIn(customerEmail);
-            SceneTimeSlots(sm.CustomerViewsScheduleCall_ListViewer_AvailableTimes, sm.CustomerViewsScheduleCall_ToggleGroup_TimeSlots);
             Run(sm, "click CustomerViewsHome_Button_ScheduleCall");
             var day = NextWeekday();
             if (day.Month != DateTime.Today.Month) Run(sm, "click CustomerViewsScheduleCall_CalendarPicker_Calendar/NextMonthButton");
@@ -462,7 +387,6 @@ namespace App.Tests
             Assert.Equal("Call with <b>Cora dhome</b>", cell.CustomerNameLabel.text);
 
             // Reschedule to the day's fifth time (second row of four, first column).
-            SceneTimeSlots(sm.SalespersonScheduleCall_ListViewer_AvailableTimes, sm.SalespersonScheduleCall_ToggleGroup_TimeSlots, 4);
             cell.RescheduleCallButton.Press();
             FrameLoop.RunUntilIdle();
             var day = NextWeekday();
@@ -493,8 +417,6 @@ namespace App.Tests
             var sm = LogInDesktop("dchat-sp@j5.test");
             PlayerConsole.Run("click conversationsButton/button", sm);
             Assert.Equal("DesktopChatListState", sm.GetCurrentState().name);
-            // The scene has the filter toggles on; the stand-in's start off, so Customers is ticked here as a person would.
-            PlayerConsole.Run("click SalespersonViewsChatList_Toggle_Customers", sm);
             var cell = sm.salespersonViewsChatListConversationScrollerController.GetComponentsInChildren<ConversationCellView>().Single();
             Assert.Equal(("Cora dchat", "No messages..."), (cell.Name.text, cell.Message.text));
             cell.ChatBtn.Press();
@@ -521,9 +443,7 @@ namespace App.Tests
         {
             var (sp, cu) = World("dcall");
             var sm = LogInDesktop("dcall-sp@j5.test");
-            // The Active filter is on in the scene; the stand-in's toggles start off, so it is ticked here.
             PlayerConsole.Run("click clientsButton/button", sm);
-            PlayerConsole.Run("click SalespersonViewsClients_Toggle_ActiveClients", sm);
             var client = sm.CustomersListScroller_Scroller_Controller.GetComponentsInChildren<CustomersListScroller.CellView>().Single();
             client.button.Press();
             FrameLoop.RunUntilIdle();
