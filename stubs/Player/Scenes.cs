@@ -65,6 +65,9 @@ namespace Player
             ["chatColors"] = 2, ["ChatScroller.ScrollerController.prefabs"] = 7, ["App.GroupChatScrollerController.prefabs"] = 7,
         };
 
+        // The references the scenes leave unassigned (a contributors list picks several people: its rows share no toggle group).
+        static readonly string[] unassigned = { "ContributorScrollerController.toggleGroup" };
+
         public static StateMachine Load(string scene)
         {
             FrameLoop.Reset();
@@ -112,6 +115,9 @@ namespace Player
                 foreach (var f in Wiring.SerializedFields(component.GetType()).Where(f => f.FieldType == typeof(Canvas)))
                     if (f.GetValue(component) is Canvas c && c.gameObject != component.gameObject) c.enabled = false;
             FillLists();
+            foreach (var component in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true))
+                foreach (var f in Wiring.SerializedFields(component.GetType()).Where(f => unassigned.Contains(component.GetType().Name + "." + f.Name)))
+                    f.SetValue(component, null);
             foreach (var machine in loaded.OfType<StateMachine>()) ArrangeScreens(machine);
             // The phone number dropdowns hold the supported countries, in the order Country.GetSupportedCountryByIndex reads them.
             var countries = App.Country.GetSupportedCountries().Select(c => new TMP_Dropdown.OptionData(c.CountryCode + " " + c.DisplayName)).ToList();
