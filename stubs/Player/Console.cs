@@ -44,7 +44,7 @@ namespace Player
                         UnityEngine.InputSystem.Pointer.current.Press(new Vector2(x, y));
                     break;
                 case "wait":
-                    FrameLoop.RunFor(float.Parse(parts.ElementAtOrDefault(1) ?? "1", CultureInfo.InvariantCulture));
+                    FrameLoop.RunFor(float.Parse(parts.ElementAtOrDefault(1) ?? "1", CultureInfo.InvariantCulture), realTime: true);
                     break;
                 case "quit":
                     FrameLoop.Quit();

@@ -144,11 +144,19 @@ namespace UnityEngine
             for (int i = 0; i < count && !QuitRequested; i++) Frame();
         }
 
-        public static void RunFor(float seconds)
+        // In real time, each frame also lasts its time on the clock (so that two apps on one data folder meet).
+        public static void RunFor(float seconds, bool realTime = false)
         {
             EnterMainThread();
             float end = Time.time + seconds;
-            while (Time.time < end && !QuitRequested) { Frame(); if (tracked > 0) Thread.Sleep(1); }
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            float start = Time.time;
+            while (Time.time < end && !QuitRequested)
+            {
+                Frame();
+                if (realTime) { var ahead = (Time.time - start) * 1000 - clock.ElapsedMilliseconds; if (ahead > 0) Thread.Sleep((int)ahead); }
+                else if (tracked > 0) Thread.Sleep(1);
+            }
         }
 
         // Runs frames until nothing has happened for a few frames, no real work is in flight and no timed
