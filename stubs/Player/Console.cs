@@ -119,6 +119,18 @@ namespace Player
                 s.Append("[" + canvas.name + "]\n");
                 Describe(canvas.transform, s, "  ");
             }
+            // The rows of the lists that sit outside the canvases, by the list's controller.
+            var rows = UnityEngine.Object.FindObjectsOfType<EnhancedUI.EnhancedScroller.EnhancedScrollerCellView>()
+                .Where(c => c.GetComponentInParent<Canvas>() == null && c.GetComponentsInParent<EnhancedUI.EnhancedScroller.EnhancedScroller>().Any());
+            foreach (var list in rows.GroupBy(c => c.GetComponentsInParent<MonoBehaviour>().FirstOrDefault(m => m is EnhancedUI.EnhancedScroller.IEnhancedScrollerDelegate)?.name ?? "list"))
+            {
+                s.Append("[rows of " + list.Key + "]\n");
+                foreach (var cell in list.OrderBy(c => c.dataIndex))
+                {
+                    s.Append("  row" + cell.dataIndex + "\n");
+                    Describe(cell.transform, s, "    ");
+                }
+            }
             return s.ToString();
         }
 
