@@ -27,7 +27,6 @@ namespace UnityEngine.XR.ARFoundation
         internal TrackableCollection(Dictionary<TrackableId, T> items) { this.items = items; }
         public int count => items.Count;
         public T this[TrackableId id] => items[id];
-        public bool TryGetTrackable(TrackableId id, out T trackable) => items.TryGetValue(id, out trackable);
         public IEnumerator<T> GetEnumerator() => items.Values.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -50,14 +49,10 @@ namespace UnityEngine.XR.ARFoundation
         readonly Dictionary<TrackableId, ARPlane> planes = new Dictionary<TrackableId, ARPlane>();
 
         public event Action<ARPlanesChangedEventArgs> planesChanged;
-        public GameObject planePrefab { get => m_PlanePrefab; set => m_PlanePrefab = value; }
-        public PlaneDetectionMode requestedDetectionMode { get => m_DetectionMode; set => m_DetectionMode = value; }
-        public PlaneDetectionMode currentDetectionMode => enabled ? m_DetectionMode : PlaneDetectionMode.None;
         public TrackableCollection<ARPlane> trackables => new TrackableCollection<ARPlane>(planes);
 
         public ARPlane GetPlane(TrackableId trackableId) => planes.TryGetValue(trackableId, out var p) ? p : null;
 
-        public void SetTrackablesActive(bool active) { foreach (var p in planes.Values) p.gameObject.SetActive(active); }
 
         void Update()
         {
@@ -147,8 +142,6 @@ namespace UnityEngine.XR.ARFoundation
         readonly List<MeshFilter> list = new List<MeshFilter>();
 
         public event Action<ARMeshesChangedEventArgs> meshesChanged;
-        public MeshFilter meshPrefab { get => m_MeshPrefab; set => m_MeshPrefab = value; }
-        public float density { get => m_Density; set => m_Density = value; }
         public IList<MeshFilter> meshes => list;
 
         public void DestroyAllMeshes()
@@ -197,10 +190,6 @@ namespace UnityEngine.XR.ARFoundation
         [SerializeField] private CameraFacingDirection m_FacingDirection = CameraFacingDirection.World;
         [SerializeField] private bool m_AutoFocus = true;
         public event Action<ARCameraFrameEventArgs> frameReceived;
-        public CameraFacingDirection requestedFacingDirection { get => m_FacingDirection; set => m_FacingDirection = value; }
-        public CameraFacingDirection currentFacingDirection => enabled ? m_FacingDirection : CameraFacingDirection.None;
-        public bool autoFocusRequested { get => m_AutoFocus; set => m_AutoFocus = value; }
-        public bool autoFocusEnabled => enabled && m_AutoFocus;
 
         void Update()
         {
@@ -213,8 +202,6 @@ namespace UnityEngine.XR.ARFoundation
     {
         [SerializeField] private bool m_UseCustomMaterial;
         [SerializeField] private Material m_CustomMaterial;
-        public bool useCustomMaterial { get => m_UseCustomMaterial; set => m_UseCustomMaterial = value; }
-        public Material customMaterial { get => m_CustomMaterial; set => m_CustomMaterial = value; }
     }
 
     // Routes the device's pose to the Input System (TrackedPoseDriver reads the device directly here).

@@ -7,9 +7,6 @@ namespace UnityEngine.XR.ARFoundation
     {
         [SerializeField] private EnvironmentDepthMode m_EnvironmentDepthMode = EnvironmentDepthMode.Fastest;
         [SerializeField] private OcclusionPreferenceMode m_OcclusionPreferenceMode = OcclusionPreferenceMode.PreferEnvironmentOcclusion;
-        public EnvironmentDepthMode requestedEnvironmentDepthMode { get => m_EnvironmentDepthMode; set => m_EnvironmentDepthMode = value; }
-        public EnvironmentDepthMode currentEnvironmentDepthMode => enabled ? m_EnvironmentDepthMode : EnvironmentDepthMode.Disabled;
-        public OcclusionPreferenceMode requestedOcclusionPreferenceMode { get => m_OcclusionPreferenceMode; set => m_OcclusionPreferenceMode = value; }
     }
 }
 

@@ -24,12 +24,9 @@ namespace UnityEngine.XR.ARFoundation
             get => s_State;
             private set { if (s_State == value) return; s_State = value; FrameLoop.Activity(); stateChanged?.Invoke(new ARSessionStateChangedEventArgs(value)); }
         }
-        public static NotTrackingReason notTrackingReason => state == ARSessionState.SessionTracking ? NotTrackingReason.None : NotTrackingReason.Initializing;
 
         [SerializeField] private bool m_AttemptUpdate = true;
         [SerializeField] private bool m_MatchFrameRate = true;
-        public bool attemptUpdate { get => m_AttemptUpdate; set => m_AttemptUpdate = value; }
-        public bool matchFrameRateRequested { get => m_MatchFrameRate; set => m_MatchFrameRate = value; }
 
         int framesLeft;
 
@@ -42,7 +39,6 @@ namespace UnityEngine.XR.ARFoundation
             state = ARSessionState.Ready;
         }
 
-        public static IEnumerator Install() { yield break; }
 
         // Forgets what was tracked (planes, meshes) and starts over.
         public void Reset()

@@ -10,8 +10,6 @@ namespace UnityEngine.InputSystem.XR
 
         [SerializeField] private TrackingType m_TrackingType;
         [SerializeField] private UpdateType m_UpdateType;
-        public TrackingType trackingType { get => m_TrackingType; set => m_TrackingType = value; }
-        public UpdateType updateType { get => m_UpdateType; set => m_UpdateType = value; }
 
         void Update()
         {

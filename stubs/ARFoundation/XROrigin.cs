@@ -15,13 +15,8 @@ namespace Unity.XR.CoreUtils
 
         public Camera Camera { get => m_Camera; set => m_Camera = value; }
         public GameObject Origin { get => m_OriginBaseGameObject ? m_OriginBaseGameObject : gameObject; set => m_OriginBaseGameObject = value; }
-        public GameObject CameraFloorOffsetObject { get => m_CameraFloorOffsetObject; set => m_CameraFloorOffsetObject = value; }
-        public TrackingOriginMode RequestedTrackingOriginMode { get => m_RequestedTrackingOriginMode; set => m_RequestedTrackingOriginMode = value; }
-        public TrackingOriginMode CurrentTrackingOriginMode => TrackingOriginMode.Device;
-        public float CameraYOffset { get => m_CameraYOffset; set => m_CameraYOffset = value; }
         public Transform TrackablesParent { get; private set; }
         public Vector3 CameraInOriginSpacePos => Origin.transform.InverseTransformPoint(m_Camera.transform.position);
-        public float CameraInOriginSpaceHeight => CameraInOriginSpacePos.y;
 
         // The rig's camera is the phone's: it carries the TrackedPoseDriver that moves it (added here when the scene lacks it).
         void Awake()

@@ -54,7 +54,6 @@ namespace Agora.Rtc
         T value;
         bool hasValue;
         public void SetValue(T v) { value = v; hasValue = true; }
-        public void SetEmpty() { value = default; hasValue = false; }
         public T GetValue() => value;
         public bool HasValue() => hasValue;
     }
@@ -90,7 +89,6 @@ namespace Agora.Rtc
         public Optional<bool> publishMicrophoneTrack = new Optional<bool>();
         public Optional<bool> publishScreenTrack = new Optional<bool>();
         public Optional<bool> publishScreenCaptureVideo = new Optional<bool>();
-        public Optional<bool> publishScreenCaptureAudio = new Optional<bool>();
         public Optional<bool> autoSubscribeAudio = new Optional<bool>();
         public Optional<bool> autoSubscribeVideo = new Optional<bool>();
         public Optional<CLIENT_ROLE_TYPE> clientRoleType = new Optional<CLIENT_ROLE_TYPE>();
@@ -100,7 +98,6 @@ namespace Agora.Rtc
 
     public class DataStreamConfig
     {
-        public bool syncWithAudio;
         public bool ordered;
     }
 
@@ -134,7 +131,6 @@ namespace Agora.Rtc
 
     public class ScreenCaptureParameters2
     {
-        public bool captureAudio;
         public bool captureVideo = true;
         public ScreenVideoParameters videoParams = new ScreenVideoParameters();
     }
@@ -144,7 +140,6 @@ namespace Agora.Rtc
         public VideoDimensions dimensions = new VideoDimensions(1920, 1080);
         public int frameRate = 5;
         public int bitrate;
-        public bool captureMouseCursor = true;
     }
 
     public abstract class IRtcEngineEventHandler

@@ -80,7 +80,6 @@ namespace BoldSign.Api
             return new DocumentCreated { DocumentId = doc.Id };
         }
 
-        public Task<DocumentCreated> SendDocumentAsync(SendForSign signRequest) => Async(() => SendDocument(signRequest));
 
         public EmbeddedSendCreated CreateEmbeddedRequestUrl(EmbeddedDocumentRequest sendForSign)
         {

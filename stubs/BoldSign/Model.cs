@@ -41,7 +41,6 @@ namespace BoldSign.Model
         public string EmailAddress { get; set; }
         public SignerType SignerType { get; set; }
         public int? SignerOrder { get; set; }
-        public string PrivateMessage { get; set; }
     }
 
     public class SendForSign
@@ -52,7 +51,6 @@ namespace BoldSign.Model
         public List<IDocumentFile> Files { get; set; } = new List<IDocumentFile>();
         public string OnBehalfOf { get; set; }
         public bool DisableEmails { get; set; }
-        public bool EnableSigningOrder { get; set; }
         public int ExpiryDays { get; set; } = 60;
         public List<string> Labels { get; set; }
         public Dictionary<string, string> MetaData { get; set; }
@@ -63,14 +61,11 @@ namespace BoldSign.Model
     public class EmbeddedDocumentRequest : SendForSign
     {
         public Uri RedirectUrl { get; set; }
-        public bool ShowToolbar { get; set; }
         public bool ShowSaveButton { get; set; } = true;
         public bool ShowSendButton { get; set; } = true;
         public bool ShowPreviewButton { get; set; } = true;
         public bool ShowNavigationButtons { get; set; } = true;
         public PageViewOption SendViewOption { get; set; } = PageViewOption.PreparePage;
-        public string Locale { get; set; }
-        public DateTime? SendLinkValidTill { get; set; }
     }
 
     public class DocumentCreated

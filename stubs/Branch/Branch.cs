@@ -73,7 +73,6 @@ public class BranchContentMetadata
         return this;
     }
 
-    public string GetCustomMetadata(string key) => customMetadata.TryGetValue(key, out var v) ? v : null;
 
     public string ToJsonString() => JsonConvert.SerializeObject(customMetadata);
 }
@@ -160,7 +159,5 @@ public class BranchLinkProperties
 // The Branch settings asset (Resources/BranchData): the keys the app uses.
 public class BranchData : ScriptableObject
 {
-    public bool testMode;
     public string liveBranchKey = "";
-    public string testBranchKey = "";
 }

@@ -269,6 +269,5 @@ namespace EnhancedScrollerDemos.SuperSimpleDemo
     // The demo's row data (the project names the demo's namespace).
     public class SimpleData
     {
-        public string someText;
     }
 }

@@ -35,8 +35,6 @@ namespace Firebase
         FirebaseApp(string name) { Name = name; }
 
         public static Task<DependencyStatus> CheckAndFixDependenciesAsync() => Task.FromResult(DependencyStatus.Available);
-        public static DependencyStatus CheckDependencies() => DependencyStatus.Available;
-        public static Task FixDependenciesAsync() => Task.CompletedTask;
         public void Dispose() { }
 
         // The stand-ins' shared data folder.

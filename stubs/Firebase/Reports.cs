@@ -8,11 +8,9 @@ namespace Firebase.Crashlytics
     public static class Crashlytics
     {
         public static bool IsCrashlyticsCollectionEnabled { get; set; } = true;
-        public static bool ReportUncaughtExceptionsAsFatal { get; set; }
         public static void Log(string message) => Debug.Log("[Crashlytics] " + message);
         public static void LogException(Exception exception) => Debug.Log("[Crashlytics] exception: " + exception);
         public static void SetUserId(string identifier) => Debug.Log("[Crashlytics] user id: " + identifier);
-        public static void SetCustomKey(string key, string value) => Debug.Log("[Crashlytics] " + key + " = " + value);
     }
 }
 
@@ -29,8 +27,6 @@ namespace Firebase.Analytics
 
     public static class FirebaseAnalytics
     {
-        public const string EventLogin = "login", EventSignUp = "sign_up", EventScreenView = "screen_view";
-        public const string ParameterMethod = "method", ParameterScreenName = "screen_name";
 
         public static void LogEvent(string name) => Debug.Log("[Analytics] " + name);
         public static void LogEvent(string name, string parameterName, string parameterValue) => LogEvent(name, new Parameter(parameterName, parameterValue));
@@ -40,7 +36,5 @@ namespace Firebase.Analytics
         public static void LogEvent(string name, params Parameter[] parameters) =>
             Debug.Log("[Analytics] " + name + " " + string.Join(", ", parameters.Select(p => p.Name + "=" + p.Value)));
         public static void SetUserId(string userId) => Debug.Log("[Analytics] user id: " + userId);
-        public static void SetUserProperty(string name, string property) => Debug.Log("[Analytics] " + name + " = " + property);
-        public static void SetAnalyticsCollectionEnabled(bool enabled) { }
     }
 }

@@ -19,7 +19,6 @@ namespace Google
         public bool RequestAuthCode;
         public bool RequestProfile = true;
         public bool UseGameSignIn;
-        public bool ForceTokenRefresh;
     }
 
     public class GoogleSignInUser
@@ -29,9 +28,7 @@ namespace Google
         public string IdToken { get; internal set; }
         public string DisplayName { get; internal set; }
         public string GivenName { get; internal set; }
-        public string FamilyName { get; internal set; }
         public string UserId { get; internal set; }
-        public Uri ImageUrl { get; internal set; }
     }
 
     public class GoogleSignIn
@@ -69,10 +66,8 @@ namespace Google
             return Task.FromResult(user);
         }
 
-        public Task<GoogleSignInUser> SignInSilently() => user != null ? Task.FromResult(user) : SignIn();
 
         public void SignOut() => user = null;
 
-        public void Disconnect() => user = null;
     }
 }

@@ -51,8 +51,6 @@ namespace Lean.Touch
         [SerializeField] private Vector2Event onDelta = new Vector2Event();
         [SerializeField] private FloatEvent onDistance = new FloatEvent();
 
-        public LeanFingerListEvent OnFingers => onFingers;
-        public Vector2Event OnDelta => onDelta;
         public FloatEvent OnDistance => onDistance;
 
         protected virtual void Update()

@@ -13,8 +13,6 @@ namespace Lean.Touch
 
         public bool Down => Set && !LastSet;
         public bool Up => !Set && LastSet;
-        public Vector2 ScreenDelta => ScreenPosition - LastScreenPosition;
-        public Vector2 SwipeScreenDelta => ScreenPosition - StartScreenPosition;
     }
 
     public class LeanTouch : MonoBehaviour
@@ -90,9 +88,6 @@ namespace Lean.Touch
 
         public LeanFingerFilter(bool ignoreStartedOverGui) { IgnoreStartedOverGui = ignoreStartedOverGui; }
 
-        public void AddFinger(LeanFinger finger) { if (!manual.Contains(finger)) manual.Add(finger); }
-        public void RemoveFinger(LeanFinger finger) => manual.Remove(finger);
-        public void RemoveAllFingers() => manual.Clear();
 
         public List<LeanFinger> UpdateAndGetFingers()
         {

@@ -27,7 +27,6 @@ public static class NativeGallery
     public static Permission RequestPermission(PermissionType permissionType, MediaType mediaTypes) => Permission.Granted;
 
     public static Permission GetImageFromGallery(MediaPickCallback callback, string title = "", string mime = "image/*") => Pick(callback);
-    public static Permission GetVideoFromGallery(MediaPickCallback callback, string title = "", string mime = "video/*") => Pick(callback);
 
     static Permission Pick(MediaPickCallback callback)
     {

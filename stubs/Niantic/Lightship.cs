@@ -6,7 +6,6 @@ namespace Niantic.Lightship.AR.Meshing
     public class LightshipMeshingExtension : MonoBehaviour
     {
         [SerializeField] private int m_TargetFrameRate = 10;
-        public int TargetFrameRate { get => m_TargetFrameRate; set => m_TargetFrameRate = value; }
     }
 }
 

@@ -18,7 +18,6 @@ namespace Piglet
         public bool ShowModelAfterImport = true;
         public bool AutoScale;
         public float AutoScaleSize = 1.0f;
-        public bool ImportAnimations = true;
     }
 
     public enum GltfImportStep { Download, Parse, Material, Mesh, Node, Scene }

@@ -9,7 +9,6 @@ namespace DanielLochner.Assets.SimpleScrollSnap
     public class SimpleScrollSnap : MonoBehaviour
     {
         public int SelectedPanel { get; private set; }
-        public int NumberOfPanels => Content.childCount;
 
         // The panels' parent: the ScrollRect's content, the first child of the scroll-snap.
         public RectTransform Content

@@ -45,17 +45,12 @@ namespace TMPro
         public TMP_Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
         public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
         public int characterLimit { get => m_CharacterLimit; set { m_CharacterLimit = Math.Max(0, value); if (m_CharacterLimit > 0 && m_Text.Length > m_CharacterLimit) text = m_Text.Substring(0, m_CharacterLimit); } }
-        public InputType inputType { get => m_InputType; set { m_InputType = value; m_ContentType = ContentType.Custom; UpdateLabel(); } }
-        public CharacterValidation characterValidation { get => m_CharacterValidation; set { m_CharacterValidation = value; m_ContentType = ContentType.Custom; } }
-        public LineType lineType { get => m_LineType; set { m_LineType = value; if (m_ContentType != ContentType.Standard && m_ContentType != ContentType.Autocorrected) m_ContentType = ContentType.Custom; } }
-        public TouchScreenKeyboardType keyboardType { get => m_KeyboardType; set { m_KeyboardType = value; m_ContentType = ContentType.Custom; } }
         public bool readOnly { get => m_ReadOnly; set => m_ReadOnly = value; }
         public bool richText { get => m_RichText; set => m_RichText = value; }
         public char asteriskChar { get => m_AsteriskChar; set { m_AsteriskChar = value; UpdateLabel(); } }
         public bool multiLine => m_LineType != LineType.SingleLine;
         public bool isFocused => m_AllowInput;
         public int caretPosition { get => m_CaretPosition; set => m_CaretPosition = Mathf.Clamp(value, 0, m_Text.Length); }
-        public int stringPosition { get => caretPosition; set => caretPosition = value; }
         public OnValidateInput onValidateInput { get; set; }
         public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
         public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
@@ -115,7 +110,6 @@ namespace TMPro
                 m_TextComponent.text = m_InputType == InputType.Password ? new string(m_AsteriskChar, m_Text.Length) : m_Text;
         }
 
-        public void ForceLabelUpdate() => UpdateLabel();
 
         protected virtual void OnEnable() => UpdateLabel();
         protected virtual void OnDisable() { if (m_AllowInput) DeactivateInputField(); }

@@ -30,7 +30,6 @@ namespace TMPro
         public int hashCode, linkIdFirstCharacterIndex, linkIdLength, linkTextfirstCharacterIndex, linkTextLength;
         internal string id, linkText;
         public string GetLinkID() => id ?? "";
-        public string GetLinkText() => linkText ?? "";
     }
 
     public class TMP_TextInfo
@@ -106,15 +105,9 @@ namespace TMPro
         public float fontSize { get => m_fontSize; set => m_fontSize = value; }
         public FontStyles fontStyle { get => m_fontStyle; set => m_fontStyle = value; }
         public TextAlignmentOptions alignment { get => m_textAlignment; set => m_textAlignment = value; }
-        public bool enableAutoSizing { get => m_enableAutoSizing; set => m_enableAutoSizing = value; }
-        public float fontSizeMin { get => m_fontSizeMin; set => m_fontSizeMin = value; }
         public float fontSizeMax { get => m_fontSizeMax; set => m_fontSizeMax = value; }
         public float characterSpacing { get => m_characterSpacing; set => m_characterSpacing = value; }
         public bool richText { get => m_isRichText; set { m_isRichText = value; m_textInfo = null; } }
-        public bool enableWordWrapping { get => m_enableWordWrapping; set => m_enableWordWrapping = value; }
-        public TextOverflowModes overflowMode { get => m_overflowMode; set => m_overflowMode = value; }
-        public int maxVisibleCharacters { get => m_maxVisibleCharacters; set => m_maxVisibleCharacters = value; }
-        public Color32 faceColor { get => color; set => color = value; }
 
         public TMP_TextInfo textInfo
         {
@@ -162,7 +155,6 @@ namespace TMPro
         public float preferredHeight => GetPreferredValues(((RectTransform)transform).rect.width, float.PositiveInfinity).y;
 
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { m_textInfo = null; }
-        public string GetParsedText() => m_isRichText ? Regex.Replace(m_text ?? "", @"<[^<>]+>", "") : m_text ?? "";
     }
 
     public class TextMeshProUGUI : TMP_Text { }

@@ -14,7 +14,6 @@ namespace UnityEngine.UI
         [SerializeField, HideInInspector] protected Material m_Material;
 
         public virtual Color color { get => m_Color; set => m_Color = value; }
-        public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
         static Material s_DefaultUI;
         public virtual Material defaultMaterial => s_DefaultUI ??= new Material(Shader.Find("UI/Default"));
         public virtual Material material { get => m_Material != null ? m_Material : defaultMaterial; set => m_Material = value; }
@@ -23,18 +22,11 @@ namespace UnityEngine.UI
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
         public Canvas canvas => GetComponentInParent<Canvas>();
 
-        public virtual void SetAllDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetLayoutDirty() { }
-        public virtual void SetNativeSize() { }
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => canvasRenderer.SetColor(targetColor);
-        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
     }
 
     public abstract class MaskableGraphic : Graphic
     {
         [SerializeField] bool m_Maskable = true;
-        public bool maskable { get => m_Maskable; set => m_Maskable = value; }
     }
 
     public class Image : MaskableGraphic
@@ -54,11 +46,7 @@ namespace UnityEngine.UI
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
         public Sprite overrideSprite { get => m_OverrideSprite ? m_OverrideSprite : m_Sprite; set => m_OverrideSprite = value; }
         public Type type { get => m_Type; set => m_Type = value; }
-        public bool preserveAspect { get => m_PreserveAspect; set => m_PreserveAspect = value; }
-        public FillMethod fillMethod { get => m_FillMethod; set => m_FillMethod = value; }
         public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
-        public bool fillClockwise { get => m_FillClockwise; set => m_FillClockwise = value; }
-        public int fillOrigin { get => m_FillOrigin; set => m_FillOrigin = value; }
         public Texture mainTexture => overrideSprite ? overrideSprite.texture : null;
     }
 
@@ -68,7 +56,6 @@ namespace UnityEngine.UI
         [SerializeField] Rect m_UVRect = new Rect(0f, 0f, 1f, 1f);
 
         public Texture texture { get => m_Texture; set => m_Texture = value; }
-        public Rect uvRect { get => m_UVRect; set => m_UVRect = value; }
         public Texture mainTexture => m_Texture;
     }
 
@@ -87,8 +74,6 @@ namespace UnityEngine.UI
     {
         [SerializeField] Color m_EffectColor = new Color(0f, 0f, 0f, 0.5f);
         [SerializeField] Vector2 m_EffectDistance = new Vector2(1f, -1f);
-        public Color effectColor { get => m_EffectColor; set => m_EffectColor = value; }
-        public Vector2 effectDistance { get => m_EffectDistance; set => m_EffectDistance = value; }
     }
 
     public class Outline : Shadow { }
@@ -96,7 +81,6 @@ namespace UnityEngine.UI
     public class Mask : UIBehaviour
     {
         [SerializeField] bool m_ShowMaskGraphic = true;
-        public bool showMaskGraphic { get => m_ShowMaskGraphic; set => m_ShowMaskGraphic = value; }
         public RectTransform rectTransform => (RectTransform)transform;
     }
 

@@ -19,8 +19,6 @@ namespace UnityEngine.UI
         [SerializeField, HideInInspector] Graphic m_TargetGraphic;
 
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
-        public Transition transition { get => m_Transition; set => m_Transition = value; }
-        public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
         public Image image { get => m_TargetGraphic as Image; set => m_TargetGraphic = value; }
 
         // Interactable, and no enabled CanvasGroup above it forbids interaction.
@@ -71,8 +69,6 @@ namespace UnityEngine.UI
         [SerializeField] ToggleEvent m_OnValueChanged = new ToggleEvent();
 
         public ToggleEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public Graphic graphic { get => m_Graphic; set { m_Graphic = value; PlayEffect(); } }
-        public ToggleTransition toggleTransition { get => m_ToggleTransition; set => m_ToggleTransition = value; }
         public bool isOn { get => m_IsOn; set => Set(value, true); }
         public ToggleGroup group { get => m_Group; set => SetToggleGroup(value, true); }
 
@@ -186,7 +182,6 @@ namespace UnityEngine.UI
         public RectTransform handleRect { get => m_HandleRect; set => m_HandleRect = value; }
         public Direction direction { get => m_Direction; set => m_Direction = value; }
         public float size { get => m_Size; set => m_Size = Mathf.Clamp01(value); }
-        public int numberOfSteps { get => m_NumberOfSteps; set => m_NumberOfSteps = value; }
         public ScrollEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
         public float value
@@ -225,7 +220,6 @@ namespace UnityEngine.UI
         [SerializeField] protected float m_Value;
         [SerializeField] SliderEvent m_OnValueChanged = new SliderEvent();
 
-        public RectTransform fillRect { get => m_FillRect; set => m_FillRect = value; }
         public RectTransform handleRect { get => m_HandleRect; set => m_HandleRect = value; }
         public Direction direction { get => m_Direction; set => m_Direction = value; }
         public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value, true); } }

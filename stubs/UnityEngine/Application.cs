@@ -54,17 +54,12 @@ namespace UnityEngine
         }
 
         public static string dataPath => AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string consoleLogPath => "";
 
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
         public static bool isMobilePlatform { get; set; }
         public static bool isEditor => false;
-        public static bool isConsolePlatform => false;
-        public static bool isPlaying => true;
         public static bool isFocused { get; set; } = true;
         public static ApplicationInstallMode installMode { get; set; } = ApplicationInstallMode.Unknown;
-        public static ApplicationSandboxType sandboxType => ApplicationSandboxType.NotSandboxed;
         public static NetworkReachability internetReachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
 
@@ -72,9 +67,6 @@ namespace UnityEngine
         public static string productName { get; set; } = "Enterprise";
         public static string companyName { get; set; } = "Aldalix";
         public static string identifier { get; set; } = "com.aldalix.enterprise";
-        public static string unityVersion => "2022.3.0f1";
-        public static string buildGUID => "";
-        public static string cloudProjectId => "";
 
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; } = true;
@@ -97,7 +89,6 @@ namespace UnityEngine
             UrlOpened?.Invoke(url);
         }
 
-        public static event Action focusChanged = delegate { };
         public static event Func<bool> wantsToQuit;
         public static event Action quitting;
 
@@ -117,7 +108,6 @@ namespace UnityEngine
             QuitRequested?.Invoke();
         }
 
-        public static bool CanStreamedLevelBeLoaded(string levelName) => false;
     }
 
     public enum ScreenOrientation { Unknown = 0, Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, Landscape = 3, LandscapeRight = 4, AutoRotation = 5 }
@@ -146,15 +136,11 @@ namespace UnityEngine
         public static float dpi { get; set; } = 420f;
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.Portrait;
         public static bool autorotateToPortrait { get; set; } = true;
-        public static bool autorotateToPortraitUpsideDown { get; set; }
-        public static bool autorotateToLandscapeLeft { get; set; }
-        public static bool autorotateToLandscapeRight { get; set; }
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
         public static bool fullScreen { get; set; } = true;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
         public static Rect safeArea { get => safeAreaSet ?? new Rect(0, 0, width, height); set => safeAreaSet = value; }
         public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
-        public static Resolution[] resolutions => new[] { currentResolution };
 
         public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; fullScreen = fullscreen; }
         public static void SetResolution(int width, int height, FullScreenMode mode) { Screen.width = width; Screen.height = height; fullScreenMode = mode; fullScreen = mode != FullScreenMode.Windowed; }
@@ -164,7 +150,6 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public const string unsupportedIdentifier = "n/a";
 
         // A GUID kept in the data folder, so it stays the same for that folder.
         public static string deviceUniqueIdentifier
@@ -191,15 +176,6 @@ namespace UnityEngine
             RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? OperatingSystemFamily.Windows :
             RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? OperatingSystemFamily.MacOSX :
             RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? OperatingSystemFamily.Linux : OperatingSystemFamily.Other;
-        public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
-        public static int processorCount => Environment.ProcessorCount;
-        public static string processorType => RuntimeInformation.ProcessArchitecture.ToString();
-        public static string graphicsDeviceName => "Null Device";
-        public static int graphicsMemorySize => 0;
-        public static bool supportsGyroscope => false;
-        public static bool supportsLocationService => false;
-        public static bool supportsVibration => false;
-        public static int maxTextureSize => 16384;
     }
 
     public enum OperatingSystemFamily { Other = 0, MacOSX = 1, Windows = 2, Linux = 3 }
@@ -212,11 +188,9 @@ namespace UnityEngine
         public int fingerId { get; set; }
         public Vector2 position { get; set; }
         public Vector2 rawPosition { get; set; }
-        public Vector2 deltaPosition { get; set; }
         public float deltaTime { get; set; }
         public int tapCount { get; set; }
         public TouchPhase phase { get; set; }
-        public float pressure { get; set; }
         public float radius { get; set; }
         public TouchType type { get; set; }
     }
@@ -225,11 +199,6 @@ namespace UnityEngine
 
     public struct LocationInfo
     {
-        public float latitude { get; set; }
-        public float longitude { get; set; }
-        public float altitude { get; set; }
-        public float horizontalAccuracy { get; set; }
-        public float verticalAccuracy { get; set; }
         public double timestamp { get; set; }
     }
 
@@ -238,7 +207,6 @@ namespace UnityEngine
     {
         public bool isEnabledByUser { get; set; }
         public LocationServiceStatus status { get; private set; } = LocationServiceStatus.Stopped;
-        public LocationInfo lastData => default;
         public void Start() { status = isEnabledByUser ? LocationServiceStatus.Running : LocationServiceStatus.Failed; }
         public void Start(float desiredAccuracyInMeters, float updateDistanceInMeters) => Start();
         public void Stop() { status = LocationServiceStatus.Stopped; }
@@ -274,9 +242,7 @@ namespace UnityEngine
         public static bool mousePresent => !Application.isMobilePlatform;
         public static Vector3 mousePosition => Vector3.zero;
         public static Vector2 mouseScrollDelta => Vector2.zero;
-        public static bool anyKey => false;
         public static bool anyKeyDown => false;
-        public static string inputString => "";
         public static LocationService location { get; } = new LocationService();
 
         public static Touch GetTouch(int index)
@@ -286,15 +252,6 @@ namespace UnityEngine
         }
         public static bool GetMouseButton(int button) => false;
         public static bool GetMouseButtonDown(int button) => false;
-        public static bool GetMouseButtonUp(int button) => false;
-        public static bool GetKey(string name) => false;
-        public static bool GetKeyDown(string name) => false;
-        public static bool GetKeyUp(string name) => false;
-        public static bool GetButton(string buttonName) => false;
-        public static bool GetButtonDown(string buttonName) => false;
-        public static bool GetButtonUp(string buttonName) => false;
-        public static float GetAxis(string axisName) => 0f;
-        public static float GetAxisRaw(string axisName) => 0f;
     }
 }
 
@@ -305,7 +262,6 @@ namespace UnityEngine
     {
         public static bool isSupported => false;
         public static bool visible => false;
-        public static bool hideInput { get; set; }
 
         public static class Android
         {

@@ -44,10 +44,7 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public virtual bool isReadable => true;
-        public Vector2 texelSize => new Vector2(w == 0 ? 0 : 1f / w, h == 0 ? 0 : 1f / h);
-        public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
     }
 
     public sealed class Texture2D : Texture
@@ -68,10 +65,6 @@ namespace UnityEngine
         public override bool isReadable => readable;
 
         public static Texture2D whiteTexture => new Texture2D(4, 4) { name = "UnityWhite" };
-        public static Texture2D blackTexture => new Texture2D(4, 4) { name = "UnityBlack" };
-        public static Texture2D grayTexture => new Texture2D(4, 4) { name = "UnityGrey" };
-        public static Texture2D redTexture => new Texture2D(4, 4) { name = "UnityRed" };
-        public static Texture2D normalTexture => new Texture2D(4, 4) { name = "UnityNormalMap" };
 
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
@@ -91,8 +84,6 @@ namespace UnityEngine
             image = from != null && destX == 0 && destY == 0 && (int)source.width >= w && (int)source.height >= h ? from.image : null;
         }
 
-        public byte[] GetRawTextureData() { CheckReadable(); return new byte[w * h * 4]; }
-        public void LoadRawTextureData(byte[] data) { CheckReadable(); image = null; }
 
         internal void CheckReadable()
         {
@@ -123,7 +114,6 @@ namespace UnityEngine
         public static byte[] EncodeToPNG(this Texture2D tex) { tex.CheckReadable(); return tex.image != null ? (byte[])tex.image.Clone() : BlankPng(tex.width, tex.height); }
         public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
         public static byte[] EncodeToJPG(this Texture2D tex, int quality) => EncodeToPNG(tex);
-        public static byte[] EncodeToTGA(this Texture2D tex) => EncodeToPNG(tex);
 
         internal static bool ImageSize(byte[] d, out int width, out int height)
         {
@@ -219,14 +209,9 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
 
         public bool Create() => true;
-        public void Release() { image = null; }
-        public bool IsCreated() => true;
-        public void DiscardContents() { image = null; }
 
         public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
@@ -256,7 +241,6 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Blit(source, dest);
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) => Blit(source, dest);
-        public static void CopyTexture(Texture src, Texture dst) { dst.image = src.image; }
     }
 
     public enum SpriteMeshType { FullRect = 0, Tight = 1 }
@@ -273,13 +257,11 @@ namespace UnityEngine
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
         public Vector4 border { get; private set; }
         public Vector2[] vertices => new Vector2[0];
         public ushort[] triangles => new ushort[0];
-        public Vector2[] uv => new Vector2[0];
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
@@ -338,9 +320,7 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureOffset { get; set; }
         public Vector2 mainTextureScale { get; set; } = Vector2.one;
-        public string[] shaderKeywords { get => new List<string>(keywords).ToArray(); set { keywords.Clear(); foreach (var k in value) keywords.Add(k); } }
 
         // Unity answers for the properties of the shader; here, for the common ones and those that were set.
         public bool HasProperty(string name) => values.ContainsKey(name) || name == "_Color" || name == "_MainTex";
@@ -359,20 +339,14 @@ namespace UnityEngine
         public void SetInt(string name, int value) => values[name] = (float)value;
         public void SetInt(int nameID, int value) => SetInt(Shader.NameOf(nameID), value);
         public int GetInt(string name) => (int)GetFloat(name);
-        public void SetVector(string name, Vector4 value) => values[name] = value;
-        public Vector4 GetVector(string name) => Get(name, default(Vector4));
         public void SetTexture(string name, Texture value) => values[name] = value;
         public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOf(nameID), value);
         public Texture GetTexture(string name) => Get<Texture>(name, null);
         public Texture GetTexture(int nameID) => GetTexture(Shader.NameOf(nameID));
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public void SetShaderPassEnabled(string passName, bool enabled) => values["pass:" + passName] = enabled;
-        public bool GetShaderPassEnabled(string passName) => Get("pass:" + passName, true);
         public void SetOverrideTag(string tag, string val) => values["tag:" + tag] = val;
-        public string GetTag(string tag, bool searchFallbacks) => Get("tag:" + tag, "");
-        public void CopyPropertiesFromMaterial(Material mat) { foreach (var p in mat.values) values[p.Key] = p.Value; }
     }
 
     public sealed class Font : Object
@@ -380,10 +354,6 @@ namespace UnityEngine
         public Font() { }
         public Font(string name) { this.name = name; }
         public int fontSize { get; set; } = 16;
-        public bool dynamic => true;
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
-        public static string[] GetOSInstalledFontNames() => new string[0];
-        public bool HasCharacter(char c) => true;
     }
 
     public class TextAsset : Object
@@ -394,7 +364,6 @@ namespace UnityEngine
         internal TextAsset(byte[] bytes) { data = bytes ?? new byte[0]; }
         public string text => System.Text.Encoding.UTF8.GetString(data);
         public byte[] bytes => data;
-        public long dataSize => data.Length;
         public override string ToString() => text;
     }
 }

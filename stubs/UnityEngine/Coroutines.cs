@@ -65,7 +65,6 @@ namespace UnityEngine
         public bool isDone => done;
         public float progress { get; protected set; }
         public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
 
         // Like Unity, a handler added after completion is called at once.
         public event Action<AsyncOperation> completed

@@ -11,7 +11,6 @@ namespace UnityEngine
         public static Action<LogType, string> LogHandler = (type, message) =>
             Console.WriteLine(type == LogType.Log ? message : "[" + type + "] " + message);
 
-        public static bool isDebugBuild => true;
 
         public static void Log(object message) => LogHandler(LogType.Log, message?.ToString() ?? "Null");
         public static void Log(object message, Object context) => Log(message);
@@ -21,15 +20,11 @@ namespace UnityEngine
         public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => LogHandler(LogType.Exception, exception.ToString());
         public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
         public static void Assert(bool condition) { if (!condition) LogHandler(LogType.Assert, "Assertion failed"); }
         public static void Assert(bool condition, object message) { if (!condition) LogHandler(LogType.Assert, message?.ToString()); }
         public static void DrawLine(Vector3 start, Vector3 end) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
         public static void DrawRay(Vector3 start, Vector3 dir) { }
         public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
-        public static void Break() { }
     }
 }

@@ -359,15 +359,9 @@ namespace UnityEngine
 
         public static float time => now;
         public static double timeAsDouble => now;
-        public static float unscaledTime => now;
         public static float realtimeSinceStartup => now;
-        public static double realtimeSinceStartupAsDouble => now;
-        public static float timeSinceLevelLoad => now;
         public static float deltaTime => step * timeScale;
-        public static float unscaledDeltaTime => step;
-        public static float smoothDeltaTime => step;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => now;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount => frames;
 

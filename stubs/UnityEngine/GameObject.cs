@@ -33,7 +33,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public bool activeSelf => activeSelfFlag;
         public bool activeInHierarchy => activeSelfFlag && !destroyed && (transform?.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
 
         public bool CompareTag(string tag) => this.tag == tag;
 
@@ -47,8 +46,6 @@ namespace UnityEngine
 
         public static GameObject Find(string name) => FrameLoop.AllGameObjects().FirstOrDefault(g => g.activeInHierarchy && g.name == name);
         public static GameObject FindWithTag(string tag) => FrameLoop.AllGameObjects().FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => FrameLoop.AllGameObjects().Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -256,7 +253,6 @@ namespace UnityEngine
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
         public bool useGUILayout { get; set; } = true;
 
-        public static void print(object message) => Debug.Log(message);
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {

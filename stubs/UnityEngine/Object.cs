@@ -50,7 +50,6 @@ namespace UnityEngine
 
         internal virtual void DestroyNow() { destroyed = true; }
 
-        public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false);

@@ -53,7 +53,6 @@ namespace UnityEngine
 
         public static void SetInt(string key, int value) => Set(key, (long)value);
         public static void SetFloat(string key, float value) => Set(key, (double)value);
-        public static void SetString(string key, string value) => Set(key, value ?? "");
 
         public static int GetInt(string key) => GetInt(key, 0);
         public static int GetInt(string key, int defaultValue)

@@ -30,7 +30,6 @@ namespace UnityEngine
 
         public static T GetBuiltinResource<T>(string path) where T : Object => Load<T>(path);
 
-        public static void UnloadAsset(Object assetToUnload) { }
 
         public static AsyncOperation UnloadUnusedAssets()
         {

@@ -175,6 +175,5 @@ namespace Vuplex.WebView
 
         public static void SetUserAgent(string userAgent) => UserAgent = userAgent;
 
-        public static void ClearAllData() { }
     }
 }

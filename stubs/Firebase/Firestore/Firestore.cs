@@ -47,8 +47,6 @@ namespace Firebase.Firestore
 
         public CollectionReference Collection(string path) => new CollectionReference(this, path.Trim('/'));
         public DocumentReference Document(string path) => new DocumentReference(this, path.Trim('/'));
-        public Query CollectionGroup(string collectionId) => new Query(this, null, collectionId);
-        public WriteBatch StartBatch() => new WriteBatch(this);
 
         public Task RunTransactionAsync(Func<Transaction, Task> callback) =>
             RunTransactionAsync(async t => { await callback(t); return true; });
@@ -63,9 +61,6 @@ namespace Firebase.Firestore
 
         // Persistence is the saved file itself; there is no separate cache or network to switch.
         public Task ClearPersistenceAsync() => Task.CompletedTask;
-        public Task WaitForPendingWritesAsync() => Task.CompletedTask;
-        public Task DisableNetworkAsync() => Task.CompletedTask;
-        public Task EnableNetworkAsync() => Task.CompletedTask;
 
         public Task TerminateAsync()
         {
@@ -152,7 +147,6 @@ namespace Firebase.Firestore
         public Query OrderByDescending(string path) => With(q => q.orders.Add((FieldPath.Parse(path), true)));
         public Query OrderByDescending(FieldPath path) => With(q => q.orders.Add((path, true)));
         public Query Limit(int count) => With(q => { q.limit = count; q.limitToLast = false; });
-        public Query LimitToLast(int count) => With(q => { q.limit = count; q.limitToLast = true; });
 
         public Query StartAt(params object[] values) => With(q => q.start = (values.Select(Mapping.Serialize).ToList(), true));
         public Query StartAfter(params object[] values) => With(q => q.start = (values.Select(Mapping.Serialize).ToList(), false));
@@ -344,7 +338,6 @@ namespace Firebase.Firestore
 
     public sealed class SnapshotMetadata
     {
-        public bool HasPendingWrites => false;
         public bool IsFromCache => false;
     }
 
@@ -450,7 +443,6 @@ namespace Firebase.Firestore
         public WriteBatch Update(DocumentReference doc, IDictionary<string, object> updates) { writes.Add(new Write { Path = doc.Path, Kind = WriteKind.Update, Fields = FirebaseFirestore.ToFields(updates) }); return this; }
         public WriteBatch Update(DocumentReference doc, string field, object value) => Update(doc, new Dictionary<string, object> { [field] = value });
         public WriteBatch Delete(DocumentReference doc) { writes.Add(new Write { Path = doc.Path, Kind = WriteKind.Delete }); return this; }
-        public Task CommitAsync() => FirebaseFirestore.Run(() => firestore.Store.Commit(writes));
     }
 
     public sealed class Transaction

@@ -42,8 +42,6 @@ namespace Firebase.Functions
         public FirebaseApp App => FirebaseApp.DefaultInstance;
 
         public HttpsCallableReference GetHttpsCallable(string name) => new HttpsCallableReference(name);
-        public HttpsCallableReference GetHttpsCallableFromURL(string url) => new HttpsCallableReference(url.Substring(url.TrimEnd('/').LastIndexOf('/') + 1));
-        public void UseFunctionsEmulator(string origin) { }
     }
 
     public sealed class HttpsCallableReference

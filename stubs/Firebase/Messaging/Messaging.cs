@@ -14,7 +14,6 @@ namespace Firebase.Messaging
         public string Title { get; set; }
         public string Body { get; set; }
         public string Icon { get; set; }
-        public string ClickAction { get; set; }
     }
 
     public sealed class FirebaseMessage
@@ -24,9 +23,6 @@ namespace Firebase.Messaging
         public string To { get; set; }
         public IDictionary<string, string> Data { get; set; } = new Dictionary<string, string>();
         public FirebaseNotification Notification { get; set; }
-        public bool NotificationOpened { get; set; }
-        public string Link { get; set; }
-        public string Priority { get; set; }
     }
 
     public sealed class MessageReceivedEventArgs : EventArgs
@@ -55,7 +51,6 @@ namespace Firebase.Messaging
         }
 
         public static bool TokenRegistrationOnInitEnabled { get; set; } = true;
-        public static bool DeliveryMetricExportedToBigQueryEnabled { get; set; }
 
         static string TokenFile => Path.Combine(Application.persistentDataPath, "fcm-token");
 
@@ -75,9 +70,6 @@ namespace Firebase.Messaging
             return Task.CompletedTask;
         }
 
-        public static Task RequestPermissionAsync() { Debug.Log("[Firebase Messaging] notification permission granted"); return Task.CompletedTask; }
-        public static Task SubscribeAsync(string topic) { Debug.Log("[Firebase Messaging] subscribed to topic " + topic); return Task.CompletedTask; }
-        public static Task UnsubscribeAsync(string topic) { Debug.Log("[Firebase Messaging] unsubscribed from topic " + topic); return Task.CompletedTask; }
 
         // Hands a message to MessageReceived on the main thread, as the push service would.
         public static void Deliver(FirebaseMessage message)

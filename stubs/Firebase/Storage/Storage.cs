@@ -11,11 +11,10 @@ namespace Firebase.Storage
 {
     public sealed class StorageException : Exception
     {
-        public const int ErrorUnknown = -13000, ErrorObjectNotFound = -13010, ErrorDownloadSizeExceeded = -13032, ErrorCanceled = -13040;
+        public const int ErrorObjectNotFound = -13010, ErrorDownloadSizeExceeded = -13032, ErrorCanceled = -13040;
 
         public int ErrorCode { get; }
         public int HttpResultCode { get; }
-        public bool IsRecoverableException => false;
         internal StorageException(int errorCode, int httpResultCode, string message) : base(message) { ErrorCode = errorCode; HttpResultCode = httpResultCode; }
 
         internal static StorageException NotFound(string path) => new StorageException(ErrorObjectNotFound, 404, "Object does not exist at location " + path + ".");
@@ -143,11 +142,8 @@ namespace Firebase.Storage
             return (Stream)new MemoryStream(File.ReadAllBytes(FilePath));
         });
 
-        public Task<Uri> GetDownloadUrlAsync() => Run(default, () => { CheckExists(); return new Uri(FilePath); });
 
-        public Task<StorageMetadata> GetMetadataAsync() => Run(default, () => { CheckExists(); return Metadata(); });
 
-        public Task<StorageMetadata> UpdateMetadataAsync(MetadataChange change) => Run(default, () => { CheckExists(); SaveType(change); return Metadata(); });
 
         public Task DeleteAsync() => Run(default, () =>
         {
@@ -200,17 +196,11 @@ namespace Firebase.Storage
         public string ContentType { get; internal set; }
         public long CreationTimeMillis { get; internal set; }
         public long UpdatedTimeMillis { get; internal set; }
-        public DateTime CreationTime => DateTimeOffset.FromUnixTimeMilliseconds(CreationTimeMillis).UtcDateTime;
-        public DateTime UpdatedTime => DateTimeOffset.FromUnixTimeMilliseconds(UpdatedTimeMillis).UtcDateTime;
     }
 
     public sealed class MetadataChange
     {
         public string ContentType { get; set; }
-        public string CacheControl { get; set; }
-        public string ContentDisposition { get; set; }
-        public string ContentEncoding { get; set; }
-        public string ContentLanguage { get; set; }
     }
 
     public class UploadState
@@ -219,7 +209,6 @@ namespace Firebase.Storage
         public StorageReference Reference { get; }
         public long BytesTransferred { get; }
         public long TotalByteCount { get; }
-        public Uri UploadSessionUri => null;
     }
 
     public class DownloadState

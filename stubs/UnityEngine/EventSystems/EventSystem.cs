@@ -10,7 +10,6 @@ namespace UnityEngine.EventSystems
     public abstract class UIBehaviour : MonoBehaviour
     {
         public virtual bool IsActive() => isActiveAndEnabled;
-        public bool IsDestroyed() => !this;
     }
 
     public class EventSystem : UIBehaviour
@@ -61,7 +60,6 @@ namespace UnityEngine.EventSystems
         public bool used { get; private set; }
         public void Use() => used = true;
         public void Reset() => used = false;
-        public GameObject selectedObject { get => m_EventSystem ? m_EventSystem.currentSelectedGameObject : null; set => m_EventSystem?.SetSelectedGameObject(value, this); }
     }
 
     public class PointerEventData : BaseEventData
@@ -71,17 +69,8 @@ namespace UnityEngine.EventSystems
         public int pointerId { get; set; }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public int clickCount { get; set; }
-        public float clickTime { get; set; }
         public InputButton button { get; set; }
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
-        public GameObject pointerDrag { get; set; }
-        public bool dragging { get; set; }
-        public RaycastResult pointerCurrentRaycast { get; set; }
         public Camera pressEventCamera => null;
-        public Camera enterEventCamera => null;
     }
 
     public struct RaycastResult

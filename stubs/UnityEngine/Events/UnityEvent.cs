@@ -22,7 +22,6 @@ namespace UnityEngine.Events
         protected Delegate[] Calls() => listeners.ToArray();
 
         public void RemoveAllListeners() => listeners.Clear();
-        public int GetPersistentEventCount() => 0;
         public override string ToString() => base.ToString() + " " + GetType().FullName;
     }
 

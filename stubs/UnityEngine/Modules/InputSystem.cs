@@ -23,7 +23,6 @@ namespace UnityEngine.InputSystem
             public InputAction Action => action;
             public InputActionPhase phase => action?.phase ?? InputActionPhase.Disabled;
             public bool performed => phase == InputActionPhase.Performed;
-            public bool ReadValueAsButton() => true;
         }
 
         public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null, string interactions = null, string processors = null, string expectedControlType = null)

@@ -8,6 +8,5 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        public static Scene GetActiveScene() => new Scene { name = "Main" };
     }
 }

@@ -19,9 +19,6 @@ namespace UnityEngine.Android
     public struct Permission
     {
         public const string Camera = "android.permission.CAMERA";
-        public const string Microphone = "android.permission.RECORD_AUDIO";
-        public const string ExternalStorageRead = "android.permission.READ_EXTERNAL_STORAGE";
-        public const string ExternalStorageWrite = "android.permission.WRITE_EXTERNAL_STORAGE";
     }
 }
 
@@ -34,7 +31,6 @@ namespace UnityEngine.Assertions
 {
     public static class Assert
     {
-        public static void IsTrue(bool condition, string message = null) { if (!condition) throw new AssertionException("Assertion failure. Value was False", message); }
     }
 
     public class AssertionException : Exception
@@ -55,6 +51,5 @@ namespace Unity.VisualScripting
 {
     public static class UnityObjectUtility
     {
-        public static bool IsUnityNull(this object obj) => obj == null || (obj is UnityEngine.Object o && o == null);
     }
 }

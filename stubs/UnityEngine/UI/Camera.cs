@@ -29,7 +29,6 @@ namespace UnityEngine
         public float farClipPlane { get => m_FarClipPlane; set => m_FarClipPlane = value; }
         public bool orthographic { get => m_Orthographic; set => m_Orthographic = value; }
         public float orthographicSize { get => m_OrthographicSize; set => m_OrthographicSize = value; }
-        public Color backgroundColor { get => m_BackgroundColor; set => m_BackgroundColor = value; }
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
         public float aspect => (float)pixelWidth / pixelHeight;
@@ -59,7 +58,6 @@ namespace UnityEngine
             }
         }
 
-        public static Camera[] allCameras => cameras.Where(c => c && c.isActiveAndEnabled).ToArray();
 
         Camera() { cameras.Add(this); }
 

@@ -16,13 +16,8 @@ namespace UnityEngine
         [SerializeField, HideInInspector] Camera m_Camera;
         [SerializeField] float m_PlaneDistance = 100f;
 
-        public int sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
         public bool overrideSorting { get => m_OverrideSorting; set => m_OverrideSorting = value; }
-        public RenderMode renderMode { get => m_RenderMode; set => m_RenderMode = value; }
-        public Camera worldCamera { get => m_Camera; set => m_Camera = value; }
-        public float planeDistance { get => m_PlaneDistance; set => m_PlaneDistance = value; }
         public float scaleFactor { get; set; } = 1f;
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
         public Canvas rootCanvas
         {
             get
@@ -67,10 +62,8 @@ namespace UnityEngine
     {
         Color color = Color.white;
         float alpha = 1f;
-        public bool cull { get; set; }
         public Color GetColor() => color;
         public void SetColor(Color c) => color = c;
-        public float GetAlpha() => alpha;
         public void SetAlpha(float a) => alpha = a;
         public void Clear() { }
     }

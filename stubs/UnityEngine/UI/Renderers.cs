@@ -10,7 +10,6 @@ namespace UnityEngine
         [SerializeField] List<Material> m_Materials = new List<Material>();
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isVisible => m_Enabled && gameObject.activeInHierarchy;
         public Material[] materials { get => m_Materials.ToArray(); set => m_Materials = new List<Material>(value); }
         public Material[] sharedMaterials { get => materials; set => materials = value; }
         public Material material
@@ -18,7 +17,6 @@ namespace UnityEngine
             get => m_Materials.Count > 0 ? m_Materials[0] : null;
             set { if (m_Materials.Count > 0) m_Materials[0] = value; else m_Materials.Add(value); }
         }
-        public Material sharedMaterial { get => material; set => material = value; }
     }
 
     public class MeshRenderer : Renderer { }
@@ -43,14 +41,11 @@ namespace UnityEngine
             get => m_Positions.Count;
             set { while (m_Positions.Count < value) m_Positions.Add(Vector3.zero); if (m_Positions.Count > value) m_Positions.RemoveRange(value, m_Positions.Count - value); }
         }
-        public float startWidth { get => m_StartWidth; set => m_StartWidth = value; }
-        public float endWidth { get => m_EndWidth; set => m_EndWidth = value; }
         public void SetPosition(int index, Vector3 position)
         {
             if (index < 0 || index >= m_Positions.Count) Debug.LogError("SetPosition index out of bounds!");
             else m_Positions[index] = position;
         }
         public Vector3 GetPosition(int index) => index >= 0 && index < m_Positions.Count ? m_Positions[index] : Vector3.zero;
-        public void SetPositions(Vector3[] positions) { positionCount = positions.Length; for (int i = 0; i < positions.Length; i++) m_Positions[i] = positions[i]; }
     }
 }
