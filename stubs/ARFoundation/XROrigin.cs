@@ -16,7 +16,6 @@ namespace Unity.XR.CoreUtils
         public Camera Camera { get => m_Camera; set => m_Camera = value; }
         public GameObject Origin { get => m_OriginBaseGameObject ? m_OriginBaseGameObject : gameObject; set => m_OriginBaseGameObject = value; }
         public Transform TrackablesParent { get; private set; }
-        public Vector3 CameraInOriginSpacePos => Origin.transform.InverseTransformPoint(m_Camera.transform.position);
 
         // The rig's camera is the phone's: it carries the TrackedPoseDriver that moves it (added here when the scene lacks it).
         void Awake()

@@ -45,7 +45,6 @@ namespace UnityEngine
         }
 
         public static GameObject Find(string name) => FrameLoop.AllGameObjects().FirstOrDefault(g => g.activeInHierarchy && g.name == name);
-        public static GameObject FindWithTag(string tag) => FrameLoop.AllGameObjects().FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
