@@ -76,13 +76,7 @@ namespace Agora.Rtc
         string MessagesFile => Path.Combine(channelDir, "messages.log");
         int Elapsed => (int)clock.ElapsedMilliseconds;
 
-        static string DataFolder()
-        {
-            var data = Environment.GetEnvironmentVariable("FIREBASE_DATA");
-            if (string.IsNullOrEmpty(data)) data = Path.Combine(Application.persistentDataPath, "firebase");
-            else if (File.Exists(data)) data = Path.GetDirectoryName(Path.GetFullPath(data));
-            return data;
-        }
+        static string DataFolder() => Firebase.FirebaseApp.DataFolder;
 
         void Fire(Action<IRtcEngineEventHandler> call)
         {

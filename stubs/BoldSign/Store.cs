@@ -82,10 +82,7 @@ namespace BoldSign.Api.Models
         {
             get
             {
-                var data = Environment.GetEnvironmentVariable("FIREBASE_DATA");
-                if (string.IsNullOrEmpty(data)) data = Path.Combine(Application.persistentDataPath, "firebase");
-                else if (File.Exists(data)) data = Path.GetDirectoryName(Path.GetFullPath(data));
-                var folder = Path.Combine(data, "boldsign");
+                var folder = Path.Combine(Firebase.FirebaseApp.DataFolder, "boldsign");
                 Directory.CreateDirectory(Path.Combine(folder, "documents"));
                 return folder;
             }
