@@ -9,7 +9,6 @@ namespace UnityEngine.XR.ARFoundation
     public class ARTrackable : MonoBehaviour
     {
         public TrackableId trackableId { get; internal set; }
-        public TrackingState trackingState { get; internal set; } = TrackingState.Tracking;
     }
 
     public class ARPlane : ARTrackable

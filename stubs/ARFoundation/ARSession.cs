@@ -30,14 +30,6 @@ namespace UnityEngine.XR.ARFoundation
 
         int framesLeft;
 
-        // The device supports AR: the check takes a frame.
-        public static IEnumerator CheckAvailability()
-        {
-            if (state > ARSessionState.CheckingAvailability) yield break;
-            state = ARSessionState.CheckingAvailability;
-            yield return null;
-            state = ARSessionState.Ready;
-        }
 
 
         // Forgets what was tracked (planes, meshes) and starts over.

@@ -73,12 +73,6 @@ namespace BoldSign.Api
             return doc;
         }
 
-        public DocumentCreated SendDocument(SendForSign signRequest)
-        {
-            var doc = Create(signRequest, DocumentStatus.Draft);
-            BoldSignStore.Send(doc);
-            return new DocumentCreated { DocumentId = doc.Id };
-        }
 
 
         public EmbeddedSendCreated CreateEmbeddedRequestUrl(EmbeddedDocumentRequest sendForSign)

@@ -61,11 +61,7 @@ namespace BoldSign.Model
     public class EmbeddedDocumentRequest : SendForSign
     {
         public Uri RedirectUrl { get; set; }
-        public bool ShowSaveButton { get; set; } = true;
         public bool ShowSendButton { get; set; } = true;
-        public bool ShowPreviewButton { get; set; } = true;
-        public bool ShowNavigationButtons { get; set; } = true;
-        public PageViewOption SendViewOption { get; set; } = PageViewOption.PreparePage;
     }
 
     public class DocumentCreated

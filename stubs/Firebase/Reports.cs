@@ -7,7 +7,6 @@ namespace Firebase.Crashlytics
 {
     public static class Crashlytics
     {
-        public static bool IsCrashlyticsCollectionEnabled { get; set; } = true;
         public static void Log(string message) => Debug.Log("[Crashlytics] " + message);
         public static void LogException(Exception exception) => Debug.Log("[Crashlytics] exception: " + exception);
         public static void SetUserId(string identifier) => Debug.Log("[Crashlytics] user id: " + identifier);

@@ -45,14 +45,6 @@ public static class NativeFilePicker
         return Permission.Granted;
     }
 
-    public static Permission PickMultipleFiles(MultipleFilesPickedCallback callback, params string[] allowedFileTypes)
-    {
-        busy = true;
-        var paths = new List<string>();
-        while (PickerAnswers.TryNext(out var path)) paths.Add(path);
-        FrameLoop.Post(() => { busy = false; callback?.Invoke(paths.Count > 0 ? paths.ToArray() : null); });
-        return Permission.Granted;
-    }
 
     public static Permission ExportFile(string filePath, FilesExportedCallback callback = null)
     {
@@ -62,14 +54,6 @@ public static class NativeFilePicker
         return Permission.Granted;
     }
 
-    public static Permission ExportMultipleFiles(string[] filePaths, FilesExportedCallback callback = null)
-    {
-        busy = true;
-        bool ok = true;
-        foreach (var f in filePaths) ok &= PickerAnswers.Export(f);
-        FrameLoop.Post(() => { busy = false; callback?.Invoke(ok); });
-        return Permission.Granted;
-    }
 }
 
 namespace NativeFilePickerNamespace

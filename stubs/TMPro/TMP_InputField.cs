@@ -113,11 +113,6 @@ namespace TMPro
         protected virtual void OnEnable() => UpdateLabel();
         protected virtual void OnDisable() { if (m_AllowInput) DeactivateInputField(); }
 
-        public void ActivateInputField()
-        {
-            if (!IsActive() || !IsInteractable()) return;
-            m_ShouldActivateNextUpdate = true;
-        }
 
         protected virtual void LateUpdate()
         {

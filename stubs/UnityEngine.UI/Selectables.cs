@@ -157,14 +157,6 @@ namespace UnityEngine.UI
         public IEnumerable<Toggle> ActiveToggles() => m_Toggles.Where(x => x.isOn);
         public Toggle GetFirstActiveToggle() => ActiveToggles().FirstOrDefault();
 
-        public void SetAllTogglesOff(bool sendCallback = true)
-        {
-            bool old = m_AllowSwitchOff;
-            m_AllowSwitchOff = true;
-            foreach (var t in m_Toggles.ToArray())
-                if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false);
-            m_AllowSwitchOff = old;
-        }
     }
 
     public class Scrollbar : Selectable

@@ -60,25 +60,16 @@ namespace UnityEngine
         public static bool isFocused { get; set; } = true;
         public static ApplicationInstallMode installMode { get; set; } = ApplicationInstallMode.Unknown;
         public static NetworkReachability internetReachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
-        public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
 
         public static string version { get; set; } = "1.0.0";
         public static string productName { get; set; } = "Enterprise";
-        public static string companyName { get; set; } = "Aldalix";
         public static string identifier { get; set; } = "com.aldalix.enterprise";
 
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; } = true;
 
         // The deep link that started the app (set by the player or the deep-link stand-in).
         public static string absoluteURL { get; set; } = "";
         public static event Action<string> deepLinkActivated;
 
-        public static void ActivateDeepLink(string url)
-        {
-            absoluteURL = url;
-            deepLinkActivated?.Invoke(url);
-        }
 
         public static event Action<string> UrlOpened;
 
@@ -134,7 +125,6 @@ namespace UnityEngine
         public static int height { get; set; } = 1920;
         public static float dpi { get; set; } = 420f;
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.Portrait;
-        public static bool autorotateToPortrait { get; set; } = true;
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
         public static bool fullScreen { get; set; } = true;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
@@ -167,13 +157,8 @@ namespace UnityEngine
         }
 
         public static string deviceModel { get; set; } = "PC";
-        public static string deviceName { get; set; } = Environment.MachineName;
         public static DeviceType deviceType => Application.isMobilePlatform ? DeviceType.Handheld : DeviceType.Desktop;
         public static string operatingSystem { get; set; } = RuntimeInformation.OSDescription;
-        public static OperatingSystemFamily operatingSystemFamily =>
-            RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? OperatingSystemFamily.Windows :
-            RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? OperatingSystemFamily.MacOSX :
-            RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? OperatingSystemFamily.Linux : OperatingSystemFamily.Other;
     }
 
     public enum OperatingSystemFamily { Other = 0, MacOSX = 1, Windows = 2, Linux = 3 }
@@ -236,7 +221,6 @@ namespace UnityEngine
         public static int touchCount => Touching ? 1 : 0;
         public static Touch[] touches => Touching ? new[] { GetTouch(0) } : new Touch[0];
         public static bool touchSupported => Application.isMobilePlatform;
-        public static bool multiTouchEnabled { get; set; } = true;
         public static bool mousePresent => !Application.isMobilePlatform;
         public static Vector3 mousePosition => Vector3.zero;
         public static Vector2 mouseScrollDelta => Vector2.zero;

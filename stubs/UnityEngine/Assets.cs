@@ -41,9 +41,6 @@ namespace UnityEngine
 
         public virtual int width { get => w; set => w = value; }
         public virtual int height { get => h; set => h = value; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
         public virtual bool isReadable => true;
     }
 
@@ -209,7 +206,6 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
-        public bool autoGenerateMips { get; set; } = true;
 
         public bool Create() => true;
 
@@ -285,14 +281,6 @@ namespace UnityEngine
         public bool isSupported => true;
         public int renderQueue => 2000;
 
-        public static int PropertyToID(string name)
-        {
-            lock (ids)
-            {
-                if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1;
-                return id;
-            }
-        }
 
         internal static string NameOf(int id)
         {
@@ -320,7 +308,6 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale { get; set; } = Vector2.one;
 
         // Unity answers for the properties of the shader; here, for the common ones and those that were set.
         public bool HasProperty(string name) => values.ContainsKey(name) || name == "_Color" || name == "_MainTex";

@@ -64,7 +64,6 @@ namespace UnityEngine
 
         public bool isDone => done;
         public float progress { get; protected set; }
-        public bool allowSceneActivation { get; set; } = true;
 
         // Like Unity, a handler added after completion is called at once.
         public event Action<AsyncOperation> completed

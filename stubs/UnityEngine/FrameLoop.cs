@@ -361,7 +361,6 @@ namespace UnityEngine
         public static double timeAsDouble => now;
         public static float realtimeSinceStartup => now;
         public static float deltaTime => step * timeScale;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount => frames;
 

@@ -426,19 +426,6 @@ namespace UnityEngine
             return q.normalized;
         }
 
-        public static Quaternion FromToRotation(Vector3 from, Vector3 to)
-        {
-            var a = from.normalized; var b = to.normalized;
-            float d = Vector3.Dot(a, b);
-            if (d < -0.999999f)
-            {
-                var axis = Vector3.Cross(Vector3.right, a);
-                if (axis.sqrMagnitude < 1E-06f) axis = Vector3.Cross(Vector3.up, a);
-                return AngleAxis(180f, axis);
-            }
-            var c = Vector3.Cross(a, b);
-            return new Quaternion(c.x, c.y, c.z, 1f + d).normalized;
-        }
 
         public static Quaternion Inverse(Quaternion q)
         {
@@ -474,11 +461,6 @@ namespace UnityEngine
             return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
         }
 
-        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-        {
-            float angle = Angle(from, to);
-            return angle == 0f ? to : SlerpUnclamped(from, to, Math.Min(1f, maxDegreesDelta / angle));
-        }
 
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
@@ -579,52 +561,6 @@ namespace UnityEngine
 
     public static class ColorUtility
     {
-        // "#RGB", "#RRGGBB", "#RGBA", "#RRGGBBAA" or a Unity colour name.
-        public static bool TryParseHtmlString(string htmlString, out Color color)
-        {
-            color = new Color(0, 0, 0, 1);
-            if (string.IsNullOrEmpty(htmlString)) return false;
-            if (htmlString[0] != '#')
-            {
-                switch (htmlString.ToLowerInvariant())
-                {
-                    case "red": color = Color.red; return true;
-                    case "cyan": color = Color.cyan; return true;
-                    case "blue": color = Color.blue; return true;
-                    case "darkblue": color = new Color32(0, 0, 160, 255); return true;
-                    case "lightblue": color = new Color32(173, 216, 230, 255); return true;
-                    case "purple": color = new Color32(128, 0, 128, 255); return true;
-                    case "yellow": color = new Color32(255, 255, 0, 255); return true;
-                    case "lime": color = Color.green; return true;
-                    case "fuchsia": case "magenta": color = Color.magenta; return true;
-                    case "white": color = Color.white; return true;
-                    case "silver": color = new Color32(192, 192, 192, 255); return true;
-                    case "grey": case "gray": color = new Color32(128, 128, 128, 255); return true;
-                    case "black": color = Color.black; return true;
-                    case "orange": color = new Color32(255, 165, 0, 255); return true;
-                    case "brown": color = new Color32(165, 42, 42, 255); return true;
-                    case "maroon": color = new Color32(128, 0, 0, 255); return true;
-                    case "green": color = new Color32(0, 128, 0, 255); return true;
-                    case "olive": color = new Color32(128, 128, 0, 255); return true;
-                    case "navy": color = new Color32(0, 0, 128, 255); return true;
-                    case "teal": color = new Color32(0, 128, 128, 255); return true;
-                    case "aqua": color = Color.cyan; return true;
-                    default: return false;
-                }
-            }
-            var hex = htmlString.Substring(1);
-            if (hex.Length == 3 || hex.Length == 4)
-            {
-                var sb = new System.Text.StringBuilder();
-                foreach (var ch in hex) sb.Append(ch).Append(ch);
-                hex = sb.ToString();
-            }
-            if (hex.Length != 6 && hex.Length != 8) return false;
-            if (!uint.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var v)) return false;
-            if (hex.Length == 6) v = (v << 8) | 0xFF;
-            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
-            return true;
-        }
 
     }
 

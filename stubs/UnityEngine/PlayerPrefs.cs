@@ -72,15 +72,7 @@ namespace UnityEngine
             lock (gate) return Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
         }
 
-        public static bool HasKey(string key)
-        {
-            lock (gate) return Values.ContainsKey(key);
-        }
 
-        public static void DeleteKey(string key)
-        {
-            lock (gate) if (Values.Remove(key)) Write();
-        }
 
         public static void DeleteAll()
         {

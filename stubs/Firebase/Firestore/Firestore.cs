@@ -14,7 +14,6 @@ namespace Firebase.Firestore
     public sealed class FirebaseFirestoreSettings
     {
         public bool PersistenceEnabled { get; set; } = true;
-        public long CacheSizeBytes { get; set; } = 100 * 1024 * 1024;
     }
 
     public sealed class FirebaseFirestore
@@ -62,12 +61,6 @@ namespace Firebase.Firestore
         // Persistence is the saved file itself; there is no separate cache or network to switch.
         public Task ClearPersistenceAsync() => Task.CompletedTask;
 
-        public Task TerminateAsync()
-        {
-            lock (instances) instances.Remove(folder);
-            lock (storeLock) { store?.Close(); store = null; }
-            return Task.CompletedTask;
-        }
 
         internal static Task Run(Action work)
         {
@@ -278,11 +271,6 @@ namespace Firebase.Firestore
         public DocumentReference Document() => Document(AutoId());
         public DocumentReference Document(string path) => new DocumentReference(firestore, collectionPath + "/" + path.Trim('/'));
 
-        public Task<DocumentReference> AddAsync(object data)
-        {
-            var doc = Document();
-            return doc.SetAsync(data).ContinueWith(t => { t.GetAwaiter().GetResult(); return doc; }, TaskContinuationOptions.ExecuteSynchronously);
-        }
 
         const string IdChars = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
         internal static string AutoId() => new string(Enumerable.Range(0, 20).Select(_ => IdChars[RandomNumberGenerator.GetInt32(IdChars.Length)]).ToArray());

@@ -75,7 +75,6 @@ namespace Firebase.Firestore
         internal readonly List<FieldPath> Fields;
         SetOptions(bool merge, List<FieldPath> fields) { Merge = merge; Fields = fields; }
 
-        public static SetOptions Overwrite { get; } = new SetOptions(false, null);
         public static SetOptions MergeAll { get; } = new SetOptions(true, null);
         public static SetOptions MergeFields(params string[] fieldPaths) => new SetOptions(true, fieldPaths.Select(FieldPath.Parse).ToList());
         public static SetOptions MergeFields(IEnumerable<string> fieldPaths) => MergeFields(fieldPaths.ToArray());

@@ -18,7 +18,6 @@ namespace Firebase.Messaging
 
     public sealed class FirebaseMessage
     {
-        public string MessageId { get; set; } = Guid.NewGuid().ToString("N");
         public string From { get; set; }
         public string To { get; set; }
         public IDictionary<string, string> Data { get; set; } = new Dictionary<string, string>();
@@ -50,7 +49,6 @@ namespace Firebase.Messaging
             remove { tokenReceived -= value; }
         }
 
-        public static bool TokenRegistrationOnInitEnabled { get; set; } = true;
 
         static string TokenFile => Path.Combine(Application.persistentDataPath, "fcm-token");
 
@@ -64,11 +62,6 @@ namespace Firebase.Messaging
 
         public static Task<string> GetTokenAsync() => Task.FromResult(Token());
 
-        public static Task DeleteTokenAsync()
-        {
-            File.Delete(TokenFile);
-            return Task.CompletedTask;
-        }
 
 
         // Hands a message to MessageReceived on the main thread, as the push service would.

@@ -38,18 +38,9 @@ namespace Firebase.Storage
 
         public static FirebaseStorage GetInstance(string url) => DefaultInstance;
         public FirebaseApp App => FirebaseApp.DefaultInstance;
-        public TimeSpan MaxDownloadRetryTime { get; set; } = TimeSpan.FromMinutes(10);
-        public TimeSpan MaxUploadRetryTime { get; set; } = TimeSpan.FromMinutes(10);
-        public TimeSpan MaxOperationRetryTime { get; set; } = TimeSpan.FromMinutes(2);
         public StorageReference RootReference => new StorageReference(this, "");
         public StorageReference GetReference(string path) => new StorageReference(this, Clean(path));
 
-        public StorageReference GetReferenceFromUrl(string url)
-        {
-            var uri = new Uri(url);
-            if (uri.IsFile) return GetReference(Path.GetRelativePath(Root, uri.LocalPath).Replace('\\', '/'));
-            return GetReference(Uri.UnescapeDataString(uri.AbsolutePath));
-        }
 
         internal static string Clean(string path) => string.Join("/", (path ?? "").Split('/', StringSplitOptions.RemoveEmptyEntries));
     }
@@ -104,23 +95,7 @@ namespace Firebase.Storage
             return Metadata();
         });
 
-        public Task<StorageMetadata> PutStreamAsync(Stream stream, MetadataChange customMetadata = null, IProgress<UploadState> progressHandler = null,
-            CancellationToken cancelToken = default, Uri previousSessionUri = null)
-        {
-            using var memory = new MemoryStream();
-            stream.CopyTo(memory);
-            return PutBytesAsync(memory.ToArray(), customMetadata, progressHandler, cancelToken);
-        }
 
-        public Task<byte[]> GetBytesAsync(long maxDownloadSizeBytes, IProgress<DownloadState> progressHandler = null, CancellationToken cancelToken = default) => Run(cancelToken, () =>
-        {
-            CheckExists();
-            var size = new FileInfo(FilePath).Length;
-            if (size > maxDownloadSizeBytes) throw new StorageException(StorageException.ErrorDownloadSizeExceeded, 0, "The maximum download size was exceeded: " + size + " > " + maxDownloadSizeBytes + ".");
-            var bytes = File.ReadAllBytes(FilePath);
-            Report(progressHandler, new DownloadState(this, size, size));
-            return bytes;
-        });
 
         public Task GetFileAsync(string destinationFilePath, IProgress<DownloadState> progressHandler = null, CancellationToken cancelToken = default) => Run(cancelToken, () =>
         {
@@ -134,13 +109,6 @@ namespace Firebase.Storage
             return true;
         });
 
-        public Task<Stream> GetStreamAsync(IProgress<DownloadState> progressHandler = null, CancellationToken cancelToken = default) => Run(cancelToken, () =>
-        {
-            CheckExists();
-            var size = new FileInfo(FilePath).Length;
-            Report(progressHandler, new DownloadState(this, size, size));
-            return (Stream)new MemoryStream(File.ReadAllBytes(FilePath));
-        });
 
 
 
