@@ -66,9 +66,6 @@ namespace UnityEngine
         public static string identifier { get; set; } = "com.aldalix.enterprise";
 
 
-        // The deep link that started the app (set by the player or the deep-link stand-in).
-        public static string absoluteURL { get; set; } = "";
-        public static event Action<string> deepLinkActivated;
 
 
         public static event Action<string> UrlOpened;

@@ -39,7 +39,6 @@ namespace Firebase.Storage
         public static FirebaseStorage GetInstance(string url) => DefaultInstance;
         public FirebaseApp App => FirebaseApp.DefaultInstance;
         public StorageReference RootReference => new StorageReference(this, "");
-        public StorageReference GetReference(string path) => new StorageReference(this, Clean(path));
 
 
         internal static string Clean(string path) => string.Join("/", (path ?? "").Split('/', StringSplitOptions.RemoveEmptyEntries));
