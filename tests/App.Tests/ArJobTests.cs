@@ -50,7 +50,7 @@ namespace App.Tests
             var printed = "";
             var log = Debug.LogHandler;
             Debug.LogHandler = (type, message) => printed += message + "\n";
-            var sm = TestData.Start<AppStateMachine>("mobile");
+            var sm = TestData.StartSignedOut<AppStateMachine>("mobile");
             try
             {
                 Run(sm, "click homeState_Button_Register", "type SalespersonRegister_InputField_Email " + email,

@@ -33,7 +33,7 @@ namespace App.Tests
             Debug.LogHandler = (type, message) => { printed += message + "\n"; log?.Invoke(type, message); };
             try
             {
-                var sm = TestData.Start<AppStateMachine>("mobile");
+                var sm = TestData.StartSignedOut<AppStateMachine>("mobile");
                 Run(sm, "click homeState_Button_Register", "type SalespersonRegister_InputField_Email " + sp,
                     "type SalespersonRegister_InputField_Password secret123", "type SalespersonRegister_InputField_PasswordConfirm secret123",
                     "click SalespersonRegister_Toggle_Agreement", "click SalespersonRegister_Button_Register");
@@ -67,7 +67,7 @@ namespace App.Tests
         // Starts the mobile app and logs in with a password.
         internal static AppStateMachine LogIn(string email)
         {
-            var sm = StartWithChatPrefabs<AppStateMachine>("mobile");
+            var sm = StartAsNewProcess<AppStateMachine>("mobile");
             Run(sm, "click homeState_Button_Login", "click loginStep2Link_Button_LoginWithPassword", "type loginStep2_InputField_Email " + email,
                 "type loginStep2_InputField_Password secret123", "click loginStep2_Button_Login");
             return sm;
@@ -75,11 +75,11 @@ namespace App.Tests
 
         // Loads the scene as the Player does. A new start of the app is a new process: the customer home's once-per-run
         // call-request listener is not there yet.
-        internal static T StartWithChatPrefabs<T>(string scene) where T : Aldalix.FiniteStateMachine.StateMachine
+        internal static T StartAsNewProcess<T>(string scene) where T : Aldalix.FiniteStateMachine.StateMachine
         {
             CustomerHomeState.CallRequestListener.StopListening();
             CustomerHomeState.HasRegisteredForCallRequest = false;
-            return TestData.Start<T>(scene);
+            return TestData.StartSignedOut<T>(scene);
         }
 
 
@@ -352,7 +352,7 @@ namespace App.Tests
 
         internal static Desktop.DesktopStateMachine LogInDesktop(string email)
         {
-            var sm = StartWithChatPrefabs<Desktop.DesktopStateMachine>("desktop");
+            var sm = StartAsNewProcess<Desktop.DesktopStateMachine>("desktop");
             foreach (var line in new[] { "click homeState_Button_Login", "click loginStep2Link_Button_LoginWithPassword", "type loginStep2_InputField_Email " + email,
                 "type loginStep2_InputField_Password secret123", "click loginStep2_Button_Login" })
                 PlayerConsole.Run(line, sm);

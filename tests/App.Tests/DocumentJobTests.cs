@@ -51,7 +51,7 @@ namespace App.Tests
         // A registered person signs in with email and password and reaches the home screen.
         static AppStateMachine SignIn(string email)
         {
-            var sm = TestData.Start<AppStateMachine>("mobile");
+            var sm = TestData.StartSignedOut<AppStateMachine>("mobile");
             Run(sm, "click homeState_Button_Login", "click loginStep2Link_Button_LoginWithPassword", "type loginStep2_InputField_Email " + email,
                 "type loginStep2_InputField_Password secret123", "click loginStep2_Button_Login");
             return sm;
@@ -60,7 +60,7 @@ namespace App.Tests
         // A client (who has no password: the invitation signed them in) signs in with the link the app emails them.
         static AppStateMachine SignInWithLink(string email)
         {
-            var sm = TestData.Start<AppStateMachine>("mobile");
+            var sm = TestData.StartSignedOut<AppStateMachine>("mobile");
             var printed = Printed(() => Run(sm, "click homeState_Button_Login", "type loginStep2Link_InputField_Email " + email, "click loginStep2Link_Button_Login"));
             Branch.StartLink = Regex.Match(printed, @"https://\S+action=login\S+").Value;
             try { sm = TestData.Start<AppStateMachine>("mobile"); }

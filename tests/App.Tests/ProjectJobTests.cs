@@ -32,7 +32,7 @@ namespace App.Tests
             AppStateMachine sm;
             try
             {
-                sm = TestData.Start<AppStateMachine>("mobile");
+                sm = TestData.StartSignedOut<AppStateMachine>("mobile");
                 Run(sm, "click homeState_Button_Register", "type SalespersonRegister_InputField_Email projects-admin@example.com",
                     "type SalespersonRegister_InputField_Password secret123", "type SalespersonRegister_InputField_PasswordConfirm secret123",
                     "click SalespersonRegister_Toggle_Agreement", "click SalespersonRegister_Button_Register");
