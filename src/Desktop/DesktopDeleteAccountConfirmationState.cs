@@ -95,7 +95,7 @@ namespace Desktop
                 }
 
                 if (user.IsArchived) continue;
-                if (user.UserType == User.UserTypes.Fixed &&
+                if (user.UserType == User.UserTypes.Salesperson &&
                         user.UserRole == User.UserRoles.Admin)
                 {
                     companies.Add(user.CompanyId);

@@ -345,6 +345,7 @@ namespace App.Tests
                 "click AdminCompanySettings_CallSummary_Button", "click AdminCallSummaryCompanySettings_EndbleToggle", "click AdminCallSummaryCompanySettings_SaveButton", "click AdminCallSummaryCompanySettings_BackButton");
             Assert.Equal("15 min of inactivity", sm.AdminCompanySettings_AutoLogout_Label.text);
             Assert.Equal("72 hr", sm.AdminCompanySettings_OverdueActivities_Label.text);
+            Assert.Equal("1", sm.SalespersonViewsAdminPanel_Text_TeamMembersCount.text);
 
             var company = Load(sm, new Company { Id = sm.AuthManager.User.CompanyId });
             Assert.Equal("D14 Doors", company.Name);
@@ -394,6 +395,7 @@ namespace App.Tests
                 "click Popup_ConfirmationPopup_TitleInputPassword/ConfirmButtonDesign2", "click SalespersonViewsDeleteConfirmation_Button_Delete");
             Assert.Same(sm.homeState, sm.GetCurrentState());
             Assert.True(Load(sm, new User(id)).IsArchived);
+            Assert.True(Load(sm, new Company { Id = Load(sm, new User(id)).CompanyId }).IsArchived);
         }
             [Fact]
         public void D17_DesktopAllowsCallRecordingReadsTheTermsAndLogsOut()

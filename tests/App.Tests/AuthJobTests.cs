@@ -192,6 +192,12 @@ namespace App.Tests
             PressRow(sm.SelectCompany_ScrollController, 0);
             Assert.Same(sm.salespersonHomeState, sm.GetCurrentState());
             sm.AuthManager.SignOut();
+            // As the client, the profile's switch lists the salesperson profiles.
+            LogIn(sm = TestData.Start<AppStateMachine>("mobile"), "p-member@j1.test", "newpass123");
+            Run(sm, "click LoginAsState_CustomerButton", "click CustomerViewsHome_Button_Settings", "click CustomerViewsSettings_Button_ProfileInformation",
+                "click CustomerViewsProfileInformation_Button_SalespersonSwitch");
+            Assert.Equal(2, Rows(sm.SelectCompany_ScrollController).Length);
+            sm.AuthManager.SignOut();
 
             var desktop = TestData.Start<DesktopStateMachine>("desktop");
             LogIn(desktop, "p-member@j1.test", "newpass123");
@@ -199,6 +205,8 @@ namespace App.Tests
             Assert.Equal(2, Rows(desktop.SelectCompany_ScrollController).Length);
             PressRow(desktop.SelectCompany_ScrollController, 1);
             Assert.Same(desktop.salespersonHomeState, desktop.GetCurrentState());
+            Run(desktop, "click settingsButton/button", "click SalespersonViewsSettings_Button_ProfileInformation", "click SalespersonViewsProfileInformation_ChangeCompany_Button");
+            Assert.Same(desktop.selectCompanyState, desktop.GetCurrentState());
         }
 
         // The console cannot name one of several rows of the same name: the row's button is pressed here.

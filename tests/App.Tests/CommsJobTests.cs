@@ -141,12 +141,22 @@ namespace App.Tests
         public void SalespersonReschedulesFromTheActivityList()
         {
             var (sp, cu) = World("resched");
-            var call = BookCall("resched-cu@j5.test");
+            // The salesperson works in a zone other than the machine's (and the customer's): the screens show its own times.
             var sm = LogIn("resched-sp@j5.test");
+            Run(sm, "click SalespersonViewsHome_Button_Settings", "click SalespersonViewsAdminSettings_Button_ProfileInformation", "click SalespersonViewsProfileInformation_Button_ChangeTimezone");
+            Run(sm, "pick SalespersonViewsChangeTimezone_Dropdown " + sm.SalespersonViewsChangeTimezone_Dropdown.options.FindIndex(o => o.text.EndsWith("America/Phoenix")),
+                "click SalespersonViewsChangeTimezone_Button_SaveChanges");
+            var call = BookCall("resched-cu@j5.test");
+            sm = LogIn("resched-sp@j5.test");
             var cell = sm.GetComponentsInChildren<SalespersonActivityListScroller.CellViewActivityScheduledCall>().Single();
             cell.RescheduleCallButton.Press();
             FrameLoop.RunUntilIdle();
             Assert.Same(sm.salespersonScheduleState, sm.GetCurrentState());
+            // The day preselected (today) lists the times that choosing today lists.
+            string Times() => string.Join(",", sm.SalespersonScheduleCall_ListViewer_AvailableTimes.GetComponentsInChildren<ListViewerItem>().SelectMany(r => r.Labels).Select(l => l.text));
+            var preselected = Times();
+            Run(sm, "click SalespersonScheduleCall_CalendarPicker_Calendar/" + (DateTime.Today.Day == 1 ? 2 : 1), "click SalespersonScheduleCall_CalendarPicker_Calendar/" + DateTime.Today.Day);
+            Assert.Equal(Times(), preselected);
             var day = NextWeekday();
             if (day.Month != DateTime.Today.Month) Run(sm, "click SalespersonScheduleCall_CalendarPicker_Calendar/NextMonthButton");
             output.WriteLine(Run(sm, "click SalespersonScheduleCall_CalendarPicker_Calendar/" + day.Day));

@@ -35,7 +35,7 @@ namespace Desktop
             _sm.SalespersonViewsAdminSettings_Button_AdminsPanel.onClick.AddListener(OnAdminsPanelClick);
             _sm.SalespersonViewsAdminSettings_Button_Permissions.onClick.AddListener(OnPermissionClick);
             
-            if (_sm.AuthManager.User.UserRole == UserRoles.Invited && _adminButtonShown)
+            if (_sm.AuthManager.User.UserRole == UserRoles.Regular && _adminButtonShown)
                 ShowAdminButton(false);
 
             AppManager.SetLoadingScreen(false);

@@ -193,12 +193,12 @@ namespace App
         
         public enum UserTypes
         {
-            Salesperson, Customer, HomeOwner, Fixed, Company
+            Salesperson, Customer
         }
 
         public enum UserRoles
         {
-            Regular, Admin, Invited
+            Regular, Admin
         }
     }
 }

@@ -27,6 +27,7 @@ namespace App
         private DateTime? _selectedDate;
 
         private DateTime FirstCellDate => _displayedMonth.AddDays(-(((int)_displayedMonth.DayOfWeek + 6) % 7));
+        private static DateTime Today => DateTime.SpecifyKind(DateTime.Today, DateTimeKind.Unspecified);
 
         #region Unity Callback
 
@@ -46,7 +47,7 @@ namespace App
             PreviousMonthButton.onClick.AddListener(() => Display(_displayedMonth.AddMonths(-1)));
             NextMonthButton.onClick.AddListener(() => Display(_displayedMonth.AddMonths(1)));
 
-            Display(DateTime.Today);
+            Display(Today);
         }
 
         #endregion
@@ -55,13 +56,13 @@ namespace App
 
         public void GoToToday()
         {
-            SelectDateWithoutNotify(DateTime.Today);
-            OnCalendarDayClickEvent.Invoke(DateTime.Today);
+            SelectDateWithoutNotify(Today);
+            OnCalendarDayClickEvent.Invoke(Today);
         }
 
         public DateTime GetSelectedDate()
         {
-            return _selectedDate ?? DateTime.Today;
+            return _selectedDate ?? Today;
         }
 
         public void ResetSelectedDate()
@@ -78,7 +79,7 @@ namespace App
 
         public void Display()
         {
-            Display(_selectedDate ?? DateTime.Today);
+            Display(_selectedDate ?? Today);
         }
 
         public void Display(DateTime date)

@@ -29,7 +29,7 @@ namespace Desktop
             base.Enter();
 
             bool isHomeOwner = (bool)parameters[0];
-            UserTypes userType = isHomeOwner ? UserTypes.HomeOwner : UserTypes.Salesperson;
+            UserTypes userType = isHomeOwner ? UserTypes.Customer : UserTypes.Salesperson;
 
             _sm.SelectCompany_ScrollController.SetList(null);
 
@@ -118,7 +118,7 @@ namespace Desktop
             }
 
             SortCompanies();
-            _sm.SelectCompany_Salesperson_InfoPanel.SetActive(_companies[0].Item1.UserType == UserTypes.Salesperson && _companies[0].Item1.UserRole == UserRoles.Invited && _companies.Count < 2);
+            _sm.SelectCompany_Salesperson_InfoPanel.SetActive(_companies[0].Item1.UserType == UserTypes.Salesperson && _companies[0].Item1.UserRole == UserRoles.Admin && _companies.Count < 2);
 
             _sm.SelectCompany_ScrollController.SetList(_companies);
         }

@@ -87,7 +87,7 @@ namespace Desktop
                 var filters = new Dictionary<string, string>
                 {
                     { "CompanyId", _sm.AuthManager.User.CompanyId },
-                    { "UserType", Enum.GetName(typeof(App.User.UserTypes), App.User.UserTypes.Company) }
+                    { "UserType", Enum.GetName(typeof(App.User.UserTypes), App.User.UserTypes.Salesperson) }
                 };
 
                 UniTaskUtility.AddToList(salesperson.GetAllWithTask<App.User>(loadSalespeople, loadSalespeopleFailure, filters));

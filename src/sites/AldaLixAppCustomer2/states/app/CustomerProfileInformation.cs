@@ -163,7 +163,7 @@ public class CustomerProfileInformation : Aldalix.FiniteStateMachine.State
             _sm.Popup_ErrorMessagePopup.Display("Can't execute action while call", 3);
             return;
         }
-        _sm.ChangeState(_sm.selectCompanyState, true);
+        _sm.ChangeState(_sm.selectCompanyState, new object[] { true });
         return;
     }
 
@@ -174,7 +174,7 @@ public class CustomerProfileInformation : Aldalix.FiniteStateMachine.State
             _sm.Popup_ErrorMessagePopup.Display("Can't execute action while call", 3);
             return;
         }
-        _sm.ChangeState(_sm.selectCompanyState, false);
+        _sm.ChangeState(_sm.selectCompanyState, new object[] { false });
         return;
     }
 

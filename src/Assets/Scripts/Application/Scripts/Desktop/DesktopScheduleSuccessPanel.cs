@@ -28,7 +28,7 @@ namespace Desktop
             _sm.SalespersonScheduleToHome_Button.onClick.AddListener(OnButtonOkClick);
             
             // Set text.
-            dt = call.ScheduledDateTime;
+            dt = call.ScheduledDateTime.ToLocalTime(_sm.AuthManager.User);
             _sm.SalespersonScheduleToHome_Text.text =
                 $"Your call is scheduled for {dt.DayOfWeek}, {dt.Day} of {dt.ToString("MMMM", CultureInfo.InvariantCulture)}. Be here at {dt.ToString("hh:mm tt", CultureInfo.InvariantCulture)}.";
 

@@ -26,7 +26,7 @@ public class SalespersonScheduleToHomeState : State
         _sm.SalespersonScheduleToHome_Canvas.enabled = true;
         _sm.SalespersonScheduleToHome_Button.onClick.AddListener(OnButtonGoHomeClick);
 
-        dt = call.ScheduledDateTime;
+        dt = call.ScheduledDateTime.ToLocalTime(_sm.AuthManager.User);
 
         _sm.SalespersonScheduleToHome_Text.text = String.Format("Your call is scheduled for {0}, {1} of {2}. Be here at {3}.",
                 dt.DayOfWeek,

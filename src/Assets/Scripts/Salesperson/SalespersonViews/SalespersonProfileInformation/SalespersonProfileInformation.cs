@@ -293,7 +293,7 @@ public class SalespersonProfileInformation : State
     {
         if (_sm.AuthManager.User.UserRole == App.User.UserRoles.Admin)
         {
-            _sm.FirebaseFunctionsManager.ArchiveCompanyData(_sm.AuthManager.User.Id, 
+            _sm.FirebaseFunctionsManager.ArchiveCompanyData(_sm.AuthManager.User.CompanyId, 
                 OnUserArchived, OnUserArchivedFailed, true);
         }
         else

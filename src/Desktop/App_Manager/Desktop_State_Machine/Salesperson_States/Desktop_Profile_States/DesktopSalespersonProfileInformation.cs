@@ -259,7 +259,7 @@ namespace Desktop
                 return;
             }
 
-            _sm.ChangeState(_sm.selectCompanyState, false);
+            _sm.ChangeState(_sm.selectCompanyState, new object[] { false });
         }
 
         void OnDeleteProfileClick()

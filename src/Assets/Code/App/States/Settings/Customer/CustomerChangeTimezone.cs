@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace App
 {
     public class CustomerChangeTimezone : ChangeTimezone
@@ -44,6 +46,11 @@ namespace App
         protected override void OnSaveChangesClicked()
         {
             base.OnSaveChangesClicked();
+
+            _sm.AuthManager.User.UpdatePropertiesFromDb(new Dictionary<string, object>()
+            {
+                {"TimeZoneId", newTimezoneIANA },
+            }, OnUpdatedSuccess);
         }
     }
 }
