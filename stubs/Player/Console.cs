@@ -65,8 +65,10 @@ namespace Player
             return s.ToString();
         }
 
-        static string Labels(GameObject g) =>
-            string.Concat(g.GetComponentsInChildren<TMP_Text>().Where(t => !string.IsNullOrEmpty(t.text)).Select(t => " | " + t.text));
+        // The texts of the labels within a popup, or (not all) of a button's own labels.
+        static string Labels(GameObject g, bool all = true) => string.Concat((all ? g.GetComponentsInChildren<TMP_Text>()
+            : g.transform.Cast<Transform>().Where(c => c.gameObject.activeSelf).Select(c => Get<TMP_Text>(c.gameObject)).Where(t => t != null))
+            .Where(t => !string.IsNullOrEmpty(t.text)).Select(t => " | " + t.text));
 
         // Looks a component up without adding it (GetComponent adds a missing UI component, as the scene would hold it).
         static T Get<T>(GameObject g) where T : Component => g == null ? null : g.GetComponents<T>().FirstOrDefault();
@@ -155,8 +157,9 @@ namespace Player
                     case TMP_InputField i: return "input " + g.name + ": " + i.text;
                     case TMP_Dropdown d: return "dropdown " + g.name + ": " + string.Join(", ", d.options.Select((o, n) => (n == d.value ? "*" : "") + n + "=" + o.text));
                     case Toggle tg: return "toggle " + g.name + ": " + (tg.isOn ? "on" : "off");
-                    case Button b: return "button " + g.name + (b.interactable ? "" : " (disabled)");
-                    case TMP_Text l when !string.IsNullOrEmpty(l.text) && g.GetComponentInParent<TMP_InputField>() == null: return "label " + g.name + ": " + l.text;
+                    case Button b: return "button " + g.name + Labels(g, false) + (b.interactable ? "" : " (disabled)");
+                    case TMP_Text l when !string.IsNullOrEmpty(l.text) && g.GetComponentInParent<TMP_InputField>() == null
+                        && Get<Button>(g.transform.parent?.gameObject) == null: return "label " + g.name + ": " + l.text;
                     case EnhancedUI.EnhancedScroller.EnhancedScrollerCellView cell: return "row " + cell.dataIndex + " " + g.name;
                 }
             return null;

@@ -43,15 +43,33 @@ namespace Player
             "SalespersonViewsChatList_Toggle_Customers", "SalespersonViewsChatList_Toggle_Projects", "SalespersonViewsChatList_Toggle_Team",
         };
 
-        // The single-choice toggles the scenes hold in one ToggleGroup, by their common name start (...Toggle).
+        // The single-choice toggles the scenes hold in one ToggleGroup, by their common name start (...Toggle..., or Type. for a panel's).
         static readonly string[] toggleGroups =
         {
             "AdminAutoLogoutSettings_", "AdminLateActivitySettings_", "AdminOverdueActivitiesSettings_", "ProjectOverview",
+            "AdminCompanyHomeCTASettings_", "AdminHomeScreenCTAState_", "SalespersonInviteContributors_", "DesktopProjectInviteContributorPanel.",
         };
+
+        // The panels of a screen that hold some of its controls: the profile switches, that the code shows only to a user
+        // with several profiles, the customer home's pending-signature banner, the project overview's lock panel, and the
+        // call's minimized overlay (a canvas of its own, hidden until the call's screen hides and it shows).
+        static readonly Dictionary<string, string[]> panels = new Dictionary<string, string[]>
+        {
+            ["SalespersonViewsProfileInformation_LoginPanel"] = new[] { "SalespersonViewsProfileInformation_CustomerSwitch_Button", "SalespersonViewsProfileInformation_ChangeCompany_Button" },
+            ["CustomerViewsProfileInformation_GameObject_LoginAsPanel"] = new[] { "CustomerViewsProfileInformation_Button_SalespersonSwitch", "CustomerViewsProfileInformation_Button_ChangeCompany" },
+            ["CustomerViewsHome_GameObject_PendingSignaturePanel"] = new[] { "CustomerViewsHome_Button_ViewDocumentButton" },
+            ["SalespersonProjectOverviewNew_LockPanel"] = new[] { "SalespersonProjectOverviewNew_Button_CancelRequest" },
+            ["CustomerProjectOverviewNew_LockPanel"] = new[] { "CustomerProjectOverviewNew_Button_CancelRequest" },
+            ["SalespersonCall_Canvas_MinimizedOverlay"] = new[] { "SalespersonCall_Button_MinimizedOverlay", "SalespersonCall_RecordingIndicatorMinimized" },
+        };
+
+        // The buttons the scenes hold not interactable: a schedule panel's Schedule, until a time is picked (as its Clear leaves it).
+        static readonly string[] notInteractable = { "SalespersonScheduleCall_Button_Schedule" };
 
         // The lists the scenes fill (by field, or Type.field): the row prefabs an activity scroller picks from (task,
         // scheduled call, action), the schedule editor's days of the week, the buttons and labels of the file and
-        // measurement menus (one of each), and the colours of the group chat's members.
+        // measurement menus (one of each), the colours of the group chat's members, the labels of a confirmation popup's
+        // buttons, the extra button of the popup of buttons (Delete) and a select field's Select and Clear buttons.
         static readonly Dictionary<string, int> lists = new Dictionary<string, int>
         {
             ["CellViewPrefabs"] = 3, ["SalespersonViewsEditSchedule_Panel_Days"] = 7, ["SalespersonViewsEditSchedule_Toggle_DayEnabled"] = 7,
@@ -63,6 +81,24 @@ namespace Player
             ["DeleteDownloadViewPopup.renameButtons"] = 1, ["DeleteDownloadViewPopup.infoButtons"] = 1, ["MeasurementDescriptionPopup.nameLabels"] = 1,
             ["MeasurementDescriptionPopup.descriptionLabels"] = 1, ["MeasurementDescriptionPopup.closeButtons"] = 1, ["MeasurementDescriptionPopup.watchButtons"] = 1,
             ["chatColors"] = 2, ["ChatScroller.ScrollerController.prefabs"] = 7, ["App.GroupChatScrollerController.prefabs"] = 7,
+            ["ConfirmButtonLabels"] = 2, ["CancelButtonLabels"] = 2, ["ConfirmationPopup_Buttons.Buttons"] = 1, ["ConfirmationPopup_Buttons.ButtonsLabel"] = 1,
+            ["ButtonSelect.Buttons_SelectValue"] = 1, ["ButtonSelect.Buttons_ClearValue"] = 1,
+        };
+
+        // The labels of buttons (by label list), each under the button it labels: the fields named, or the one list named.
+        static readonly Dictionary<string, string[]> buttonLabels = new Dictionary<string, string[]>
+        {
+            ["ConfirmButtonLabels"] = new[] { "ConfirmButtonDesign1", "ConfirmButtonDesign2" },
+            ["CancelButtonLabels"] = new[] { "CancelButtonDesign1", "CancelButtonDesign2" }, ["ButtonsLabel"] = new[] { "Buttons" },
+        };
+
+        // The rows of the lists the code fills through a ListViewer (by field, or Type.field): their buttons in the order the
+        // code numbers them, the first ones holding the row's labels (a product's measurement: its name; a time slot: from, to).
+        static readonly Dictionary<string, (string[] buttons, int labels)> rows = new Dictionary<string, (string[], int)>
+        {
+            ["AppStateMachine.SalespersonViewsAdminAddEditProductsPanel_ListViewer_Measurements"] = (new[] { "Edit" }, 1),
+            ["DesktopStateMachine.SalespersonViewsAdminAddEditProductsPanel_ListViewer_Measurements"] = (new[] { "Edit", "Delete" }, 1),
+            ["SalespersonViewsEditSchedule_ListViewer_DayTimeslots"] = (new[] { "From", "To", "Delete", "Add" }, 2),
         };
 
         // The references the scenes leave unassigned (a contributors list picks several people: its rows share no toggle group).
@@ -104,8 +140,7 @@ namespace Player
 
         // As the scenes hold them: the desktop scene's AppManager has isDesktop on; popups and panels start hidden
         // (the canvases they show are disabled); each screen canvas of a state machine starts disabled (its state's
-        // Enter shows it), and the controls named after it (homeState_Button_Login for homeState_Canvas,
-        // ProjectOverviewButtonBack for ProjectOverviewCanvas) sit under it.
+        // Enter shows it), and the controls declared with it sit under it.
         static void Arrange(List<Component> loaded, bool desktop)
         {
             if (desktop) foreach (var m in UnityEngine.Object.FindObjectsOfType<App.AppManager>(true)) m.isDesktop = true;
@@ -119,6 +154,7 @@ namespace Player
                 foreach (var f in Wiring.SerializedFields(component.GetType()).Where(f => unassigned.Contains(component.GetType().Name + "." + f.Name)))
                     f.SetValue(component, null);
             foreach (var machine in loaded.OfType<StateMachine>()) ArrangeScreens(machine);
+            foreach (var component in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true)) { PlaceControls(component); GroupToggles(component); }
             // The phone number dropdowns hold the supported countries, in the order Country.GetSupportedCountryByIndex reads them.
             var countries = App.Country.GetSupportedCountries().Select(c => new TMP_Dropdown.OptionData(c.CountryCode + " " + c.DisplayName)).ToList();
             foreach (var component in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true))
@@ -145,13 +181,27 @@ namespace Player
                     {
                         if (type == typeof(Color)) { list.Add(i == 0 ? Color.white : Color.gray); continue; }
                         var element = new GameObject(f.Name + i);
-                        element.transform.SetParent(holder.transform, false);
+                        element.transform.SetParent(buttonLabels.TryGetValue(f.Name, out var buttons) ? Labelled(component, buttons, i) : holder.transform, false);
                         list.Add(type == typeof(GameObject) ? element : (object)element.AddComponent(RowType(type, i, f.Name)));
                     }
                 }
             // A list viewer's Item is the prefab of its rows (it clears its own children when it redraws).
             foreach (var viewer in UnityEngine.Object.FindObjectsOfType<App.ListViewer>(true))
                 if (viewer.Item && viewer.Item.transform.parent?.parent == viewer.transform) viewer.Item.transform.parent.SetParent(prefabs.transform, false);
+            foreach (var machine in UnityEngine.Object.FindObjectsOfType<StateMachine>(true))
+                foreach (var f in Wiring.SerializedFields(machine.GetType()))
+                    if (rows.TryGetValue(machine.GetType().Name + "." + f.Name, out var row) || rows.TryGetValue(f.Name, out row))
+                        foreach (App.ListViewer viewer in f.GetValue(machine) as IList ?? new[] { f.GetValue(machine) })
+                            for (int b = 0; b < row.buttons.Length; b++)
+                            {
+                                var button = new GameObject(row.buttons[b]).AddComponent<Button>();
+                                button.transform.SetParent(viewer.Item.transform, false);
+                                viewer.Item.Buttons.Add(button);
+                                if (b >= row.labels) continue;
+                                var label = new GameObject("Label").AddComponent<TextMeshProUGUI>();
+                                label.transform.SetParent(button.transform, false);
+                                viewer.Item.Labels.Add(label);
+                            }
             // A call schedule's time slots: a row of toggles (two on the phone, four on the desktop), each with its two labels
             // under Background, in a list that sits under the slots' toggle group.
             foreach (var machine in UnityEngine.Object.FindObjectsOfType<StateMachine>(true))
@@ -177,6 +227,13 @@ namespace Player
                 }
         }
 
+        // The button a label of a button's label list sits under: the i-th of the fields named, or of the one list named.
+        static Transform Labelled(Component owner, string[] buttons, int i)
+        {
+            var value = Wiring.SerializedFields(owner.GetType()).First(g => g.Name == buttons[Math.Min(i, buttons.Length - 1)]).GetValue(owner);
+            return ((Component)(value is IList list ? list[i] : value)).transform;
+        }
+
         // An activity row prefab is the cell view of its kind: the task, scheduled-call and action subclasses, in that order.
         static Type RowType(Type type, int index, string field) => field != "CellViewPrefabs" ? type :
             type.Assembly.GetTypes().First(t => type.IsAssignableFrom(t) && t.Name.Contains(new[] { "Task", "ScheduledCall", "Action" }[index]));
@@ -186,31 +243,58 @@ namespace Player
             var fields = Wiring.SerializedFields(machine.GetType()).ToList();
             foreach (var f in fields.Where(f => togglesOn.Contains(f.Name)))
                 ((Toggle)f.GetValue(machine)).SetIsOnWithoutNotify(true);
-            foreach (var prefix in toggleGroups)
-            {
-                var group = new GameObject(prefix + "ToggleGroup").AddComponent<ToggleGroup>();
-                group.transform.SetParent(machine.transform, false);
-                foreach (var f in fields.Where(f => f.FieldType == typeof(Toggle) && f.Name.StartsWith(prefix) && f.Name.EndsWith("Toggle")))
-                    ((Toggle)f.GetValue(machine)).group = group;
-            }
-            var canvases = fields.Where(f => f.FieldType == typeof(Canvas) && f.Name.Length > 6 && f.Name.EndsWith("Canvas"))
-                .Select(f => (prefix: f.Name.Substring(0, f.Name.Length - 6), canvas: (Canvas)f.GetValue(machine)))
-                .Where(c => c.canvas != null).OrderByDescending(c => c.prefix.Length).ToList();
-            foreach (var (_, canvas) in canvases) canvas.enabled = false;
+            foreach (var f in fields.Where(f => notInteractable.Contains(f.Name)))
+                ((Button)f.GetValue(machine)).interactable = false;
+            foreach (var f in fields.Where(f => f.FieldType == typeof(Canvas) && (f.Name.EndsWith("Canvas") || panels.ContainsKey(f.Name))))
+                if (f.GetValue(machine) is Canvas canvas) canvas.enabled = false;
+        }
+
+        // The fields of one screen stand together after its canvas (a state machine's screens, a panel's one canvas): each
+        // control sits under the screen canvas (...Canvas) declared last before it, or in the panel that holds it. A canvas
+        // named after that screen (X_Canvas_Tab after X_Canvas) is a part of it; any other canvas (the AR overlays') ends it,
+        // and so do the states ([HideInInspector]): a control declared after them sits under the screen it is named after.
+        static void PlaceControls(MonoBehaviour owner)
+        {
+            var fields = Wiring.SerializedFields(owner.GetType()).ToList();
+            var screens = new List<Transform>();
+            Transform screen = null;
             foreach (var f in fields)
             {
-                var value = f.GetValue(machine);
-                if (value is IList list && list.Count > 0) value = list[0];
-                if (!(value is UnityEngine.Object o) || !o || FrameLoop.Roots.Contains(o)) continue;
-                var t = (o as GameObject)?.transform ?? (o as Component)?.transform;
-                var owner = canvases.FirstOrDefault(c => f.Name.StartsWith(c.prefix) && c.canvas.transform != t);
-                // Else the one screen whose name begins with the control's first word (ArchivedNotification_Email_Text
-                // for ArchivedNotificationState_Canvas).
-                var word = f.Name.Split('_')[0];
-                var named = canvases.Where(c => c.prefix.StartsWith(word) && c.canvas.transform != t).ToList();
-                if (owner.canvas == null && f.Name.Contains('_') && !f.Name.EndsWith("Canvas") && named.Count == 1) owner = named[0];
-                if (t != null && owner.canvas != null && t.parent != null && t.parent.parent == machine.transform)
-                    t.parent.SetParent(owner.canvas.transform, false);
+                var t = Held(owner, f);
+                if (f.IsDefined(typeof(HideInInspector), true)) screen = null;
+                if (t == null || f.FieldType == typeof(Canvas) && panels.ContainsKey(f.Name)) continue;
+                if (f.FieldType == typeof(Canvas) && (f.Name.EndsWith("anvas") || !screen || !f.Name.StartsWith(screen.name[..^6])))
+                {
+                    screen = f.Name.EndsWith("anvas") ? t : null;
+                    if (screen) screens.Add(screen);
+                    continue;
+                }
+                var panel = fields.FirstOrDefault(g => panels.TryGetValue(g.Name, out var held) && held.Contains(f.Name));
+                var holder = (panel != null ? Held(owner, panel) : null) ?? screen ?? screens.LastOrDefault(s => f.Name.StartsWith(s.name[..^6]));
+                if (holder != null && t.parent?.parent == owner.transform) t.parent.SetParent(holder, false);
+            }
+        }
+
+        // The transform of the scene object a field holds (a list's first), unless it is a root object.
+        static Transform Held(Component owner, FieldInfo f)
+        {
+            var value = f.GetValue(owner);
+            if (value is IList list && list.Count > 0) value = list[0];
+            if (!(value is UnityEngine.Object o) || !o || FrameLoop.Roots.Contains(o)) return null;
+            return (o as GameObject)?.transform ?? (o as Component)?.transform;
+        }
+
+        // The single-choice toggles of a screen or panel share a ToggleGroup.
+        static void GroupToggles(MonoBehaviour owner)
+        {
+            var toggles = Wiring.SerializedFields(owner.GetType()).Where(f => f.FieldType == typeof(Toggle) && f.Name.Contains("Toggle")).ToList();
+            foreach (var prefix in toggleGroups)
+            {
+                var members = toggles.Where(f => f.Name.StartsWith(prefix) || (owner.GetType().Name + "." + f.Name).StartsWith(prefix)).ToList();
+                if (members.Count == 0) continue;
+                var group = new GameObject(prefix + "ToggleGroup").AddComponent<ToggleGroup>();
+                group.transform.SetParent(owner.transform, false);
+                foreach (var f in members) ((Toggle)f.GetValue(owner)).group = group;
             }
         }
     }
