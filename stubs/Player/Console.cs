@@ -9,6 +9,7 @@ using Aldalix.FiniteStateMachine;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using Wheel = DanielLochner.Assets.SimpleScrollSnap.SimpleScrollSnap;
 
 namespace Player
 {
@@ -32,8 +33,10 @@ namespace Player
                     input?.Type(parts.ElementAtOrDefault(2) ?? "");
                     break;
                 case "pick":
-                    var dropdown = Get<TMP_Dropdown>(Find(parts.ElementAtOrDefault(1), output));
-                    if (dropdown != null && int.TryParse(parts.ElementAtOrDefault(2), out var index)) dropdown.value = index;
+                    var picked = Find(parts.ElementAtOrDefault(1), output);
+                    if (!int.TryParse(parts.ElementAtOrDefault(2), out var index)) break;
+                    if (Get<TMP_Dropdown>(picked) is TMP_Dropdown dropdown) dropdown.value = index;
+                    if (Get<Wheel>(picked) is Wheel wheel && index < wheel.Content.childCount) wheel.GoToPanel(index);
                     break;
                 case "file":
                     StandIns.PickerAnswers.Enqueue(line.Trim().Substring(4).Trim());
@@ -65,8 +68,8 @@ namespace Player
             return s.ToString();
         }
 
-        // The texts of the labels within a popup, or (not all) of a button's own labels.
-        static string Labels(GameObject g, bool all = true) => string.Concat((all ? g.GetComponentsInChildren<TMP_Text>()
+        // The texts of the labels within a popup (not its wheels' panels), or (all false) of an object's own: a button's, a wheel panel's.
+        static string Labels(GameObject g, bool all = true) => string.Concat((all ? g.GetComponentsInChildren<TMP_Text>().Where(t => t.GetComponentInParent<Wheel>() == null)
             : g.transform.Cast<Transform>().Where(c => c.gameObject.activeSelf).Select(c => Get<TMP_Text>(c.gameObject)).Where(t => t != null))
             .Where(t => !string.IsNullOrEmpty(t.text)).Select(t => " | " + t.text));
 
@@ -145,7 +148,7 @@ namespace Player
                 if (Get<Canvas>(g) is Canvas inner && !inner.enabled) continue;
                 var line = Line(g);
                 if (line != null) s.Append(indent + line + "\n");
-                Describe(child, s, line != null ? indent + "  " : indent);
+                if (Get<Wheel>(g) == null) Describe(child, s, line != null ? indent + "  " : indent);
             }
         }
 
@@ -158,6 +161,7 @@ namespace Player
                     case TMP_Dropdown d: return "dropdown " + g.name + ": " + string.Join(", ", d.options.Select((o, n) => (n == d.value ? "*" : "") + n + "=" + o.text));
                     case Toggle tg: return "toggle " + g.name + ": " + (tg.isOn ? "on" : "off");
                     case Button b: return "button " + g.name + Labels(g, false) + (b.interactable ? "" : " (disabled)");
+                    case Wheel w: return "wheel " + g.name + string.Concat(w.Content.Cast<Transform>().Skip(w.SelectedPanel).Take(1).Select(p => Labels(p.gameObject, false)));
                     case TMP_Text l when !string.IsNullOrEmpty(l.text) && g.GetComponentInParent<TMP_InputField>() == null
                         && Get<Button>(g.transform.parent?.gameObject) == null: return "label " + g.name + ": " + l.text;
                     case EnhancedUI.EnhancedScroller.EnhancedScrollerCellView cell: return "row " + cell.dataIndex + " " + g.name;

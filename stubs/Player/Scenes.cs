@@ -48,11 +48,12 @@ namespace Player
         {
             "AdminAutoLogoutSettings_", "AdminLateActivitySettings_", "AdminOverdueActivitiesSettings_", "ProjectOverview",
             "AdminCompanyHomeCTASettings_", "AdminHomeScreenCTAState_", "SalespersonInviteContributors_", "DesktopProjectInviteContributorPanel.",
+            "ConfirmationPopup_TitleTimeslot.Toggle_From", "ConfirmationPopup_TitleTimeslot.Toggle_To",
         };
 
         // The panels of a screen that hold some of its controls: the profile switches, that the code shows only to a user
-        // with several profiles, the customer home's pending-signature banner, the project overview's lock panel, and the
-        // call's minimized overlay (a canvas of its own, hidden until the call's screen hides and it shows).
+        // with several profiles, the customer home's pending-signature banner, the project overview's lock and validation
+        // panels, and the call's minimized overlay (a canvas of its own, hidden until the call's screen hides and it shows).
         static readonly Dictionary<string, string[]> panels = new Dictionary<string, string[]>
         {
             ["SalespersonViewsProfileInformation_LoginPanel"] = new[] { "SalespersonViewsProfileInformation_CustomerSwitch_Button", "SalespersonViewsProfileInformation_ChangeCompany_Button" },
@@ -60,6 +61,8 @@ namespace Player
             ["CustomerViewsHome_GameObject_PendingSignaturePanel"] = new[] { "CustomerViewsHome_Button_ViewDocumentButton" },
             ["SalespersonProjectOverviewNew_LockPanel"] = new[] { "SalespersonProjectOverviewNew_Button_CancelRequest" },
             ["CustomerProjectOverviewNew_LockPanel"] = new[] { "CustomerProjectOverviewNew_Button_CancelRequest" },
+            ["SalespersonProjectOverviewNew_ValidationPanel"] = new[] { "SalespersonProjectOverviewNew_Button_CloseValidation", "SalespersonProjectOverviewNew_Label_Validation" },
+            ["CustomerProjectOverviewNew_ValidationPanel"] = new[] { "CustomerProjectOverviewNew_Button_CloseValidation", "CustomerProjectOverviewNew_Label_Validation" },
             ["SalespersonCall_Canvas_MinimizedOverlay"] = new[] { "SalespersonCall_Button_MinimizedOverlay", "SalespersonCall_RecordingIndicatorMinimized" },
         };
 
@@ -69,7 +72,7 @@ namespace Player
         // The lists the scenes fill (by field, or Type.field): the row prefabs an activity scroller picks from (task,
         // scheduled call, action), the schedule editor's days of the week, the buttons and labels of the file and
         // measurement menus (one of each), the colours of the group chat's members, the labels of a confirmation popup's
-        // buttons, the extra button of the popup of buttons (Delete) and a select field's Select and Clear buttons.
+        // buttons, the extra button of the popup of buttons (Delete), and a select field's Select and Clear buttons and value.
         static readonly Dictionary<string, int> lists = new Dictionary<string, int>
         {
             ["CellViewPrefabs"] = 3, ["SalespersonViewsEditSchedule_Panel_Days"] = 7, ["SalespersonViewsEditSchedule_Toggle_DayEnabled"] = 7,
@@ -82,7 +85,7 @@ namespace Player
             ["MeasurementDescriptionPopup.descriptionLabels"] = 1, ["MeasurementDescriptionPopup.closeButtons"] = 1, ["MeasurementDescriptionPopup.watchButtons"] = 1,
             ["chatColors"] = 2, ["ChatScroller.ScrollerController.prefabs"] = 7, ["App.GroupChatScrollerController.prefabs"] = 7,
             ["ConfirmButtonLabels"] = 2, ["CancelButtonLabels"] = 2, ["ConfirmationPopup_Buttons.Buttons"] = 1, ["ConfirmationPopup_Buttons.ButtonsLabel"] = 1,
-            ["ButtonSelect.Buttons_SelectValue"] = 1, ["ButtonSelect.Buttons_ClearValue"] = 1,
+            ["ButtonSelect.Buttons_SelectValue"] = 1, ["ButtonSelect.Buttons_ClearValue"] = 1, ["ButtonSelect.InputFields_Value"] = 1,
         };
 
         // The labels of buttons (by label list), each under the button it labels: the fields named, or the one list named.
@@ -202,6 +205,17 @@ namespace Player
                                 label.transform.SetParent(button.transform, false);
                                 viewer.Item.Labels.Add(label);
                             }
+            // A time slot popup's wheels: their panels, hours (01, 12, 11 ... 02) and minutes (0, 59 ... 1), each with its label.
+            foreach (var popup in UnityEngine.Object.FindObjectsOfType<App.ConfirmationPopup_TitleTimeslot>(true))
+                foreach (var wheel in new[] { popup.ScrollSnap_HourFrom, popup.ScrollSnap_MinuteFrom, popup.ScrollSnap_HourTo, popup.ScrollSnap_MinuteTo })
+                    for (int p = 0, hours = wheel.name.Contains("Hour") ? 1 : 0; p < (hours == 1 ? 12 : 60); p++)
+                    {
+                        var panel = new GameObject("Panel" + p);
+                        panel.transform.SetParent(wheel.Content, false);
+                        var label = new GameObject("Label").AddComponent<TextMeshProUGUI>();
+                        label.transform.SetParent(panel.transform, false);
+                        label.text = hours == 1 ? (p == 0 ? 1 : 13 - p).ToString("00") : (p == 0 ? 0 : 60 - p).ToString();
+                    }
             // A call schedule's time slots: a row of toggles (two on the phone, four on the desktop), each with its two labels
             // under Background, in a list that sits under the slots' toggle group.
             foreach (var machine in UnityEngine.Object.FindObjectsOfType<StateMachine>(true))
@@ -253,6 +267,7 @@ namespace Player
         // control sits under the screen canvas (...Canvas) declared last before it, or in the panel that holds it. A canvas
         // named after that screen (X_Canvas_Tab after X_Canvas) is a part of it; any other canvas (the AR overlays') ends it,
         // and so do the states ([HideInInspector]): a control declared after them sits under the screen it is named after.
+        // A popup (an object with a canvas of its own) stands on its own, as it may show over any screen.
         static void PlaceControls(MonoBehaviour owner)
         {
             var fields = Wiring.SerializedFields(owner.GetType()).ToList();
@@ -262,7 +277,7 @@ namespace Player
             {
                 var t = Held(owner, f);
                 if (f.IsDefined(typeof(HideInInspector), true)) screen = null;
-                if (t == null || f.FieldType == typeof(Canvas) && panels.ContainsKey(f.Name)) continue;
+                if (t == null || (f.FieldType == typeof(Canvas) ? panels.ContainsKey(f.Name) : t.GetComponents<Canvas>().Length > 0)) continue;
                 if (f.FieldType == typeof(Canvas) && (f.Name.EndsWith("anvas") || !screen || !f.Name.StartsWith(screen.name[..^6])))
                 {
                     screen = f.Name.EndsWith("anvas") ? t : null;

@@ -99,7 +99,10 @@ namespace App.Tests
             FrameLoop.RunUntilIdle();
             Assert.Equal("0", sm.SalespersonViewsHome_Text_ActivityCount.text); // the default filter shows uncompleted tasks
 
-            Run(sm, "click SalespersonViewsHome_Button_FilterActivities", "click SalespersonFilterActivities_Toggle_Completed", "click SalespersonFilterActivities_Button_Apply");
+            Run(sm, "click SalespersonViewsHome_Button_FilterActivities", "click SalespersonFilterActivities_Toggle_Completed",
+                "click SalespersonFilterActivities_ButtonSelect_FromDate/Buttons_SelectValue0", $"click Canvas/{DateTime.Today.Day}"); // from today
+            Assert.Contains(DateTimeUtility.GetFormattedDate_Long(DateTime.Today), PlayerConsole.Screen(sm));
+            Run(sm, "click SalespersonFilterActivities_Button_Apply");
             Assert.Equal("1", sm.SalespersonViewsHome_Text_ActivityCount.text);
         }
             [Fact]
@@ -166,12 +169,14 @@ namespace App.Tests
                 "click SalespersonViewsAdminAddEditProductsPanel_FilePicker_Icon/UploadFileButton",
                 "click SalespersonViewsAdminAddEditProductsPanel_Button_AddMeasurement", "click Popup_ConfirmationPopup_Title/ConfirmButtonDesign2",
                 "type SalespersonViewsAdminProductMeasurementPanel_InputField_MeasurementName Width", "click SalespersonViewsAdminProductMeasurementPanel_Button_Save",
+                "click SalespersonViewsAdminAddEditProductsPanel_ListViewer_Measurements/Edit", "click Popup_ConfirmationPopup_Title/ConfirmButtonDesign2" /* Edit */,
+                "type SalespersonViewsAdminProductMeasurementPanel_InputField_MeasurementName Inner width", "click SalespersonViewsAdminProductMeasurementPanel_Button_Save",
                 "click SalespersonViewsAdminAddEditProductsPanel_Button_MainAction");
 
             Assert.Same(sm.salespersonAdminProductsState, sm.GetCurrentState());
             var product = Query<Product>(sm, "CompanyId", sm.AuthManager.User.CompanyId).Single();
             Assert.Equal("Window", product.Name);
-            Assert.Equal("Width", product.RequiredMeasurements.Single().Name);
+            Assert.Equal("Inner width", product.RequiredMeasurements.Single().Name);
             Assert.NotNull(product.Icon);
         }
             [Fact]
@@ -230,7 +235,8 @@ namespace App.Tests
                 "click SalespersonViewsProfileInformation_Button_ChangeAvailability", "click SalespersonViewsAvailability_Button_AddSchedule",
                 "type SalespersonViewsEditSchedule_InputField_Description Mornings");
             sm.SalespersonViewsEditSchedule_Toggle_DayEnabled[0].isOn = true; // Monday
-            Run(sm, "click SalespersonViewsEditSchedule_Button_MainAction");
+            Run(sm, "click SalespersonViewsEditSchedule_ListViewer_DayTimeslots0/Add", "pick ScrollSnap_HourFrom 7", "click Toggle_FromPM", "pick ScrollSnap_HourTo 4", // 6 to 9 PM
+                "click Toggle_ToPM", "click Popup_ConfirmationPopup_TitleTimeslot/ConfirmButtonDesign2", "click SalespersonViewsEditSchedule_Button_MainAction");
             Assert.Same(sm.salespersonAvailabilityState, sm.GetCurrentState());
             Assert.Equal(new[] { "9-to-5 work schedule", "Mornings" }, sm.SalespersonViewsAvailability_Dropdown_Availabilities.options.Select(o => o.text));
 
@@ -238,6 +244,7 @@ namespace App.Tests
             var saved = Load(sm, new User(sm.AuthManager.User.Id));
             Assert.Equal("Mornings", saved.ActiveSchedule.Description);
             Assert.True(saved.ActiveSchedule.ScheduleDays[0].IsEnabled);
+            Assert.Equal(new[] { 8.0, 3.0 }, saved.ActiveSchedule.ScheduleDays[0].ScheduleSlots.Select(s => (s.ToTime - s.FromTime).TotalHours));
         }
             [Fact]
         public void M27_DeletingTheAccountArchivesItsProfileAndCompanyAndSignsOut()
@@ -325,12 +332,13 @@ namespace App.Tests
                 "click SalespersonViewsAdminPanel_Button_CompanyProducts", "click SalespersonViewsAdminProductsPanel_Button_AddProduct",
                 "type SalespersonViewsAdminAddEditProductsPanel_InputField_ProductName Door", "click SalespersonViewsAdminAddEditProductsPanel_Button_AddMeasurement",
                 "type SalespersonViewsAdminProductMeasurementPanel_InputField_MeasurementName Height", "click SalespersonViewsAdminProductMeasurementPanel_Button_Save",
-                "click SalespersonViewsAdminAddEditProductsPanel_Button_SaveButton");
+                "click SalespersonViewsAdminAddEditProductsPanel_ListViewer_Measurements/Edit", "type SalespersonViewsAdminProductMeasurementPanel_InputField_MeasurementName Inner height",
+                "click SalespersonViewsAdminProductMeasurementPanel_Button_Save", "click SalespersonViewsAdminAddEditProductsPanel_Button_SaveButton");
 
             Assert.Same(sm.salespersonAdminProductsState, sm.GetCurrentState());
             var product = Query<Product>(sm, "CompanyId", sm.AuthManager.User.CompanyId).Single();
             Assert.Equal("Door", product.Name);
-            Assert.Equal("Height", product.RequiredMeasurements.Single().Name);
+            Assert.Equal("Inner height", product.RequiredMeasurements.Single().Name);
         }
             [Fact]
         public void D14_DesktopAdminRenamesTheCompanyAndChoosesCompanySettings()
@@ -384,10 +392,12 @@ namespace App.Tests
             Run(sm, "click settingsButton/button", "click SalespersonViewsSettings_Button_ProfileInformation", "click SalespersonViewsProfileInformation_Button_ChangeAvailability",
                 "click SalespersonViewsAvailability_Button_AddSchedule", "type SalespersonViewsEditSchedule_InputField_Description Evenings");
             sm.SalespersonViewsEditSchedule_Toggle_DayEnabled[4].isOn = true; // Friday
-            Run(sm, "click SalespersonViewsEditSchedule_Button_SetDefault");
+            Run(sm, "click SalespersonViewsEditSchedule_ListViewer_DayTimeslots4/Add", "click Popup_ConfirmationPopup_TitleTimeslot/ConfirmButtonDesign2", // another 9 to 5
+                "click SalespersonViewsEditSchedule_Button_SetDefault");
             var saved = Load(sm, new User(id));
             Assert.Equal("Evenings", saved.ActiveSchedule.Description);
             Assert.True(saved.ActiveSchedule.ScheduleDays[4].IsEnabled);
+            Assert.Equal(2, saved.ActiveSchedule.ScheduleDays[4].ScheduleSlots.Count);
 
             Run(sm, "click SalespersonViewsAvailability_Button_Back", "click SalespersonViewsProfileInformation_Button_ArchiveAccount",
                 "type Popup_ConfirmationPopup_TitleInputPassword/InputField d16-admin@example.com", "type Popup_ConfirmationPopup_TitleInputPassword/InputFieldPassword secret123",
