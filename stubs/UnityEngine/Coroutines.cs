@@ -123,6 +123,7 @@ namespace UnityEngine
                 bool moved;
                 try { moved = top.MoveNext(); }
                 catch (Exception e) { Debug.LogException(e); Stop(); return; }
+                if (Done) return; // stopped during its own step: it just ends, as in Unity
                 if (!moved) { stack.Pop(); continue; }
                 if (top is CustomYieldInstruction) { WaitFor(() => !top.MoveNext()); return; }
                 switch (top.Current)
