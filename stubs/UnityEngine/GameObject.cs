@@ -186,9 +186,10 @@ namespace UnityEngine
             foreach (var child in transform.children.ToList()) child.gameObject.DestroyNow();
             if (activeInHierarchy) FrameLoop.ActiveChanged(this, false);
             foreach (var c in components.ToList()) FrameLoop.ComponentDestroyed(c);
-            transform.SetParent(null, false);
+            // Marked destroyed before it leaves its parent, so that nothing on it wakes again.
             base.DestroyNow();
             foreach (var c in components) c.destroyed = true;
+            transform.SetParent(null, false);
             FrameLoop.Unregister(this);
         }
     }
