@@ -125,6 +125,13 @@ namespace Player
                 foreach (var f in Wiring.SerializedFields(component.GetType()).Where(f => f.FieldType == typeof(TMP_Dropdown)
                     && (f.Name.Contains("Dropdown_Phone") || f.Name.Contains("CountryCode") || f.Name == "dropdownPhone")))
                     if (f.GetValue(component) is TMP_Dropdown d && d.options.Count == 0) d.options.AddRange(countries);
+            // A desktop chat's textComponent (textRect is its rect) is its input field's text, in the field's text area.
+            foreach (dynamic chat in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true).Where(m => m is Desktop.DesktopChatSystem || m is App.DesktopGroupChatSystem))
+            {
+                chat.textComponent.transform.parent.SetParent(chat.messageInputField.transform, false);
+                chat.messageInputField.textComponent = chat.textComponent;
+                chat.textRect = chat.textComponent.rectTransform;
+            }
         }
 
         static void FillLists()

@@ -1,7 +1,8 @@
 // Stand-in for TMPro.TMP_InputField (TextMeshPro): keeps the text and fires the events when TMP does:
 // setting text fires onValueChanged when it changes (cut to characterLimit), SetTextWithoutNotify does
 // not; selecting fires onSelect, ending the edit onEndEdit, Enter onSubmit, losing the selection
-// onDeselect. Type() is what a tap and the on-screen keyboard do (the Player's console calls it).
+// onDeselect; enabled, it makes its caret. Type() is what a tap and the on-screen keyboard do (the
+// Player's console calls it).
 using System;
 using System.Text;
 using UnityEngine;
@@ -41,6 +42,7 @@ namespace TMPro
         [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
         [NonSerialized] bool m_AllowInput, m_ShouldActivateNextUpdate;
         [NonSerialized] int m_CaretPosition;
+        [NonSerialized] RectTransform caretRectTrans;
 
         public TMP_Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
         public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
@@ -110,7 +112,17 @@ namespace TMPro
         }
 
 
-        protected virtual void OnEnable() => UpdateLabel();
+        // As TMP does, the caret is an object made at run time: "Caret", the first child of the text component's parent (the text area).
+        protected virtual void OnEnable()
+        {
+            if (caretRectTrans == null && m_TextComponent != null)
+            {
+                caretRectTrans = (RectTransform)new GameObject("Caret").transform;
+                caretRectTrans.SetParent(m_TextComponent.transform.parent, false);
+                caretRectTrans.SetSiblingIndex(0);
+            }
+            UpdateLabel();
+        }
         protected virtual void OnDisable() { if (m_AllowInput) DeactivateInputField(); }
 
 
