@@ -76,17 +76,20 @@ namespace Player
         static GameObject Find(string name, StringBuilder output)
         {
             if (string.IsNullOrEmpty(name)) { output.Append("which object?\n"); return null; }
-            // A part rowN names the list row (scroller cell) of data index N.
+            // A part rowN names the list row (scroller cell) of data index N; a last part Name#K the K-th of the objects so named.
             var path = name.Split('/');
+            int nth = 0, hash = path[^1].LastIndexOf('#');
+            if (hash > 0 && int.TryParse(path[^1].Substring(hash + 1), out nth)) path[^1] = path[^1].Substring(0, hash);
             int row = -1;
             var rowPart = path.FirstOrDefault(p => p.StartsWith("row") && int.TryParse(p.Substring(3), out row));
             if (rowPart != null) path = path.Where(p => p != rowPart).ToArray();
             var found = Objects().Where(g => g.name == path[^1] && Matches(g.transform.parent, path, path.Length - 2)
                 && (rowPart == null || g.GetComponentsInParent<EnhancedUI.EnhancedScroller.EnhancedScrollerCellView>(true).Any(c => c.dataIndex == row && c.gameObject.activeInHierarchy))).ToList();
-            var shown = found.Where(g => g.activeInHierarchy).ToList();
+            var shown = found.Where(Shown).ToList();
             if (shown.Count > 0) found = shown;
+            if (nth > 0) found = found.Skip(nth - 1).Take(1).ToList();
             if (found.Count == 1) return found[0];
-            output.Append(found.Count == 0 ? "no object " + name + "\n" : found.Count + " objects named " + name + ": give a path a/b/" + path[^1] + "\n");
+            output.Append(found.Count == 0 ? "no object " + name + "\n" : found.Count + " objects named " + name + ": give a path a/b/" + path[^1] + " or " + path[^1] + "#1.." + found.Count + "\n");
             return null;
         }
 
@@ -147,15 +150,30 @@ namespace Player
             }
         }
 
+        // On the screen (as `screen` lists it): active, under canvases that are all enabled, or in a list row.
+        static bool Shown(GameObject g)
+        {
+            var canvases = g.GetComponentsInParent<Canvas>(true);
+            return g.activeInHierarchy && canvases.All(c => c.enabled)
+                && (canvases.Length > 0 || g.GetComponentInParent<EnhancedUI.EnhancedScroller.EnhancedScrollerCellView>() != null);
+        }
+
+        // The name a command takes: Name#K for the K-th of several shown objects so named.
+        static string Typed(GameObject g)
+        {
+            var same = Objects().Where(o => o.name == g.name && Shown(o)).ToList();
+            return same.Count > 1 ? g.name + "#" + (same.IndexOf(g) + 1) : g.name;
+        }
+
         static string Line(GameObject g)
         {
             foreach (var c in g.GetComponents<Component>())
                 switch (c)
                 {
-                    case TMP_InputField i: return "input " + g.name + ": " + i.text;
-                    case TMP_Dropdown d: return "dropdown " + g.name + ": " + string.Join(", ", d.options.Select((o, n) => (n == d.value ? "*" : "") + n + "=" + o.text));
-                    case Toggle tg: return "toggle " + g.name + ": " + (tg.isOn ? "on" : "off");
-                    case Button b: return "button " + g.name + (b.interactable ? "" : " (disabled)");
+                    case TMP_InputField i: return "input " + Typed(g) + ": " + i.text;
+                    case TMP_Dropdown d: return "dropdown " + Typed(g) + ": " + string.Join(", ", d.options.Select((o, n) => (n == d.value ? "*" : "") + n + "=" + o.text));
+                    case Toggle tg: return "toggle " + Typed(g) + ": " + (tg.isOn ? "on" : "off");
+                    case Button b: return "button " + Typed(g) + (b.interactable ? "" : " (disabled)");
                     case TMP_Text l when !string.IsNullOrEmpty(l.text) && g.GetComponentInParent<TMP_InputField>() == null: return "label " + g.name + ": " + l.text;
                     case EnhancedUI.EnhancedScroller.EnhancedScrollerCellView cell: return "row " + cell.dataIndex + " " + g.name;
                 }

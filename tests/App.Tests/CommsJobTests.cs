@@ -123,8 +123,7 @@ namespace App.Tests
             Assert.Same(sm.customerScheduleState, sm.GetCurrentState());
             if (day.Month != DateTime.Today.Month) Run(sm, "click CustomerViewsScheduleCall_CalendarPicker_Calendar/NextMonthButton");
             Run(sm, "click CustomerViewsScheduleCall_CalendarPicker_Calendar/" + day.Day);
-            sm.CustomerViewsScheduleCall_ListViewer_AvailableTimes.GetComponentsInChildren<ListViewerItem>()[0].Toggles[1].isOn = true;
-            Run(sm, "click CustomerViewsScheduleCall_Button_Schedule", "click CustomerViewsScheduleToHome_Button");
+            Run(sm, "click Slot1#1", "click CustomerViewsScheduleCall_Button_Schedule", "click CustomerViewsScheduleToHome_Button");
             var moved = Docs<Call>(sm, "CallerId", cu).Single();
             Assert.Equal(booked.Id, moved.Id);
             Assert.Equal(booked.ScheduledDateTime.AddHours(1), moved.ScheduledDateTime);
@@ -394,7 +393,7 @@ namespace App.Tests
             PlayerConsole.Run("click SalespersonScheduleCall_CalendarPicker_Calendar/" + day.Day, sm);
             var rows = sm.SalespersonScheduleCall_ListViewer_AvailableTimes.GetComponentsInChildren<ListViewerItem>();
             Assert.Equal("01:00 PM", rows[1].Labels[0].text);
-            rows[1].Toggles[0].isOn = true;
+            PlayerConsole.Run("click Slot0#2", sm);
             PlayerConsole.Run("click SalespersonScheduleCall_Button_Schedule", sm);
             Assert.Contains("Be here at 01:00 PM.", sm.SalespersonScheduleToHome_Text.text);
             var moved = Docs<Call>(sm, "CallerId", cu).Single();
