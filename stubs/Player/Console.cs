@@ -8,6 +8,7 @@ using System.Text;
 using Aldalix.FiniteStateMachine;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace Player
@@ -25,7 +26,7 @@ namespace Player
                 case "screen":
                     return Screen(machine);
                 case "click":
-                    Click(Find(parts.ElementAtOrDefault(1), output), output);
+                    Click(Find(parts.ElementAtOrDefault(1), output), parts.ElementAtOrDefault(2), output);
                     break;
                 case "type":
                     var input = Get<TMP_InputField>(Find(parts.ElementAtOrDefault(1), output));
@@ -50,7 +51,7 @@ namespace Player
                     FrameLoop.Quit();
                     return "";
                 default:
-                    return "commands: screen, click NAME, type NAME TEXT, pick NAME INDEX, tap X Y, file PATH, wait SECONDS, quit\n";
+                    return "commands: screen, click NAME [X Y | LINK], type NAME TEXT, pick NAME INDEX, tap X Y, file PATH, wait SECONDS, quit\n";
             }
             FrameLoop.RunUntilIdle();
             return output + Status(machine);
@@ -102,15 +103,41 @@ namespace Player
             return false;
         }
 
-        static void Click(GameObject g, StringBuilder output)
+        static void Click(GameObject g, string at, StringBuilder output)
         {
             if (g == null) return;
             var toggle = Get<Toggle>(g);
             var button = g.GetComponents<Button>().FirstOrDefault();
             if (toggle != null && button == null) { toggle.Press(); return; }
-            if (button == null) { output.Append(g.name + " is no button\n"); return; }
+            if (button == null) { PointerClick(g, at, output); return; }
             if (!button.IsInteractable() || !button.isActiveAndEnabled) output.Append(g.name + " can't be pressed now\n");
             button.Press();
+        }
+
+        // A pointer click on an object that takes one (an EventTrigger, an IPointerClickHandler): at X Y of its rect (0 0 bottom
+        // left, 1 1 top right; the middle when not given), or on the link of its text that has the id LINK.
+        static void PointerClick(GameObject g, string at, StringBuilder output)
+        {
+            var handlers = g.GetComponents<IPointerClickHandler>().Where(h => h is Behaviour b && b.isActiveAndEnabled).ToList();
+            if (handlers.Count == 0) { output.Append(g.name + " is no button\n"); return; }
+            var t = (RectTransform)g.transform;
+            var xy = (at ?? "0.5 0.5").Split(' ');
+            Vector3 point;
+            if (xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
+                && float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y))
+                point = new Vector3(t.rect.xMin + x * t.rect.width, t.rect.yMin + y * t.rect.height);
+            else
+            {
+                var info = Get<TMP_Text>(g)?.textInfo;
+                int link = info == null ? -1 : Array.FindIndex(info.linkInfo, l => l.GetLinkID() == at);
+                if (link < 0) { output.Append(g.name + " has no link " + at + "\n"); return; }
+                var c = info.characterInfo[info.linkInfo[link].linkTextfirstCharacterIndex];
+                point = (c.bottomLeft + c.topRight) / 2;
+            }
+            var data = new PointerEventData(EventSystem.current) { position = t.TransformPoint(point) };
+            // As Unity's event system does, a handler's exception is logged and the others still run.
+            foreach (var h in handlers)
+                try { h.OnPointerClick(data); } catch (Exception e) { Debug.LogException(e); }
         }
 
         public static string Screen(StateMachine machine)

@@ -125,6 +125,10 @@ namespace Player
                 foreach (var f in Wiring.SerializedFields(component.GetType()).Where(f => f.FieldType == typeof(TMP_Dropdown)
                     && (f.Name.Contains("Dropdown_Phone") || f.Name.Contains("CountryCode") || f.Name == "dropdownPhone")))
                     if (f.GetValue(component) is TMP_Dropdown d && d.options.Count == 0) d.options.AddRange(countries);
+            // The register screens' agreement, whose links open the Terms of use ("T & C") and the Privacy policy.
+            foreach (var machine in loaded.OfType<StateMachine>())
+                if (machine.GetType().GetField("SalespersonRegister_Text_Agreement")?.GetValue(machine) is TMP_Text agreement)
+                    agreement.text = "I agree to the <link=\"T & C\">Terms of use</link> and the <link=\"Privacy\">Privacy policy</link>";
             // A desktop chat's textComponent (textRect is its rect) is its input field's text, in the field's text area.
             foreach (dynamic chat in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true).Where(m => m is Desktop.DesktopChatSystem || m is App.DesktopGroupChatSystem))
             {

@@ -1,7 +1,8 @@
 // Stand-in for TextMeshPro's text components (TMPro): TMP_Text, TextMeshProUGUI, TextMeshPro, the font
 // asset and the text info. Nothing is drawn: the text and its settings are kept; textInfo is worked out
 // from the text itself (rich-text tags removed, <link> tags collected, lines split at line breaks, as
-// no glyphs are laid out to wrap them); preferred sizes are measured with a fixed glyph width.
+// no glyphs are laid out to wrap them); preferred sizes are measured with a fixed glyph width, and each
+// character is placed at that width from the rect's top left, where FindIntersectingLink looks for links.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -32,11 +33,18 @@ namespace TMPro
         public string GetLinkID() => id ?? "";
     }
 
+    public struct TMP_CharacterInfo
+    {
+        public char character;
+        public Vector3 bottomLeft, topRight;
+    }
+
     public class TMP_TextInfo
     {
         public TMP_Text textComponent;
         public int characterCount, spaceCount, wordCount, linkCount, lineCount, pageCount;
         public TMP_LinkInfo[] linkInfo = new TMP_LinkInfo[0];
+        public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[0];
 
         static readonly Regex tag = new Regex(@"<(/?)([a-zA-Z#][^<>]*)>");
         static readonly Regex linkOpen = new Regex(@"^link(?:=""([^""]*)""|='([^']*)'|=([^>]*))?$", RegexOptions.IgnoreCase);
@@ -77,6 +85,16 @@ namespace TMPro
             pageCount = 1;
             linkInfo = links.ToArray();
             linkCount = linkInfo.Length;
+            // Each character from the rect's top left, as wide as GetPreferredValues measures a glyph, lines 1.2 em apart.
+            var r = textComponent.rectTransform.rect;
+            float advance = textComponent.fontSize * (0.5f + textComponent.characterSpacing / 100f), height = textComponent.fontSize * 1.2f;
+            characterInfo = new TMP_CharacterInfo[s.Length];
+            for (int c = 0, line = 0, column = 0; c < s.Length; c++, column++)
+            {
+                characterInfo[c] = new TMP_CharacterInfo { character = s[c], bottomLeft = new Vector3(r.xMin + column * advance, r.yMax - (line + 1) * height),
+                    topRight = new Vector3(r.xMin + (column + 1) * advance, r.yMax - line * height) };
+                if (s[c] == '\n') { line++; column = -1; }
+            }
         }
     }
 
@@ -163,7 +181,18 @@ namespace TMPro
 
     public static class TMP_TextUtilities
     {
-        // No glyphs are laid out on a screen, so no point falls on a link.
-        public static int FindIntersectingLink(TMP_Text text, Vector3 position, Camera camera) => -1;
+        // The link one of whose characters (as textInfo places them in the rect) holds the screen point, else -1.
+        public static int FindIntersectingLink(TMP_Text text, Vector3 position, Camera camera)
+        {
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(text.rectTransform, position, camera, out var p);
+            var info = text.textInfo;
+            for (int i = 0; i < info.linkCount; i++)
+                for (int c = info.linkInfo[i].linkTextfirstCharacterIndex; c < info.linkInfo[i].linkTextfirstCharacterIndex + info.linkInfo[i].linkTextLength; c++)
+                {
+                    var box = info.characterInfo[c];
+                    if (p.x >= box.bottomLeft.x && p.x <= box.topRight.x && p.y >= box.bottomLeft.y && p.y <= box.topRight.y) return i;
+                }
+            return -1;
+        }
     }
 }

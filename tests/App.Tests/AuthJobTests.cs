@@ -213,6 +213,9 @@ namespace App.Tests
         [Fact]
         public void D2_D3_DesktopAdminOnboardsAndTheInviteeSignsUpByTheDesktopLink()
         {
+            var home = TestData.Start<DesktopStateMachine>("desktop");
+            Run(home, "click homeState_Button_Register", "click SalespersonRegister_Text_Agreement T & C");
+            Assert.Same(home.salespersonTermsOfUseState, home.GetCurrentState());
             var sm = RegisterAdmin<DesktopStateMachine>("desktop", "d-admin@j1.test");
             Assert.Same(sm.sendInvitesState, sm.GetCurrentState());
             SendInvites(sm, "d-member@j1.test");
