@@ -86,7 +86,9 @@ namespace Player
             if (rowPart != null) path = path.Where(p => p != rowPart).ToArray();
             var found = Objects().Where(g => g.name == path[^1] && Matches(g.transform.parent, path, path.Length - 2)
                 && (rowPart == null || g.GetComponentsInParent<EnhancedUI.EnhancedScroller.EnhancedScrollerCellView>(true).Any(c => c.dataIndex == row && c.gameObject.activeInHierarchy))).ToList();
+            // Those on the screen are meant first, else the active ones.
             var shown = found.Where(Shown).ToList();
+            if (shown.Count == 0) shown = found.Where(g => g.activeInHierarchy).ToList();
             if (shown.Count > 0) found = shown;
             if (nth > 0) found = found.Skip(nth - 1).Take(1).ToList();
             if (found.Count == 1) return found[0];
