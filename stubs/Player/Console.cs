@@ -8,6 +8,7 @@ using System.Text;
 using Aldalix.FiniteStateMachine;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Wheel = DanielLochner.Assets.SimpleScrollSnap.SimpleScrollSnap;
 
@@ -26,7 +27,7 @@ namespace Player
                 case "screen":
                     return Screen(machine);
                 case "click":
-                    Click(Find(parts.ElementAtOrDefault(1), output), output);
+                    Click(Find(parts.ElementAtOrDefault(1), output), parts.ElementAtOrDefault(2), output);
                     break;
                 case "type":
                     var input = Get<TMP_InputField>(Find(parts.ElementAtOrDefault(1), output));
@@ -53,7 +54,7 @@ namespace Player
                     FrameLoop.Quit();
                     return "";
                 default:
-                    return "commands: screen, click NAME, type NAME TEXT, pick NAME INDEX, tap X Y, file PATH, wait SECONDS, quit\n";
+                    return "commands: screen, click NAME [X Y | LINK], type NAME TEXT, pick NAME INDEX, tap X Y, file PATH, wait SECONDS, quit\n";
             }
             FrameLoop.RunUntilIdle();
             return output + Status(machine);
@@ -81,17 +82,22 @@ namespace Player
         static GameObject Find(string name, StringBuilder output)
         {
             if (string.IsNullOrEmpty(name)) { output.Append("which object?\n"); return null; }
-            // A part rowN names the list row (scroller cell) of data index N.
+            // A part rowN names the list row (scroller cell) of data index N; a last part Name#K the K-th of the objects so named.
             var path = name.Split('/');
+            int nth = 0, hash = path[^1].LastIndexOf('#');
+            if (hash > 0 && int.TryParse(path[^1].Substring(hash + 1), out nth)) path[^1] = path[^1].Substring(0, hash);
             int row = -1;
             var rowPart = path.FirstOrDefault(p => p.StartsWith("row") && int.TryParse(p.Substring(3), out row));
             if (rowPart != null) path = path.Where(p => p != rowPart).ToArray();
             var found = Objects().Where(g => g.name == path[^1] && Matches(g.transform.parent, path, path.Length - 2)
                 && (rowPart == null || g.GetComponentsInParent<EnhancedUI.EnhancedScroller.EnhancedScrollerCellView>(true).Any(c => c.dataIndex == row && c.gameObject.activeInHierarchy))).ToList();
-            var shown = found.Where(g => g.activeInHierarchy).ToList();
+            // Those on the screen are meant first, else the active ones.
+            var shown = found.Where(Shown).ToList();
+            if (shown.Count == 0) shown = found.Where(g => g.activeInHierarchy).ToList();
             if (shown.Count > 0) found = shown;
+            if (nth > 0) found = found.Skip(nth - 1).Take(1).ToList();
             if (found.Count == 1) return found[0];
-            output.Append(found.Count == 0 ? "no object " + name + "\n" : found.Count + " objects named " + name + ": give a path a/b/" + path[^1] + "\n");
+            output.Append(found.Count == 0 ? "no object " + name + "\n" : found.Count + " objects named " + name + ": give a path a/b/" + path[^1] + " or " + path[^1] + "#1.." + found.Count + "\n");
             return null;
         }
 
@@ -104,15 +110,41 @@ namespace Player
             return false;
         }
 
-        static void Click(GameObject g, StringBuilder output)
+        static void Click(GameObject g, string at, StringBuilder output)
         {
             if (g == null) return;
             var toggle = Get<Toggle>(g);
             var button = g.GetComponents<Button>().FirstOrDefault();
             if (toggle != null && button == null) { toggle.Press(); return; }
-            if (button == null) { output.Append(g.name + " is no button\n"); return; }
+            if (button == null) { PointerClick(g, at, output); return; }
             if (!button.IsInteractable() || !button.isActiveAndEnabled) output.Append(g.name + " can't be pressed now\n");
             button.Press();
+        }
+
+        // A pointer click on an object that takes one (an EventTrigger, an IPointerClickHandler): at X Y of its rect (0 0 bottom
+        // left, 1 1 top right; the middle when not given), or on the link of its text that has the id LINK.
+        static void PointerClick(GameObject g, string at, StringBuilder output)
+        {
+            var handlers = g.GetComponents<IPointerClickHandler>().Where(h => h is Behaviour b && b.isActiveAndEnabled).ToList();
+            if (handlers.Count == 0) { output.Append(g.name + " is no button\n"); return; }
+            var t = (RectTransform)g.transform;
+            var xy = (at ?? "0.5 0.5").Split(' ');
+            Vector3 point;
+            if (xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
+                && float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y))
+                point = new Vector3(t.rect.xMin + x * t.rect.width, t.rect.yMin + y * t.rect.height);
+            else
+            {
+                var info = Get<TMP_Text>(g)?.textInfo;
+                int link = info == null ? -1 : Array.FindIndex(info.linkInfo, l => l.GetLinkID() == at);
+                if (link < 0) { output.Append(g.name + " has no link " + at + "\n"); return; }
+                var c = info.characterInfo[info.linkInfo[link].linkTextfirstCharacterIndex];
+                point = (c.bottomLeft + c.topRight) / 2;
+            }
+            var data = new PointerEventData(EventSystem.current) { position = t.TransformPoint(point) };
+            // As Unity's event system does, a handler's exception is logged and the others still run.
+            foreach (var h in handlers)
+                try { h.OnPointerClick(data); } catch (Exception e) { Debug.LogException(e); }
         }
 
         public static string Screen(StateMachine machine)
@@ -152,16 +184,31 @@ namespace Player
             }
         }
 
+        // On the screen (as `screen` lists it): active, under canvases that are all enabled, or in a list row.
+        static bool Shown(GameObject g)
+        {
+            var canvases = g.GetComponentsInParent<Canvas>(true);
+            return g.activeInHierarchy && canvases.All(c => c.enabled)
+                && (canvases.Length > 0 || g.GetComponentInParent<EnhancedUI.EnhancedScroller.EnhancedScrollerCellView>() != null);
+        }
+
+        // The name a command takes: Name#K for the K-th of several shown objects so named.
+        static string Typed(GameObject g)
+        {
+            var same = Objects().Where(o => o.name == g.name && Shown(o)).ToList();
+            return same.Count > 1 ? g.name + "#" + (same.IndexOf(g) + 1) : g.name;
+        }
+
         static string Line(GameObject g)
         {
             foreach (var c in g.GetComponents<Component>())
                 switch (c)
                 {
-                    case TMP_InputField i: return "input " + g.name + ": " + i.text;
-                    case TMP_Dropdown d: return "dropdown " + g.name + ": " + string.Join(", ", d.options.Select((o, n) => (n == d.value ? "*" : "") + n + "=" + o.text));
-                    case Toggle tg: return "toggle " + g.name + ": " + (tg.isOn ? "on" : "off");
-                    case Button b: return "button " + g.name + Labels(g, false) + (b.interactable ? "" : " (disabled)");
-                    case Wheel w: return "wheel " + g.name + string.Concat(w.Content.Cast<Transform>().Skip(w.SelectedPanel).Take(1).Select(p => Labels(p.gameObject, false)));
+                    case TMP_InputField i: return "input " + Typed(g) + ": " + i.text;
+                    case TMP_Dropdown d: return "dropdown " + Typed(g) + ": " + string.Join(", ", d.options.Select((o, n) => (n == d.value ? "*" : "") + n + "=" + o.text));
+                    case Toggle tg: return "toggle " + Typed(g) + ": " + (tg.isOn ? "on" : "off");
+                    case Button b: return "button " + Typed(g) + Labels(g, false) + (b.interactable ? "" : " (disabled)");
+                    case Wheel w: return "wheel " + Typed(g) + string.Concat(w.Content.Cast<Transform>().Skip(w.SelectedPanel).Take(1).Select(p => Labels(p.gameObject, false)));
                     case TMP_Text l when !string.IsNullOrEmpty(l.text) && g.GetComponentInParent<TMP_InputField>() == null
                         && Get<Button>(g.transform.parent?.gameObject) == null: return "label " + g.name + ": " + l.text;
                     case EnhancedUI.EnhancedScroller.EnhancedScrollerCellView cell: return "row " + cell.dataIndex + " " + g.name;

@@ -90,6 +90,11 @@ namespace App.Tests
         [Fact]
         public void M2_AdminRegistersOnboardsAndInvitesTheTeam()
         {
+            var home = TestData.Start<AppStateMachine>("mobile");
+            Run(home, "click homeState_Button_Register", "click SalespersonRegister_Text_Agreement T & C");
+            Assert.Same(home.salespersonTermsOfUseState, home.GetCurrentState());
+            Run(home, "click SalespersonViewsTermsOfUse_Button_Back");
+            Assert.Same(home.salespersonAdminRegisterState, home.GetCurrentState());
             var sm = RegisterAdmin<AppStateMachine>("mobile", "m2-admin@j1.test");
             Assert.Same(sm.sendInvitesState, sm.GetCurrentState());
             var admin = SavedUser("m2-admin@j1.test");
@@ -221,6 +226,9 @@ namespace App.Tests
         [Fact]
         public void D2_D3_DesktopAdminOnboardsAndTheInviteeSignsUpByTheDesktopLink()
         {
+            var home = TestData.Start<DesktopStateMachine>("desktop");
+            Run(home, "click homeState_Button_Register", "click SalespersonRegister_Text_Agreement T & C");
+            Assert.Same(home.salespersonTermsOfUseState, home.GetCurrentState());
             var sm = RegisterAdmin<DesktopStateMachine>("desktop", "d-admin@j1.test");
             Assert.Same(sm.sendInvitesState, sm.GetCurrentState());
             SendInvites(sm, "d-member@j1.test");

@@ -25,8 +25,9 @@ namespace App
             StopListenMessageChanges();
 
             _onUnreadCountChanged = onUnreadCountChanged;
-            _userId = AppStateMachine.Instance.AuthManager.User.Id;
+            _userId = AppStateMachine.Instance.AuthManager.User?.Id;
             _onUnreadCountChanged?.Invoke(0);
+            if (_userId == null) return; // nobody signed in yet (the register screen's Terms of use): nothing to count
 
             _listener = new Message();
             _listener.GetAndListenForIndividualUpdates<Message>(OnMessageChanged, OnMessageRemoved,
