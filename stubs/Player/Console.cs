@@ -212,6 +212,7 @@ namespace Player
                     case TMP_Text l when !string.IsNullOrEmpty(l.text) && g.GetComponentInParent<TMP_InputField>() == null
                         && Get<Button>(g.transform.parent?.gameObject) == null: return "label " + g.name + ": " + l.text;
                     case EnhancedUI.EnhancedScroller.EnhancedScrollerCellView cell: return "row " + cell.dataIndex + " " + g.name;
+                    case IPointerClickHandler when Get<Button>(g) == null && Get<Toggle>(g) == null: return "clickable " + Typed(g);
                 }
             return null;
         }
