@@ -47,6 +47,13 @@ namespace Player
                         && float.TryParse(parts.ElementAtOrDefault(2), NumberStyles.Float, CultureInfo.InvariantCulture, out var y))
                         UnityEngine.InputSystem.Pointer.current.Press(new Vector2(x, y));
                     break;
+                case "drag":
+                case "twist":
+                    var n = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1)
+                        .Select(v => float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var f) ? f : float.NaN).ToArray();
+                    if (parts[0] == "drag" && n.Length == 4) UnityEngine.InputSystem.Pointer.current.Drag(new Vector2(n[0], n[1]), new Vector2(n[2], n[3]));
+                    if (parts[0] == "twist" && n.Length == 3) UnityEngine.InputSystem.Pointer.current.Twist(new Vector2(n[0], n[1]), n[2]);
+                    break;
                 case "wait":
                     FrameLoop.RunFor(float.Parse(parts.ElementAtOrDefault(1) ?? "1", CultureInfo.InvariantCulture), realTime: true);
                     break;
@@ -54,7 +61,7 @@ namespace Player
                     FrameLoop.Quit();
                     return "";
                 default:
-                    return "commands: screen, click NAME [X Y | LINK], type NAME TEXT, pick NAME INDEX, tap X Y, file PATH, wait SECONDS, quit\n";
+                    return "commands: screen, click NAME [X Y | LINK], type NAME TEXT, pick NAME INDEX, tap X Y, drag X1 Y1 X2 Y2, twist X Y DEGREES, file PATH, wait SECONDS, quit\n";
             }
             FrameLoop.RunUntilIdle();
             return output + Status(machine);

@@ -193,30 +193,37 @@ namespace UnityEngine
     }
 
     // There is no mouse or keyboard: the console stands in for them, so no key or button is ever pressed. The
-    // phone's touch screen is touched only by a tap (Pointer.current.Press): its finger is down (Began) in the
-    // first frame that reads the touches after the tap, and up (Ended) in the frame after that.
+    // phone's touch screen is touched only by the console's gestures, a frame of touches each: a tap (Pointer.current.Press)
+    // is down (Began) in the first frame that reads the touches after it, and up (Ended) in the frame after that; a drag
+    // or a twist moves its fingers frame by frame from that first frame on.
     public static class Input
     {
-        static Vector2 tapPosition;
-        static int tapFrame = -1;
-        static bool tapPending;
+        static Touch[][] gesture = new Touch[0][];
+        static int startFrame = -1;
+        static bool pending;
 
-        internal static void Tap(Vector2 position) { tapPosition = position; tapPending = true; tapFrame = Time.frameCount; }
+        internal static void Tap(Vector2 position) => Play(new[] { new[] { new Touch { position = position, phase = TouchPhase.Began } },
+            new[] { new Touch { position = position, phase = TouchPhase.Ended } } });
 
-        static bool Touching
+        internal static void Play(Touch[][] frames) { gesture = frames; pending = true; startFrame = Time.frameCount; }
+
+        // A gesture is playing: it has begun and has frames left.
+        internal static bool Playing => !pending && startFrame >= 0 && Time.frameCount - startFrame < gesture.Length;
+
+        static Touch[] Current
         {
             get
             {
-                if (!touchSupported) return false;
+                if (!touchSupported) return new Touch[0];
                 int frame = Time.frameCount;
-                if (frame < tapFrame) { tapPending = false; tapFrame = -1; }
-                if (tapPending && frame > tapFrame) { tapPending = false; tapFrame = frame; }
-                return !tapPending && tapFrame >= 0 && frame - tapFrame <= 1;
+                if (frame < startFrame) { pending = false; startFrame = -1; }
+                if (pending && frame > startFrame) { pending = false; startFrame = frame; }
+                return Playing ? gesture[frame - startFrame] : new Touch[0];
             }
         }
 
-        public static int touchCount => Touching ? 1 : 0;
-        public static Touch[] touches => Touching ? new[] { GetTouch(0) } : new Touch[0];
+        public static int touchCount => Current.Length;
+        public static Touch[] touches => Current;
         public static bool touchSupported => Application.isMobilePlatform;
         public static bool mousePresent => !Application.isMobilePlatform;
         public static Vector3 mousePosition => Vector3.zero;
@@ -226,8 +233,13 @@ namespace UnityEngine
 
         public static Touch GetTouch(int index)
         {
-            if (index != 0 || !Touching) throw new ArgumentException("Index out of bounds.");
-            return new Touch { position = tapPosition, rawPosition = tapPosition, tapCount = 1, phase = Time.frameCount == tapFrame ? TouchPhase.Began : TouchPhase.Ended };
+            var current = Current;
+            if (index < 0 || index >= current.Length) throw new ArgumentException("Index out of bounds.");
+            var touch = current[index];
+            touch.fingerId = index;
+            touch.rawPosition = touch.position;
+            touch.tapCount = 1;
+            return touch;
         }
         public static bool GetMouseButton(int button) => false;
         public static bool GetMouseButtonDown(int button) => false;

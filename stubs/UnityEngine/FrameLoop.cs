@@ -170,7 +170,7 @@ namespace UnityEngine
             {
                 activity = false;
                 Frame();
-                if (activity || tracked > 0 || !posted.IsEmpty) quiet = 0; else quiet++;
+                if (activity || tracked > 0 || !posted.IsEmpty || Input.Playing) quiet = 0; else quiet++;
                 if (tracked > 0) Thread.Sleep(1);
                 if (quiet >= 3 && NextDue() - Time.time > horizon) break;
             }

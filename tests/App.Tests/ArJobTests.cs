@@ -190,6 +190,10 @@ namespace App.Tests
             Tap(540, 960);
             Tap(540, 960);
             Assert.True(sm.bothUserViewsTakePhoto_Button.gameObject.activeSelf);
+            var (position, rotation) = (model.transform.position, model.transform.rotation);
+            Run(sm, "drag 540 960 740 800", "twist 540 960 45"); // unlocked, the model moves and turns
+            Assert.NotEqual(position, model.transform.position);
+            Assert.NotEqual(rotation, model.transform.rotation);
             Run(sm, "click bothUserViewsTakePhoto_Button", "type Popup_Screenshot/InputField_FileName patio", "click Popup_Screenshot/ShareButton");
             Assert.Contains(All<SharedFile>("OwnerId", sm.AuthManager.User.Id), f => f.GenericFile.FileDisplayName == "patio.jpg");
         }

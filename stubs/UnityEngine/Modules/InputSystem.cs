@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine.InputSystem (Unity Input System package): InputAction with its performed
 // callback and the pointer. There is no mouse or touch screen: Pointer.current.Press(position) is a
 // tap (the Player calls it) that moves the pointer there and performs every enabled action bound to
-// "<Pointer>/press"; on the phone it touches the screen for the old Input manager too (Input.GetTouch).
+// "<Pointer>/press"; on the phone it touches the screen for the old Input manager too (Input.GetTouch), as do
+// Drag (one finger moved) and Twist (two fingers turned).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -71,6 +72,22 @@ namespace UnityEngine.InputSystem
             Input.Tap(screenPosition);
             InputAction.Trigger("<Pointer>/press");
         }
+
+        // One finger put down at one point and moved to another over ten frames.
+        public void Drag(Vector2 from, Vector2 to) =>
+            Input.Play(Enumerable.Range(0, 12).Select(k => new[] { Finger(Vector2.Lerp(from, to, Mathf.Clamp01((k - 1) / 10f)), k) }).ToArray());
+
+        // Two fingers 400 pixels apart around a point, turned by that many degrees over ten frames.
+        public void Twist(Vector2 center, float degrees) =>
+            Input.Play(Enumerable.Range(0, 12).Select(k =>
+            {
+                var a = degrees * Mathf.Clamp01((k - 1) / 10f) * Mathf.Deg2Rad;
+                var arm = new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * 200f;
+                return new[] { Finger(center + arm, k), Finger(center - arm, k) };
+            }).ToArray());
+
+        static Touch Finger(Vector2 position, int frame) =>
+            new Touch { position = position, phase = frame == 0 ? TouchPhase.Began : frame == 11 ? TouchPhase.Ended : TouchPhase.Moved };
     }
 }
 
