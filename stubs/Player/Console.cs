@@ -43,16 +43,13 @@ namespace Player
                     StandIns.PickerAnswers.Enqueue(line.Trim().Substring(4).Trim());
                     return "";
                 case "tap":
-                    if (float.TryParse(parts.ElementAtOrDefault(1), NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
-                        && float.TryParse(parts.ElementAtOrDefault(2), NumberStyles.Float, CultureInfo.InvariantCulture, out var y))
-                        UnityEngine.InputSystem.Pointer.current.Press(new Vector2(x, y));
-                    break;
                 case "drag":
                 case "twist":
-                    var n = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1)
-                        .Select(v => float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var f) ? f : float.NaN).ToArray();
-                    if (parts[0] == "drag" && n.Length == 4) UnityEngine.InputSystem.Pointer.current.Drag(new Vector2(n[0], n[1]), new Vector2(n[2], n[3]));
-                    if (parts[0] == "twist" && n.Length == 3) UnityEngine.InputSystem.Pointer.current.Twist(new Vector2(n[0], n[1]), n[2]);
+                    var n = Numbers(line.Trim().Substring(parts[0].Length)) ?? new float[0];
+                    var pointer = UnityEngine.InputSystem.Pointer.current;
+                    if (parts[0] == "tap" && n.Length == 2) pointer.Press(new Vector2(n[0], n[1]));
+                    if (parts[0] == "drag" && n.Length == 4) pointer.Drag(new Vector2(n[0], n[1]), new Vector2(n[2], n[3]));
+                    if (parts[0] == "twist" && n.Length == 3) pointer.Twist(new Vector2(n[0], n[1]), n[2]);
                     break;
                 case "wait":
                     FrameLoop.RunFor(float.Parse(parts.ElementAtOrDefault(1) ?? "1", CultureInfo.InvariantCulture), realTime: true);
@@ -80,6 +77,14 @@ namespace Player
         static string Labels(GameObject g, bool all = true) => string.Concat((all ? g.GetComponentsInChildren<TMP_Text>().Where(t => t.GetComponentInParent<Wheel>() == null)
             : g.transform.Cast<Transform>().Where(c => c.gameObject.activeSelf).Select(c => Get<TMP_Text>(c.gameObject)).Where(t => t != null))
             .Where(t => !string.IsNullOrEmpty(t.text)).Select(t => " | " + t.text));
+
+        // The numbers a command's arguments give (invariant culture), or null when one is no number.
+        static float[] Numbers(string text)
+        {
+            var n = text.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                .Select(v => float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var f) ? f : float.NaN).ToArray();
+            return n.Any(float.IsNaN) ? null : n;
+        }
 
         // Looks a component up without adding it (GetComponent adds a missing UI component, as the scene would hold it).
         static T Get<T>(GameObject g) where T : Component => g == null ? null : g.GetComponents<T>().FirstOrDefault();
@@ -135,11 +140,10 @@ namespace Player
             var handlers = g.GetComponents<IPointerClickHandler>().Where(h => h is Behaviour b && b.isActiveAndEnabled).ToList();
             if (handlers.Count == 0) { output.Append(g.name + " is no button\n"); return; }
             var t = (RectTransform)g.transform;
-            var xy = (at ?? "0.5 0.5").Split(' ');
+            var xy = Numbers(at ?? "0.5 0.5");
             Vector3 point;
-            if (xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
-                && float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y))
-                point = new Vector3(t.rect.xMin + x * t.rect.width, t.rect.yMin + y * t.rect.height);
+            if (xy?.Length == 2)
+                point = new Vector3(t.rect.xMin + xy[0] * t.rect.width, t.rect.yMin + xy[1] * t.rect.height);
             else
             {
                 var info = Get<TMP_Text>(g)?.textInfo;

@@ -35,7 +35,6 @@ namespace TMPro
 
     public struct TMP_CharacterInfo
     {
-        public char character;
         public Vector3 bottomLeft, topRight;
     }
 
@@ -91,7 +90,7 @@ namespace TMPro
             characterInfo = new TMP_CharacterInfo[s.Length];
             for (int c = 0, line = 0, column = 0; c < s.Length; c++, column++)
             {
-                characterInfo[c] = new TMP_CharacterInfo { character = s[c], bottomLeft = new Vector3(r.xMin + column * advance, r.yMax - (line + 1) * height),
+                characterInfo[c] = new TMP_CharacterInfo { bottomLeft = new Vector3(r.xMin + column * advance, r.yMax - (line + 1) * height),
                     topRight = new Vector3(r.xMin + (column + 1) * advance, r.yMax - line * height) };
                 if (s[c] == '\n') { line++; column = -1; }
             }

@@ -74,20 +74,18 @@ namespace UnityEngine.InputSystem
         }
 
         // One finger put down at one point and moved to another over ten frames.
-        public void Drag(Vector2 from, Vector2 to) =>
-            Input.Play(Enumerable.Range(0, 12).Select(k => new[] { Finger(Vector2.Lerp(from, to, Mathf.Clamp01((k - 1) / 10f)), k) }).ToArray());
+        public void Drag(Vector2 from, Vector2 to) => Input.Play(Gesture(t => new[] { Vector2.Lerp(from, to, t) }));
 
         // Two fingers 400 pixels apart around a point, turned by that many degrees over ten frames.
-        public void Twist(Vector2 center, float degrees) =>
-            Input.Play(Enumerable.Range(0, 12).Select(k =>
-            {
-                var a = degrees * Mathf.Clamp01((k - 1) / 10f) * Mathf.Deg2Rad;
-                var arm = new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * 200f;
-                return new[] { Finger(center + arm, k), Finger(center - arm, k) };
-            }).ToArray());
+        public void Twist(Vector2 center, float degrees) => Input.Play(Gesture(t =>
+        {
+            var arm = new Vector2(Mathf.Cos(degrees * t * Mathf.Deg2Rad), Mathf.Sin(degrees * t * Mathf.Deg2Rad)) * 200f;
+            return new[] { center + arm, center - arm };
+        }));
 
-        static Touch Finger(Vector2 position, int frame) =>
-            new Touch { position = position, phase = frame == 0 ? TouchPhase.Began : frame == 11 ? TouchPhase.Ended : TouchPhase.Moved };
+        // The frames of touches of fingers at the positions given for 0 to 1 of the way: down, moved ten times, up.
+        static Touch[][] Gesture(Func<float, Vector2[]> at) => Enumerable.Range(0, 12).Select(k => at(Mathf.Clamp01((k - 1) / 10f)).Select(p =>
+            new Touch { position = p, phase = k == 0 ? TouchPhase.Began : k == 11 ? TouchPhase.Ended : TouchPhase.Moved }).ToArray()).ToArray();
     }
 }
 
