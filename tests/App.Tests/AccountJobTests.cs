@@ -216,7 +216,10 @@ namespace App.Tests
             Assert.Same(sm.salespersonProfileInformation, sm.GetCurrentState());
             Assert.Equal("Samuel Seller", sm.SalespersonViewsProfileInformation_Text_ChangeInformationLabel.text);
             var id = sm.AuthManager.User.Id;
-            Assert.Equal("Europe/Berlin", Load(sm, new User(id)).TimeZoneId);
+            var user = Load(sm, new User(id));
+            Assert.Equal("Europe/Berlin", user.TimeZoneId);
+            // The active schedule and its entry in the list keep the same hours in the new zone.
+            Assert.Equal(user.ActiveSchedule.ScheduleDays[0].ScheduleSlots[0].FromTime, user.AvailableSchedules.Single().ScheduleDays[0].ScheduleSlots[0].FromTime);
 
             Run(sm, "click SalespersonViewsProfileInformation_Button_ChangeEmail", "type Popup_ConfirmationPopup_TitleInputPassword/InputField m25-admin@example.com",
                 "type Popup_ConfirmationPopup_TitleInputPassword/InputFieldPassword secret123", "click Popup_ConfirmationPopup_TitleInputPassword/ConfirmButtonDesign2",
@@ -371,6 +374,14 @@ namespace App.Tests
                 "type ChangeUserInformationPanel/firstNameInput Dana", "click ChangeUserInformationPanel/saveChangesButton");
             Assert.Equal("Dana", Load(sm, new User(id)).FirstName);
             Assert.Equal("Dana Seller", sm.SalespersonViewsProfileInformation_Text_ChangeInformationLabel.text);
+
+            // Time zone: the active schedule and its entry in the list keep the same hours in the new zone.
+            Run(sm, "click SalespersonViewsProfileInformation_Button_ChangeTimezone");
+            Run(sm, "click row" + Regex.Match(PlayerConsole.Screen(sm), @"row (\d+) \S+\n\s+label timeZoneLabel: \S+ Asia/Tokyo").Groups[1].Value + "/selectToggle",
+                "click SalespersonViewsChangeTimezone_Button_SaveChanges");
+            var user = Load(sm, new User(id));
+            Assert.Equal("Asia/Tokyo", user.TimeZoneId);
+            Assert.Equal(user.ActiveSchedule.ScheduleDays[0].ScheduleSlots[0].FromTime, user.AvailableSchedules.Single().ScheduleDays[0].ScheduleSlots[0].FromTime);
 
             Run(sm, "click SalespersonViewsProfileInformation_Button_ChangePassword", "type Popup_ConfirmationPopup_TitleInputPassword/InputField d15-admin@example.com",
                 "type Popup_ConfirmationPopup_TitleInputPassword/InputFieldPassword secret123", "click Popup_ConfirmationPopup_TitleInputPassword/ConfirmButtonDesign2",

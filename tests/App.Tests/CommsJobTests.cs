@@ -251,7 +251,12 @@ namespace App.Tests
             Run(sm, "click CustomerViewsMain_Button_Chat");
             var cell = sm.CustomerChatListConversationScrollerController.GetComponentsInChildren<ConversationCellView>().Single();
             Assert.Equal("Sam chat", cell.Name.text);
-            Run(sm, "click ChatBtn", "type CustomerViewsChat_ChatSystem/Message_InputField Hello Sam", "click CustomerViewsChat_ChatSystem/Button_Send");
+            // A PDF first: it shows in the file cell.
+            var pdf = System.IO.Path.Combine(Environment.GetEnvironmentVariable("ENTERPRISE_DATA"), "plan.pdf");
+            System.IO.File.WriteAllText(pdf, "%PDF-1.4\n%%EOF\n");
+            Run(sm, "click ChatBtn", "file " + pdf, "click CustomerViewsChat_ChatSystem/UploadFileButton", "click CustomerViewsChat_ChatSystem/Button_Send");
+            Assert.Contains("SenderFile", PlayerConsole.Screen(sm));
+            Run(sm, "type CustomerViewsChat_ChatSystem/Message_InputField Hello Sam", "click CustomerViewsChat_ChatSystem/Button_Send");
             Assert.Same(sm.customerChatState, sm.GetCurrentState());
             Assert.Contains("label message: Hello Sam", PlayerConsole.Screen(sm));
             sm.AuthManager.SignOut();
@@ -259,13 +264,17 @@ namespace App.Tests
             sm = LogIn("chat-sp@j5.test");
             Assert.Same(sm.salespersonHomeState, sm.GetCurrentState());
             output.WriteLine(PlayerConsole.Screen(sm));
-            Assert.Equal("1", sm.SalespersonViewsMain_Label_MessagesCounter.text);
+            Assert.Equal("2", sm.SalespersonViewsMain_Label_MessagesCounter.text);
             Run(sm, "click SalespersonViewsMain_Button_Chat");
             cell = sm.salespersonViewsChatListConversationScrollerController.GetComponentsInChildren<ConversationCellView>().Single();
             Assert.Equal(("Cora chat", "Hello Sam"), (cell.Name.text, cell.Message.text));
             Run(sm, "click ChatBtn");
             Assert.Same(sm.salespersonChatState, sm.GetCurrentState());
             Assert.Contains("label message: Hello Sam", PlayerConsole.Screen(sm));
+            // The customer's PDF, in the receiver's file cell, opens the file's popup.
+            Run(sm, "click row" + Regex.Match(PlayerConsole.Screen(sm), @"row (\d+) ReceiverFile").Groups[1].Value + "/btn");
+            Assert.Contains("popup: deleteDownloadViewPopup | plan.pdf", PlayerConsole.Screen(sm));
+            Run(sm, "click cancelButtons0");
             Run(sm, "type SalespersonViewsChat_ChatSystem/Message_InputField Hi Cora", "click SalespersonViewsChat_ChatSystem/Button_Send");
             Assert.Contains("label message: Hi Cora", PlayerConsole.Screen(sm));
             Run(sm, "click SalespersonViewsChat_CustomerProfile");
@@ -306,6 +315,11 @@ namespace App.Tests
             Run(sm, "click ProjectGroupChat_ChatSystem/attachmentButton", "file " + png, "click ProjectGroupChat_ChatSystem/panelGalleryButton",
                 "click ProjectGroupChat_ChatSystem/buttonSend");
             Assert.Contains("SenderImage", PlayerConsole.Screen(sm));
+            // A PDF goes as a file message.
+            var pdf = System.IO.Path.ChangeExtension(png, "pdf");
+            System.IO.File.WriteAllText(pdf, "%PDF-1.4\n%%EOF\n");
+            Run(sm, "file " + pdf, "click ProjectGroupChat_ChatSystem/UploadFileButton", "click ProjectGroupChat_ChatSystem/buttonSend");
+            Assert.Contains("SenderFile", PlayerConsole.Screen(sm));
 
             // The camera (TakePhotoState): the photo, named, is sent the same way.
             Run(sm, "click ProjectGroupChat_ChatSystem/buttonCamera", "wait 1", "click bothUserViewsTakePhoto_Button", "click Popup_ConfirmationPopup_Photo/ConfirmButtonDesign2",
@@ -403,6 +417,14 @@ namespace App.Tests
             PlayerConsole.Run("click SalespersonScheduleCall_CalendarPicker_Calendar/" + day.Day, sm);
             var rows = sm.SalespersonScheduleCall_ListViewer_AvailableTimes.GetComponentsInChildren<ListViewerItem>();
             Assert.Equal("01:00 PM", rows[1].Labels[0].text);
+            PlayerConsole.Run("click Slot0#2", sm);
+            // Another day clicked (Saturday, no times): Schedule can't be pressed until a time of that day is picked.
+            var saturday = day.AddDays(DayOfWeek.Saturday - day.DayOfWeek);
+            if (saturday.Month != day.Month) PlayerConsole.Run("click SalespersonScheduleCall_CalendarPicker_Calendar/NextMonthButton", sm);
+            PlayerConsole.Run("click SalespersonScheduleCall_CalendarPicker_Calendar/" + saturday.Day, sm);
+            Assert.False(sm.SalespersonScheduleCall_Button_Schedule.interactable);
+            if (saturday.Month != day.Month) PlayerConsole.Run("click SalespersonScheduleCall_CalendarPicker_Calendar/PreviousMonthButton", sm);
+            PlayerConsole.Run("click SalespersonScheduleCall_CalendarPicker_Calendar/" + day.Day, sm);
             PlayerConsole.Run("click Slot0#2", sm);
             PlayerConsole.Run("click SalespersonScheduleCall_Button_Schedule", sm);
             Assert.Contains("Be here at 01:00 PM.", sm.SalespersonScheduleToHome_Text.text);

@@ -2,6 +2,6 @@ namespace App
 {
     public enum MessageCategory
     {
-        Text, Image, File, Document
+        Text, Image, File, Document = File
     }
 }

@@ -208,6 +208,7 @@ namespace Desktop
         {
             selectedDate = dt;
             availableTimes = salesperson.ActiveSchedule.GetAvailabilities(dt, localUser, remoteUser);
+            button_Schedule.interactable = false;
             Display();
         }
 

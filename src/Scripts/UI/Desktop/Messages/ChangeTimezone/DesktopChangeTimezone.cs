@@ -109,7 +109,7 @@ namespace Desktop
 
 			foreach (Schedule schedule in _sm.AuthManager.User.AvailableSchedules)
 			{
-				if (schedule.Id != _sm.AuthManager.User.ActiveSchedule.Id)
+				if (schedule != _sm.AuthManager.User.ActiveSchedule)
 				{
 					schedule.ChangeScheduleTimezone(_sm.AuthManager.User.TimeZone, newTimezone);
 				}

@@ -56,7 +56,7 @@ namespace App
             _sm.AuthManager.User.ActiveSchedule.ChangeScheduleTimezone(_sm.AuthManager.User.TimeZone, newTimezone);
             foreach (var schedule in _sm.AuthManager.User.AvailableSchedules)
             {
-                if (schedule.Id != _sm.AuthManager.User.ActiveSchedule.Id)
+                if (schedule != _sm.AuthManager.User.ActiveSchedule)
                 {
                     schedule.ChangeScheduleTimezone(_sm.AuthManager.User.TimeZone, newTimezone);
                 }
