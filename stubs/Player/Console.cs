@@ -22,44 +22,49 @@ namespace Player
             var parts = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 0) return "";
             var output = new StringBuilder();
-            switch (parts[0])
+            // As Unity's event system does, an exception thrown by a click's, value change's or end edit's listener is logged and the app goes on.
+            try
             {
-                case "screen":
-                    return Screen(machine);
-                case "click":
-                    Click(Find(parts.ElementAtOrDefault(1), output), parts.ElementAtOrDefault(2), output);
-                    break;
-                case "type":
-                    var input = Get<TMP_InputField>(Find(parts.ElementAtOrDefault(1), output));
-                    input?.Type(parts.ElementAtOrDefault(2) ?? "");
-                    break;
-                case "pick":
-                    var picked = Find(parts.ElementAtOrDefault(1), output);
-                    if (!int.TryParse(parts.ElementAtOrDefault(2), out var index)) break;
-                    if (Get<TMP_Dropdown>(picked) is TMP_Dropdown dropdown) dropdown.value = index;
-                    if (Get<Wheel>(picked) is Wheel wheel && index < wheel.Content.childCount) wheel.GoToPanel(index);
-                    break;
-                case "file":
-                    StandIns.PickerAnswers.Enqueue(line.Trim().Substring(4).Trim());
-                    return "";
-                case "tap":
-                case "drag":
-                case "twist":
-                    var n = Numbers(line.Trim().Substring(parts[0].Length)) ?? new float[0];
-                    var pointer = UnityEngine.InputSystem.Pointer.current;
-                    if (parts[0] == "tap" && n.Length == 2) pointer.Press(new Vector2(n[0], n[1]));
-                    if (parts[0] == "drag" && n.Length == 4) pointer.Drag(new Vector2(n[0], n[1]), new Vector2(n[2], n[3]));
-                    if (parts[0] == "twist" && n.Length == 3) pointer.Twist(new Vector2(n[0], n[1]), n[2]);
-                    break;
-                case "wait":
-                    FrameLoop.RunFor(float.Parse(parts.ElementAtOrDefault(1) ?? "1", CultureInfo.InvariantCulture), realTime: true);
-                    break;
-                case "quit":
-                    FrameLoop.Quit();
-                    return "";
-                default:
-                    return "commands: screen, click NAME [X Y | LINK], type NAME TEXT, pick NAME INDEX, tap X Y, drag X1 Y1 X2 Y2, twist X Y DEGREES, file PATH, wait SECONDS, quit\n";
+                switch (parts[0])
+                {
+                    case "screen":
+                        return Screen(machine);
+                    case "click":
+                        Click(Find(parts.ElementAtOrDefault(1), output), parts.ElementAtOrDefault(2), output);
+                        break;
+                    case "type":
+                        var input = Get<TMP_InputField>(Find(parts.ElementAtOrDefault(1), output));
+                        input?.Type(parts.ElementAtOrDefault(2) ?? "");
+                        break;
+                    case "pick":
+                        var picked = Find(parts.ElementAtOrDefault(1), output);
+                        if (!int.TryParse(parts.ElementAtOrDefault(2), out var index)) break;
+                        if (Get<TMP_Dropdown>(picked) is TMP_Dropdown dropdown) dropdown.value = index;
+                        if (Get<Wheel>(picked) is Wheel wheel && index < wheel.Content.childCount) wheel.GoToPanel(index);
+                        break;
+                    case "file":
+                        StandIns.PickerAnswers.Enqueue(line.Trim().Substring(4).Trim());
+                        return "";
+                    case "tap":
+                    case "drag":
+                    case "twist":
+                        var n = Numbers(line.Trim().Substring(parts[0].Length)) ?? new float[0];
+                        var pointer = UnityEngine.InputSystem.Pointer.current;
+                        if (parts[0] == "tap" && n.Length == 2) pointer.Press(new Vector2(n[0], n[1]));
+                        if (parts[0] == "drag" && n.Length == 4) pointer.Drag(new Vector2(n[0], n[1]), new Vector2(n[2], n[3]));
+                        if (parts[0] == "twist" && n.Length == 3) pointer.Twist(new Vector2(n[0], n[1]), n[2]);
+                        break;
+                    case "wait":
+                        FrameLoop.RunFor(float.Parse(parts.ElementAtOrDefault(1) ?? "1", CultureInfo.InvariantCulture), realTime: true);
+                        break;
+                    case "quit":
+                        FrameLoop.Quit();
+                        return "";
+                    default:
+                        return "commands: screen, click NAME [X Y | LINK], type NAME TEXT, pick NAME INDEX, tap X Y, drag X1 Y1 X2 Y2, twist X Y DEGREES, file PATH, wait SECONDS, quit\n";
+                }
             }
+            catch (Exception e) { Debug.LogException(e); }
             FrameLoop.RunUntilIdle();
             return output + Status(machine);
         }
@@ -153,7 +158,7 @@ namespace Player
                 point = (c.bottomLeft + c.topRight) / 2;
             }
             var data = new PointerEventData(EventSystem.current) { position = t.TransformPoint(point) };
-            // As Unity's event system does, a handler's exception is logged and the others still run.
+            // A handler's exception is logged and the others still run.
             foreach (var h in handlers)
                 try { h.OnPointerClick(data); } catch (Exception e) { Debug.LogException(e); }
         }
@@ -203,11 +208,15 @@ namespace Player
                 && (canvases.Length > 0 || g.GetComponentInParent<EnhancedUI.EnhancedScroller.EnhancedScrollerCellView>() != null);
         }
 
-        // The name a command takes: Name#K for the K-th of several shown objects so named.
+        // The name a command takes: of several shown objects so named, Ancestor/Name by the nearest ancestor that tells it
+        // apart (teamsButton/button), else Name#K for the K-th of them.
         static string Typed(GameObject g)
         {
             var same = Objects().Where(o => o.name == g.name && Shown(o)).ToList();
-            return same.Count > 1 ? g.name + "#" + (same.IndexOf(g) + 1) : g.name;
+            if (same.Count < 2) return g.name;
+            for (var a = g.transform.parent; a != null; a = a.parent)
+                if (!a.name.Contains(' ') && same.Count(o => Matches(o.transform.parent, new[] { a.name, g.name }, 0)) == 1) return a.name + "/" + g.name;
+            return g.name + "#" + (same.IndexOf(g) + 1);
         }
 
         static string Line(GameObject g)
@@ -221,9 +230,10 @@ namespace Player
                     case Button b: return "button " + Typed(g) + Labels(g, false) + (b.interactable ? "" : " (disabled)");
                     case Wheel w: return "wheel " + Typed(g) + string.Concat(w.Content.Cast<Transform>().Skip(w.SelectedPanel).Take(1).Select(p => Labels(p.gameObject, false)));
                     case TMP_Text l when !string.IsNullOrEmpty(l.text) && g.GetComponentInParent<TMP_InputField>() == null
-                        && Get<Button>(g.transform.parent?.gameObject) == null: return "label " + g.name + ": " + l.text;
+                        && Get<Button>(g.transform.parent?.gameObject) == null && !g.GetComponents<IPointerClickHandler>().Any(): return "label " + g.name + ": " + l.text;
                     case EnhancedUI.EnhancedScroller.EnhancedScrollerCellView cell: return "row " + cell.dataIndex + " " + g.name;
-                    case IPointerClickHandler when Get<Button>(g) == null && Get<Toggle>(g) == null: return "clickable " + Typed(g);
+                    case IPointerClickHandler when Get<Button>(g) == null && Get<Toggle>(g) == null:
+                        return "clickable " + Typed(g) + string.Concat(Get<TMP_Text>(g)?.textInfo.linkInfo.Select(l => " | link " + l.GetLinkID()) ?? new string[0]);
                 }
             return null;
         }

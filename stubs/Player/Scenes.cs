@@ -48,12 +48,13 @@ namespace Player
         {
             "AdminAutoLogoutSettings_", "AdminLateActivitySettings_", "AdminOverdueActivitiesSettings_", "ProjectOverview",
             "AdminCompanyHomeCTASettings_", "AdminHomeScreenCTAState_", "SalespersonInviteContributors_", "DesktopProjectInviteContributorPanel.",
-            "ConfirmationPopup_TitleTimeslot.Toggle_From", "ConfirmationPopup_TitleTimeslot.Toggle_To",
+            "ConfirmationPopup_TitleTimeslot.Toggle_From", "ConfirmationPopup_TitleTimeslot.Toggle_To", "SalespersonViewsCreateActivity_",
         };
 
         // The panels of a screen that hold some of its controls: the profile switches, that the code shows only to a user
         // with several profiles, the customer home's pending-signature banner, the project overview's lock and validation
-        // panels, and the call's minimized overlay (a canvas of its own, hidden until the call's screen hides and it shows).
+        // panels, the call's minimized overlay (a canvas of its own, hidden until the call's screen hides and it shows), and
+        // the desktop clients screen's no-clients panel.
         static readonly Dictionary<string, string[]> panels = new Dictionary<string, string[]>
         {
             ["SalespersonViewsProfileInformation_LoginPanel"] = new[] { "SalespersonViewsProfileInformation_CustomerSwitch_Button", "SalespersonViewsProfileInformation_ChangeCompany_Button" },
@@ -64,6 +65,7 @@ namespace Player
             ["SalespersonProjectOverviewNew_ValidationPanel"] = new[] { "SalespersonProjectOverviewNew_Button_CloseValidation", "SalespersonProjectOverviewNew_Label_Validation" },
             ["CustomerProjectOverviewNew_ValidationPanel"] = new[] { "CustomerProjectOverviewNew_Button_CloseValidation", "CustomerProjectOverviewNew_Label_Validation" },
             ["SalespersonCall_Canvas_MinimizedOverlay"] = new[] { "SalespersonCall_Button_MinimizedOverlay", "SalespersonCall_RecordingIndicatorMinimized" },
+            ["SalespersonViewsClients_GameObject_NoClientsPanel"] = new[] { "SalespersonViewsClients_Button_NoClientsInviteButton" },
         };
 
         // The buttons the scenes hold not interactable: a schedule panel's Schedule, until a time is picked (as its Clear leaves it).
@@ -168,6 +170,12 @@ namespace Player
             foreach (var machine in loaded.OfType<StateMachine>())
                 if (machine.GetType().GetField("SalespersonRegister_Text_Agreement")?.GetValue(machine) is TMP_Text agreement)
                     agreement.text = "I agree to the <link=\"T & C\">Terms of use</link> and the <link=\"Privacy\">Privacy policy</link>";
+            // The desktop's back button, that the pages without one of their own show, sits hidden in the root UI canvas.
+            foreach (var machine in loaded.OfType<Desktop.DesktopStateMachine>())
+            {
+                machine.MainBackButton.transform.parent.SetParent(machine.ScreenManager.RootUICanvasScaler.transform, false);
+                machine.MainBackButton.gameObject.SetActive(false);
+            }
             // A desktop chat's textComponent (textRect is its rect) is its input field's text, in the field's text area.
             foreach (dynamic chat in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true).Where(m => m is Desktop.DesktopChatSystem || m is App.DesktopGroupChatSystem))
             {
