@@ -198,7 +198,7 @@ namespace Player
                     if (!(f.GetValue(component) is IList list) || list.Count > 0) continue;
                     var type = f.FieldType.IsArray ? f.FieldType.GetElementType() : f.FieldType.GetGenericArguments()[0];
                     var holder = new GameObject(f.Name + " (parent)");
-                    holder.transform.SetParent(f.Name.Contains("Prefab") ? prefabs.transform : component.transform, false);
+                    holder.transform.SetParent(f.Name.Contains("Prefab", StringComparison.OrdinalIgnoreCase) ? prefabs.transform : component.transform, false);
                     for (int i = 0; i < count; i++)
                     {
                         if (type == typeof(Color)) { list.Add(i == 0 ? Color.white : Color.gray); continue; }
