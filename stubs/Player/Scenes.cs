@@ -53,8 +53,8 @@ namespace Player
 
         // The panels of a screen that hold some of its controls: the profile switches, that the code shows only to a user
         // with several profiles, the customer home's pending-signature banner, the project overview's lock and validation
-        // panels, the call's minimized overlay (a canvas of its own, hidden until the call's screen hides and it shows), and
-        // the desktop clients screen's no-clients panel.
+        // panels, the call's minimized overlay (a canvas of its own, hidden until the call's screen hides and it shows), the
+        // desktop clients screen's no-clients panel, and a chat's attachment menu and attached file.
         static readonly Dictionary<string, string[]> panels = new Dictionary<string, string[]>
         {
             ["SalespersonViewsProfileInformation_LoginPanel"] = new[] { "SalespersonViewsProfileInformation_CustomerSwitch_Button", "SalespersonViewsProfileInformation_ChangeCompany_Button" },
@@ -66,6 +66,8 @@ namespace Player
             ["CustomerProjectOverviewNew_ValidationPanel"] = new[] { "CustomerProjectOverviewNew_Button_CloseValidation", "CustomerProjectOverviewNew_Label_Validation" },
             ["SalespersonCall_Canvas_MinimizedOverlay"] = new[] { "SalespersonCall_Button_MinimizedOverlay", "SalespersonCall_RecordingIndicatorMinimized" },
             ["SalespersonViewsClients_GameObject_NoClientsPanel"] = new[] { "SalespersonViewsClients_Button_NoClientsInviteButton" },
+            ["attachmentPanel"] = new[] { "panelCameraButton", "panelGalleryButton", "panelCloseButton" },
+            ["uploadFilePanel"] = new[] { "fileNameLabel", "deleteFileButton" },
         };
 
         // The buttons the scenes hold not interactable: a schedule panel's Schedule, until a time is picked (as its Clear leaves it).
