@@ -43,18 +43,21 @@ namespace Player
             "SalespersonViewsChatList_Toggle_Customers", "SalespersonViewsChatList_Toggle_Projects", "SalespersonViewsChatList_Toggle_Team",
         };
 
-        // The single-choice toggles the scenes hold in one ToggleGroup, by their common name start (...Toggle..., or Type. for a panel's).
+        // The single-choice toggles the scenes hold in one ToggleGroup, by their common name start (...Toggle..., or Type. for a panel's),
+        // or by their names, comma-separated.
         static readonly string[] toggleGroups =
         {
             "AdminAutoLogoutSettings_", "AdminLateActivitySettings_", "AdminOverdueActivitiesSettings_", "ProjectOverview",
             "AdminCompanyHomeCTASettings_", "AdminHomeScreenCTAState_", "SalespersonInviteContributors_", "DesktopProjectInviteContributorPanel.",
             "ConfirmationPopup_TitleTimeslot.Toggle_From", "ConfirmationPopup_TitleTimeslot.Toggle_To", "SalespersonViewsCreateActivity_",
+            "SalespersonViewsClients_Toggle_GeneralInformation,SalespersonViewsClients_Toggle_Projects,SalespersonViewsClients_Toggle_FilesShared",
         };
 
         // The panels of a screen that hold some of its controls: the profile switches, that the code shows only to a user
         // with several profiles, the customer home's pending-signature banner, the project overview's lock and validation
         // panels, the call's minimized overlay (a canvas of its own, hidden until the call's screen hides and it shows), the
-        // desktop clients screen's no-clients panel, and a chat's attachment menu and attached file.
+        // desktop clients screen's no-clients panel, the desktop client profile's Projects and Files tabs, and a chat's
+        // attachment menu and attached file.
         static readonly Dictionary<string, string[]> panels = new Dictionary<string, string[]>
         {
             ["SalespersonViewsProfileInformation_LoginPanel"] = new[] { "SalespersonViewsProfileInformation_CustomerSwitch_Button", "SalespersonViewsProfileInformation_ChangeCompany_Button" },
@@ -66,6 +69,8 @@ namespace Player
             ["CustomerProjectOverviewNew_ValidationPanel"] = new[] { "CustomerProjectOverviewNew_Button_CloseValidation", "CustomerProjectOverviewNew_Label_Validation" },
             ["SalespersonCall_Canvas_MinimizedOverlay"] = new[] { "SalespersonCall_Button_MinimizedOverlay", "SalespersonCall_RecordingIndicatorMinimized" },
             ["SalespersonViewsClients_GameObject_NoClientsPanel"] = new[] { "SalespersonViewsClients_Button_NoClientsInviteButton" },
+            ["SalespersonViewsClients_GameObject_Projects"] = new[] { "SalespersonClientProjectsScroller_Scroller_Controller", "SalespersonViewsClients_GameObject_NoProjectsLabel" },
+            ["SalespersonViewsClients_GameObject_Files"] = new[] { "SalespersonViewsCustomerFiles_Scroller_Controller", "SalespersonViewsClients_GameObject_NoFilesLabel" },
             ["attachmentPanel"] = new[] { "panelCameraButton", "panelGalleryButton", "panelCloseButton" },
             ["uploadFilePanel"] = new[] { "fileNameLabel", "deleteFileButton" },
         };
@@ -326,7 +331,7 @@ namespace Player
             var toggles = Wiring.SerializedFields(owner.GetType()).Where(f => f.FieldType == typeof(Toggle) && f.Name.Contains("Toggle")).ToList();
             foreach (var prefix in toggleGroups)
             {
-                var members = toggles.Where(f => f.Name.StartsWith(prefix) || (owner.GetType().Name + "." + f.Name).StartsWith(prefix)).ToList();
+                var members = toggles.Where(f => prefix.Split(',').Any(p => f.Name.StartsWith(p) || (owner.GetType().Name + "." + f.Name).StartsWith(p))).ToList();
                 if (members.Count == 0) continue;
                 var group = new GameObject(prefix + "ToggleGroup").AddComponent<ToggleGroup>();
                 group.transform.SetParent(owner.transform, false);
