@@ -56,8 +56,8 @@ namespace Player
         // The panels of a screen that hold some of its controls: the profile switches, that the code shows only to a user
         // with several profiles, the customer home's pending-signature banner, the project overview's lock and validation
         // panels, the call's minimized overlay (a canvas of its own, hidden until the call's screen hides and it shows), the
-        // desktop clients screen's no-clients panel, the desktop client profile's Projects and Files tabs, and a chat's
-        // attachment menu and attached file.
+        // desktop clients screen's no-clients panel, the desktop client profile's Projects and Files tabs, the project
+        // overviews' dot menus, and a chat's attachment menu and attached file. Such a panel starts hidden: the code shows it.
         static readonly Dictionary<string, string[]> panels = new Dictionary<string, string[]>
         {
             ["SalespersonViewsProfileInformation_LoginPanel"] = new[] { "SalespersonViewsProfileInformation_CustomerSwitch_Button", "SalespersonViewsProfileInformation_ChangeCompany_Button" },
@@ -71,6 +71,11 @@ namespace Player
             ["SalespersonViewsClients_GameObject_NoClientsPanel"] = new[] { "SalespersonViewsClients_Button_NoClientsInviteButton" },
             ["SalespersonViewsClients_GameObject_Projects"] = new[] { "SalespersonClientProjectsScroller_Scroller_Controller", "SalespersonViewsClients_GameObject_NoProjectsLabel" },
             ["SalespersonViewsClients_GameObject_Files"] = new[] { "SalespersonViewsCustomerFiles_Scroller_Controller", "SalespersonViewsClients_GameObject_NoFilesLabel" },
+            ["SalespersonProjectOverviewNew_MenuPanel"] = new[] { "SalespersonProjectOverviewNew_Button_RenameProject", "SalespersonProjectOverviewNew_Button_ProjectInfo",
+                "SalespersonProjectOverviewNew_Button_ArchiveProject", "SalespersonProjectOverviewNew_Button_RestoreProject" },
+            ["CustomerProjectOverviewNew_MenuPanel"] = new[] { "CustomerProjectOverviewNew_Button_RenameProject", "CustomerProjectOverviewNew_Button_ProjectInfo",
+                "CustomerProjectOverviewNew_Button_ArchiveProject", "CustomerProjectOverviewNew_Button_RestoreProject" },
+            ["MenuPanel"] = new[] { "ProjectInfoButton", "ProjectRenameButton", "ProjectArchiveButton", "ProjectRestoreButton" },
             ["attachmentPanel"] = new[] { "panelCameraButton", "panelGalleryButton", "panelCloseButton" },
             ["uploadFilePanel"] = new[] { "fileNameLabel", "deleteFileButton" },
         };
@@ -303,6 +308,7 @@ namespace Player
             {
                 var t = Held(owner, f);
                 if (f.IsDefined(typeof(HideInInspector), true)) screen = null;
+                if (t != null && f.FieldType == typeof(GameObject) && panels.ContainsKey(f.Name)) t.gameObject.SetActive(false);
                 if (t == null || (f.FieldType == typeof(Canvas) ? panels.ContainsKey(f.Name) : t.GetComponents<Canvas>().Length > 0)) continue;
                 if (f.FieldType == typeof(Canvas) && (f.Name.EndsWith("anvas") || !screen || !f.Name.StartsWith(screen.name[..^6])))
                 {
