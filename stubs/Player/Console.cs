@@ -193,18 +193,18 @@ namespace Player
             {
                 var g = child.gameObject;
                 if (!g.activeSelf) continue;
-                if (Get<Canvas>(g) is Canvas inner && !inner.enabled) continue;
+                if (Get<Canvas>(g) is Canvas inner && !inner.enabled || Get<CanvasGroup>(g)?.alpha == 0) continue;
                 var line = Line(g);
                 if (line != null) s.Append(indent + line + "\n");
                 if (Get<Wheel>(g) == null) Describe(child, s, line != null ? indent + "  " : indent);
             }
         }
 
-        // On the screen (as `screen` lists it): active, under canvases that are all enabled, or in a list row.
+        // On the screen (as `screen` lists it): active, under canvases that are all enabled and no transparent canvas group, or in a list row.
         static bool Shown(GameObject g)
         {
             var canvases = g.GetComponentsInParent<Canvas>(true);
-            return g.activeInHierarchy && canvases.All(c => c.enabled)
+            return g.activeInHierarchy && canvases.All(c => c.enabled) && g.GetComponentsInParent<CanvasGroup>().All(c => c.alpha > 0)
                 && (canvases.Length > 0 || g.GetComponentInParent<EnhancedUI.EnhancedScroller.EnhancedScrollerCellView>() != null);
         }
 

@@ -57,7 +57,9 @@ namespace Player
         // with several profiles, the customer home's pending-signature banner, the project overview's lock and validation
         // panels, the call's minimized overlay (a canvas of its own, hidden until the call's screen hides and it shows), the
         // desktop clients screen's no-clients panel, the desktop client profile's Projects and Files tabs, the project
-        // overviews' dot menus, and a chat's attachment menu and attached file. Such a panel starts hidden: the code shows it.
+        // overviews' dot menus, the desktop project overview's tabs (canvas groups), preferred model panel, info panel and
+        // action button (its label), and a chat's attachment menu and attached file. Such a panel (a GameObject) starts
+        // hidden: the code shows it.
         static readonly Dictionary<string, string[]> panels = new Dictionary<string, string[]>
         {
             ["SalespersonViewsProfileInformation_LoginPanel"] = new[] { "SalespersonViewsProfileInformation_CustomerSwitch_Button", "SalespersonViewsProfileInformation_ChangeCompany_Button" },
@@ -76,12 +78,26 @@ namespace Player
             ["CustomerProjectOverviewNew_MenuPanel"] = new[] { "CustomerProjectOverviewNew_Button_RenameProject", "CustomerProjectOverviewNew_Button_ProjectInfo",
                 "CustomerProjectOverviewNew_Button_ArchiveProject", "CustomerProjectOverviewNew_Button_RestoreProject" },
             ["MenuPanel"] = new[] { "ProjectInfoButton", "ProjectRenameButton", "ProjectArchiveButton", "ProjectRestoreButton" },
+            ["ProjectMeasurements_GameObject_PreferredModelPanel"] = new[] { "ProjectOverviewModelsButton", "ProductModelIcon", "ProjectOverviewModelName", "ProjectOverviewSelectButtonLabel" },
+            ["YellowInfoPanel"] = new[] { "YellowInfoTitleLabel", "YellowInfoSubTitleLabel" }, ["ProjectActionButton"] = new[] { "ProjectOverviewActionLabel" },
+            ["ProjectOverviewMeasurementCanvasGroup"] = new[] { "ProjectMeasurements_Button_AddMeasurement", "ProjectMeasurements_GameObject_NoMeasurementsPanel",
+                "ProjectMeasurements_ScrollerController", "ProjectMeasurements_GameObject_PreferredModelPanel" },
+            ["ProjectOverviewContributorsCanvasGroup"] = new[] { "ProjectContributors_Button_AddСontributor", "ProjectContributors_ScrollerController" },
+            ["ProjectOverviewPhotosCanvasGroup"] = new[] { "ProjectPhotos_FilePicker", "ProjectPhotos_NoPhotosPanel", "ProjectPhotos_ScrollerController" },
+            ["ProjectOverviewSharedFilesCanvasGroup"] = new[] { "ProjectSharedFiles_FilePicker", "ProjectSharedFiles_NoFilesPanel", "ProjectSharedFiles_ScrollerController" },
             ["attachmentPanel"] = new[] { "panelCameraButton", "panelGalleryButton", "panelCloseButton" },
             ["uploadFilePanel"] = new[] { "fileNameLabel", "deleteFileButton" },
         };
 
         // The buttons the scenes hold not interactable: a schedule panel's Schedule, until a time is picked (as its Clear leaves it).
         static readonly string[] notInteractable = { "SalespersonScheduleCall_Button_Schedule" };
+
+        // The buttons the scenes hold hidden: the desktop's back button and the back-to-admin buttons, that the states show.
+        static readonly string[] hidden = { "MainBackButton", "SalespersonViewsClients_Button_BackToAdmin", "SalespersonViewsTeam_Button_BackToAdmin" };
+
+        // The canvas groups the scenes hold transparent and not interactable: the desktop project overview's tabs but the
+        // first (Measurements, whose toggle the tab group holds on), until their toggles show them.
+        static readonly string[] transparent = { "ProjectOverviewContributorsCanvasGroup", "ProjectOverviewPhotosCanvasGroup", "ProjectOverviewSharedFilesCanvasGroup" };
 
         // The lists the scenes fill (by field, or Type.field): the row prefabs an activity scroller picks from (task,
         // scheduled call, action), the schedule editor's days of the week, the buttons and labels of the file and
@@ -93,7 +109,9 @@ namespace Player
             ["SalespersonViewsEditSchedule_Panel_DisabledDays"] = 7, ["SalespersonViewsEditSchedule_ListViewer_DayTimeslots"] = 7,
             ["SharedFilesCellView.panels"] = 1, ["SharedFilesCellView.renameButtons"] = 1, ["SharedFilesCellView.viewButtons"] = 1,
             ["SharedFilesCellView.downloadButtons"] = 1, ["SharedFilesCellView.deleteButtons"] = 1, ["SharedFilesCellView.infoButtons"] = 1,
-            ["SharedFilesCellView.auditTrailButtons"] = 1, ["DeleteDownloadViewPopup.nameLabels"] = 1, ["DeleteDownloadViewPopup.cancelButtons"] = 1,
+            ["SharedFilesCellView.auditTrailButtons"] = 1, ["MeasurementsCellView.ShowDescriptionButtons"] = 1, ["MeasurementsCellView.ViewPhotoButtons"] = 1,
+            ["MeasurementsCellView.DownloadPhotoButtons"] = 1, ["MeasurementsCellView.RetakeButtons"] = 1, ["MeasurementsCellView.RenameButtons"] = 1,
+            ["MeasurementsCellView.DeleteButtons"] = 1, ["DeleteDownloadViewPopup.nameLabels"] = 1, ["DeleteDownloadViewPopup.cancelButtons"] = 1,
             ["DeleteDownloadViewPopup.viewButtons"] = 1, ["DeleteDownloadViewPopup.downloadButtons"] = 1, ["DeleteDownloadViewPopup.deleteButtons"] = 1,
             ["DeleteDownloadViewPopup.renameButtons"] = 1, ["DeleteDownloadViewPopup.infoButtons"] = 1, ["MeasurementDescriptionPopup.nameLabels"] = 1,
             ["MeasurementDescriptionPopup.descriptionLabels"] = 1, ["MeasurementDescriptionPopup.closeButtons"] = 1, ["MeasurementDescriptionPopup.watchButtons"] = 1,
@@ -182,12 +200,9 @@ namespace Player
             foreach (var machine in loaded.OfType<StateMachine>())
                 if (machine.GetType().GetField("SalespersonRegister_Text_Agreement")?.GetValue(machine) is TMP_Text agreement)
                     agreement.text = "I agree to the <link=\"T & C\">Terms of use</link> and the <link=\"Privacy\">Privacy policy</link>";
-            // The desktop's back button, that the pages without one of their own show, sits hidden in the root UI canvas.
+            // The desktop's back button, that the pages without one of their own show, sits in the root UI canvas.
             foreach (var machine in loaded.OfType<Desktop.DesktopStateMachine>())
-            {
                 machine.MainBackButton.transform.parent.SetParent(machine.ScreenManager.RootUICanvasScaler.transform, false);
-                machine.MainBackButton.gameObject.SetActive(false);
-            }
             // A desktop chat's textComponent (textRect is its rect) is its input field's text, in the field's text area.
             foreach (dynamic chat in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true).Where(m => m is Desktop.DesktopChatSystem || m is App.DesktopGroupChatSystem))
             {
@@ -290,6 +305,13 @@ namespace Player
                 ((Toggle)f.GetValue(machine)).SetIsOnWithoutNotify(true);
             foreach (var f in fields.Where(f => notInteractable.Contains(f.Name)))
                 ((Button)f.GetValue(machine)).interactable = false;
+            foreach (var f in fields.Where(f => hidden.Contains(f.Name)))
+                ((Button)f.GetValue(machine)).gameObject.SetActive(false);
+            foreach (var group in fields.Where(f => transparent.Contains(f.Name)).Select(f => (CanvasGroup)f.GetValue(machine)))
+            {
+                group.alpha = 0;
+                group.interactable = group.blocksRaycasts = false;
+            }
             foreach (var f in fields.Where(f => f.FieldType == typeof(Canvas) && (f.Name.EndsWith("Canvas") || panels.ContainsKey(f.Name))))
                 if (f.GetValue(machine) is Canvas canvas) canvas.enabled = false;
         }
