@@ -115,6 +115,9 @@ namespace App.Tests
             Assert.Equal(customer, project.CreatorId);
             Assert.Equal(new[] { customer, admin }, project.Contributors);
             Assert.Equal("Width", project.Measurements.Single().Name);
+            // The home offers the project instead of "Create first project".
+            Run(sm, "click CustomerProjectOverviewNew_Button_Back", "click CustomerViewsMain_Button_Home");
+            Assert.Equal("Kitchen window", sm.CustomerViewsHome_Text_LastEditedProject.text);
         }
 
         [Fact]

@@ -160,7 +160,7 @@ public class CustomerHomeState : CustomerMainState
                     },
 
                     userId: _sm.AuthManager.User.Id,
-                    attribute: "CustomerId"
+                    attribute: "CreatorId"
                 ));
 
             },
