@@ -57,9 +57,10 @@ namespace Player
         // with several profiles, the customer home's pending-signature banner, the project overview's lock and validation
         // panels, the call's minimized overlay (a canvas of its own, hidden until the call's screen hides and it shows), the
         // desktop clients screen's no-clients panel, the desktop client profile's Projects and Files tabs, the project
-        // overviews' dot menus, the desktop project overview's tabs (canvas groups), preferred model panel, info panel and
-        // action button (its label), and a chat's attachment menu and attached file. Such a panel (a GameObject) starts
-        // hidden: the code shows it.
+        // overviews' dot menus, info and action panels, the desktop project overview's tabs (canvas groups) and preferred
+        // model panel, the customer home's project and call panels, the product editor's edit-only panel, the mobile clients
+        // filter panel, and a chat's attachment menu and attached file. Such a panel (a GameObject) starts hidden: the code
+        // shows it.
         static readonly Dictionary<string, string[]> panels = new Dictionary<string, string[]>
         {
             ["SalespersonViewsProfileInformation_LoginPanel"] = new[] { "SalespersonViewsProfileInformation_CustomerSwitch_Button", "SalespersonViewsProfileInformation_ChangeCompany_Button" },
@@ -85,6 +86,20 @@ namespace Player
             ["ProjectOverviewContributorsCanvasGroup"] = new[] { "ProjectContributors_Button_AddСontributor", "ProjectContributors_ScrollerController" },
             ["ProjectOverviewPhotosCanvasGroup"] = new[] { "ProjectPhotos_FilePicker", "ProjectPhotos_NoPhotosPanel", "ProjectPhotos_ScrollerController" },
             ["ProjectOverviewSharedFilesCanvasGroup"] = new[] { "ProjectSharedFiles_FilePicker", "ProjectSharedFiles_NoFilesPanel", "ProjectSharedFiles_ScrollerController" },
+            ["SalespersonProjectOverviewNew_YellowInfoPanel"] = new[] { "SalespersonProjectOverviewNew_Label_YellowInfoPanel" },
+            ["CustomerProjectOverviewNew_YellowInfoPanel"] = new[] { "CustomerProjectOverviewNew_Label_YellowInfoPanel" },
+            ["SalespersonProjectOverviewNew_GreenInfoPanel"] = new[] { "SalespersonProjectOverviewNew_Button_GreenInfoView", "SalespersonProjectOverviewNew_Label_GreenInfoPanel" },
+            ["CustomerProjectOverviewNew_GreenInfoPanel"] = new[] { "CustomerProjectOverviewNew_Button_GreenInfoView", "CustomerProjectOverviewNew_Label_GreenInfoPanel" },
+            ["SalespersonProjectOverviewNew_ActionPanel"] = new[] { "SalespersonProjectOverviewNew_Button_ActionButton", "SalespersonProjectOverviewNew_Label_ActionLabel" },
+            ["CustomerProjectOverviewNew_ActionPanel"] = new[] { "CustomerProjectOverviewNew_Button_ActionButton", "CustomerProjectOverviewNew_Label_ActionLabel" },
+            ["CustomerViewsHome_Canvas_CreateFirstProject"] = new[] { "CustomerViewsHome_Button_CreateFirstProject" },
+            ["CustomerViewsHome_Canvas_ShowLastEditedProject"] = new[] { "CustomerViewsHome_Button_Project", "CustomerViewsHome_Text_LastEditedProject" },
+            ["CustomerViewsHome_Canvas_Panel_ScheduleCall"] = new[] { "CustomerViewsHome_Button_ScheduleCall" },
+            ["CustomerViewsHome_Canvas_Panel_CallExists"] = new[] { "CustomerViewsHome_Canvas_Button_CallExists_CancelCall", "CustomerViewsHome_Canvas_Button_CallExists_Reschedule",
+                "CustomerViewsHome_Canvas_Panel_CallExists_JoinNowButton", "CustomerViewsHome_Canvas_Panel_CallExists_Countdown", "CustomerViewsHome_Text_Date" },
+            ["SalespersonAdminAddEditProduct_Panel_ActionTypeEdit"] = new[] { "SalespersonViewsAdminAddEditProductsPanel_Button_Delete" },
+            ["SalespersonViewsClients_Canvas_FilterPanel"] = new[] { "SalespersonViewsClients_Button_FilterCancel", "SalespersonViewsClients_Button_ResetAll",
+                "SalespersonViewsClients_Button_Apply", "SalespersonViewsClients_Toggle_ActiveClients", "SalespersonViewsClients_Toggle_ArchivedClients" },
             ["attachmentPanel"] = new[] { "panelCameraButton", "panelGalleryButton", "panelCloseButton" },
             ["uploadFilePanel"] = new[] { "fileNameLabel", "deleteFileButton" },
         };
@@ -92,8 +107,10 @@ namespace Player
         // The buttons the scenes hold not interactable: a schedule panel's Schedule, until a time is picked (as its Clear leaves it).
         static readonly string[] notInteractable = { "SalespersonScheduleCall_Button_Schedule" };
 
-        // The buttons the scenes hold hidden: the desktop's back button and the back-to-admin buttons, that the states show.
-        static readonly string[] hidden = { "MainBackButton", "SalespersonViewsClients_Button_BackToAdmin", "SalespersonViewsTeam_Button_BackToAdmin" };
+        // The buttons the scenes hold hidden: the desktop's back button, the back-to-admin buttons and the project overviews'
+        // visualize buttons (shown for a product with a 3D model), that the states show.
+        static readonly string[] hidden = { "MainBackButton", "SalespersonViewsClients_Button_BackToAdmin", "SalespersonViewsTeam_Button_BackToAdmin",
+            "SalespersonProjectOverviewNew_Button_VisualButton", "CustomerProjectOverviewNew_Button_VisualButton" };
 
         // The canvas groups the scenes hold transparent and not interactable: the desktop project overview's tabs but the
         // first (Measurements, whose toggle the tab group holds on), until their toggles show them.

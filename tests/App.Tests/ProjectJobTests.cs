@@ -105,7 +105,8 @@ namespace App.Tests
         {
             var (admin, _, customer) = people.Value;
             var sm = StartAs<AppStateMachine>(customer, "mobile");
-            Run(sm, "click CustomerViewsHome_Button_CreateFirstProject");
+            // The home offers "Create first project" only while the customer has none (other tests give it some).
+            Run(sm, "click CustomerViewsMain_Button_Projects", "click CustomerViewsProjects_Button_CreateNewProject");
             Tap("Window", "Button");
             Run(sm, "type NameYourProject_InputField_ProjectName Kitchen window", "click NameYourProject_Button_Next");
 
