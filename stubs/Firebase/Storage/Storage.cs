@@ -102,7 +102,10 @@ namespace Firebase.Storage
             var target = LocalPath(destinationFilePath);
             var folder = System.IO.Path.GetDirectoryName(target);
             if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
-            File.Copy(FilePath, target, true);
+            // Through a file of its own, then renamed into place: two downloads of one file to one cache path may overlap.
+            var part = target + "." + Guid.NewGuid().ToString("N") + ".part";
+            File.Copy(FilePath, part);
+            File.Move(part, target, true);
             var size = new FileInfo(target).Length;
             Report(progressHandler, new DownloadState(this, size, size));
             return true;
