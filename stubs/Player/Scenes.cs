@@ -112,6 +112,11 @@ namespace Player
         static readonly string[] hidden = { "MainBackButton", "SalespersonViewsClients_Button_BackToAdmin", "SalespersonViewsTeam_Button_BackToAdmin",
             "SalespersonProjectOverviewNew_Button_VisualButton", "CustomerProjectOverviewNew_Button_VisualButton" };
 
+        // The overlay canvases the phone scene holds disabled until a call or an AR state enables them: the screenshare's and
+        // the AR ones (the AR main panel, an object that the AR states activate, starts inactive).
+        static readonly string[] overlays = { "CustomerViewsCall_Canvas_SharingScreen", "CustomerViewsMeasurementAR_Canvas_MainBackButton",
+            "CustomerViewsMeasurementAR_Canvas_Panel_PhotoButton", "CustomerViewsMeasurementAR_Canvas_MeasuringDropdown" };
+
         // The canvas groups the scenes hold transparent and not interactable: the desktop project overview's tabs but the
         // first (Measurements, whose toggle the tab group holds on), until their toggles show them.
         static readonly string[] transparent = { "ProjectOverviewContributorsCanvasGroup", "ProjectOverviewPhotosCanvasGroup", "ProjectOverviewSharedFilesCanvasGroup" };
@@ -329,8 +334,9 @@ namespace Player
                 group.alpha = 0;
                 group.interactable = group.blocksRaycasts = false;
             }
-            foreach (var f in fields.Where(f => f.FieldType == typeof(Canvas) && (f.Name.EndsWith("Canvas") || panels.ContainsKey(f.Name))))
+            foreach (var f in fields.Where(f => f.FieldType == typeof(Canvas) && (f.Name.EndsWith("Canvas") || panels.ContainsKey(f.Name) || overlays.Contains(f.Name))))
                 if (f.GetValue(machine) is Canvas canvas) canvas.enabled = false;
+            if (machine is App.AppStateMachine phone) phone.CustomerViewsMeasurementAR_Canvas_MainPanel.gameObject.SetActive(false);
         }
 
         // The fields of one screen stand together after its canvas (a state machine's screens, a panel's one canvas): each
