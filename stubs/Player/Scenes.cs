@@ -107,13 +107,13 @@ namespace Player
         // The buttons the scenes hold not interactable: a schedule panel's Schedule, until a time is picked (as its Clear leaves it).
         static readonly string[] notInteractable = { "SalespersonScheduleCall_Button_Schedule" };
 
-        // The buttons the scenes hold hidden: the desktop's back button, the back-to-admin buttons and the project overviews'
-        // visualize buttons (shown for a product with a 3D model), that the states show.
+        // The objects the scenes hold inactive, that the states activate: the desktop's back button, the back-to-admin buttons,
+        // the project overviews' visualize buttons (shown for a product with a 3D model) and the AR main panel.
         static readonly string[] hidden = { "MainBackButton", "SalespersonViewsClients_Button_BackToAdmin", "SalespersonViewsTeam_Button_BackToAdmin",
-            "SalespersonProjectOverviewNew_Button_VisualButton", "CustomerProjectOverviewNew_Button_VisualButton" };
+            "SalespersonProjectOverviewNew_Button_VisualButton", "CustomerProjectOverviewNew_Button_VisualButton", "CustomerViewsMeasurementAR_Canvas_MainPanel" };
 
         // The overlay canvases the phone scene holds disabled until a call or an AR state enables them: the screenshare's and
-        // the AR ones (the AR main panel, an object that the AR states activate, starts inactive).
+        // the AR ones.
         static readonly string[] overlays = { "CustomerViewsCall_Canvas_SharingScreen", "CustomerViewsMeasurementAR_Canvas_MainBackButton",
             "CustomerViewsMeasurementAR_Canvas_Panel_PhotoButton", "CustomerViewsMeasurementAR_Canvas_MeasuringDropdown" };
 
@@ -328,7 +328,7 @@ namespace Player
             foreach (var f in fields.Where(f => notInteractable.Contains(f.Name)))
                 ((Button)f.GetValue(machine)).interactable = false;
             foreach (var f in fields.Where(f => hidden.Contains(f.Name)))
-                ((Button)f.GetValue(machine)).gameObject.SetActive(false);
+                ((Component)f.GetValue(machine)).gameObject.SetActive(false);
             foreach (var group in fields.Where(f => transparent.Contains(f.Name)).Select(f => (CanvasGroup)f.GetValue(machine)))
             {
                 group.alpha = 0;
@@ -336,7 +336,6 @@ namespace Player
             }
             foreach (var f in fields.Where(f => f.FieldType == typeof(Canvas) && (f.Name.EndsWith("Canvas") || panels.ContainsKey(f.Name) || overlays.Contains(f.Name))))
                 if (f.GetValue(machine) is Canvas canvas) canvas.enabled = false;
-            if (machine is App.AppStateMachine phone) phone.CustomerViewsMeasurementAR_Canvas_MainPanel.gameObject.SetActive(false);
         }
 
         // The fields of one screen stand together after its canvas (a state machine's screens, a panel's one canvas): each
