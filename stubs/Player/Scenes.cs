@@ -59,8 +59,8 @@ namespace Player
         // desktop clients screen's no-clients panel, the desktop client profile's Projects and Files tabs, the project
         // overviews' dot menus, info and action panels, the desktop project overview's tabs (canvas groups) and preferred
         // model panel, the customer home's project and call panels, the product editor's edit-only panel, the mobile clients
-        // filter panel, and a chat's attachment menu and attached file. Such a panel (a GameObject) starts hidden: the code
-        // shows it.
+        // filter panel, a chat's attachment menu and attached file, and the phone's AR overlays (back button, photo button,
+        // measuring dropdown). Such a panel starts hidden (a GameObject inactive, a canvas disabled): the code shows it.
         static readonly Dictionary<string, string[]> panels = new Dictionary<string, string[]>
         {
             ["SalespersonViewsProfileInformation_LoginPanel"] = new[] { "SalespersonViewsProfileInformation_CustomerSwitch_Button", "SalespersonViewsProfileInformation_ChangeCompany_Button" },
@@ -102,6 +102,9 @@ namespace Player
                 "SalespersonViewsClients_Button_Apply", "SalespersonViewsClients_Toggle_ActiveClients", "SalespersonViewsClients_Toggle_ArchivedClients" },
             ["attachmentPanel"] = new[] { "panelCameraButton", "panelGalleryButton", "panelCloseButton" },
             ["uploadFilePanel"] = new[] { "fileNameLabel", "deleteFileButton" },
+            ["CustomerViewsMeasurementAR_Canvas_MainBackButton"] = new[] { "CustomerViewsMeasurementAR_Button_Back" },
+            ["CustomerViewsMeasurementAR_Canvas_Panel_PhotoButton"] = new[] { "CustomerViewsMeasurementAR_Button_PhotoButton" },
+            ["CustomerViewsMeasurementAR_Canvas_MeasuringDropdown"] = new[] { "CustomerViewsMeasurementAR_MeasuringDropdown" },
         };
 
         // The buttons the scenes hold not interactable: a schedule panel's Schedule, until a time is picked (as its Clear leaves it).
@@ -112,10 +115,8 @@ namespace Player
         static readonly string[] hidden = { "MainBackButton", "SalespersonViewsClients_Button_BackToAdmin", "SalespersonViewsTeam_Button_BackToAdmin",
             "SalespersonProjectOverviewNew_Button_VisualButton", "CustomerProjectOverviewNew_Button_VisualButton", "CustomerViewsMeasurementAR_Canvas_MainPanel" };
 
-        // The overlay canvases the phone scene holds disabled until a call or an AR state enables them: the screenshare's and
-        // the AR ones.
-        static readonly string[] overlays = { "CustomerViewsCall_Canvas_SharingScreen", "CustomerViewsMeasurementAR_Canvas_MainBackButton",
-            "CustomerViewsMeasurementAR_Canvas_Panel_PhotoButton", "CustomerViewsMeasurementAR_Canvas_MeasuringDropdown" };
+        // The overlay canvases the phone scene holds disabled until a call enables them: the screenshare's.
+        static readonly string[] overlays = { "CustomerViewsCall_Canvas_SharingScreen" };
 
         // The canvas groups the scenes hold transparent and not interactable: the desktop project overview's tabs but the
         // first (Measurements, whose toggle the tab group holds on), until their toggles show them.
@@ -225,6 +226,14 @@ namespace Player
             // The desktop's back button, that the pages without one of their own show, sits in the root UI canvas.
             foreach (var machine in loaded.OfType<Desktop.DesktopStateMachine>())
                 machine.MainBackButton.transform.parent.SetParent(machine.ScreenManager.RootUICanvasScaler.transform, false);
+            // The phone's AR overlays (back button, photo button, measuring dropdown) sit in the AR main panel, that the AR
+            // states show and hide with them; the screenshot preview sits in its popup.
+            foreach (var sm in loaded.OfType<App.AppStateMachine>())
+            {
+                foreach (var overlay in new[] { sm.CustomerViewsMeasurementAR_Canvas_MainBackButton, sm.CustomerViewsMeasurementAR_Canvas_Panel_PhotoButton, sm.CustomerViewsMeasurementAR_Canvas_MeasuringDropdown })
+                    overlay.transform.parent.SetParent(sm.CustomerViewsMeasurementAR_Canvas_MainPanel.transform, false);
+                sm.CustomerViewsMeasurementAR_Canvas_Panel_ScreenshotPreview.transform.parent.SetParent(sm.CustomerViewsMeasurementAR_Popup_ScreenshotPreview.transform, false);
+            }
             // A desktop chat's textComponent (textRect is its rect) is its input field's text, in the field's text area.
             foreach (dynamic chat in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true).Where(m => m is Desktop.DesktopChatSystem || m is App.DesktopGroupChatSystem))
             {

@@ -130,8 +130,10 @@ namespace App.Tests
         public void M8_QuickMeasurementScreenshotIsSharedAndExported()
         {
             var sm = Admin("ar-m8@example.com");
+            Assert.DoesNotContain("CustomerViewsMeasurementAR_", PlayerConsole.Screen(sm));
             Run(sm, "click SalespersonViewsHome_Button_Measure");
             Assert.Same(sm.ARInstantMeasurementState, sm.GetCurrentState());
+            Assert.Contains("button CustomerViewsMeasurementAR_Button_Back", PlayerConsole.Screen(sm));
             Tap(540, 600);
             Tap(540, 300);
             Assert.Matches(@"^\d+\.\d\d in\.$", Label(sm.CustomerViewsMeasurementAR_Popup_InstantMeasure, "SubtitleLabel"));
@@ -142,6 +144,8 @@ namespace App.Tests
 
             Assert.Contains(All<SharedFile>("OwnerId", sm.AuthManager.User.Id), f => f.GenericFile.FileDisplayName == "kitchen.jpg");
             Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "exports", "kitchen-export.jpg")));
+            Run(sm, "click CustomerViewsMeasurementAR_Button_Back"); // the AR overlays leave with the AR main panel
+            Assert.DoesNotContain("CustomerViewsMeasurementAR_", PlayerConsole.Screen(sm));
         }
 
         [Fact]
@@ -153,7 +157,10 @@ namespace App.Tests
             File.WriteAllBytes(png, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="));
 
             Run(sm, "click SalespersonProjectOverviewNew_Button_Photos", "click ProjectPhotos_Button_AddPhoto", "click ProjectPhotos_Button_TakePhoto",
-                "click CustomerViewsMeasurementAR_Button_PhotoButton", "click CustomerViewsMeasurementAR_Popup_ScreenshotPreview/ConfirmButtonDesign2");
+                "click CustomerViewsMeasurementAR_Button_PhotoButton");
+            var preview = sm.CustomerViewsMeasurementAR_Canvas_Panel_ScreenshotPreview.GetComponentInChildren<UnityEngine.UI.RawImage>(); // in its popup
+            Assert.True(preview.texture != null && preview.GetComponentInParent<ConfirmationPopup>() == sm.CustomerViewsMeasurementAR_Popup_ScreenshotPreview);
+            Run(sm, "click CustomerViewsMeasurementAR_Popup_ScreenshotPreview/ConfirmButtonDesign2");
             Assert.Same(sm.projectPhotosState, sm.GetCurrentState());
             Run(sm, "click ProjectPhotos_Button_AddPhoto", "file " + png, "click ProjectPhotos_Button_UploadFromGallery");
             Assert.Equal(2, All<Project>("CompanyId", project.CompanyId).Single(p => p.Id == project.Id).Photos.Count);
