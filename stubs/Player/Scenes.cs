@@ -111,9 +111,11 @@ namespace Player
         static readonly string[] notInteractable = { "SalespersonScheduleCall_Button_Schedule" };
 
         // The objects the scenes hold inactive, that the states activate: the desktop's back button, the back-to-admin buttons,
-        // the project overviews' visualize buttons (shown for a product with a 3D model) and the AR main panel.
+        // the project overviews' visualize buttons (shown for a product with a 3D model), the AR main panel and its
+        // take-screenshot button (the quick measurement's).
         static readonly string[] hidden = { "MainBackButton", "SalespersonViewsClients_Button_BackToAdmin", "SalespersonViewsTeam_Button_BackToAdmin",
-            "SalespersonProjectOverviewNew_Button_VisualButton", "CustomerProjectOverviewNew_Button_VisualButton", "CustomerViewsMeasurementAR_Canvas_MainPanel" };
+            "SalespersonProjectOverviewNew_Button_VisualButton", "CustomerProjectOverviewNew_Button_VisualButton", "CustomerViewsMeasurementAR_Canvas_MainPanel",
+            "CustomerViewsMeasurementAR_Button_TakeScreenshot" };
 
         // The overlay canvases the phone scene holds disabled until a call enables them: the screenshare's.
         static readonly string[] overlays = { "CustomerViewsCall_Canvas_SharingScreen" };
@@ -226,11 +228,12 @@ namespace Player
             // The desktop's back button, that the pages without one of their own show, sits in the root UI canvas.
             foreach (var machine in loaded.OfType<Desktop.DesktopStateMachine>())
                 machine.MainBackButton.transform.parent.SetParent(machine.ScreenManager.RootUICanvasScaler.transform, false);
-            // The phone's AR overlays (back button, photo button, measuring dropdown) sit in the AR main panel, that the AR
-            // states show and hide with them; the screenshot preview sits in its popup.
+            // The phone's AR overlays (back button, photo button, measuring dropdown) and its take-screenshot button sit in the AR
+            // main panel, that the AR states show and hide with them; the screenshot preview sits in its popup.
             foreach (var sm in loaded.OfType<App.AppStateMachine>())
             {
-                foreach (var overlay in new[] { sm.CustomerViewsMeasurementAR_Canvas_MainBackButton, sm.CustomerViewsMeasurementAR_Canvas_Panel_PhotoButton, sm.CustomerViewsMeasurementAR_Canvas_MeasuringDropdown })
+                foreach (var overlay in new Component[] { sm.CustomerViewsMeasurementAR_Canvas_MainBackButton, sm.CustomerViewsMeasurementAR_Canvas_Panel_PhotoButton,
+                    sm.CustomerViewsMeasurementAR_Canvas_MeasuringDropdown, sm.CustomerViewsMeasurementAR_Button_TakeScreenshot })
                     overlay.transform.parent.SetParent(sm.CustomerViewsMeasurementAR_Canvas_MainPanel.transform, false);
                 sm.CustomerViewsMeasurementAR_Canvas_Panel_ScreenshotPreview.transform.parent.SetParent(sm.CustomerViewsMeasurementAR_Popup_ScreenshotPreview.transform, false);
             }

@@ -133,7 +133,7 @@ namespace App.Tests
             Assert.DoesNotContain("CustomerViewsMeasurementAR_", PlayerConsole.Screen(sm));
             Run(sm, "click SalespersonViewsHome_Button_Measure");
             Assert.Same(sm.ARInstantMeasurementState, sm.GetCurrentState());
-            Assert.Contains("button CustomerViewsMeasurementAR_Button_Back", PlayerConsole.Screen(sm));
+            Assert.All(new[] { "Back", "TakeScreenshot" }, b => Assert.Contains("button CustomerViewsMeasurementAR_Button_" + b, PlayerConsole.Screen(sm)));
             Tap(540, 600);
             Tap(540, 300);
             Assert.Matches(@"^\d+\.\d\d in\.$", Label(sm.CustomerViewsMeasurementAR_Popup_InstantMeasure, "SubtitleLabel"));
