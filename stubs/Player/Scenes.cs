@@ -230,12 +230,12 @@ namespace Player
                 machine.MainBackButton.transform.parent.SetParent(machine.ScreenManager.RootUICanvasScaler.transform, false);
             // The phone's AR overlays (back button, photo button, measuring dropdown) and its take-screenshot button sit in the AR
             // main panel, that the AR states show and hide with them; the screenshot preview sits in its popup.
-            foreach (var sm in loaded.OfType<App.AppStateMachine>())
+            foreach (var machine in loaded.OfType<App.AppStateMachine>())
             {
-                foreach (var overlay in new Component[] { sm.CustomerViewsMeasurementAR_Canvas_MainBackButton, sm.CustomerViewsMeasurementAR_Canvas_Panel_PhotoButton,
-                    sm.CustomerViewsMeasurementAR_Canvas_MeasuringDropdown, sm.CustomerViewsMeasurementAR_Button_TakeScreenshot })
-                    overlay.transform.parent.SetParent(sm.CustomerViewsMeasurementAR_Canvas_MainPanel.transform, false);
-                sm.CustomerViewsMeasurementAR_Canvas_Panel_ScreenshotPreview.transform.parent.SetParent(sm.CustomerViewsMeasurementAR_Popup_ScreenshotPreview.transform, false);
+                foreach (var overlay in new Component[] { machine.CustomerViewsMeasurementAR_Canvas_MainBackButton, machine.CustomerViewsMeasurementAR_Canvas_Panel_PhotoButton,
+                    machine.CustomerViewsMeasurementAR_Canvas_MeasuringDropdown, machine.CustomerViewsMeasurementAR_Button_TakeScreenshot })
+                    overlay.transform.parent.SetParent(machine.CustomerViewsMeasurementAR_Canvas_MainPanel.transform, false);
+                machine.CustomerViewsMeasurementAR_Canvas_Panel_ScreenshotPreview.transform.parent.SetParent(machine.CustomerViewsMeasurementAR_Popup_ScreenshotPreview.transform, false);
             }
             // A desktop chat's textComponent (textRect is its rect) is its input field's text, in the field's text area.
             foreach (dynamic chat in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true).Where(m => m is Desktop.DesktopChatSystem || m is App.DesktopGroupChatSystem))
