@@ -107,6 +107,20 @@ namespace Player
             ["CustomerViewsMeasurementAR_Canvas_MeasuringDropdown"] = new[] { "CustomerViewsMeasurementAR_MeasuringDropdown" },
         };
 
+        // The customer's project card: its layout holds one page per project status, in the enum's order, and each of its
+        // button lists one button on each page whose status its action fits (editing, requesting and deleting while in
+        // progress, the quote once complete, visualizing on every page).
+        static readonly Dictionary<string, App.ProjectStatus[]> projectInfoPages = new Dictionary<string, App.ProjectStatus[]>
+        {
+            ["CustomerViewsProjectInfo_Button_CompleteMeasurements"] = new[] { App.ProjectStatus.InProgress },
+            ["CustomerViewsProjectInfo_Button_EditMeasurements"] = new[] { App.ProjectStatus.InProgress },
+            ["CustomerViewsProjectInfo_Button_RequestQuote"] = new[] { App.ProjectStatus.InProgress },
+            ["CustomerViewsProjectInfo_Button_DeleteProject"] = new[] { App.ProjectStatus.InProgress },
+            ["CustomerViewsProjectInfo_Button_ViewQuote"] = new[] { App.ProjectStatus.Complete },
+            ["CustomerViewsProjectInfo_Button_SignQuote"] = new[] { App.ProjectStatus.Complete },
+            ["CustomerViewsProjectInfo_Button_Visualize"] = (App.ProjectStatus[])Enum.GetValues(typeof(App.ProjectStatus)),
+        };
+
         // The buttons the scenes hold not interactable: a schedule panel's Schedule, until a time is picked (as its Clear leaves it).
         static readonly string[] notInteractable = { "SalespersonScheduleCall_Button_Schedule" };
 
@@ -236,6 +250,20 @@ namespace Player
                     machine.CustomerViewsMeasurementAR_Canvas_MeasuringDropdown, machine.CustomerViewsMeasurementAR_Button_TakeScreenshot })
                     overlay.transform.parent.SetParent(machine.CustomerViewsMeasurementAR_Canvas_MainPanel.transform, false);
                 machine.CustomerViewsMeasurementAR_Canvas_Panel_ScreenshotPreview.transform.parent.SetParent(machine.CustomerViewsMeasurementAR_Popup_ScreenshotPreview.transform, false);
+            }
+            // The project card's pages and their buttons; the Visualize buttons are those shown for a product with a model.
+            foreach (var machine in loaded.OfType<App.AppStateMachine>())
+            {
+                foreach (var status in Enum.GetNames(typeof(App.ProjectStatus)))
+                    new GameObject(status).transform.SetParent(machine.CustomerViewsProjectInfo_Layout, false);
+                foreach (var (field, statuses) in projectInfoPages)
+                    foreach (var status in statuses)
+                    {
+                        var button = new GameObject(field).AddComponent<Button>();
+                        button.transform.SetParent(machine.CustomerViewsProjectInfo_Layout.GetChild((int)status), false);
+                        ((List<Button>)typeof(App.AppStateMachine).GetField(field).GetValue(machine)).Add(button);
+                    }
+                machine.CustomerViewsProjectInfo_Transforms_CanVisualize.AddRange(machine.CustomerViewsProjectInfo_Button_Visualize.Select(b => b.transform));
             }
             // A desktop chat's textComponent (textRect is its rect) is its input field's text, in the field's text area.
             foreach (dynamic chat in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true).Where(m => m is Desktop.DesktopChatSystem || m is App.DesktopGroupChatSystem))

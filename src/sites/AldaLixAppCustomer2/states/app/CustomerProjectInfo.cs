@@ -130,8 +130,8 @@ public class CustomerProjectInfo : Aldalix.FiniteStateMachine.State
     {
         base.Display();
 
-        _sm.CustomerViewsProjectInfo_Label_Progress.text = project == null ? "" : project.GetRequiredMeasurementsCount().ToString() + "/" + project.Product.RequiredMeasurements.Count().ToString();
-        _sm.CustomerViewsProjectInfo_Slider.value = project == null ? 0 : (float)project.GetRequiredMeasurementsCount() / (float)project.Product.RequiredMeasurements.Count();
+        _sm.CustomerViewsProjectInfo_Label_Progress.text = project == null || project.Product == null ? "" : project.GetRequiredMeasurementsCount().ToString() + "/" + project.Product.RequiredMeasurements.Count().ToString();
+        _sm.CustomerViewsProjectInfo_Slider.value = project == null || project.Product == null ? 0 : (float)project.GetRequiredMeasurementsCount() / (float)project.Product.RequiredMeasurements.Count();
         _sm.CustomerViewsProjectInfo_Label_ProjectName.text = project == null ? "" : project.Name;
         _sm.CustomerViewsProjectInfo_Label_ProductName.text = project == null || project.Product == null ? "" : project.Product.Name;
 
