@@ -77,7 +77,7 @@ namespace App
 
                         // Fill scroller
                         _sm.CustomerProjectSelectPreferredModel_ScrollerController.SetDelegates(OnModelSelect);
-                        _sm.CustomerProjectSelectPreferredModel_ScrollerController.SetList(product.Models);
+                        _sm.CustomerProjectSelectPreferredModel_ScrollerController.SetList(product.Models, project);
                         _sm.CustomerProjectSelectPreferredModel_ScrollerController.SelectFirstCellView();
                         Display();
 
