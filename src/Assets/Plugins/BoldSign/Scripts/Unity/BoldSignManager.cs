@@ -125,9 +125,10 @@ namespace App
             return Run(() => Done(_documentClient.RevokeDocumentAsync(documentId, message, onBehalfOf)), _ => onSuccess?.Invoke(), onFailure, showLoadingScreen);
         }
 
+        // A document that can't be downloaded comes as no file (null), as the quote viewers expect, unless onFailure is given
         public IEnumerator DownloadDocument(string documentId, Action<byte[]> onSuccess, Action<string> onFailure = null, string onBehalfOf = null, bool showLoadingScreen = false)
         {
-            return Run(() => _documentClient.DownloadDocumentAsync(documentId, onBehalfOf), stream => onSuccess?.Invoke(ReadAll(stream)), onFailure, showLoadingScreen);
+            return Run(() => _documentClient.DownloadDocumentAsync(documentId, onBehalfOf), stream => onSuccess?.Invoke(ReadAll(stream)), onFailure ?? (_ => onSuccess?.Invoke(null)), showLoadingScreen);
         }
 
         public IEnumerator DownloadAuditTrail(string documentId, Action<byte[]> onSuccess, Action<string> onFailure = null, string onBehalfOf = null, bool showLoadingScreen = false)
