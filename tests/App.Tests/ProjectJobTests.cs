@@ -173,6 +173,47 @@ namespace App.Tests
             Assert.False(Saved(sm, "Loft window").IsArchived);
         }
 
+        // The customer makes a project of the product (the products list's row that reads it) and opens the home's project card.
+        static AppStateMachine ProjectCard(string product, string name)
+        {
+            var sm = StartAs<AppStateMachine>(people.Value.customer, "mobile");
+            Run(sm, "click CustomerViewsMain_Button_Projects", "click CustomerViewsProjects_Button_CreateNewProject");
+            Tap(product, "Button");
+            Run(sm, "type NameYourProject_InputField_ProjectName " + name, "click NameYourProject_Button_Next",
+                "click CustomerProjectOverviewNew_Button_Back", "click CustomerViewsMain_Button_Home", "click CustomerViewsHome_Button_Project");
+            return sm;
+        }
+
+        // The home's project card shows the page of the project's status: in progress, it offers the quote request,
+        // which lists the product's models to choose from (Undecided first) and leaves the project QuoteRequested.
+        [Fact]
+        public void CustomerRequestsAQuoteFromTheHomesProjectCard()
+        {
+            var sm = ProjectCard("Window", "Shed window");
+            var card = PlayerConsole.Screen(sm);
+            Assert.Contains("button CustomerViewsProjectInfo_Button_DeleteProject", card);
+            Assert.DoesNotContain("CustomerViewsProjectInfo_Button_SignQuote", card);
+
+            Run(sm, "click CustomerViewsProjectInfo_Button_RequestQuote");
+            Assert.Same(sm.customerProjectSelectPreferredModelState, sm.GetCurrentState());
+            Assert.Contains("productNameLabel: Undecided", PlayerConsole.Screen(sm));
+            Run(sm, "click CustomerProjectSelectPreferredModel_Button_Proceed", "click Popup_ConfirmationPopup_TitleSubtitle/ConfirmButtonDesign2");
+            Assert.Same(sm.customerProjectsState, sm.GetCurrentState());
+            Assert.Equal(ProjectStatus.QuoteRequested, Saved(sm, "Shed window").Status);
+        }
+
+        // A project with no product (the products list's first row) opens on the card with no progress to show; such a
+        // project is complete, with no quote document to view.
+        [Fact]
+        public void CustomersProjectCardOpensForAProjectWithNoProduct()
+        {
+            var sm = ProjectCard("No product", "Garden plan");
+            Assert.Equal("Garden plan", sm.CustomerViewsProjectInfo_Label_ProjectName.text);
+            Assert.False(sm.Loading_Screen_Canvas.enabled);
+            Run(sm, "click CustomerViewsProjectInfo_Button_ViewQuote");
+            Assert.Equal("Could not view quote. File is missing.", sm.Popup_ErrorMessagePopup.ErrorMessageText.text);
+        }
+
         [Fact]
         public void DesktopWizardAsksForTeamThenClientsAndPreviousGoesBack()
         {
