@@ -250,10 +250,7 @@ namespace Player
                     machine.CustomerViewsMeasurementAR_Canvas_MeasuringDropdown, machine.CustomerViewsMeasurementAR_Button_TakeScreenshot })
                     overlay.transform.parent.SetParent(machine.CustomerViewsMeasurementAR_Canvas_MainPanel.transform, false);
                 machine.CustomerViewsMeasurementAR_Canvas_Panel_ScreenshotPreview.transform.parent.SetParent(machine.CustomerViewsMeasurementAR_Popup_ScreenshotPreview.transform, false);
-            }
-            // The project card's pages and their buttons; the Visualize buttons are those shown for a product with a model.
-            foreach (var machine in loaded.OfType<App.AppStateMachine>())
-            {
+                // The project card's pages and their buttons; the Visualize buttons are those shown for a product with a model.
                 foreach (var status in Enum.GetNames(typeof(App.ProjectStatus)))
                     new GameObject(status).transform.SetParent(machine.CustomerViewsProjectInfo_Layout, false);
                 foreach (var (field, statuses) in projectInfoPages)
