@@ -76,6 +76,11 @@ namespace App
         
         public void HideMenu()
         {
+            if (_initRemoveParentTransform != null)
+            {
+                RemoveRect.SetParent(_initRemoveParentTransform);
+            }
+
             if (_removeButtonUpShifted)
             {
                 MoveByOwnHeight(RemoveRect, false);
