@@ -238,7 +238,7 @@ namespace Aldalix.DataManagement
 			if(objectTarget == null)
 				return;
 
-			PropertyInfo[] pIs = objectTarget.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(x => x.Name != "hideFlags" && x.Name != "name").ToArray();
+			PropertyInfo[] pIs = objectTarget.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(x => x.Name != "hideFlags" && x.Name != "name" && x.GetIndexParameters().Length == 0).ToArray();
 
 			for(int i = 0; i < pIs.Length; i++)
 			{
