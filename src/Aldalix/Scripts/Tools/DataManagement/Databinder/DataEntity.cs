@@ -67,7 +67,7 @@ namespace Aldalix.DataManagement
 
 		protected new void Start()
 		{
-			base.Awake();
+			base.Start();
 		}
 
 		protected void OnIsDataPathRootChanged()
