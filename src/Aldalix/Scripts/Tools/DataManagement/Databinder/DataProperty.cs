@@ -223,8 +223,9 @@ namespace Aldalix.DataManagement
 				return;
 
 			if(value.GetType() == typeof(int) ||
-				value.GetType() != typeof(float) ||
-				value.GetType() != typeof(double))//Conversion list only applies to ints
+				value.GetType() == typeof(long) ||
+				value.GetType() == typeof(float) ||
+				value.GetType() == typeof(double))//Conversion list only applies to ints
 			{
 				int iVal = Convert.ToInt32(value);
 
@@ -294,7 +295,7 @@ namespace Aldalix.DataManagement
 			false
 			|| (targetPropertyInfo.PropertyType != typeof(object)
 			&& PropertyValue != null
-			&& targetPropertyInfo.PropertyType != PropertyValue.GetType()))
+			&& !targetPropertyInfo.PropertyType.IsAssignableFrom(PropertyValue.GetType())))
 			{
 				if(!HideDifferentTypeError)
 				{
