@@ -76,6 +76,7 @@ namespace App
         
         private void OnGetFailure(string error)
         {
+            AppManager.SetLoadingScreen(false, null, 0f);
             _sm.Back();
         }
         
@@ -101,7 +102,7 @@ namespace App
                 string error = "Could not find the specified project";
                 _sm.Popup_ErrorMessagePopup.Display(error, 3f);
                 Debug.LogError(error);
-                _sm.Back();
+                OnGetFailure(error);
                 return;
             }
 
@@ -112,7 +113,7 @@ namespace App
                 string error = "Could not find the specified project photo";
                 _sm.Popup_ErrorMessagePopup.Display(error, 3f);
                 Debug.LogError(error);
-                _sm.Back();
+                OnGetFailure(error);
                 return;
             }
             
