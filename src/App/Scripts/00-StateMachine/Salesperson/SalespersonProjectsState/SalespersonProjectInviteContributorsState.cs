@@ -197,11 +197,18 @@ public class SalespersonProjectInviteContributorsState : Aldalix.FiniteStateMach
             return;
         }
 
-        SentServiceMessages();
-
         _project.Contributors.AddRange(_selectedContributors);
-        _project.AddOrUpdateDb(OnProjectUpdate,
-            (error) => { OnProjectUpdate(); }, changes: true, overwrite: false);
+        _project.AddOrUpdateDb(() =>
+            {
+                SentServiceMessages();
+                OnProjectUpdate();
+            },
+            (error) =>
+            {
+                _project.Contributors.RemoveAll(id => _selectedContributors.Contains(id));
+                AppManager.SetLoadingScreen(false);
+                _sm.Popup_ErrorMessagePopup.Display("Failed to invite contributors", 3f);
+            }, changes: true, overwrite: false);
     }
 
     private void OnProjectUpdate()
