@@ -81,7 +81,8 @@ public class SalespersonProjectSetCtaState : Aldalix.FiniteStateMachine.State
     private void OnGotAllData()
     {
         AppManager.SetLoadingScreen(false);
-        _sm.SalespersonProjectSetCta_Scroller.SelectDefaultValue(_company.DefaultProjectOverviewCta);
+        if (_company != null)
+            _sm.SalespersonProjectSetCta_Scroller.SelectDefaultValue(_company.DefaultProjectOverviewCta);
     }
 
     public override void Clear()
