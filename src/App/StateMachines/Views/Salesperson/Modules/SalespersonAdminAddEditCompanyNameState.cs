@@ -24,6 +24,7 @@ namespace App
             base.Enter();
 
             companyId = parameters[0].ToString();
+            logoBeforeEdit = null;
 
             AppManager.SetLoadingScreen(true);
 
