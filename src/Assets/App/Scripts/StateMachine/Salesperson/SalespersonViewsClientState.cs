@@ -296,7 +296,7 @@ public class SalespersonClientProfileState : State
             return;
         }
 
-        UrlOpener.Open("tel://" + _customer.PhoneNumber.GetNumericalString());
+        UrlOpener.Open("sms:" + _customer.PhoneNumber.GetNumericalString());
     }
 
     void OnButtonGoToChatClicked()
