@@ -125,6 +125,7 @@ namespace App
                   }),
                   new System.Action<string>((string error) =>
                   {
+                      message += "\nCould not check email: " + data.Email + "\n";
                   }),
                   new Dictionary<string, string>()
                   {
