@@ -123,6 +123,8 @@ namespace Desktop
         private void OnCustomerUpdatedSalespersonIdFailure(string error)
         {
             AppManager.SetLoadingScreen(false);
+            Debug.LogError(error);
+            _sm.Popup_ErrorMessagePopup.Display(error);
         }
 
         private void OnSalespersonSelected(User salesperson)
