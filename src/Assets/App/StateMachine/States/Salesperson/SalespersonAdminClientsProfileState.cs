@@ -83,7 +83,7 @@ public class SalespersonAdminClientsProfileState : State
 
         _sm.SalespersonViewsAdminClientsProfileInformation_Text_ClientName.text = customer != null ?  customer.FirstName + " " + customer.LastName : "";
         _sm.SalespersonViewsAdminClientsProfileInformation_Text_ClientEmail.text = customer != null ? customer.Email : "";
-        _sm.SalespersonViewsAdminClientsProfileInformation_Text_PhoneNumber.text = customer != null ? customer.PhoneNumber.ToString() : "";
+        _sm.SalespersonViewsAdminClientsProfileInformation_Text_PhoneNumber.text = customer != null && customer.PhoneNumber != null ? customer.PhoneNumber.ToString() : "";
 
         _sm.SalespersonViewsAdminClientsProfileInformation_Label_AssignedTeamMember.text = salesperson != null ? salesperson.FullNameOrEmail : "";
     }
@@ -137,8 +137,8 @@ public class SalespersonAdminClientsProfileState : State
 
 
         // Get the shared files for the user
-        UniTaskUtility.AddToList(sharedFile.GetAllWithTask<SharedFile>(OnGotFilesSuccess, OnGotFilesFailure, _sm.AuthManager.User.Id, "OwnerId"));
-        UniTaskUtility.AddToList(sharedFile.GetAllWithTask<SharedFile>(OnGotFilesSuccess, OnGotFilesFailure, _sm.AuthManager.User.Id, "CollaboratorId"));
+        UniTaskUtility.AddToList(sharedFile.GetAllWithTask<SharedFile>(OnGotFilesSuccess, OnGotFilesFailure, customer.Id, "OwnerId"));
+        UniTaskUtility.AddToList(sharedFile.GetAllWithTask<SharedFile>(OnGotFilesSuccess, OnGotFilesFailure, customer.Id, "CollaboratorId"));
 
 
         //For my files
@@ -297,7 +297,7 @@ public class SalespersonAdminClientsProfileState : State
             return;
         }
 
-        Application.OpenURL($"tel://{customer.PhoneNumber.GetNumericalString()}");
+        Application.OpenURL($"sms:{customer.PhoneNumber.GetNumericalString()}");
 
     }
 
