@@ -20,6 +20,7 @@ namespace Desktop.SideMenu
         
         DesktopStateMachine _sm;
         bool _isCompanyDataReceived;
+        Action _pendingStateChange;
 
         public bool IsShown { get; private set; }
 
@@ -107,8 +108,8 @@ namespace Desktop.SideMenu
             if (_sm.GetCurrentState() == _sm.salespersonHomeState)
                 return;
 
+            _pendingStateChange = () => _sm.ChangeState(_sm.salespersonHomeState);
             UpdateView(homeButton);
-            _sm.ChangeState(_sm.salespersonHomeState);
         }
 
         void OnClientsPressed()
@@ -116,8 +117,8 @@ namespace Desktop.SideMenu
             if (_selectedButton == clientsButton && _sm.GetCurrentState() == _sm.salespersonClientsState)
                 return;
 
+            _pendingStateChange = () => _sm.ChangeState(_sm.salespersonClientsState);
             UpdateView(clientsButton);
-            _sm.ChangeState(_sm.salespersonClientsState);
         }
 
         void OnTeamPressed()
@@ -125,8 +126,8 @@ namespace Desktop.SideMenu
             if (_selectedButton == teamsButton && _sm.GetCurrentState() == _sm.salespersonTeamState)
                 return;
 
+            _pendingStateChange = () => _sm.ChangeState(_sm.salespersonTeamState);
             UpdateView(teamsButton);
-            _sm.ChangeState(_sm.salespersonTeamState);
         }
 
         void OnProjectsPressed()
@@ -134,8 +135,8 @@ namespace Desktop.SideMenu
             if (_selectedButton == projectsButton && _sm.GetCurrentState() == _sm.salespersonProjectsState)
                 return;
 
+            _pendingStateChange = () => _sm.ChangeState(_sm.salespersonProjectsState);
             UpdateView(projectsButton);
-            _sm.ChangeState(_sm.salespersonProjectsState);
         }
 
         void OnConversationsPressed()
@@ -143,8 +144,8 @@ namespace Desktop.SideMenu
             if (_sm.GetCurrentState() == _sm.salespersonChatListState)
                 return;
 
+            _pendingStateChange = () => _sm.ChangeState(_sm.salespersonChatListState);
             UpdateView(conversationsButton);
-            _sm.ChangeState(_sm.salespersonChatListState);
         }
 
         void OnSettingsButtonPressed()
@@ -152,8 +153,8 @@ namespace Desktop.SideMenu
             if (_sm.GetCurrentState() == _sm.salespersonUserSettingsState)
                 return;
 
+            _pendingStateChange = () => _sm.ChangeState(_sm.salespersonUserSettingsState);
             UpdateView(settingsButton);
-            _sm.ChangeState(_sm.salespersonUserSettingsState);
         }
 
         void UpdateView(SideMenuButton pressedButton)
@@ -175,6 +176,9 @@ namespace Desktop.SideMenu
             pressedButton.MarkSelected(true);
             _selectedButton = pressedButton;
             CloseAllPopups();
+            var stateChange = _pendingStateChange;
+            _pendingStateChange = null;
+            stateChange?.Invoke();
         }
 
         void OnWebViewClose(SideMenuButton pressedButton)
