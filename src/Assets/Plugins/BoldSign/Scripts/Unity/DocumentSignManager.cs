@@ -79,20 +79,25 @@ namespace App
                 case DocumentStatus.Completed:
                     HandleError("The document is already signed");
                     AppManager.SetLoadingScreen(false);
+                    Clean();
                     break;
                 case DocumentStatus.Declined:
                     HandleError("The signature request was declined");
                     AppManager.SetLoadingScreen(false);
+                    Clean();
                     break;
                 case DocumentStatus.Expired:
                     HandleError("The signature request has expired");
                     AppManager.SetLoadingScreen(false);
+                    Clean();
                     break;
                 case DocumentStatus.Revoked:
                     HandleError("The signature request was revoked");
                     AppManager.SetLoadingScreen(false);
+                    Clean();
                     break;
                 default:
+                    Clean();
                     break;
             }
         }
@@ -220,7 +225,8 @@ namespace App
                      DisplayApproveRequestPopup();
                  }, error =>
                  {
-
+                     HandleError(Convert.ToString(error));
+                     Clean();
                  }));
         }
 
@@ -232,7 +238,8 @@ namespace App
                 DisplayApproveRequestPopup();
             }, error =>
             {
-
+                HandleError(Convert.ToString(error));
+                Clean();
             }));
         }
 
@@ -245,7 +252,8 @@ namespace App
                 DisplayApproveRequestPopup();
             }, error =>
             {
-
+                HandleError(Convert.ToString(error));
+                Clean();
             }));
         }
 
@@ -299,6 +307,7 @@ namespace App
         private void DownloadIconFailure(string error)
         {
             HandleError(error);
+            Clean();
         }
 
         private void LoadPage(EmbeddedSendCreated result)
