@@ -159,6 +159,7 @@ namespace App
         {
             productIcon.texture = _sm.DefaultIcon;
             loadingBar.SetActive(false);
+            iconFilePicker.gameObject.SetActive(true);
         }
 
         private void Downloading(string fileName, float progress)
