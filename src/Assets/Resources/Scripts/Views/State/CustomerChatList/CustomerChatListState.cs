@@ -123,6 +123,8 @@ namespace App {
                 1));
             }
 
+            if (_salesperson != null)
+            {
             Message userMessageParam = new Message();
             UniTaskUtility.AddToList(userMessageParam.GetAllWithTask<Message>(
                 GetUserMessageSuccess,
@@ -146,12 +148,14 @@ namespace App {
                 1)
                 );
 
+            }
+
             UniTaskUtility.WaitAllInParallel(_sm, OnGetAllMessages).Forget();
         }
 
         private void GetUserFailure(string error)
         {
-            
+            _salesperson = null;
         }
 
         private void GetProjectMessageSuccess(Project project, List<Message> messages)
