@@ -103,7 +103,12 @@ namespace App
                         var error = firebaseException == null
                             ? task.Exception.Message
                             : "Could not clear persistent cache because:" + firebaseException.Message;
+                        onFailure?.Invoke(error);
                         OnFailure(error);
+                    }
+                    else if (!task.IsCanceled)
+                    {
+                        onSuccess?.Invoke();
                     }
                 }
                 catch (Exception e)
@@ -172,7 +177,7 @@ namespace App
             
             Timestamp = FieldValue.ServerTimestamp;
 
-            _db.Collection(collectionID).Document(Id).SetAsync(this, setOptions).ContinueWithOnMainThread(task =>
+            var write = _db.Collection(collectionID).Document(Id).SetAsync(this, setOptions).ContinueWithOnMainThread(task =>
             {
                 try
                 {
@@ -182,7 +187,13 @@ namespace App
                         var error = firebaseException == null
                             ? task.Exception.Message
                             : "Could not get or update document because:" + firebaseException.Message;
+                        onAddedFailure?.Invoke(error);
                         OnFailure(error);
+                    }
+                    else if (!task.IsCanceled)
+                    {
+                        onAddedSuccess?.Invoke();
+                        OnSuccess();
                     }
                 }
                 catch (Exception e)
@@ -191,9 +202,7 @@ namespace App
                     throw;
                 }
             });
-
-            onAddedSuccess?.Invoke();
-            OnSuccess();
+            yield return new WaitUntil(() => write.IsCompleted);
         }
 
         public void AddOrUpdateDb(OnAddedSuccess onSuccess = null, OnAddedFailure onFailure = null, SetOptions setOptions = null, bool showLoadingScreen = true, bool waitForServerResponse = false)
@@ -204,6 +213,7 @@ namespace App
                 if (string.IsNullOrEmpty(Id))
                 {
                     var error = "Cannot add " + GetType().Name.ToLower() + " to DB. The " + GetType().Name.ToLower() + " has some incorrect or missing property values.";
+                    onFailure?.Invoke(error);
                     OnFailure(error);
                     return;
                 }
@@ -226,6 +236,8 @@ namespace App
                     if (task.IsCanceled || task.IsFaulted)
                     {
                         var error = "Error adding/updating document in collection " + collectionID + " :" + task.Exception;
+                        if (waitForServerResponse)
+                            onFailure?.Invoke(error);
                         OnFailure(error);
                     }
                     else if (waitForServerResponse)
@@ -278,12 +290,15 @@ namespace App
                     if (task.IsFaulted || task.IsCanceled)
                     {
                         var error = task.Exception?.ToString() ?? "Unknown error updating document.";
+                        updateFromDbFailure?.Invoke(error);
                         OnFailure(error);
                     }
+                    else
+                    {
+                        onSuccess?.Invoke();
+                        OnSuccess();
+                    }
                 });
-
-                onSuccess?.Invoke();
-                OnSuccess();
             }
             catch (Exception e)
             {
@@ -345,7 +360,7 @@ namespace App
 
             _db ??= FirebaseFirestore.DefaultInstance;
 
-            _db.Collection(collectionID).Document(Id).DeleteAsync().ContinueWithOnMainThread(task =>
+            var delete = _db.Collection(collectionID).Document(Id).DeleteAsync().ContinueWithOnMainThread(task =>
             {
                 try
                 {
@@ -355,7 +370,13 @@ namespace App
                         var error = firebaseException == null
                             ? task.Exception.Message
                             : "Could not delete document because:" + firebaseException.Message;
+                        onDeleteFailure?.Invoke(error);
                         OnFailure(error);
+                    }
+                    else if (!task.IsCanceled)
+                    {
+                        onDeleteSuccess?.Invoke();
+                        OnSuccess();
                     }
                 }
                 catch (Exception e)
@@ -364,9 +385,7 @@ namespace App
                     throw;
                 }
             });
-
-            onDeleteSuccess?.Invoke();
-            OnSuccess();
+            yield return new WaitUntil(() => delete.IsCompleted);
         }
 
         public void DeleteFromDb(OnDeleteSuccess onDeleteSuccess = null, OnDeleteFailure onDeleteFailure = null, bool showLoadingScreen = false)
@@ -389,12 +408,15 @@ namespace App
                     if (task.IsFaulted || task.IsCanceled)
                     {
                         var error = task.Exception?.ToString() ?? "Unknown error deleting document.";
+                        onDeleteFailure?.Invoke(error);
                         OnFailure(error);
                     }
+                    else
+                    {
+                        onDeleteSuccess?.Invoke();
+                        OnSuccess();
+                    }
                 });
-
-                onDeleteSuccess?.Invoke();
-                OnSuccess();
             }
             catch (Exception e)
             {
