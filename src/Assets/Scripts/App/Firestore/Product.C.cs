@@ -60,6 +60,7 @@ namespace App
             newProduct.ExtraMeasurementsAllowed = this.ExtraMeasurementsAllowed;
             newProduct.PhotosAllowed = this.PhotosAllowed;
             newProduct.VisualizationOption = this.VisualizationOption;
+            newProduct.ConfigurationRequired = this.ConfigurationRequired;
             newProduct.RequiredMeasurements = this.RequiredMeasurements;
             // Deep copy the models if needed
             newProduct.Model = this.Model != null ? this.Model.DeepCopy() : null;
