@@ -144,6 +144,8 @@ public class CustomerHomeState : CustomerMainState
 
                             onFailCallback: (error) => {
 
+                                AppManager.SetLoadingScreen(false);
+                                Display();
                             },
 
                             queryParams: new() { { "CallerId", _sm.AuthManager.User.Id } },
