@@ -191,6 +191,11 @@ namespace Desktop
                                 {
                                     LoadPage(result);
                                 }
+                                else
+                                {
+                                    Show();
+                                    AppManager.instance.LogErrorPopup("An error occurred while sending your quote.");
+                                }
                             }));
                             break;
                         
@@ -201,7 +206,7 @@ namespace Desktop
                                 {
                                     AppManager.SetLoadingScreen(false);
                                     DisplayApproveRequestPopup();
-                                }, (string error) => { }));
+                                }, (string error) => OnSendQuoteError(error)));
                             break;
 
                         case "Pending":
@@ -210,7 +215,7 @@ namespace Desktop
                                 {
                                     AppManager.SetLoadingScreen(false);
                                     DisplayApproveRequestPopup();
-                                }, (string error) => { }));
+                                }, (string error) => OnSendQuoteError(error)));
                             break;
 
                         default:
@@ -227,9 +232,9 @@ namespace Desktop
                         {
                             AppManager.SetLoadingScreen(false);
                             DisplayApproveRequestPopup();
-                        }, (string error) => { }));
+                        }, (string error) => OnSendQuoteError(error)));
                 }
-            }, (string error) => { }));
+            }, (string error) => OnSendQuoteError(error)));
         }
 
         void LoadPage(EmbeddedSendCreated result)
@@ -258,6 +263,14 @@ namespace Desktop
                 }, false);
         }
         
+        private void OnSendQuoteError(string error)
+        {
+            Debug.LogError(error);
+            AppManager.SetLoadingScreen(false);
+            Show();
+            _sm.Popup_ErrorMessagePopup.Display(error);
+        }
+
         private void UploadQuote()
         {
             _project.AddQuote(_file, _fileName, _sm.AuthManager.User.Email, _customer.Id, _sm, () =>
