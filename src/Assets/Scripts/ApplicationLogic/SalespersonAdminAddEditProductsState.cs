@@ -489,7 +489,7 @@ public class SalespersonAdminAddEditProductsState : State
         {
             UploadIcon(
                 () => { OnCompleted(); },
-                null);
+                (string error) => { _sm.Popup_ErrorMessagePopup.Display(error, 3); });
         }
         else if (productBeforeEdit != null && productBeforeEdit.Icon != null)
         {
@@ -507,7 +507,12 @@ public class SalespersonAdminAddEditProductsState : State
         {
             UploadModel(
                 () => { OnCompleted(); },
-                (string error) => { DeleteIconInStorage(); });
+                (string error) =>
+                {
+                    if (productBeforeEdit == null)
+                        DeleteIconInStorage();
+                    _sm.Popup_ErrorMessagePopup.Display(error, 3);
+                });
         }
         else if (productBeforeEdit != null && productBeforeEdit.Model != null)
         {
@@ -531,8 +536,11 @@ public class SalespersonAdminAddEditProductsState : State
 
     private void AddOrUpdateProductFailure(string error)
     {
-        DeleteIconInStorage();
-        DeleteModelInStorage();
+        if (productBeforeEdit == null)
+        {
+            DeleteIconInStorage();
+            DeleteModelInStorage();
+        }
     }
 
     private void DeleteIconInStorage(Action OnCompleted = null, ProductIcon icon = null)
@@ -575,6 +583,19 @@ public class SalespersonAdminAddEditProductsState : State
 
     private void UploadModel(Action UploadSuccess, Action<string> UploadFailure = null)
     {
+        string uploadError = null;
+        Action<string> onUploadError = error => uploadError ??= error;
+
+        if (product.Model != null && product.Model.File != null)
+        {
+            UniTaskUtility.AddToList(
+                _sm.StorageManager.Upload(product.Model.File,
+                    product.Model.GetFirebaseStoragePath(),
+                    product.Model.FileDisplayName,
+                    null,
+                    onUploadError));
+        }
+
         foreach (ProductModel productModel in product.Models)
         {
             if (productModel.File != null)
@@ -582,7 +603,9 @@ public class SalespersonAdminAddEditProductsState : State
                 UniTaskUtility.AddToList(
                     _sm.StorageManager.Upload(productModel.File,
                         productModel.GetFirebaseStoragePath(),
-                        productModel.FileDisplayName));
+                        productModel.FileDisplayName,
+                        null,
+                        onUploadError));
             }
 
             if (productModel.Icon != null && productModel.Icon.File != null)
@@ -590,11 +613,17 @@ public class SalespersonAdminAddEditProductsState : State
                 UniTaskUtility.AddToList(
                     _sm.StorageManager.Upload(productModel.Icon.File,
                         productModel.Icon.GetFirebaseStoragePath(),
-                        productModel.Icon.FileDisplayName));
+                        productModel.Icon.FileDisplayName,
+                        null,
+                        onUploadError));
             }
         }
 
-        _sm.StorageManager.WaitAllInParallel(UploadSuccess).Forget();
+        _sm.StorageManager.WaitAllInParallel(() =>
+        {
+            if (uploadError == null) UploadSuccess();
+            else UploadFailure?.Invoke(uploadError);
+        }).Forget();
     }
 
     private void DeleteProduct()
