@@ -471,8 +471,13 @@ namespace Desktop
 
         private void AddOrUpdateProductFailure(string error)
         {
-            DeleteIconInStorage();
-            DeleteModelInStorage();
+            Debug.LogError(error);
+
+            if (productBeforeEdit == null)
+            {
+                DeleteIconInStorage();
+                DeleteModelInStorage();
+            }
         }
 
         private void DeleteIconInStorage(Action OnCompleted = null, ProductIcon icon = null)
@@ -480,6 +485,12 @@ namespace Desktop
             if (icon == null)
             {
                 icon = product.Icon;
+            }
+
+            if (icon == null)
+            {
+                OnCompleted?.Invoke();
+                return;
             }
 
             _sm.StorageManager.StartCoroutine(_sm.StorageManager.Delete(
