@@ -68,6 +68,8 @@ namespace App
                 FileName = FileName,
                 FileDisplayName = FileDisplayName,
                 Icon = Icon,
+                File = File,
+                Timestamp = Timestamp,
             };
         }
     }

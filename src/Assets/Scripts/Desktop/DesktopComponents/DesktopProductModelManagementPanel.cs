@@ -69,7 +69,7 @@ namespace Desktop
         {
             if (_changeIsMade)
             {
-                _sm.Popup_ConfirmationPopup_Title.Display(false, false, "Exit without saving", "Save and exit", "Are you sure you want to leave, you'll loose all the changes you've done so far", () => { Close(true); }, OnButtonSaveClicked);
+                _sm.Popup_ConfirmationPopup_Title.Display(false, false, "Exit without saving", "Save and exit", "Are you sure you want to leave, you'll loose all the changes you've done so far", () => { _product.Models.Clear(); foreach (ProductModel mod in _productModelsBeforeEdit) { _product.Models.Add(mod); } Close(true); }, OnButtonSaveClicked);
             }
             else
             {
