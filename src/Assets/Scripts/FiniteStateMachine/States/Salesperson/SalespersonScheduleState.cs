@@ -28,7 +28,7 @@ public class SalespersonScheduleState : ScheduleCallState
         companyId = _sm.AuthManager.User.CompanyId;
 
         callerId = _sm.AuthManager.User.Id;
-        calleeId = customerId;
+        calleeId = parameters[1].ToString();
 
         salesperson = _sm.AuthManager.User;
         salespersonId = _sm.AuthManager.User.Id;
