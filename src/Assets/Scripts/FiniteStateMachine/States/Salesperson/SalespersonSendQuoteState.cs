@@ -216,7 +216,9 @@ public class SalespersonSendQuoteState : State
                             DisplayApproveRequestPopup();
                         }, (error) =>
                         {
-
+                            Debug.LogError(error);
+                            AppManager.SetLoadingScreen(false);
+                            App.AppManager.instance.LogErrorPopup("An error occurred while sending your quote.");
                         }));
                         break;
 
@@ -249,6 +251,9 @@ public class SalespersonSendQuoteState : State
             }
         }, (error) =>
         {
+            Debug.LogError(error);
+            AppManager.SetLoadingScreen(false);
+            App.AppManager.instance.LogErrorPopup("An error occurred while sending your quote.");
         }));
     }
 
