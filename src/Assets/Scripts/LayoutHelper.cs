@@ -24,16 +24,21 @@ namespace App
             if (!helpers.Contains(this))
                 helpers.Add(this);
             rectTransform = GetComponent<RectTransform>();
+            ScreenManager.onSafeAreaChange.RemoveListener(SafeAreaChanged);
             ScreenManager.onSafeAreaChange.AddListener(SafeAreaChanged);
+            ScreenManager.onResolutionChange.RemoveListener(SafeAreaChanged);
             ScreenManager.onResolutionChange.AddListener(SafeAreaChanged);
         }
 
         void OnDestroy()
         {
-            ScreenManager.onSafeAreaChange.RemoveListener(SafeAreaChanged);
-            ScreenManager.onResolutionChange.RemoveListener(SafeAreaChanged);
             if (helpers != null && helpers.Contains(this))
                 helpers.Remove(this);
+            if (helpers == null || helpers.Count == 0)
+            {
+                ScreenManager.onSafeAreaChange.RemoveListener(SafeAreaChanged);
+                ScreenManager.onResolutionChange.RemoveListener(SafeAreaChanged);
+            }
         }
 
         protected void Start()
