@@ -25,7 +25,7 @@ namespace App
         public void Display(bool cancelButtonOutline, bool confirmButtonOutline, string cancelButtonText, string confirmButtonText, CancelButtonPress onCancelButtonClicked, ConfirmButtonPress onConfirmButtonClicked = null, bool showBackButton = true)
         {
             //Close button clicked
-            if (OutSideClickChecker)
+            if (OutSideClickChecker && showBackButton)
                 OutSideClickChecker.AddListener(BackButtonClicked);
 
             if (CancelButtonDesign1)
