@@ -119,7 +119,7 @@ namespace App
                         });
             }
 
-            base.Close();
+            Close();
             OnButtonClicked?.Invoke(buttonId);
         }
 
