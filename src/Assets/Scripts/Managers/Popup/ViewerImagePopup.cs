@@ -10,6 +10,8 @@ namespace App
         public AspectRatioFitter aspectRatioFitter;
         public Button CloseButton;
 
+        private Texture2D loadedTexture;
+
         protected new void Start()
         {
             base.Start();
@@ -19,7 +21,10 @@ namespace App
 
         public void Display(string filePath)
         {
+            if (loadedTexture != null)
+                Destroy(loadedTexture);
             var texture = new Texture2D(2, 2);
+            loadedTexture = texture;
             texture.LoadImage(File.ReadAllBytes(filePath));
 
             Display(texture);
