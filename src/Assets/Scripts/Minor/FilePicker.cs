@@ -238,7 +238,7 @@ namespace App
 
 			OnFileLoadedSuccessfully.Invoke(fileName, file);
 
-			if (this.file != file && this.fileName != fileName)
+			if (this.file != file || this.fileName != fileName)
 			{
 				OnFileChanged.Invoke(fileName, file);
 			}
