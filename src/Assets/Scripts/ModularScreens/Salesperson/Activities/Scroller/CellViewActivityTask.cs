@@ -41,7 +41,7 @@ namespace SalespersonActivityListScroller
 		{
 			base.OnGetCustomerSuccess (customer);
 
-			Checkmark.isOn = data.Activity.IsCompleted;
+			Checkmark.SetIsOnWithoutNotify (data.Activity.IsCompleted);
 
 			if (data.Activity.IsCompleted)
 			{
