@@ -241,6 +241,8 @@ namespace App
         void OnNewMessage(Message message)
         {
             scroller.AddNewRow(message, senderId);
+            int index = messages.FindIndex(m => m.Id == message.Id);
+            if (index < 0) messages.Add(message); else messages[index] = message;
             Panel_NoMessages.SetActive(false);
         }
 
