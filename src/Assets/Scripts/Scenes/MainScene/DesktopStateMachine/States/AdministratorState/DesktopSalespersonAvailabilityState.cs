@@ -132,6 +132,7 @@ namespace Desktop
         private void OnScheduleDeleted(Schedule schedule)
         {
             _salesperson.AvailableSchedules.Remove(schedule);
+            if (_selectedSchedule == schedule) _selectedSchedule = null;
             _sm.StartCoroutine(_salesperson.AddOrUpdateDbWithTask(OnScheduleDeletedSuccess));
         }
 
