@@ -47,10 +47,11 @@ namespace App
             }
 
             // Sort the timeslots by start time
+            intervals = new List<ScheduleTimeSlot>(intervals);
             intervals.Sort((x, y) => x.FromTime.CompareTo(y.FromTime));
 
             List<ScheduleTimeSlot> merged = new List<ScheduleTimeSlot>();
-            ScheduleTimeSlot current = intervals[0];
+            ScheduleTimeSlot current = intervals[0].DeepCopy();
 
             foreach (var interval in intervals)
             {
@@ -61,7 +62,7 @@ namespace App
                 else
                 {
                     merged.Add(current);
-                    current = interval;
+                    current = interval.DeepCopy();
                 }
             }
 
@@ -116,7 +117,7 @@ namespace App
                         {
                             // Convert and strip back to the target day
                             DateTime startOnTargetDate = targetDate.Date.Add(currentCallSlotStart.TimeOfDay);
-                            DateTime endOnTargetDate = targetDate.Date.Add(currentCallSlotEnd.TimeOfDay);
+                            DateTime endOnTargetDate = startOnTargetDate + (currentCallSlotEnd - currentCallSlotStart);
                             availableTimes.Add(new TimeInterval(DateTimeUtility.ToUniversalTime(startOnTargetDate, localUser), DateTimeUtility.ToUniversalTime(endOnTargetDate, localUser)));
                         }
 
