@@ -125,6 +125,7 @@ public class CustomerDeleteAccountConfirmationState : State
     IEnumerator ArchiveUsersAndCompanies(List<App.User> users)
     {
         bool done = true;
+        bool failed = false;
 
         foreach (App.User user in users)
         {
@@ -146,6 +147,7 @@ public class CustomerDeleteAccountConfirmationState : State
                         () => { done = true; },
                         (error) => {
                             _sm.Popup_ErrorMessagePopup.Display(error);
+                            failed = true;
                             done = true; ;
                         },
                         true
@@ -162,6 +164,7 @@ public class CustomerDeleteAccountConfirmationState : State
                         () => { done = true; },
                         (error) => {
                             _sm.Popup_ErrorMessagePopup.Display(error);
+                            failed = true;
                             done = true;
                         },
                         true
@@ -175,6 +178,10 @@ public class CustomerDeleteAccountConfirmationState : State
         }
 
         App.AppManager.SetLoadingScreen(false);
+
+        if (failed) {
+            yield break;
+        }
 
         _sm.GotIt_Popup.Open("All your profiles have been deactivated", () => {
             _sm.AuthManager.SignOut();
