@@ -737,7 +737,7 @@ namespace App
 
 		private void CustomBack()
 		{
-			_sm.ChangeState(_sm.projectMeasurementsState, false, false, _project.Id);
+			_sm.ChangeState(_sm.projectMeasurementsState, false, false, _projectId);
 		}
 	}
 }
