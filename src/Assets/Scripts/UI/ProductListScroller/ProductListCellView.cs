@@ -49,7 +49,7 @@ namespace AdminProductListScroller
                 {
                     if (_downloadProductIconCoroutine != null)
                     {
-                        StopCoroutine(_downloadProductIconCoroutine);
+                        _sm.StopCoroutine(_downloadProductIconCoroutine);
                         _downloadProductIconCoroutine = null;
                     }
                     StopAllCoroutines();
@@ -163,7 +163,7 @@ namespace AdminProductListScroller
         {
             if (_downloadProductIconCoroutine != null)
             {
-                StopCoroutine(_downloadProductIconCoroutine);
+                _sm.StopCoroutine(_downloadProductIconCoroutine);
                 _downloadProductIconCoroutine = null;
             }
         }
