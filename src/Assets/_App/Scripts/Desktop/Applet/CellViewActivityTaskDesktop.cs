@@ -40,7 +40,7 @@ namespace Desktop
             //Update Title and Description Label
             string title = data.Activity.Name + " <b>" + customer.FullNameOrEmail + "</b>";
 
-            Checkmark.isOn = data.Activity.IsCompleted;
+            Checkmark.SetIsOnWithoutNotify(data.Activity.IsCompleted);
             TaskDescriptionLabel.text = data.Activity.IsCompleted ? GetStrikethrough(title) : title;
 
             LatePanel.SetActive(false);
