@@ -35,6 +35,7 @@ namespace Desktop
             data.LinkedCellView = this;
 
             Clear();
+            selectToggle.SetIsOnWithoutNotify(data.Selected);
             selectToggle.onValueChanged.AddListener(OnSelectedChanged);
             _onTimeZoneSelected = onTimeZoneSelected;
             MarkSelected(data.Selected);
