@@ -474,7 +474,7 @@ namespace App
 
         private Color GetColor(string requiredId)
         {
-            if (_colorMap.TryGetValue(requiredId, out Color color))
+            if (requiredId != null && _colorMap.TryGetValue(requiredId, out Color color))
             {
                 return color;
             }
