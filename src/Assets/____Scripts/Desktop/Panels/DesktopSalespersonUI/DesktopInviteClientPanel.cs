@@ -29,7 +29,7 @@ namespace Desktop
             _sm.salespersonViewsInviteNewClients_Button_Back.onClick.AddListener(OnButtonBackClicked);
             _sm.salespersonViewsInviteNewClients_InputField_Email.onValueChanged.AddListener(OnInputChanged);
             _sm.salespersonViewsInviteNewClients_InputField_Phone.onValueChanged.AddListener(OnPhoneInputChanged);
-            _sm.salespersonViewsInviteNewClients_OutSideClickChecker.AddListener(OnButtonSendInviteClicked);
+            _sm.salespersonViewsInviteNewClients_OutSideClickChecker.AddListener(OnButtonBackClicked);
             
             _sm.salespersonViewsInviteNewClients_InputField_Email.text = "";
             _sm.salespersonViewsInviteNewClients_InputField_Firstname.text = "";
@@ -69,7 +69,7 @@ namespace Desktop
 
             _sm.salespersonViewsInviteNewClients_Button_SendInvites.onClick.RemoveListener(OnButtonSendInviteClicked);
             _sm.salespersonViewsInviteNewClients_Button_Back.onClick.RemoveListener(OnButtonBackClicked);
-            _sm.salespersonViewsInviteNewClients_OutSideClickChecker.RemoveListener(OnButtonSendInviteClicked, false);
+            _sm.salespersonViewsInviteNewClients_OutSideClickChecker.RemoveListener(OnButtonBackClicked, false);
             _sm.salespersonViewsInviteNewClients_InputField_Email.onValueChanged.RemoveListener(OnInputChanged);
             _sm.salespersonViewsInviteNewClients_InputField_Phone.onValueChanged.RemoveListener(OnPhoneInputChanged);
             _isOpened = false;
