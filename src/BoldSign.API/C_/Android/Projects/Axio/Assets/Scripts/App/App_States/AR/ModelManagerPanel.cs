@@ -84,7 +84,7 @@ namespace App
                 _sm.Popup_ConfirmationPopup_Title.Display(false, false,
                     "Exit without saving", "Save and exit",
                     "Are you sure you want to leave, you'll loose all the changes you've done so far",
-                    Close,
+                    DiscardChangesAndClose,
                     OnButtonSaveClicked,
                     true
                 );
@@ -93,6 +93,17 @@ namespace App
             {
                 Close();
             }
+        }
+
+        private void DiscardChangesAndClose()
+        {
+            _product.Models.Clear();
+            foreach (ProductModel model in _productModelsBeforeEdit)
+            {
+                _product.Models.Add(model);
+            }
+
+            Close();
         }
 
         private void OnButtonSaveClicked()
