@@ -52,7 +52,7 @@ namespace Desktop
 		{
 			base.OnGetCustomerSuccess(customer);
 			string timeToDoTask;
-			if (DateTimeUtility.ToUniversalTime(System.DateTime.Now, _sm.AuthManager.User).Subtract(DateTimeUtility.ToUniversalTime(data.Activity.ScheduledDateTime, _sm.AuthManager.User)).TotalDays <= 1.0 && System.DateTime.Now.Day == DateTimeUtility.ToLocalTime(data.Activity.ScheduledDateTime, _sm.AuthManager.User).Day)
+			if (DateTimeUtility.ToUniversalTime(System.DateTime.Now, _sm.AuthManager.User).Subtract(DateTimeUtility.ToUniversalTime(data.Activity.ScheduledDateTime, _sm.AuthManager.User)).TotalDays <= 1.0 && System.DateTime.Now.Date == DateTimeUtility.ToLocalTime(data.Activity.ScheduledDateTime, _sm.AuthManager.User).Date)
 			{
 				timeToDoTask = DateTimeUtility.ToLocalTime(data.Activity.ScheduledDateTime, _sm.AuthManager.User).ToString("hh:mm tt", CultureInfo.InvariantCulture);
 			}
