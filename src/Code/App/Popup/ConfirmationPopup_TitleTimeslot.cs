@@ -48,7 +48,7 @@ namespace App
             else ScrollSnap_HourFrom.GoToPanel(13 - int.Parse(from.ToString("hh")));
             if(from.Minute == 0) ScrollSnap_MinuteFrom.GoToPanel(0);
             else ScrollSnap_MinuteFrom.GoToPanel(60 - from.Minute);
-            if(from.ToString("tt") == "AM"){
+            if(from.ToString("tt", CultureInfo.InvariantCulture) == "AM"){
                 Toggle_FromAM.isOn = true;
                 Toggle_FromPM.isOn = false;
             }
@@ -61,7 +61,7 @@ namespace App
             else ScrollSnap_HourTo.GoToPanel(13 - int.Parse(to.ToString("hh")));
             if(to.Minute == 0) ScrollSnap_MinuteTo.GoToPanel(0);
             else ScrollSnap_MinuteTo.GoToPanel(60 - to.Minute);
-            if(to.ToString("tt") == "AM"){
+            if(to.ToString("tt", CultureInfo.InvariantCulture) == "AM"){
                 Toggle_ToAM.isOn = true;
                 Toggle_ToPM.isOn = false;
             }
