@@ -154,7 +154,7 @@ namespace Desktop
 
             yield return new WaitForSeconds(.25f);
             _sm.StartCoroutine(
-                new User(_customerId).GetWithTask<User>(OnGetCustomerSuccess, OnGetProjectsFailure, showLoadingScreen: false)
+                new User(_customerId).GetWithTask<User>(OnGetCustomerSuccess, OnGetCustomerFailure, showLoadingScreen: false)
             );
         }
 
@@ -163,7 +163,7 @@ namespace Desktop
             _customer = customer;
 
             _sm.StartCoroutine(
-                new User(customer.AssociatedUserId).GetWithTask<User>(OnGetSalesSuccess, OnGetProjectsFailure, showLoadingScreen: false)
+                new User(customer.AssociatedUserId).GetWithTask<User>(OnGetSalesSuccess, OnGetCustomerFailure, showLoadingScreen: false)
             );
         }
 
@@ -239,6 +239,13 @@ namespace Desktop
         void OnGetProjectsFailure(string error)
         {
             _failedToGetProjectsAndFiles = true;
+        }
+
+        void OnGetCustomerFailure(string error)
+        {
+            _failedToGetProjectsAndFiles = true;
+            AppManager.SetLoadingScreen(false);
+            _sm.Back();
         }
 
         void OnGotAllFilesSuccess()
