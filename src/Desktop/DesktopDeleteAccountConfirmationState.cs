@@ -87,12 +87,14 @@ namespace Desktop
         IEnumerator ArchiveUsersAndCompanies(List<User> users)
         {
             bool done = true;
+            bool failed = false;
             foreach (User user in users)
             {
                 while (!done)
                 {
                     yield return null;
                 }
+                if (failed) break;
 
                 if (user.IsArchived) continue;
                 if (user.UserType == User.UserTypes.Salesperson &&
@@ -106,6 +108,7 @@ namespace Desktop
                     }, (error) =>
                     {
                         _sm.Popup_ErrorMessagePopup.Display(error);
+                        failed = true;
                         done = true;
                     });
                     continue;
@@ -118,6 +121,7 @@ namespace Desktop
                 }, (error) =>
                 {
                     _sm.Popup_ErrorMessagePopup.Display(error);
+                    failed = true;
                     done = true;
                 });
                 
@@ -129,6 +133,7 @@ namespace Desktop
             }
 
             AppManager.SetLoadingScreen(false);
+            if (failed) yield break;
             _sm.AuthManager.RememberUserCredentials = false;
             _sm.AuthManager.SignOut();
             _sm.ChangeState(_sm.homeState);
