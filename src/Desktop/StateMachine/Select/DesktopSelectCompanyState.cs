@@ -118,7 +118,7 @@ namespace Desktop
             }
 
             SortCompanies();
-            _sm.SelectCompany_Salesperson_InfoPanel.SetActive(_companies[0].Item1.UserType == UserTypes.Salesperson && _companies[0].Item1.UserRole == UserRoles.Admin && _companies.Count < 2);
+            _sm.SelectCompany_Salesperson_InfoPanel.SetActive(_companies.Count > 0 && _companies[0].Item1.UserType == UserTypes.Salesperson && _companies[0].Item1.UserRole == UserRoles.Admin && _companies.Count < 2);
 
             _sm.SelectCompany_ScrollController.SetList(_companies);
         }
