@@ -875,19 +875,28 @@ namespace App
             {
                 if (invitations == null || invitations.Count == 0)
                 {
+                    onError?.Invoke("Could not find the invitation");
                     OnFailure("Could not find the invitation");
                     return;
                 }
                 
                 CreateUserWithInvitation(invitations[0], onComplete, onError, false);
-            }, err => { OnFailure($"Invitation fetch failed: " + err); }, token, "Token", false));
+            }, err =>
+            {
+                onError?.Invoke($"Invitation fetch failed: " + err);
+                OnFailure($"Invitation fetch failed: " + err);
+            }, token, "Token", false));
         }
         
         public void CreateUserWithInvitation(Invitation inv, Action<User> onComplete, Action<string> onError, bool useCurrentUserId)
         {
             User userInDb = new User();
 
-            _sm.StartCoroutine(userInDb.GetAllWithTask<User>(userList => { HandleReceivedUserList(userList, inv, onComplete, onError, useCurrentUserId); }, null,
+            _sm.StartCoroutine(userInDb.GetAllWithTask<User>(userList => { HandleReceivedUserList(userList, inv, onComplete, onError, useCurrentUserId); }, err =>
+                {
+                    onError?.Invoke(err);
+                    OnFailure(err);
+                },
                 inv.InviteeEmail, "Email", false));
         }
         
@@ -988,6 +997,9 @@ namespace App
                     return;
                 }
             }
+
+            onError?.Invoke("Could not create user from invitation");
+            OnFailure("Could not create user from invitation");
         }
         
         
