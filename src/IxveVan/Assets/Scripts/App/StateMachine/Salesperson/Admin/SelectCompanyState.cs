@@ -123,8 +123,8 @@ public class SelectCompanyState : State
 
         SortCompanies();
 
-        _sm.SelectCompany_Salesperson_InfoPanel.SetActive(_companies[0].Item1.UserType == User.UserTypes.Salesperson && _companies[0].Item1.UserRole == User.UserRoles.Admin && _companies.Count < 2);
-        _sm.SelectCompany_Customer_InfoPanel.SetActive(_companies[0].Item1.UserType == User.UserTypes.Customer && _companies.Count < 2);
+        _sm.SelectCompany_Salesperson_InfoPanel.SetActive(_companies.Count > 0 && _companies[0].Item1.UserType == User.UserTypes.Salesperson && _companies[0].Item1.UserRole == User.UserRoles.Admin && _companies.Count < 2);
+        _sm.SelectCompany_Customer_InfoPanel.SetActive(_companies.Count > 0 && _companies[0].Item1.UserType == User.UserTypes.Customer && _companies.Count < 2);
 
         _sm.SelectCompany_ScrollController.SetList(_companies);
     }
