@@ -131,7 +131,7 @@ public class ChangeTimezone : State
         {
             (string Iana, TimeZoneInfo Info) tz = timeZones[changeTimezone_Dropdown_AvailableTimezones.value];
             newTimezoneIANA = tz.Iana;
-            newTimezone = TimeZoneInfo.FindSystemTimeZoneById(TZConvert.IanaToWindows(newTimezoneIANA));
+            newTimezone = tz.Info;
         }
         catch (Exception e)
         {
