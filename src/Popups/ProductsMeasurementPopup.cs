@@ -427,7 +427,7 @@ namespace App
         private void OnFinish()
         {
             _productMeasurement.AllowedOptions = _allowedOptions;
-            _productMeasurement.DefaultOption = _allowedOptions.Count < 2 ? _allowedOptions[0] : _selectedDefaultOption;
+            _productMeasurement.DefaultOption = _allowedOptions.Count < 2 || !_allowedOptions.Contains(_selectedDefaultOption) ? _allowedOptions[0] : _selectedDefaultOption;
             GoBack();
             _onSaveAction();
         }
