@@ -68,6 +68,7 @@ namespace App
                 visualizeButton.onClick.AddListener(Visualize);
             }
             
+            selectToggle.SetIsOnWithoutNotify(data.Selected);
             selectToggle.onValueChanged.AddListener(OnSelectedChanged);
             _onModelSelected = onModelSelected;
             productNameLabel.text = data.ProductModel != null ? data.ProductModel.ModelName : "Undecided";
@@ -242,7 +243,7 @@ namespace App
         {
             if (_downloadProductIconCoroutine != null)
             {
-                StopCoroutine(_downloadProductIconCoroutine);
+                GetStorageManager().StopCoroutine(_downloadProductIconCoroutine);
                 _downloadProductIconCoroutine = null;
             }
             StopAllCoroutines();
