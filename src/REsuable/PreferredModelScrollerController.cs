@@ -145,6 +145,10 @@ namespace App
                 return;
             }
 
+            _data[0].SelectedToggle?.SetIsOnWithoutNotify(false);
+            _data[0].Selected = false;
+            _data[0].LinkedCellView?.MarkSelected(false);
+
             for (var index = 1; index < _data.Count; index++)
             {
                 if (_data[index].ProductModel.Id.Equals(model.Id))
