@@ -170,7 +170,7 @@ public class NameYourProjectState : State
         {
             project.ProjectCta = (ProjectCTA)company.DefaultProjectOverviewCta;
             project.AddOrUpdateDb(OnAddedProjectSuccess);
-        }, null, false, false, true, 3));
+        }, (string error) => { project = null; }, false, false, true, 3));
     }
 
     /// <summary>
