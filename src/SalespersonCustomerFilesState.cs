@@ -74,6 +74,7 @@ public class SalespersonCustomerFilesState : CustomerMainState
     {
         CloseDotMenuIfAny();
 
+        _failedToGetProjectsAndFiles = false;
         _sharedFiles.Clear();
         _projects.Clear();
 
@@ -148,7 +149,10 @@ public class SalespersonCustomerFilesState : CustomerMainState
     {
         if (_failedToGetProjectsAndFiles)
         {
+            _failedToGetProjectsAndFiles = false;
+            AppManager.SetLoadingScreen(false);
             _sm.Back();
+            return;
         }
 
         // Remove multiple instances of the same file.
