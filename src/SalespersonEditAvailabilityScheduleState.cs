@@ -308,6 +308,11 @@ public class SalespersonEditAvailabilityScheduleState : State
     
     private void UpdateOrCreateSchedule()
     {
+        bool wasEditing = editingSchedule;
+        int savedIdx = scheduleIdx;
+        Schedule savedSchedule = schedule;
+        Schedule previousActiveSchedule = salesperson.ActiveSchedule;
+        Schedule previousSchedule = wasEditing ? salesperson.AvailableSchedules[savedIdx] : null;
         if (editingSchedule)
         {
             // Check if the schedule we updated was the active
@@ -322,7 +327,21 @@ public class SalespersonEditAvailabilityScheduleState : State
         {
             salesperson.AvailableSchedules.Add(schedule);
         }
-        _sm.StartCoroutine(salesperson.AddOrUpdateDbWithTask(OnSalespersonUpdatedSuccess, null));
+        _sm.StartCoroutine(salesperson.AddOrUpdateDbWithTask(OnSalespersonUpdatedSuccess, error =>
+        {
+            if (wasEditing)
+            {
+                salesperson.AvailableSchedules[savedIdx] = previousSchedule;
+            }
+            else
+            {
+                salesperson.AvailableSchedules.Remove(savedSchedule);
+            }
+            salesperson.ActiveSchedule = previousActiveSchedule;
+            AppManager.SetLoadingScreen(false);
+            _sm.Popup_ErrorMessagePopup.Display(error?.ToString(), 3);
+            Debug.Log(error);
+        }));
     }
     private void OnSalespersonUpdatedSuccess()
     {
