@@ -413,6 +413,10 @@ namespace App
                         onSuccess();
                     });
                 });
+            }, error =>
+            {
+                AppManager.SetLoadingScreen(false);
+                onFailure(error);
             }));
         }
         
@@ -447,6 +451,10 @@ namespace App
                         onSuccess();
                     });
                 });
+            }, error =>
+            {
+                AppManager.SetLoadingScreen(false);
+                onFailure(error);
             }));
         }
         
