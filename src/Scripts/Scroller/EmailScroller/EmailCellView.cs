@@ -32,7 +32,10 @@ namespace EmailScroller
         {
             InputField_Email.onValueChanged.RemoveListener(EmailChanged);
             Button_Delete.onClick.RemoveListener(ButtonDeleteClicked);
-            data.CellView = null;
+            if (data != null)
+            {
+                data.CellView = null;
+            }
             data = null;
 
             if (Outline)
