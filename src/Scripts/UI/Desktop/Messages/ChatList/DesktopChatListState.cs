@@ -88,7 +88,7 @@ namespace Desktop
            "Contributors",
            _sm.AuthManager.User.Id
          }}, true, false, 3, 0));
-            UniTaskUtility.AddToList(customer.GetAllWithTask<User>((users) => GetTeamSuccess(generation, users), GetCustomersFailure, new Dictionary<string, string> {
+            UniTaskUtility.AddToList(customer.GetAllWithTask<User>((users) => GetTeamSuccess(generation, users), (error) => { if (generation == _loadGeneration) GetCustomersFailure(error); }, new Dictionary<string, string> {
         {
          "UserType",
          User.UserTypes.Salesperson.ToString()
@@ -97,7 +97,7 @@ namespace Desktop
          "CompanyId",
          _sm.AuthManager.User.CompanyId
        }}, null, true, false, 3, 0));
-            UniTaskUtility.AddToList(customer.GetAllWithTask<User>((users) => GetCustomersSuccess(generation, users), GetCustomersFailure, new Dictionary<string, string> {
+            UniTaskUtility.AddToList(customer.GetAllWithTask<User>((users) => GetCustomersSuccess(generation, users), (error) => { if (generation == _loadGeneration) GetCustomersFailure(error); }, new Dictionary<string, string> {
         {
          "UserType",
          User.UserTypes.Customer.ToString()
@@ -189,6 +189,8 @@ namespace Desktop
 
         private void GetCustomersFailure(string error)
         {
+            _loadGeneration++;
+            App.AppManager.SetLoadingScreen(false);
             _sm.Back();
         }
 
