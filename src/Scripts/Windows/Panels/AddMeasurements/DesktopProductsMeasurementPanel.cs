@@ -443,7 +443,7 @@ namespace Desktop
             }
             else
             {
-                _productMeasurement.DefaultOption = _selectedDefaultOption;
+                _productMeasurement.DefaultOption = _allowedOptions.Contains(_selectedDefaultOption) ? _selectedDefaultOption : _allowedOptions[0];
             }
 
             GoBack();
