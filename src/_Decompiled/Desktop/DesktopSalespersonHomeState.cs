@@ -238,10 +238,17 @@ public class DesktopSalespersonHomeState : State
 				}, delegate
 				{
 					Debug.Log((object)"CALL TEST: ERROR AT THE CALL REQUEST UPDATE");
+					AppManager.SetLoadingScreen(enable: false, null, 0f);
+					_sm.Popup_ErrorMessagePopup.Display("Could not accept call. Please try again.", 3f);
+					callRequest.Accepted = false;
+					DismissCall(callRequest);
 				}));
 			}, delegate
 			{
 				Debug.Log((object)"CALL TEST: ERROR AT THE ADDING AGORA TOKEN TO THE CALL");
+				AppManager.SetLoadingScreen(enable: false, null, 0f);
+				_sm.Popup_ErrorMessagePopup.Display("Could not accept call. Please try again.", 3f);
+				DismissCall(callRequest);
 			}));
 		}
 	}
