@@ -59,7 +59,7 @@ public class CustomerProjectOverviewSalesProfileState : Aldalix.FiniteStateMachi
         _sm.CustomerProjectOverviewSalesProfile_Label_Name.text = _salesperson != null ? _salesperson.FullNameOrEmail : "";
         _sm.CustomerProjectOverviewSalesProfile_Label_Title.text = _salesperson != null ? _salesperson.JobTitleOrDefault : "";
         _sm.CustomerProjectOverviewSalesProfile_Label_Email.text = _salesperson != null ? _salesperson.Email : "";
-        _sm.CustomerProjectOverviewSalesProfile_Label_Phone.text = _salesperson != null ? _salesperson.PhoneNumber.ToString(): "";
+        _sm.CustomerProjectOverviewSalesProfile_Label_Phone.text = _salesperson != null && _salesperson.PhoneNumber != null ? _salesperson.PhoneNumber.ToString(): "";
    }
 
     public override void Clear()
