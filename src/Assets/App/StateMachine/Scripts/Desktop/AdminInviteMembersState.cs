@@ -125,7 +125,8 @@ namespace Desktop
                     },
                     delegate (string error)
                     {
-                        // do nothing
+                        emailsData[index].CellView?.ShowWarning("Could not check email");
+                        _checkPassed = false;
                     }, new Dictionary<string, string>{ { "UserType", User.UserTypes.Salesperson.ToString() }, { "CompanyId", _sm.AuthManager.User.CompanyId }, { "Email", emailsData[index].Email } }
                 ));
             }
