@@ -141,6 +141,7 @@ public class SalespersonAdminChangeAssignedTeamMemberState : State
     private void OnCustomerUpdatedSalespersonIdFailure(string error)
     {
         AppManager.SetLoadingScreen(false);
+        _sm.Popup_ErrorMessagePopup.Display(error);
     }
 
     //Helper functions
