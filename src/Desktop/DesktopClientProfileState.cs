@@ -128,7 +128,7 @@ namespace Desktop
             _sm.SalespersonViewsClients_Text_FilesCount.text = _sharedFiles.Count.ToString();
             _sm.SalespersonViewsClients_Text_ClientName.text = _customer != null ? _customer.FullNameOrEmail : "";
             _sm.SalespersonViewsClients_Text_CustomerEmail.text = _customer != null ? _customer.Email : "";
-            _sm.SalespersonViewsClients_Text_CustomerPhoneNumber.text = _customer != null ? _customer.PhoneNumber.ToString() : "";
+            _sm.SalespersonViewsClients_Text_CustomerPhoneNumber.text = _customer != null && _customer.PhoneNumber != null ? _customer.PhoneNumber.ToString() : "";
             _sm.SalespersonViewsClients_Text_AssignedPerson.text = _associatedUser != null ? _associatedUser.FullNameOrEmail : "";
         }
 
