@@ -65,7 +65,7 @@ namespace App
             _webViewManager.OnMessageFromJS += OnWebViewSignedMessage;
 
             StartCoroutine(BoldSignManager.instance.GetDocumentProperties(_sharedFile.BoldSignDocumentId,
-                                                OnDocumentGet));
+                                                OnDocumentGet, error => { HandleError(error); Clean(); }));
         }
 
         private void OnDocumentGet(DocumentProperties documentProperties)
@@ -117,7 +117,7 @@ namespace App
 
                                                         _webViewManager.OnPageLoaded += LoadPage;
                                                         _webViewManager.LoadFromStreamingAssets(CustomHtmlFileName);
-                                                    }));
+                                                    }, error => { HandleError(error); Clean(); }));
         }
 
         /// <summary>
@@ -145,7 +145,7 @@ namespace App
 
         private void HandleSenderIdentity(string email)
         {
-            StartCoroutine(BoldSignManager.instance.GetSenderIdentity(email, OnGetSenderIdentity));
+            StartCoroutine(BoldSignManager.instance.GetSenderIdentity(email, OnGetSenderIdentity, error => { HandleError(error); Clean(); }));
         }
 
         private void OnGetSenderIdentity(SenderIdentityViewModel model)
@@ -268,7 +268,7 @@ namespace App
                     return;
 
                 LoadPage(result);
-            }
+            }, error => { HandleError(error); Clean(); }
             ));
         }
 
