@@ -110,7 +110,7 @@ namespace App
             modelFilePicker.gameObject.SetActive(false);
             modelLoadingBar.SetActive(true);
 
-            _downloadProductModelCoroutine = StartCoroutine(_sm.Download(_data.GetFirebaseStoragePath(), _data.GetLocalStoragePath(), _data.FileDisplayName, DownloadModelSuccess));
+            _downloadProductModelCoroutine = StartCoroutine(_sm.Download(_data.GetFirebaseStoragePath(), _data.GetLocalStoragePath(), _data.FileDisplayName, DownloadModelSuccess, _ => { modelLoadingBar.SetActive(false); modelFilePicker.gameObject.SetActive(true); }));
         }
 
         private void DownloadSuccess(string filePath)
