@@ -229,7 +229,9 @@ public class SalespersonSendQuoteState : State
                             DisplayApproveRequestPopup();
                         }, (error) =>
                         {
-
+                            Debug.LogError(error);
+                            AppManager.SetLoadingScreen(false);
+                            App.AppManager.instance.LogErrorPopup("An error occurred while sending your quote.");
                         }));
                         break;
 
@@ -246,7 +248,9 @@ public class SalespersonSendQuoteState : State
                     DisplayApproveRequestPopup();
                 }, (error) =>
                 {
-
+                    Debug.LogError(error);
+                    AppManager.SetLoadingScreen(false);
+                    App.AppManager.instance.LogErrorPopup("An error occurred while sending your quote.");
                 }));
             }
         }, (error) =>
