@@ -118,6 +118,7 @@ public class SalespersonDeleteAccountConfirmationState : State
     IEnumerator ArchiveUsersAndCompanies(List<User> users)
     {
         bool done = true;
+        bool failed = false;
         foreach (User user in users)
         {
             while (!done)
@@ -138,6 +139,7 @@ public class SalespersonDeleteAccountConfirmationState : State
                     }, (error) =>
                     {
                         _sm.Popup_ErrorMessagePopup.Display(error);
+                        failed = true;
                         done = true;
                     });
                 }
@@ -150,6 +152,7 @@ public class SalespersonDeleteAccountConfirmationState : State
                     }, (error) =>
                     {
                         _sm.Popup_ErrorMessagePopup.Display(error);
+                        failed = true;
                         done = true;
                     });
                 }
@@ -162,6 +165,9 @@ public class SalespersonDeleteAccountConfirmationState : State
         }
 
         AppManager.SetLoadingScreen(false);
+
+        if (failed)
+            yield break;
 
         _sm.GotIt_Popup.Open("All your profiles have been deactivated", () =>
         {
