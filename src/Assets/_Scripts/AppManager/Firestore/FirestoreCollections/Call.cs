@@ -69,7 +69,7 @@ namespace App
             string t = "";
             if ((DateTimeUtility.ToUniversalTime(DateTime.Now, user) - DateTimeUtility.ToUniversalTime(ScheduledDateTime, user)).TotalDays <= 1)
             {
-                if (DateTime.Now.Day == DateTimeUtility.ToLocalTime(ScheduledDateTime, user).Day)
+                if (DateTime.Now.Date == DateTimeUtility.ToLocalTime(ScheduledDateTime, user).Date)
                 {
                     t = "Today " + DateTimeUtility.GetFormattedTime_UTCtoLocalTime(ScheduledDateTime, user);
                 }

@@ -88,7 +88,7 @@ namespace SalespersonActivityListScroller
             var currentDateTimeLocalized = App.DateTimeUtility.ToLocalTime(DateTime.SpecifyKind(DateTime.UtcNow, DateTimeKind.Utc), localUser);
 
 			var isWithin24Hours = (currentDateTimeLocalized - activityDateTimeLocalized).TotalDays <= 1d;
-            if (isWithin24Hours && currentDateTimeLocalized.Day == activityDateTimeLocalized.Day)
+            if (isWithin24Hours && currentDateTimeLocalized.Date == activityDateTimeLocalized.Date)
             {
                 //same day
                 return activityDateTimeLocalized.ToString("hh:mm tt", CultureInfo.InvariantCulture);
