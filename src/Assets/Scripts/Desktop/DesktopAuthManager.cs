@@ -810,9 +810,13 @@ namespace Desktop
                 if (invitations != null && invitations.Count != 0)
                     CreateUserWithInvitation(invitations[0], onComplete, onError,false);
                 else
+                {
+                    onError?.Invoke("Could not find the invitation");
                     OnFailure("Could not find the invitation"); 
+                }
             }, (string error) =>
             {
+                onError?.Invoke("Invitation fetch failed: "+error);
                 OnFailure("Invitation fetch failed: "+error);
             }, token,"Token"));
             
@@ -823,7 +827,11 @@ namespace Desktop
             _sm.StartCoroutine(user.GetAllWithTask((List<User> users) =>
             {             
                 HandleReceivedUserList(users, inv, onComplete, onError, useCurrentUserId);
-            }, null, inv.InviteeEmail, "Email"));
+            }, (string error) =>
+            {
+                onError?.Invoke(error);
+                OnFailure(error);
+            }, inv.InviteeEmail, "Email"));
         }
         private void HandleReceivedUserList(List<User> userList, Invitation inv, Action<App.User> onComplete, Action<string> onError,bool useCurrentUserId)
         {
@@ -919,7 +927,8 @@ namespace Desktop
                 
             }
 
-            
+            onError?.Invoke("Could not create user from invitation");
+            OnFailure("Could not create user from invitation");
         }
        
         private void GetUserFromInvitation(string uid,Action<App.User> onComplete, Action<string> onError)
