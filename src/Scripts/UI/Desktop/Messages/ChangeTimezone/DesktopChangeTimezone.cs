@@ -94,7 +94,7 @@ namespace Desktop
 			try
 			{
 				newTimezoneIANA = selectedTimeZone;
-				newTimezone = TimeZoneInfo.FindSystemTimeZoneById(TimeZoneConverter.TZConvert.IanaToWindows(newTimezoneIANA));
+				newTimezone = availableTimezonesIANA[newTimezoneIANA];
 			}
 			catch (Exception e)
 			{
