@@ -82,9 +82,7 @@ namespace App
             {
                 try
                 {
-                    string windowsIanaConvertedTimeZoneId = TimeZoneConverter.TZConvert.IanaToWindows(TimeZoneId);
-
-                    return TimeZoneInfo.FindSystemTimeZoneById(windowsIanaConvertedTimeZoneId);
+                    return TimeZoneConverter.TZConvert.GetTimeZoneInfo(TimeZoneId);
                 }
                 catch (Exception ex)
                 {
