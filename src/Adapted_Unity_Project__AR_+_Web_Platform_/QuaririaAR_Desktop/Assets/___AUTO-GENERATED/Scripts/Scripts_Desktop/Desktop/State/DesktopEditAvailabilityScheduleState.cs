@@ -319,6 +319,9 @@ namespace Desktop
 
         private void UpdateOrCreateSchedule()
         {
+            List<Schedule> schedulesBefore = new List<Schedule>(salesperson.AvailableSchedules);
+            Schedule activeScheduleBefore = salesperson.ActiveSchedule;
+
             if (editingSchedule)
             {
                 if (salesperson.AvailableSchedules[scheduleIdx].Id == salesperson.ActiveSchedule.Id)
@@ -332,7 +335,11 @@ namespace Desktop
                 salesperson.AvailableSchedules.Add(schedule);
             }
 
-            _sm.StartCoroutine(salesperson.AddOrUpdateDbWithTask(OnSalespersonUpdatedSuccess, null, null));
+            _sm.StartCoroutine(salesperson.AddOrUpdateDbWithTask(OnSalespersonUpdatedSuccess, error =>
+            {
+                salesperson.AvailableSchedules = schedulesBefore;
+                salesperson.ActiveSchedule = activeScheduleBefore;
+            }, null));
         }
 
         private void OnSalespersonUpdatedSuccess()
