@@ -258,12 +258,15 @@ public class SalespersonHomeState : SalespersonMainState
                 {
                     App.AppManager.SetLoadingScreen(false);
                     Debug.Log("CALL TEST: ERROR AT THE CALL REQUEST UPDATE");
+                    callRequest.Accepted = false;
+                    DismissCall(callRequest);
                 }
                 ));
             }, error =>
             {
                 App.AppManager.SetLoadingScreen(false);
                 Debug.Log("CALL TEST: ERROR AT THE ADDING AGORA TOKEN TO THE CALL");
+                DismissCall(callRequest);
             }
         ));
     }

@@ -641,11 +641,14 @@ public class CustomerHomeState : CustomerMainState
                 onAddFailure: (error) =>
                 {
                     Debug.Log("CALL TEST: ERROR AT THE CALL REQUEST UPDATE");
+                    callRequest.Accepted = false;
+                    DismissCall(callRequest);
                 }));
             },
             onAddFailure: (error) =>
             {
                 Debug.Log("CALL TEST: ERROR AT THE ADDING AGORA TOKEN TO THE CALL");
+                DismissCall(callRequest);
             }));     
     }
 
