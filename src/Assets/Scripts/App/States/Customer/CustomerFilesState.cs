@@ -156,6 +156,7 @@ public class CustomerFilesState : CustomerMainState
         if (_failedToGetProjectsAndFiles)
         {
             _sm.Back(); 
+            return;
         }
 
         // Remove duplicates that may occur from having the same user creating 2 different projects and tags associated with them. 
