@@ -430,7 +430,7 @@ namespace Desktop
         {
             if (product.Icon != null)
             {
-                UploadIcon(() => { OnCompleted(); });
+                UploadIcon(() => { OnCompleted(); }, (string error) => { _sm.Popup_ErrorMessagePopup.Display(error, 3); });
             }
             else if (productBeforeEdit != null && productBeforeEdit.Icon != null)
             {
@@ -446,8 +446,12 @@ namespace Desktop
         {
             if (product.Model != null || product.Models.Count > 0)
             {
-                UploadModel(() => { OnCompleted(); }, (string error)
-                    => DeleteIconInStorage());
+                UploadModel(() => { OnCompleted(); }, (string error) =>
+                {
+                    if (productBeforeEdit == null)
+                        DeleteIconInStorage();
+                    _sm.Popup_ErrorMessagePopup.Display(error, 3);
+                });
             }
             else if (productBeforeEdit != null && productBeforeEdit.Model != null)
             {
@@ -527,15 +531,22 @@ namespace Desktop
 
         private void UploadModel(Action UploadSuccess, Action<string> UploadFailure = null)
         {
+            string uploadError = null;
+            Action<string> onUploadError = error => uploadError ??= error;
+
             foreach (var model in product.Models)
             {
                 if(model.File != null)
-                    UniTaskUtility.AddToList(_sm.StorageManager.Upload(model.File, model.GetFirebaseStoragePath(), model.FileDisplayName));
+                    UniTaskUtility.AddToList(_sm.StorageManager.Upload(model.File, model.GetFirebaseStoragePath(), model.FileDisplayName, null, onUploadError));
                 if (model.Icon != null && model.Icon.File != null)
-                    UniTaskUtility.AddToList(_sm.StorageManager.Upload(model.Icon.File, model.Icon.GetFirebaseStoragePath(), model.Icon.FileDisplayName));
+                    UniTaskUtility.AddToList(_sm.StorageManager.Upload(model.Icon.File, model.Icon.GetFirebaseStoragePath(), model.Icon.FileDisplayName, null, onUploadError));
             }
 
-            UniTaskUtility.WaitAllInParallel(_sm.StorageManager, UploadSuccess).Forget();
+            UniTaskUtility.WaitAllInParallel(_sm.StorageManager, () =>
+            {
+                if (uploadError == null) UploadSuccess();
+                else UploadFailure?.Invoke(uploadError);
+            }).Forget();
         }
 
         private void DeleteProduct()
