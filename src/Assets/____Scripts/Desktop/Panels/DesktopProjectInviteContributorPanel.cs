@@ -183,15 +183,18 @@ namespace Desktop
                 return;
             }
 
-            SentServiceMessages();
-
             List<User> newContributors = _companyUsers.Where(x => _selectedContributors.Contains(x.Id)).ToList();
             _contributors.AddRange(newContributors);
             _project.Contributors.AddRange(_selectedContributors);
             
-            _project.AddOrUpdateDb(OnProjectUpdate, (string error) =>
+            _project.AddOrUpdateDb(() =>
             {
+                SentServiceMessages();
                 OnProjectUpdate();
+            }, (string error) =>
+            {
+                _contributors.RemoveAll(newContributors.Contains);
+                _project.Contributors.RemoveAll(_selectedContributors.Contains);
             });
         }
         
