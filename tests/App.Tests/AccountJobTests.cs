@@ -56,7 +56,7 @@ namespace App.Tests
             var me = sm.AuthManager.User;
             var client = new User { Id = Guid.NewGuid().ToString("N"), CompanyId = me.CompanyId, AssociatedUserId = me.Id,
                 UserType = User.UserTypes.Customer, UserRole = User.UserRoles.Regular, FirstName = first, LastName = "Client", Email = email,
-                PhoneNumber = new PhoneNumber { Value = "5550000" } };
+                PhoneNumber = new PhoneNumber("5550000", new Country { CountryCode = "+1" }) };
             client.FirebaseUserId = client.Id;
             client.AddOrUpdateDb();
             FrameLoop.RunUntilIdle();
@@ -124,10 +124,37 @@ namespace App.Tests
             FrameLoop.RunUntilIdle();
             Assert.Same(sm.salespersonClientProfileState, sm.GetCurrentState());
             Assert.Equal("Cleo Client", sm.SalespersonViewsClients_Text_ClientName.text);
+            string opened = null;
+            Action<string> onOpened = url => opened = url;
+            Application.UrlOpened += onOpened;
+            try { Run(sm, "click SalespersonViewsClients_Button_SendTextMessage"); }
+            finally { Application.UrlOpened -= onOpened; }
+            Assert.Equal("sms:15550000", opened);
 
             Run(sm, "click SalespersonViewsClients_Button_Archive");
             Run(sm, "click Popup_ConfirmationPopup_Title_ColorsReverted/ConfirmButtonDesign2");
             Assert.True(Load(sm, new User(client.Id)).IsArchived);
+        }
+
+        // The admin panel's customer profile: a client who gave no phone number, and only the client's files are counted.
+        [Fact]
+        public void AdminPanelShowsAClientWithNoPhoneAndCountsOnlyTheClientsFiles()
+        {
+            var sm = RegisterAdmin("m21b-admin@example.com", "M21bCo");
+            var client = AddClient(sm, "m21b-client@example.com", "Ciro");
+            client.PhoneNumber = null;
+            client.AddOrUpdateDb();
+            var me = sm.AuthManager.User;
+            new SharedFile(new GenericFile(me.CompanyId, "price-list.pdf", new byte[] { 1 }), me.Id, me.Id, me.CompanyId).AddOrUpdateDb();
+            FrameLoop.RunUntilIdle();
+
+            Run(sm, "click SalespersonViewsHome_Button_Settings", "click SalespersonViewsAdminSettings_Button_AdminsPanel",
+                "click SalespersonViewsAdminPanel_Button_Customers", "click row0/button");
+            Assert.Same(sm.salespersonAdminClientsProfileState, sm.GetCurrentState());
+            Assert.Equal("Ciro Client", sm.SalespersonViewsAdminClientsProfileInformation_Text_ClientName.text);
+            Assert.Equal("", sm.SalespersonViewsAdminClientsProfileInformation_Text_PhoneNumber.text);
+            Assert.Equal("0", sm.SalespersonViewsAdminClientsProfileInformation_Text_FilesCount.text);
+            Assert.False(sm.Loading_Screen_Canvas.enabled);
         }
             [Fact]
         public void M22_InviteATeamMemberThenArchiveAMemberFromItsProfile()
@@ -163,12 +190,17 @@ namespace App.Tests
             var sm = RegisterAdmin("m23-admin@example.com", "M23Co");
             var icon = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "m23-icon.png");
             System.IO.File.WriteAllBytes(icon, new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 });
+            var model = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "m23-model.gltf");
+            System.IO.File.WriteAllText(model, "{\"asset\":{\"version\":\"2.0\"}}");
             Run(sm, "click SalespersonViewsHome_Button_Settings", "click SalespersonViewsAdminSettings_Button_AdminsPanel",
                 "click SalespersonViewsAdminPanel_Button_CompanyProducts", "click SalespersonViewsAdminProductsPanel_Button_AddProduct",
                 "type SalespersonViewsAdminAddEditProductsPanel_InputField_ProductName Window", $"file {icon}",
                 "click SalespersonViewsAdminAddEditProductsPanel_FilePicker_Icon/UploadFileButton",
+                $"file {model}", "click SalespersonViewsAdminAddEditProductsPanel_FilePicker_Model/UploadFileButton",
                 "click SalespersonViewsAdminAddEditProductsPanel_Button_AddMeasurement", "click Popup_ConfirmationPopup_Title/ConfirmButtonDesign2",
-                "type SalespersonViewsAdminProductMeasurementPanel_InputField_MeasurementName Width", "click SalespersonViewsAdminProductMeasurementPanel_Button_Save",
+                "type SalespersonViewsAdminProductMeasurementPanel_InputField_MeasurementName Width",
+                "click SalespersonViewsAdminProductMeasurementPanel_Toggle_OptionFreeStyle" /* the default option, unless changed */,
+                "click SalespersonViewsAdminProductMeasurementPanel_Button_Save",
                 "click SalespersonViewsAdminAddEditProductsPanel_ListViewer_Measurements/Edit", "click Popup_ConfirmationPopup_Title/ConfirmButtonDesign2" /* Edit */,
                 "type SalespersonViewsAdminProductMeasurementPanel_InputField_MeasurementName Inner width", "click SalespersonViewsAdminProductMeasurementPanel_Button_Save",
                 "click SalespersonViewsAdminAddEditProductsPanel_Button_MainAction");
@@ -177,7 +209,9 @@ namespace App.Tests
             var product = Query<Product>(sm, "CompanyId", sm.AuthManager.User.CompanyId).Single();
             Assert.Equal("Window", product.Name);
             Assert.Equal("Inner width", product.RequiredMeasurements.Single().Name);
+            Assert.Contains(product.RequiredMeasurements.Single().DefaultOption, product.RequiredMeasurements.Single().AllowedOptions);
             Assert.NotNull(product.Icon);
+            Assert.True(System.IO.File.Exists(System.IO.Path.Combine(Environment.GetEnvironmentVariable("FIREBASE_DATA"), "storage", product.Model.GetFirebaseStoragePath())));
         }
             [Fact]
         public void M24_AdminRenamesTheCompanyGivesALogoAndChoosesCompanySettings()
@@ -286,7 +320,15 @@ namespace App.Tests
             var phone = RegisterAdmin("d11-admin@example.com", "D11Co");
             var client = AddClient(phone, "d11-client@example.com", "Dina");
             var sm = StartDesktop(phone, "d11-admin@example.com");
+            // A click outside the invite panel closes it and sends nothing.
             Run(sm, "click clientsButton/button", "click SalespersonViewsClients_Button_InviteClients",
+                "type salespersonViewsInviteNewClients_InputField_Email d11-left@example.com");
+            sm.salespersonViewsInviteNewClients_OutSideClickChecker.onOutSideClick.Invoke();
+            FrameLoop.RunUntilIdle();
+            Assert.Empty(Query<Invitation>(sm, "InviteeEmail", "d11-left@example.com"));
+            Assert.DoesNotContain("salespersonViewsInviteNewClients_InputField_Email", PlayerConsole.Screen(sm));
+
+            Run(sm, "click SalespersonViewsClients_Button_InviteClients",
                 "type salespersonViewsInviteNewClients_InputField_Email d11-new@example.com", "type salespersonViewsInviteNewClients_InputField_Firstname Nora",
                 "type salespersonViewsInviteNewClients_InputField_Lastname New", "click salespersonViewsInviteNewClients_Button_SendInvites");
             Assert.Equal("Nora", Query<Invitation>(sm, "InviteeEmail", "d11-new@example.com").Single().InviteeFirstName);
@@ -410,6 +452,10 @@ namespace App.Tests
             Assert.Equal("Evenings", saved.ActiveSchedule.Description);
             Assert.True(saved.ActiveSchedule.ScheduleDays[4].IsEnabled);
             Assert.Equal(2, saved.ActiveSchedule.ScheduleDays[4].ScheduleSlots.Count);
+            // The former default, picked and then deleted, does not come back as the active schedule.
+            Run(sm, "click selectToggle#1", "click delete", "click SalespersonViewsAvailability_Button_Save");
+            Assert.Equal("Evenings", Load(sm, new User(id)).ActiveSchedule.Description);
+            Run(sm, "click SalespersonViewsProfileInformation_Button_ChangeAvailability");
 
             Run(sm, "click SalespersonViewsAvailability_Button_Back", "click SalespersonViewsProfileInformation_Button_ArchiveAccount",
                 "type Popup_ConfirmationPopup_TitleInputPassword/InputField d16-admin@example.com", "type Popup_ConfirmationPopup_TitleInputPassword/InputFieldPassword secret123",
