@@ -7,7 +7,7 @@ using Xunit;
 
 namespace App.Tests
 {
-    // Jobs M20-M28 and D11-D17: a company admin registered through the console as the app does, then its screens.
+    // A company admin registered through the console as the app does, then its screens.
     public class AccountJobTests
     {
         // Register (Register → verify the emailed link → Proceed → personal information → Skip invites): at SalespersonHomeState.
@@ -50,7 +50,7 @@ namespace App.Tests
             foreach (var line in lines) PlayerConsole.Run(line, sm);
         }
 
-        // A client of this salesperson, as accepting an invitation leaves it (the invitation link is job M3's).
+        // A client of this salesperson, as accepting an invitation leaves it (the invitation link is tested in AuthJobTests).
         static User AddClient(AppStateMachine sm, string email, string first)
         {
             var me = sm.AuthManager.User;
@@ -80,7 +80,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void M20_CreateATaskForAClientShowsItOnHomeAndTickingCompletesIt()
+        public void CreateATaskForAClientShowsItOnHomeAndTickingCompletesIt()
         {
             var sm = RegisterAdmin("m20-admin@example.com", "M20Co");
             AddClient(sm, "m20-client@example.com", "Carla");
@@ -106,7 +106,7 @@ namespace App.Tests
             Assert.Equal("1", sm.SalespersonViewsHome_Text_ActivityCount.text);
         }
             [Fact]
-        public void M21_InviteAClientThenArchiveAClientFromItsProfile()
+        public void InviteAClientThenArchiveAClientFromItsProfile()
         {
             var sm = RegisterAdmin("m21-admin@example.com", "M21Co");
             Run(sm, "click SalespersonViewsMain_Button_Clients", "click SalespersonViewsClients_Button_InviteClients",
@@ -157,7 +157,7 @@ namespace App.Tests
             Assert.False(sm.Loading_Screen_Canvas.enabled);
         }
             [Fact]
-        public void M22_InviteATeamMemberThenArchiveAMemberFromItsProfile()
+        public void InviteATeamMemberThenArchiveAMemberFromItsProfile()
         {
             var sm = RegisterAdmin("m22-admin@example.com", "M22Co");
             Run(sm, "click SalespersonViewsMain_Button_Team", "click SalespersonViewsTeamList_Button_AddTeamMember",
@@ -185,7 +185,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void M23_AdminAddsAProductWithAMeasurementAndAnIcon()
+        public void AdminAddsAProductWithAMeasurementAndAnIcon()
         {
             var sm = RegisterAdmin("m23-admin@example.com", "M23Co");
             var icon = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "m23-icon.png");
@@ -214,7 +214,7 @@ namespace App.Tests
             Assert.True(System.IO.File.Exists(System.IO.Path.Combine(Environment.GetEnvironmentVariable("FIREBASE_DATA"), "storage", product.Model.GetFirebaseStoragePath())));
         }
             [Fact]
-        public void M24_AdminRenamesTheCompanyGivesALogoAndChoosesCompanySettings()
+        public void AdminRenamesTheCompanyGivesALogoAndChoosesCompanySettings()
         {
             var sm = RegisterAdmin("m24-admin@example.com", "M24Co");
             var logo = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "m24-logo.png");
@@ -239,7 +239,7 @@ namespace App.Tests
             Assert.True(company.IsCallSummaryEnabled);
         }
             [Fact]
-        public void M25_ChangeNameTimezoneAndEmailWhichSignsOut()
+        public void ChangeNameTimezoneAndEmailWhichSignsOut()
         {
             var sm = RegisterAdmin("m25-admin@example.com", "M25Co");
             Run(sm, "click SalespersonViewsHome_Button_Settings", "click SalespersonViewsAdminSettings_Button_ProfileInformation",
@@ -265,7 +265,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void M26_AddAScheduleWithWeekdaysAndMakeItActive()
+        public void AddAScheduleWithWeekdaysAndMakeItActive()
         {
             var sm = RegisterAdmin("m26-admin@example.com", "M26Co");
             Run(sm, "click SalespersonViewsHome_Button_Settings", "click SalespersonViewsAdminSettings_Button_ProfileInformation",
@@ -284,7 +284,7 @@ namespace App.Tests
             Assert.Equal(new[] { 8.0, 3.0 }, saved.ActiveSchedule.ScheduleDays[0].ScheduleSlots.Select(s => (s.ToTime - s.FromTime).TotalHours));
         }
             [Fact]
-        public void M27_DeletingTheAccountArchivesItsProfileAndCompanyAndSignsOut()
+        public void DeletingTheAccountArchivesItsProfileAndCompanyAndSignsOut()
         {
             var sm = RegisterAdmin("m27-admin@example.com", "M27Co");
             var me = sm.AuthManager.User;
@@ -300,7 +300,7 @@ namespace App.Tests
             Assert.True(Load(sm, new Company { Id = me.CompanyId }).IsArchived);
         }
             [Fact]
-        public void M28_AllowCallRecordingIsSavedAndLogOutLeadsHome()
+        public void AllowCallRecordingIsSavedAndLogOutLeadsHome()
         {
             var sm = RegisterAdmin("m28-admin@example.com", "M28Co");
             var id = sm.AuthManager.User.Id;
@@ -315,7 +315,7 @@ namespace App.Tests
             Assert.Null(sm.AuthManager.User);
         }
             [Fact]
-        public void D11_DesktopInvitesAClientThenArchivesAClientFromItsProfile()
+        public void DesktopInvitesAClientThenArchivesAClientFromItsProfile()
         {
             var phone = RegisterAdmin("d11-admin@example.com", "D11Co");
             var client = AddClient(phone, "d11-client@example.com", "Dina");
@@ -343,7 +343,7 @@ namespace App.Tests
             Assert.True(Load(sm, new User(client.Id)).IsArchived);
         }
             [Fact]
-        public void D12_DesktopInvitesATeamMemberThenArchivesAMember()
+        public void DesktopInvitesATeamMemberThenArchivesAMember()
         {
             var phone = RegisterAdmin("d12-admin@example.com", "D12Co");
             var me = phone.AuthManager.User;
@@ -369,7 +369,7 @@ namespace App.Tests
             Assert.True(Load(sm, new User(mate.Id)).IsArchived);
         }
             [Fact]
-        public void D13_DesktopAdminAddsAProductWithAMeasurement()
+        public void DesktopAdminAddsAProductWithAMeasurement()
         {
             var phone = RegisterAdmin("d13-admin@example.com", "D13Co");
             var sm = StartDesktop(phone, "d13-admin@example.com");
@@ -386,7 +386,7 @@ namespace App.Tests
             Assert.Equal("Inner height", product.RequiredMeasurements.Single().Name);
         }
             [Fact]
-        public void D14_DesktopAdminRenamesTheCompanyAndChoosesCompanySettings()
+        public void DesktopAdminRenamesTheCompanyAndChoosesCompanySettings()
         {
             var phone = RegisterAdmin("d14-admin@example.com", "D14Co");
             var sm = StartDesktop(phone, "d14-admin@example.com");
@@ -407,7 +407,7 @@ namespace App.Tests
             Assert.True(company.IsCallSummaryEnabled);
         }
             [Fact]
-        public void D15_DesktopChangesNameThenPasswordWhichSignsOut()
+        public void DesktopChangesNameThenPasswordWhichSignsOut()
         {
             var phone = RegisterAdmin("d15-admin@example.com", "D15Co");
             var sm = StartDesktop(phone, "d15-admin@example.com");
@@ -438,7 +438,7 @@ namespace App.Tests
             Assert.Same(sm.salespersonHomeState, sm.GetCurrentState());
         }
             [Fact]
-        public void D16_DesktopAddsADefaultScheduleThenDeletesTheAccount()
+        public void DesktopAddsADefaultScheduleThenDeletesTheAccount()
         {
             var phone = RegisterAdmin("d16-admin@example.com", "D16Co");
             var sm = StartDesktop(phone, "d16-admin@example.com");
@@ -465,7 +465,7 @@ namespace App.Tests
             Assert.True(Load(sm, new Company { Id = Load(sm, new User(id)).CompanyId }).IsArchived);
         }
             [Fact]
-        public void D17_DesktopAllowsCallRecordingReadsTheTermsAndLogsOut()
+        public void DesktopAllowsCallRecordingReadsTheTermsAndLogsOut()
         {
             var phone = RegisterAdmin("d17-admin@example.com", "D17Co");
             var sm = StartDesktop(phone, "d17-admin@example.com");

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace App.Tests
 {
-    // Jobs M7-M10 (AR): a company admin registered through the console makes a project through the salesperson's screens
+    // AR: a company admin registered through the console makes a project through the salesperson's screens
     // (its product is made with the project's data classes) and then measures, takes photos and visualises the model in AR.
     public class ArJobTests
     {
@@ -104,7 +104,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void M7_MeasuresTheProjectsWidthInAr()
+        public void MeasuresTheProjectsWidthInAr()
         {
             var sm = Admin("ar-m7@example.com");
             var project = NewProject(sm, "Window", "Living room");
@@ -127,7 +127,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void M8_QuickMeasurementScreenshotIsSharedAndExported()
+        public void QuickMeasurementScreenshotIsSharedAndExported()
         {
             var sm = Admin("ar-m8@example.com");
             Assert.DoesNotContain("CustomerViewsMeasurementAR_", PlayerConsole.Screen(sm));
@@ -149,7 +149,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void M9_PhotosAreTakenUploadedShownAndDeleted()
+        public void PhotosAreTakenUploadedShownAndDeleted()
         {
             var sm = Admin("ar-m9@example.com");
             var project = NewProject(sm, "Door", "Hall");
@@ -179,7 +179,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void M10_PreferredModelIsPlacedOnTheFloorInAr()
+        public void PreferredModelIsPlacedOnTheFloorInAr()
         {
             var sm = Admin("ar-m10@example.com");
             var project = NewProject(sm, "Chair", "Patio");

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace App.Tests
 {
-    // Jobs M1-M3 and D1-D3: log in (password, remember me, forgot password, several profiles, archived notice), register a
+    // Log in (password, remember me, forgot password, several profiles, archived notice), register a
     // company admin and onboard, accept an emailed invitation (a Branch link; on the desktop the melmebex:// link).
     public class AuthJobTests : IDisposable
     {
@@ -88,7 +88,7 @@ namespace App.Tests
                 .Documents.Select(d => d.ConvertTo<User>()).First(u => u.Id == u.FirebaseUserId);
 
         [Fact]
-        public void M2_AdminRegistersOnboardsAndInvitesTheTeam()
+        public void AdminRegistersOnboardsAndInvitesTheTeam()
         {
             var home = TestData.Start<AppStateMachine>("mobile");
             Run(home, "click homeState_Button_Register", "click SalespersonRegister_Text_Agreement T & C");
@@ -109,7 +109,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void M3_TheInvitationLinkSignsTheMemberUpOnce()
+        public void TheInvitationLinkSignsTheMemberUpOnce()
         {
             var sm = RegisterAdmin<AppStateMachine>("mobile", "m3-admin@j1.test");
             SendInvites(sm, "m3-member@j1.test");
@@ -128,7 +128,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void M1_RememberedPasswordLoginAndForgottenPassword()
+        public void RememberedPasswordLoginAndForgottenPassword()
         {
             RegisterAdmin<AppStateMachine>("mobile", "m1-admin@j1.test").AuthManager.SignOut();
             var sm = TestData.Start<AppStateMachine>("mobile");
@@ -144,7 +144,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void M1_AnArchivedUserIsToldSoAndSentBackHome()
+        public void AnArchivedUserIsToldSoAndSentBackHome()
         {
             RegisterAdmin<AppStateMachine>("mobile", "m1-archived@j1.test").AuthManager.SignOut();
             FirebaseFirestore.DefaultInstance.Collection("USER").Document(SavedUser("m1-archived@j1.test").Id).UpdateAsync("IsArchived", true).Wait();
@@ -160,7 +160,7 @@ namespace App.Tests
 
         // A member of two companies' teams and the client of one: LoginAs, then the company list (mobile and desktop).
         [Fact]
-        public void M1_D1_SeveralProfilesPickRoleAndCompany()
+        public void SeveralProfilesPickRoleAndCompany()
         {
             var sm = RegisterAdmin<AppStateMachine>("mobile", "p-admin1@j1.test");
             SendInvites(sm, "p-member@j1.test");
@@ -224,7 +224,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void D2_D3_DesktopAdminOnboardsAndTheInviteeSignsUpByTheDesktopLink()
+        public void DesktopAdminOnboardsAndTheInviteeSignsUpByTheDesktopLink()
         {
             var home = TestData.Start<DesktopStateMachine>("desktop");
             Run(home, "click homeState_Button_Register", "click SalespersonRegister_Text_Agreement T & C");

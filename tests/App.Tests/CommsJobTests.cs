@@ -10,7 +10,7 @@ using Xunit.Abstractions;
 
 namespace App.Tests
 {
-    // Jobs M16-M19, D4, D9, D10: chat, calls and scheduled calls between a salesperson and a customer.
+    // Chat, calls and scheduled calls between a salesperson and a customer.
     // The salesperson registers through the console; the customer (whose invitation email no backend sends here)
     // is made with the project's own User class, as AuthManager makes an invited user.
     public class CommsJobTests : IDisposable
@@ -90,7 +90,7 @@ namespace App.Tests
             return day;
         }
 
-        // M19: the customer picks a day and a time of the salesperson's schedule, sees the confirmation, and the call is booked.
+        // The customer picks a day and a time of the salesperson's schedule, sees the confirmation, and the call is booked.
         [Fact]
         public void CustomerSchedulesACallOnTheCalendar()
         {
@@ -135,7 +135,7 @@ namespace App.Tests
             Assert.Empty(Docs<Activity>(sm, "CallId", booked.Id));
         }
 
-        // M19, salesperson side: the scheduled call's cell on the home activity list → Reschedule → another time.
+        // The salesperson's side: the scheduled call's cell on the home activity list → Reschedule → another time.
         [Fact]
         public void SalespersonReschedulesFromTheActivityList()
         {
@@ -169,7 +169,7 @@ namespace App.Tests
             Assert.Equal(moved.ScheduledDateTime, Docs<Activity>(sm, "CallId", call.Id).Single().ScheduledDateTime);
         }
 
-        // M18 (project call) and D4 (incoming call on the desktop home): the customer calls the salesperson from the project
+        // A project call, and an incoming call on the desktop home: the customer calls the salesperson from the project
         // overview (Call → pick the participant → Start call); the salesperson's desktop home shows the request, Accept opens
         // the desktop call for that project.
         [Fact]
@@ -200,7 +200,7 @@ namespace App.Tests
             PlayerConsole.Run("click SalespersonCall_Button_StopCall", desktop);
             PlayerConsole.Run("click Popup_FullSize_ConfirmationPopup_Title/CancelButtonDesign2", desktop);
 
-            // D9: the project's group chat from the desktop's project overview.
+            // The project's group chat from the desktop's project overview.
             PlayerConsole.Run("click projectsButton/button", desktop);
             PlayerConsole.Run("click buttonMain", desktop);
             PlayerConsole.Run("click ProjectOverviewGroupChatButton", desktop);
@@ -211,7 +211,7 @@ namespace App.Tests
             Assert.Equal("See you on site", Docs<Message>(desktop, "ProjectId", request.ProjectId).Single(m => m.SenderId == sp).Text);
         }
 
-        // D4: Create new activity (a task for the customer, tomorrow) appears on the desktop home list.
+        // Create new activity (a task for the customer, tomorrow) appears on the desktop home list.
         [Fact]
         public void DesktopCreatesATask()
         {
@@ -241,7 +241,7 @@ namespace App.Tests
             return found;
         }
 
-        // M17: the customer writes to the salesperson from Chat; the salesperson sees the unread badge and the conversation,
+        // The customer writes to the salesperson from Chat; the salesperson sees the unread badge and the conversation,
         // opens it and answers.
         [Fact]
         public void CustomerAndSalespersonChatOneToOne()
@@ -285,7 +285,7 @@ namespace App.Tests
             Assert.Equal("Hi Cora", sm.salespersonViewsChatListConversationScrollerController.GetComponentsInChildren<ConversationCellView>().Single().Message.text);
         }
 
-        // M16: the customer makes a project (the salesperson is added to it) and writes in its group chat; the
+        // The customer makes a project (the salesperson is added to it) and writes in its group chat; the
         // salesperson finds the project's conversation in Chat and sees the message among the group's.
         [Fact]
         public void ProjectGroupChat()
@@ -330,7 +330,7 @@ namespace App.Tests
             Assert.Equal(MessageCategory.Image, Docs<Message>(sm, "SharedFileId", shared.Id).Single().Category);
         }
 
-        // M18: the salesperson calls the customer from the client's profile; the customer's home shows the incoming call,
+        // The salesperson calls the customer from the client's profile; the customer's home shows the incoming call,
         // Accept opens the call (Call document, Agora channel), the in-call tools work and Stop call ends it.
         [Fact]
         public void SalespersonCallsTheCustomerViaTheApp()
@@ -397,7 +397,7 @@ namespace App.Tests
             return call;
         }
 
-        // D4: the desktop home lists the salesperson's activities; the scheduled call's cell offers Reschedule (calendar and
+        // The desktop home lists the salesperson's activities; the scheduled call's cell offers Reschedule (calendar and
         // time from the salesperson's schedule, then the success panel) and Cancel.
         [Fact]
         public void DesktopHomeListsTheScheduledCall()
@@ -440,7 +440,7 @@ namespace App.Tests
             Assert.Empty(Docs<Activity>(sm, "CallId", call.Id));
         }
 
-        // D9: on the desktop the salesperson opens Conversations, picks the customer and writes; the customer's mobile chat shows it.
+        // On the desktop the salesperson opens Conversations, picks the customer and writes; the customer's mobile chat shows it.
         [Fact]
         public void DesktopChat()
         {
@@ -466,7 +466,7 @@ namespace App.Tests
             Assert.Contains("label message: Hello from the office", PlayerConsole.Screen(mobile));
         }
 
-        // D10: on the desktop the salesperson calls the customer from the client's profile; when the customer accepts (done
+        // On the desktop the salesperson calls the customer from the client's profile; when the customer accepts (done
         // here as the customer's app does it: the Call document, then the request marked accepted), the desktop joins the
         // call; the in-call tools work and Stop call leaves the channel.
         [Fact]

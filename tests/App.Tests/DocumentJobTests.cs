@@ -8,7 +8,7 @@ using Xunit;
 
 namespace App.Tests
 {
-    // Jobs M11-M15, D7, D8: quotes, shared files, e-signatures and project contributors.
+    // Quotes, shared files, e-signatures and project contributors.
     public class DocumentJobTests : IDisposable
     {
         // Nobody stays signed in for the tests that come next.
@@ -114,7 +114,7 @@ namespace App.Tests
                 "click NameYourProject_Button_Next", "click CustomerProjectOverviewNew_Button_ActionButton", "click Popup_ConfirmationPopup_TitleSubtitle/ConfirmButtonDesign2");
 
         [Fact]
-        public void M11_ClientRequestsAQuoteAndCancelsIt()
+        public void ClientRequestsAQuoteAndCancelsIt()
         {
             var client = Client(Admin("m11-sales@example.com"), "m11-client@example.com");
             RequestQuote(client, "M11Bath");
@@ -144,7 +144,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void M12_SalespersonWorksThroughTheChecklistAndCompletesTheRequest()
+        public void SalespersonWorksThroughTheChecklistAndCompletesTheRequest()
         {
             var client = Client(Admin("m12-sales@example.com"), "m12-client@example.com");
             RequestQuote(client, "M12Deck");
@@ -167,7 +167,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void M12_SalespersonAsksTheClientForMoreInformation()
+        public void SalespersonAsksTheClientForMoreInformation()
         {
             var client = Client(Admin("m12b-sales@example.com"), "m12b-client@example.com");
             RequestQuote(client, "M12Roof");
@@ -190,7 +190,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void M13_SalespersonSharesAFileAndRequestsASignature()
+        public void SalespersonSharesAFileAndRequestsASignature()
         {
             var sm = Admin("m13-sales@example.com");
             NewProject(sm, "M13Garage");
@@ -210,7 +210,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void M14_ClientSignsTheQuoteFromTheHomeBanner()
+        public void ClientSignsTheQuoteFromTheHomeBanner()
         {
             var client = Client(Admin("m14-sales@example.com"), "m14-client@example.com");
             Run(client, "click CustomerViewsHome_Button_CreateFirstProject", "click Button", "type NameYourProject_InputField_ProjectName M14Pool", "click NameYourProject_Button_Next");
@@ -231,7 +231,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void M15_ContributorsOfAProject()
+        public void ContributorsOfAProject()
         {
             // The client sees the salesperson among their project's contributors and emails them from the card.
             var client = Client(Admin("m15-sales@example.com"), "m15-client@example.com");
@@ -268,7 +268,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void D7_DesktopSalespersonSharesAFileAndSignsIt()
+        public void DesktopSalespersonSharesAFileAndSignsIt()
         {
             var client = Client(Admin("d7-sales@example.com"), "d7-client@example.com");
             Run(client, "click CustomerViewsHome_Button_CreateFirstProject", "click Button",
@@ -292,7 +292,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void D8_DesktopSalespersonProcessesAQuoteRequest()
+        public void DesktopSalespersonProcessesAQuoteRequest()
         {
             var client = Client(Admin("d8-sales@example.com"), "d8-client@example.com");
             RequestQuote(client, "D8Loft");

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace App.Tests
 {
-    // Jobs M4, M5, M6, D5, D6: creating projects (customer; salesperson wizard on mobile and desktop) and managing one.
+    // Creating projects (customer; salesperson wizard on mobile and desktop) and managing one.
     public class ProjectJobTests : IDisposable
     {
         // Each test leaves nobody signed in, as the other tests of the run expect.

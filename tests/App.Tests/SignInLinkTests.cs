@@ -6,7 +6,7 @@ using Xunit;
 
 namespace App.Tests
 {
-    // Job M1/D1: a registered person asks for a sign-in link by email and opens the app with it, once.
+    // A registered person asks for a sign-in link by email and opens the app with it, once.
     public class SignInLinkTests
     {
         [Fact]
