@@ -54,7 +54,7 @@ namespace App
                 return;
             }
 
-            FirebaseFunctionsManager.Instance.SendPasswordResetLink(email, OnPasswordResetSuccess, OnPasswordResetSuccess, true);
+            FirebaseFunctionsManager.Instance.SendPasswordResetLink(email, OnPasswordResetSuccess, OnPasswordResetFailure, true);
         }
 
         private void OnPasswordResetSuccess(bool userFound)
@@ -64,7 +64,7 @@ namespace App
             _sm.Back();
         }
 
-        private void OnPasswordResetSuccess(string error)
+        private void OnPasswordResetFailure(string error)
         {
             AppManager.SetLoadingScreen(false);
             _sm.Popup_SuccessMessagePopup.Display("If an AxioAR account exists for this email, we've sent a reset link.", 3f);

@@ -14,19 +14,19 @@ namespace Aldalix
         /// <returns></returns>
         public static Vector3 CenterOfVectors(Vector3[] vectors)
         {
-            var flipVector = Vector3.zero;
+            var sum = Vector3.zero;
 
             if (vectors == null || vectors.Length == 0)
             {
-                return flipVector;
+                return sum;
             }
 
             foreach (var vector in vectors)
             {
-                flipVector = flipVector + vector;
+                sum = sum + vector;
             }
 
-            return flipVector / vectors.Length;
+            return sum / vectors.Length;
         }
 	}
 }

@@ -281,7 +281,7 @@ namespace App
                                  _sharedFile.GenericFile.GetLocalStoragePath(),
                                  _sharedFile.GenericFile.FileDisplayName,
                                  DownloadFileSuccess,
-                                 DownloadIconFailure));
+                                 DownloadFileFailure));
         }
 
         private void DownloadFileSuccess(string filePath)
@@ -304,7 +304,7 @@ namespace App
             }
         }
 
-        private void DownloadIconFailure(string error)
+        private void DownloadFileFailure(string error)
         {
             HandleError(error);
             Clean();
@@ -426,18 +426,18 @@ namespace App
             }
             else
             {
-                bool completed = false;
+                bool anySignerNotCompleted = false;
 
                 foreach (var pair in _sharedFile.Signers)
                 {
                     if (!_sharedFile.Signers[pair.Key].Equals("Completed"))
                     {
-                        completed = true;
+                        anySignerNotCompleted = true;
                         break;
                     }
                 }
 
-                if (!completed)
+                if (!anySignerNotCompleted)
                 {
                     _sharedFile.Status = SharedFile.BoldSignStatus.Completed;
                 }

@@ -16,7 +16,7 @@ namespace Desktop
 
         private bool _isTimeRunning = false;
 
-        private float _elapsedTime = 0;
+        private float _remainingTime = 0;
 
         private DesktopStateMachine _sm;
 
@@ -25,7 +25,7 @@ namespace Desktop
             HandleTimer();
         }
 
-        public void Open(float elapsedTime)
+        public void Open(float remainingTime)
         {
             _sm = DesktopStateMachine.Instance;
 
@@ -37,7 +37,7 @@ namespace Desktop
             continueButton.onClick.AddListener(UserActivityConfirm);
             //Initialize variables
             _isTimeRunning = true;
-            _elapsedTime = elapsedTime;
+            _remainingTime = remainingTime;
         }
 
         private void Close()
@@ -49,7 +49,7 @@ namespace Desktop
             continueButton.onClick.RemoveListener(UserActivityConfirm);
             _isTimeRunning = false;
             countdownValue.text = "";
-            _elapsedTime = 0;
+            _remainingTime = 0;
         }
 
         private void UserActivityConfirm()
@@ -70,10 +70,10 @@ namespace Desktop
         {
             if (!_isTimeRunning) return;
 
-            _elapsedTime -= Time.deltaTime;
-            countdownValue.text=FormatSecondsAsTimer(_elapsedTime);
+            _remainingTime -= Time.deltaTime;
+            countdownValue.text=FormatSecondsAsTimer(_remainingTime);
 
-            if (_elapsedTime <= 0)
+            if (_remainingTime <= 0)
             {
                 Logout();
             }

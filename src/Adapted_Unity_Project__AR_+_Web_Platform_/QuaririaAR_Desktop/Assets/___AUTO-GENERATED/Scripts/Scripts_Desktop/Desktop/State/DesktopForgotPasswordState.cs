@@ -62,7 +62,7 @@ namespace Desktop
                 _sm.Popup_ErrorMessagePopup.Display("Please enter your email address to reset your password.", 3);
                 return;
             }
-            FirebaseFunctionsManager.Instance.SendPasswordResetLink(email, OnPasswordResetSuccess, OnPasswordResetSuccess, true);
+            FirebaseFunctionsManager.Instance.SendPasswordResetLink(email, OnPasswordResetSuccess, OnPasswordResetFailure, true);
         }
 
         private void OnPasswordResetSuccess(bool userFound)
@@ -71,7 +71,7 @@ namespace Desktop
             _sm.Popup_SuccessMessagePopup.Display("If an QuaririaAR account exists for this email, we've sent a reset link.", 3);
             _sm.Back();
         }
-        private void OnPasswordResetSuccess(string error)
+        private void OnPasswordResetFailure(string error)
         {
             AppManager.SetLoadingScreen(false);
             _sm.Popup_SuccessMessagePopup.Display("If an QuaririaAR account exists for this email, we've sent a reset link.", 3);
