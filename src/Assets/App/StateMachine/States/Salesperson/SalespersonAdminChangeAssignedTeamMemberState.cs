@@ -30,7 +30,7 @@ public class SalespersonAdminChangeAssignedTeamMemberState : State
     public override void Enter()
     {
         base.Enter();
-        customerId = (string)parameters[0].ToString();
+        customerId = parameters[0].ToString();
 
         _sm.SalespersonViewsAdminChangeAssignedTeamMember_Canvas.enabled = true;
         _sm.SalespersonViewsAdminChangeAssignedTeamMember_Button_Back.onClick.AddListener(OnButtonBackClicked);

@@ -27,7 +27,7 @@ public class SalespersonAdminChangeRoleState : State
     public override void Enter()
     {
         base.Enter();
-        salespersonId = (string)parameters[0].ToString();
+        salespersonId = parameters[0].ToString();
 
         _sm.SalespersonViewsAdminChangeRole_Canvas.enabled = true;
         _sm.SalespersonViewsAdminChangeRole_Button_Back.onClick.AddListener(OnButtonBackClicked);

@@ -35,7 +35,7 @@ public class SalespersonAdminClientsProfileState : State
     public override void Enter()
     {
         base.Enter();
-        customerId = (string)parameters[0].ToString();
+        customerId = parameters[0].ToString();
         _failedToGetProjectsAndFiles = false;
 
         _sm.SalespersonViewsAdminClientsProfileInformation_Canvas.enabled = true;

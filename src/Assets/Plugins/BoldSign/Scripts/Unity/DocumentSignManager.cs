@@ -225,7 +225,7 @@ namespace App
                      DisplayApproveRequestPopup();
                  }, error =>
                  {
-                     HandleError(Convert.ToString(error));
+                     HandleError(error);
                      Clean();
                  }));
         }
@@ -238,7 +238,7 @@ namespace App
                 DisplayApproveRequestPopup();
             }, error =>
             {
-                HandleError(Convert.ToString(error));
+                HandleError(error);
                 Clean();
             }));
         }
@@ -252,7 +252,7 @@ namespace App
                 DisplayApproveRequestPopup();
             }, error =>
             {
-                HandleError(Convert.ToString(error));
+                HandleError(error);
                 Clean();
             }));
         }

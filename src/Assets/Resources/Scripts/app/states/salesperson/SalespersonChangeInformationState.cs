@@ -12,7 +12,7 @@ public class SalespersonChangeInformation : State
 
     public SalespersonChangeInformation(AppStateMachine stateMachine) : base("SalespersonChangeInformation", stateMachine)
     {
-        _sm = (AppStateMachine)stateMachine;
+        _sm = stateMachine;
     }
 
     public override void Enter()

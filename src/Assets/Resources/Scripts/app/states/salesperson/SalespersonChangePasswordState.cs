@@ -12,7 +12,7 @@ namespace App
 
         public SalespersonChangePassword(AppStateMachine stateMachine) : base("SalespersonChangePassword", stateMachine)
 		{
-			_sm = (AppStateMachine)stateMachine;
+			_sm = stateMachine;
         }
 
 		public override void Enter()

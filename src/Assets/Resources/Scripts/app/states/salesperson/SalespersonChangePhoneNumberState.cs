@@ -14,7 +14,7 @@ namespace App
 
         public SalespersonChangePhoneNumber(AppStateMachine stateMachine) : base("SalespersonChangePhoneNumber", stateMachine)
 		{
-			_sm = (AppStateMachine)stateMachine;
+			_sm = stateMachine;
         }
 
 		public override void Enter()

@@ -11,7 +11,7 @@ namespace App
     {
         public SalespersonChangeTimezone(AppStateMachine stateMachine) : base("SalespersonChangeTimezone", stateMachine)
         {
-            _sm = (AppStateMachine)stateMachine;
+            _sm = stateMachine;
         }
 
         public override void Enter()

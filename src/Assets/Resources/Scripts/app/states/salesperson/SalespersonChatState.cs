@@ -13,7 +13,7 @@ namespace App
 
         public SalespersonChatState(AppStateMachine stateMachine) : base("SalespersonChatState", stateMachine)
         {
-            _sm = (AppStateMachine)stateMachine;
+            _sm = stateMachine;
         }
 
         public override void Enter()
