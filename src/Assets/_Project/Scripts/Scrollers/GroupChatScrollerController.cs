@@ -436,8 +436,7 @@ namespace App
 
             if (cellType != ChatData.CellType.ReceiverImage && cellType != ChatData.CellType.SenderImage)
             {
-                float number = 3.5f;
-                cellSize *= number;
+                cellSize *= 3.5f;
             }
 
             scroller.ScrollPosition += cellSize;

@@ -44,8 +44,7 @@ namespace Desktop
 
         public EnhancedScrollerCellView GetCellView(EnhancedScroller scroller, int dataIndex, int cellIndex)
         {
-            AvailabilityCellView cellView = scroller.GetCellView(cellViewPrefab) as AvailabilityCellView;
-            return cellView;
+            return scroller.GetCellView(cellViewPrefab) as AvailabilityCellView;
         }
 
         public void SetList(List<App.Schedule> schedules, App.User salesperson,System.Action<App.Schedule> onScheduleSelected, Action<App.Schedule> onScheduleDeleted)

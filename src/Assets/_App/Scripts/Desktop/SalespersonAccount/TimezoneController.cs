@@ -42,8 +42,7 @@ namespace Desktop
 
         public EnhancedScrollerCellView GetCellView(EnhancedScroller scroller, int dataIndex, int cellIndex)
         {
-            TimeZoneCellView cellView = scroller.GetCellView(CellViewPrefab) as TimeZoneCellView;
-            return cellView;
+            return scroller.GetCellView(CellViewPrefab) as TimeZoneCellView;
         }
 
         public float GetCellViewSize(EnhancedScroller scroller, int dataIndex)

@@ -88,10 +88,7 @@ namespace App
 
         public string GetScheduledDateTimeFormattedFigures(User user)
         {
-            string t = "";
-            t = DateTimeUtility.GetFormattedDateTime_UTCtoLocalTime(ScheduledDateTime, user);
-            
-            return t;
+            return DateTimeUtility.GetFormattedDateTime_UTCtoLocalTime(ScheduledDateTime, user);
         }
         
         public Call() {}

@@ -75,8 +75,7 @@ public class CustomerProjectsState : CustomerMainState
                 { "CustomerId", _sm.AuthManager.User.Id },
                 { "CompanyId", _sm.AuthManager.User.CompanyId },
             }));
-        var projectsNew = projectsOld;
-        UniTaskUtility.AddToList(projectsNew.GetAllWithTask<Project>(OnNewStyleProjectsGotSuccess, OnGetAllProjectsFailure,
+        UniTaskUtility.AddToList(projectsOld.GetAllWithTask<Project>(OnNewStyleProjectsGotSuccess, OnGetAllProjectsFailure,
             new Dictionary<string, string>
             {
                 { "CompanyId", _sm.AuthManager.User.CompanyId },
