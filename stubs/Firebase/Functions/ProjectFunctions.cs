@@ -53,7 +53,7 @@ namespace Firebase.Functions
         static async Task<DocumentSnapshot> GetUser(string userId)
         {
             var user = await Db.Collection("USER").Document(userId).GetSnapshotAsync();
-            if (!user.Exists) throw new FirebaseException(5, "User " + userId + " not found.");
+            if (!user.Exists) throw new FirebaseException((int)FunctionsErrorCode.NotFound, "User " + userId + " not found.");
             return user;
         }
 

@@ -27,7 +27,7 @@ namespace App
         [FirestoreProperty]
         public int AllowedProjectOverviewCta { get; set; } = ((ProjectCTA[]) System.Enum.GetValues(typeof(ProjectCTA))).Cast<int>().Aggregate(0, (acc, v) => acc | v);
         [FirestoreProperty]
-        public int DefaultProjectOverviewCta { get; set; } = 1;
+        public int DefaultProjectOverviewCta { get; set; } = (int)ProjectCTA.RequestQuote;
 
         [FirestoreProperty(ConverterType = typeof(FirestoreEnumNameConverter<AutoLogoutSettings>))]
         public AutoLogoutSettings AutoLogoutTime { get; set; }

@@ -24,7 +24,7 @@ namespace App
             Hide();
         }
 
-        public virtual IEnumerator DisplayCor(float duration = 3f)
+        public virtual IEnumerator DisplayCor(float duration = DEFAULT_POPUP_DURATION)
         {
             Show();
             yield return new WaitForSeconds(duration);
@@ -41,7 +41,7 @@ namespace App
             canvas.enabled = true;
         }
 
-        public void Display(float duration = 3f)
+        public void Display(float duration = DEFAULT_POPUP_DURATION)
         {
             StopAllCoroutines();
             StartCoroutine(DisplayCor(duration));

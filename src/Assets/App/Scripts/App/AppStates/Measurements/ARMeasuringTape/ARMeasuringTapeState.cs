@@ -532,13 +532,13 @@ namespace App
             if (_mainMeasuringTool == null)
                 return;
 
-            _mainMeasuringTool.LineRenderer.enabled = _measuringStep >= 2;
-            _mainMeasuringTool.DistanceGrp.gameObject.SetActive(_measuringStep >= 2);
+            _mainMeasuringTool.LineRenderer.enabled = _measuringStep >= MeasuringStepsCount;
+            _mainMeasuringTool.DistanceGrp.gameObject.SetActive(_measuringStep >= MeasuringStepsCount);
             if (_measuringType == MeasuringTypes.FreeStyle)
                 return;
 
-            _additionalMeasuringTool.DistanceGrp.gameObject.SetActive(_measuringStep >= 2);
-            _additionalMeasuringTool.LineRenderer.enabled = _measuringStep >= 2;
+            _additionalMeasuringTool.DistanceGrp.gameObject.SetActive(_measuringStep >= MeasuringStepsCount);
+            _additionalMeasuringTool.LineRenderer.enabled = _measuringStep >= MeasuringStepsCount;
         }
 
         private void HideMeasuringTape()

@@ -40,7 +40,7 @@ namespace App
             base.Start();
         }
 
-        public void Display(string errorMessage, float displayTime = 3.0f)
+        public void Display(string errorMessage, float displayTime = DEFAULT_POPUP_DURATION)
         {
             if (ErrorMessageText)
             {
