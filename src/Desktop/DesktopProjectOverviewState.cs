@@ -152,7 +152,7 @@ namespace Desktop
             _loadGuard.Complete();
             _sm.ProjectOverviewMainCanvasGroup.alpha = 1f;
             
-            if (_toggleActivateId == 1)
+            if (_toggleActivateId == ProjectOverViewState.ProjectOverviewTabs.FILES)
             {
                 _sm.ProjectOverviewFilesSharedToggle.isOn = true;
                 _toggleActivateId = 0;

@@ -141,7 +141,7 @@ namespace Desktop
 				_sm = DesktopStateMachine.Instance;
 			}
 			CellViewActivityDesktop cellViewActivityAction = cellView as CellViewActivityDesktop;
-			_sm.ChangeState(_sm.projectOverviewState, cellViewActivityAction.data.Activity.ProjectId, 1);
+			_sm.ChangeState(_sm.projectOverviewState, cellViewActivityAction.data.Activity.ProjectId, ProjectOverViewState.ProjectOverviewTabs.FILES);
 		}
 
 		private void CellViewWillRecycle(EnhancedScrollerCellView cellView)

@@ -396,7 +396,7 @@ namespace App
                 return AppStateMachine.Instance.AuthManager.User;
             }
 
-            return (User) Desktop.DesktopStateMachine.Instance.AuthManager.User;
+            return Desktop.DesktopStateMachine.Instance.AuthManager.User;
         }
     }
 }

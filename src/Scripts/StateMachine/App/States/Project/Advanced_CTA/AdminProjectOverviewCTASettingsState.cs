@@ -49,7 +49,7 @@ namespace App
 		{
 			base.Clear();
 			_company = null;
-			_selectedOption = (ProjectCTA)0;
+			_selectedOption = ProjectCTA.None;
 		}
 
 		private void OnButtonBackClicked()
