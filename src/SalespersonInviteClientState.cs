@@ -47,8 +47,8 @@ public class SalespersonInviteClientState : State
         _sm.salespersonViewsInviteNewClients_Dropdown_Phone.value = 0;
         _sm.salespersonViewsInviteNewClients_Button_SendInvites.interactable = false;
 
-        Company user = new Company(_sm.AuthManager.User.CompanyId);
-        _sm.StartCoroutine(user.GetWithTask<Company>(
+        Company userCompany = new Company(_sm.AuthManager.User.CompanyId);
+        _sm.StartCoroutine(userCompany.GetWithTask<Company>(
             (Company company) =>
             {
                 AppManager.SetLoadingScreen(false);
