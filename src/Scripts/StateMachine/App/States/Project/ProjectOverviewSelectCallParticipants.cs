@@ -183,12 +183,11 @@ public class ProjectOverviewSelectCallParticipants : Aldalix.FiniteStateMachine.
 
 	List<User> GetParticipantsList()
 	{
-		var callUsers = _contributors
+		return _contributors
 				.Where(x => _selectedContributors.Contains(x.Id))
 				.GroupBy(x => x.Email)
 				.Select(g => g.First())
 				.ToList();
-		return callUsers;
 	}
 
 	void OnPermissionsFailed()
