@@ -84,9 +84,9 @@ namespace Desktop
 
 		private bool IsPartiallyHidden()
 		{
-			float num = 0.001f;
-			float num2 = VisibleHeight(cellViewRect, viewPortRect);
-			return num2 > num && num2 < 1f - num;
+			float tolerance = 0.001f;
+			float visibleFraction = VisibleHeight(cellViewRect, viewPortRect);
+			return visibleFraction > tolerance && visibleFraction < 1f - tolerance;
 		}
 
 		private float VisibleHeight(RectTransform item, RectTransform viewport)
@@ -95,27 +95,27 @@ namespace Desktop
 			{
 				return 0f;
 			}
-			Vector3[] array = new Vector3[4];
-			Vector3[] array2 = new Vector3[4];
-			item.GetWorldCorners(array);
-			viewport.GetWorldCorners(array2);
-			Vector3[] array3 = new Vector3[4];
-			Vector3[] array4 = new Vector3[4];
+			Vector3[] itemWorldCorners = new Vector3[4];
+			Vector3[] viewportWorldCorners = new Vector3[4];
+			item.GetWorldCorners(itemWorldCorners);
+			viewport.GetWorldCorners(viewportWorldCorners);
+			Vector3[] itemCorners = new Vector3[4];
+			Vector3[] viewportCorners = new Vector3[4];
 			for (int i = 0; i < 4; i++)
 			{
-				array3[i] = viewport.InverseTransformPoint(array[i]);
-				array4[i] = viewport.InverseTransformPoint(array2[i]);
+				itemCorners[i] = viewport.InverseTransformPoint(itemWorldCorners[i]);
+				viewportCorners[i] = viewport.InverseTransformPoint(viewportWorldCorners[i]);
 			}
-			float y = array3[0].y;
-			float y2 = array3[1].y;
-			float y3 = array4[0].y;
-			float y4 = array4[1].y;
-			float num = y2 - y;
-			if (num <= 0.0001f)
+			float itemBottom = itemCorners[0].y;
+			float itemTop = itemCorners[1].y;
+			float viewportBottom = viewportCorners[0].y;
+			float viewportTop = viewportCorners[1].y;
+			float itemHeight = itemTop - itemBottom;
+			if (itemHeight <= 0.0001f)
 			{
 				return 0f;
 			}
-			return Mathf.Clamp01((Mathf.Min(y2, y4) - Mathf.Max(y, y3)) / num);
+			return Mathf.Clamp01((Mathf.Min(itemTop, viewportTop) - Mathf.Max(itemBottom, viewportBottom)) / itemHeight);
 		}
 	}
 }

@@ -150,16 +150,16 @@ namespace Desktop
          }}, null, true, false, 1, 1));
             }
 
-            foreach (User item2 in _chatPartners)
+            foreach (User chatPartner in _chatPartners)
             {
-                User capturedUser = item2;
-                _userMessagesBuffer[item2.Id] = new List<Message>();
-                _userMessageCallbackCount[item2.Id] = 0;
+                User capturedUser = chatPartner;
+                _userMessagesBuffer[chatPartner.Id] = new List<Message>();
+                _userMessageCallbackCount[chatPartner.Id] = 0;
                 Message message = new Message();
                 UniTaskUtility.AddToList(message.GetAllWithTask<Message>((messages) => GetUserMessageSuccess(generation, capturedUser, messages), null, new Dictionary<string, string> {
           {
            "SenderId",
-           item2.Id
+           chatPartner.Id
          },
           {
            "CompanyId",
@@ -176,7 +176,7 @@ namespace Desktop
          },
           {
            "ReceiverId",
-           item2.Id
+           chatPartner.Id
          },
           {
            "CompanyId",
