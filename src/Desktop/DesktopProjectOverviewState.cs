@@ -264,7 +264,7 @@ namespace Desktop
             string error = null;
             var request = new Project(projectId)
                 .GetWithTask<Project>(p => result = p, e => error = e)
-                .ToUniTask((MonoBehaviour)_sm);
+                .ToUniTask(_sm);
             await request.AttachExternalCancellation(token);
 
             if (error != null)
@@ -280,7 +280,7 @@ namespace Desktop
             User result = null;
             var request = new User(userId)
                 .GetWithTask<User>(u => result = u)
-                .ToUniTask((MonoBehaviour)_sm);
+                .ToUniTask(_sm);
             await request.AttachExternalCancellation(token);
 
             // A missing user is simply skipped.
@@ -296,7 +296,7 @@ namespace Desktop
                 files => { sharedFiles = files; received = true; },
                 message => error = message,
                 new Dictionary<string, string> { { "ProjectId", _projectId } })
-                .ToUniTask((MonoBehaviour)_sm);
+                .ToUniTask(_sm);
             await request.AttachExternalCancellation(token);
 
             if (error != null)
@@ -329,7 +329,7 @@ namespace Desktop
                 messages => { messagesList = messages; received = true; },
                 message => error = message,
                 new Dictionary<string, string> { { "ProjectId", _projectId } })
-                .ToUniTask((MonoBehaviour)_sm);
+                .ToUniTask(_sm);
             await request.AttachExternalCancellation(token);
 
             if (error != null)
