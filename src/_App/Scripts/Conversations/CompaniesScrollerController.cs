@@ -62,9 +62,7 @@ namespace App
         {
             // get a cell from the scroller
             // returns a cell configured to be the row type ID we specified in GetCellView
-            var cellView = scroller.GetCellView(CellViewPrefab) as CompanyCellView;
-
-            return cellView;
+            return scroller.GetCellView(CellViewPrefab) as CompanyCellView;
         }
         
         private void CellViewVisibilityChanged(EnhancedScrollerCellView cellView)

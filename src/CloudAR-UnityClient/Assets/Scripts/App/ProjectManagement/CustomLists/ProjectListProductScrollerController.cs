@@ -49,8 +49,7 @@ namespace ProductListScroller
          
         public EnhancedScrollerCellView GetCellView(EnhancedScroller scroller, int dataIndex, int cellIndex)
         {
-            CellView cellView = scroller.GetCellView(CellViewPrefab) as CellView;
-            return cellView;
+            return scroller.GetCellView(CellViewPrefab) as CellView;
         }
  
         void CellViewVisibilityChanged(EnhancedScrollerCellView cellView)
