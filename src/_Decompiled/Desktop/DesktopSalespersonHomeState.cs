@@ -47,8 +47,8 @@ public class DesktopSalespersonHomeState : State
 		_sm.SideMenu.SelectHomeButton();
 		_sm.SideMenu.GetCompanyInfo();
 		_sm.FirebaseCloudMessagingManager.UpdateBadge();
-		((Component)_sm.SalespersonViewsHome_CalendarPicker).gameObject.SetActive(false);
-		((Behaviour)_sm.SalespersonViewsHome_Canvas).enabled = true;
+		_sm.SalespersonViewsHome_CalendarPicker.gameObject.SetActive(false);
+		_sm.SalespersonViewsHome_Canvas.enabled = true;
 		_sm.SalespersonActivityListScroller_Scroller_Controller.SetList(null, null);
 		_sm.SalespersonViewsHome_Text_ActivityCount.text = "0";
 		_sm.SalespersonViewsHome_GameObject_NoActivities.SetActive(false);
@@ -85,7 +85,7 @@ public class DesktopSalespersonHomeState : State
 		UniTaskUtility.StopRun(_sm);
 		base.Exit();
 		CloseRelatedPanels();
-		((Behaviour)_sm.SalespersonViewsHome_Canvas).enabled = false;
+		_sm.SalespersonViewsHome_Canvas.enabled = false;
 		_sm.SalespersonActivityListScroller_Scroller_Controller.OnTaskCompletionStatusChanged.RemoveListener(OnTaskCompletionStatusChanged);
 		_sm.SalespersonActivityListScroller_Scroller_Controller.OnCallDeletedEvent.RemoveListener(OnCallDeletedEvent);
 		_sm.SalespersonViewsHome_Button_CreateNewActivity.onClick.RemoveListener(OnButtonCreateNewActivityClicked);
@@ -145,7 +145,7 @@ public class DesktopSalespersonHomeState : State
 
 	private void OnButtonCreateNewActivityClicked()
 	{
-		_sm.salespersonCreateActivityPanel.Open((Action)delegate
+		_sm.salespersonCreateActivityPanel.Open(delegate
 		{
 			UpdateActivities();
 		});
@@ -214,12 +214,12 @@ public class DesktopSalespersonHomeState : State
 		{
 			string text = "Could not accept call. You are already on a call.";
 			_sm.Popup_ErrorMessagePopup.Display(text, 3f);
-			Debug.LogError((object)text);
+			Debug.LogError(text);
 			DismissCall(callRequest);
 		}
 		else if (IOSBroadcastBridge.CheckIfScreenIsCaptured() && !DesktopCallState.IsScreensharing)
 		{
-			_sm.GotIt_Popup.Open("Broadcasting detected. Can't execute action while broadcasting. Please stop it using iOS Control Center.", (Action)null);
+			_sm.GotIt_Popup.Open("Broadcasting detected. Can't execute action while broadcasting. Please stop it using iOS Control Center.", null);
 			DismissCall(callRequest);
 		}
 		else
@@ -237,7 +237,7 @@ public class DesktopSalespersonHomeState : State
 					_sm.ChangeState(_sm.callState, call.Id, true);
 				}, delegate
 				{
-					Debug.Log((object)"CALL TEST: ERROR AT THE CALL REQUEST UPDATE");
+					Debug.Log("CALL TEST: ERROR AT THE CALL REQUEST UPDATE");
 					AppManager.SetLoadingScreen(enable: false, null, 0f);
 					_sm.Popup_ErrorMessagePopup.Display("Could not accept call. Please try again.", 3f);
 					callRequest.Accepted = false;
@@ -245,7 +245,7 @@ public class DesktopSalespersonHomeState : State
 				}));
 			}, delegate
 			{
-				Debug.Log((object)"CALL TEST: ERROR AT THE ADDING AGORA TOKEN TO THE CALL");
+				Debug.Log("CALL TEST: ERROR AT THE ADDING AGORA TOKEN TO THE CALL");
 				AppManager.SetLoadingScreen(enable: false, null, 0f);
 				_sm.Popup_ErrorMessagePopup.Display("Could not accept call. Please try again.", 3f);
 				DismissCall(callRequest);
@@ -351,7 +351,7 @@ public class DesktopSalespersonHomeState : State
 
 	private void EnableCalendar(bool enable)
 	{
-		((Component)_sm.SalespersonViewsHome_CalendarPicker).gameObject.SetActive(enable);
+		_sm.SalespersonViewsHome_CalendarPicker.gameObject.SetActive(enable);
 		if (!enable)
 		{
 			return;

@@ -20,7 +20,7 @@ public class DesktopSalespersonProductsListState : State
 		base.Enter();
 		_sm.SideMenu.ShowMenu(true);
 		_sm.SalespersonViewsProductsList_Scroller_Controller.SetList(null);
-		((Behaviour)_sm.SalespersonViewsProductsList_Canvas).enabled = true;
+		_sm.SalespersonViewsProductsList_Canvas.enabled = true;
 		_sm.SalespersonViewsProductsList_Button_Back.onClick.AddListener(OnButtonBackClicked);
 		Product product = new Product();
 		AppManager.SetLoadingScreen(enable: true, null, 0f);
@@ -38,7 +38,7 @@ public class DesktopSalespersonProductsListState : State
 	{
 		base.Exit();
 		_sm.SalespersonViewsProductsList_Button_Back.onClick.RemoveListener(OnButtonBackClicked);
-		((Behaviour)_sm.SalespersonViewsProductsList_Canvas).enabled = false;
+		_sm.SalespersonViewsProductsList_Canvas.enabled = false;
 	}
 
 	public override bool Validate()
