@@ -40,9 +40,9 @@ namespace Desktop
 
 		public EnhancedScrollerCellView GetCellView(EnhancedScroller scroller, int dataIndex, int cellIndex)
 		{
-			SharedCellView obj = scroller.GetCellView(CellViewPrefab) as SharedCellView;
-			obj.SetData(_data[dataIndex], OnButtonClicked, OnFileRenamed, viewPortRectTransform);
-			return obj;
+			SharedCellView cellView = scroller.GetCellView(CellViewPrefab) as SharedCellView;
+			cellView.SetData(_data[dataIndex], OnButtonClicked, OnFileRenamed, viewPortRectTransform);
+			return cellView;
 		}
 
 		public void SetList(List<SharedFile> sharedFiles)

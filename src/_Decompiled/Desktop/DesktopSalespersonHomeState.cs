@@ -286,8 +286,8 @@ public class DesktopSalespersonHomeState : State
 
 	private void GetCompany()
 	{
-		Company c = new Company(_sm.AuthManager.User.CompanyId);
-		_sm.StartCoroutine(c.GetWithTask(delegate(Company company)
+		Company userCompany = new Company(_sm.AuthManager.User.CompanyId);
+		_sm.StartCoroutine(userCompany.GetWithTask(delegate(Company company)
 		{
 			_sm.AutoLogoutManager.StartListening(company.AutoLogoutTime);
 			UpdateActivities();
@@ -359,24 +359,24 @@ public class DesktopSalespersonHomeState : State
 		Vector2 anchoredPosition = _sm.SalespersonViewsHome_CalendarPicker_RectTransform.anchoredPosition;
 		anchoredPosition.x = (_startDateClicked ? _startDateCalendarPosition : _endDateCalendarPosition);
 		_sm.SalespersonViewsHome_CalendarPicker_RectTransform.anchoredPosition = anchoredPosition;
-		bool flag = true;
+		bool noSavedDate = true;
 		DateTime? dateTime = null;
 		if (_startDateClicked)
 		{
 			if (_activityFilter.FromDate.HasValue)
 			{
 				_sm.SalespersonViewsHome_CalendarPicker.SelectDateWithoutNotify(_activityFilter.FromDate);
-				flag = false;
+				noSavedDate = false;
 				dateTime = _activityFilter.FromDate;
 			}
 		}
 		else if (_activityFilter.ToDate.HasValue)
 		{
 			_sm.SalespersonViewsHome_CalendarPicker.SelectDateWithoutNotify(_activityFilter.ToDate);
-			flag = false;
+			noSavedDate = false;
 			dateTime = _activityFilter.ToDate;
 		}
-		if (flag)
+		if (noSavedDate)
 		{
 			_sm.SalespersonViewsHome_CalendarPicker.ResetSelectedDate();
 			_sm.SalespersonViewsHome_CalendarPicker.Display();
