@@ -312,7 +312,7 @@ namespace App
         {
             var popup = AppManager.instance.isDesktop ? DesktopStateMachine.Instance.Popup_ConfirmationPopup_TitleInput : AppStateMachine.Instance.Popup_ConfirmationPopup_TitleInput;
 
-            string photoDisplayName = _sharedFile.GenericFile.FileDisplayName.Length > _characterLimit ?
+            string fileDisplayName = _sharedFile.GenericFile.FileDisplayName.Length > _characterLimit ?
                 _sharedFile.GenericFile.FileDisplayName.Substring(0, _characterLimit) + "..." : _sharedFile.GenericFile.FileDisplayName;
             string placeholder = _sharedFile.GenericFile.FileDisplayNameWithoutExtension.Length > _characterLimit
                 ? _sharedFile.GenericFile.FileDisplayNameWithoutExtension.Substring(0, _characterLimit)
@@ -324,7 +324,7 @@ namespace App
                 false,
                 "Cancel",
                 "Rename",
-                $"Renaming file: {photoDisplayName}",
+                $"Renaming file: {fileDisplayName}",
                 placeholder,
                 null,
                 null,

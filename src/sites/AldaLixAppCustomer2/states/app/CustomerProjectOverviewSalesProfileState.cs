@@ -30,7 +30,7 @@ public class CustomerProjectOverviewSalesProfileState : Aldalix.FiniteStateMachi
 
         _sm.CustomerProjectOverviewSalesProfile_Button_Back.gameObject.SetActive(_showBackButton);
         App.User user = new App.User(_salespersonId);
-        _sm.StartCoroutine(user.GetWithTask<App.User>(OnGetCustomerSuccess, OnGetCustomerFailure));
+        _sm.StartCoroutine(user.GetWithTask<App.User>(OnGetSalespersonSuccess, OnGetSalespersonFailure));
     }
 
     public override void Exit()
@@ -99,13 +99,13 @@ public class CustomerProjectOverviewSalesProfileState : Aldalix.FiniteStateMachi
         App.UrlOpener.Open(string.Concat("tel://", _salesperson.PhoneNumber.GetNumericalString()));
     }
 
-    private void OnGetCustomerSuccess(App.User user)
+    private void OnGetSalespersonSuccess(App.User user)
     {
         _salesperson = user;
         Display();
     }
 
-    private void OnGetCustomerFailure(string error)
+    private void OnGetSalespersonFailure(string error)
     {
         _sm.Back();
     }
