@@ -23,15 +23,15 @@ namespace App
         {
             if (_sm.AuthManager.User.UserType == User.UserTypes.Customer)
             {
-                _sm.ChangeState((Aldalix.FiniteStateMachine.State)_sm.customerSettingsState);
+                _sm.ChangeState(_sm.customerSettingsState);
             }
             else if (_sm.AuthManager.User.UserRole == User.UserRoles.Admin)
             {
-                _sm.ChangeState((Aldalix.FiniteStateMachine.State)_sm.salespersonAdminSettingsState);
+                _sm.ChangeState(_sm.salespersonAdminSettingsState);
             }
             else
             {
-                _sm.ChangeState((Aldalix.FiniteStateMachine.State)_sm.salespersonUserSettingsState);
+                _sm.ChangeState(_sm.salespersonUserSettingsState);
             }
 
             CustomerSettingsState state = (CustomerSettingsState)_sm.GetCurrentState();
@@ -114,7 +114,7 @@ namespace App
 
         protected override void GoToLoggedOutHomeState()
         {
-            _sm.ChangeState((Aldalix.FiniteStateMachine.State)_sm.homeState);
+            _sm.ChangeState(_sm.homeState);
         }
     }
 }

@@ -473,7 +473,7 @@ public class CustomerHomeState : CustomerMainState
             LoadedAvatarKey = string.Empty;
         }
 
-        SetAvatarIcons(texture ? (Texture)texture : _sm.StorageManager.DefaultIcon);
+        SetAvatarIcons(texture ? texture : _sm.StorageManager.DefaultIcon);
     }
 
     private void SetAvatarIcons(Texture icon)
