@@ -38,8 +38,7 @@ namespace AdminProductListScroller
 
         public EnhancedScrollerCellView GetCellView(EnhancedScroller scroller, int dataIndex, int cellIndex)
         {
-            CellView cellView = scroller.GetCellView(CellViewPrefab) as CellView;
-            return cellView;
+            return scroller.GetCellView(CellViewPrefab) as CellView;
         }
 
         public float GetCellViewSize(EnhancedScroller scroller, int dataIndex)
