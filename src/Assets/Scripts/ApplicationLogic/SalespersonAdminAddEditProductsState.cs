@@ -136,7 +136,7 @@ public class SalespersonAdminAddEditProductsState : State
             }
             else if (product.Model != null)
             {
-                DownloadModel();
+                CloseLoadAndDisplay();
             }
             else
             {
@@ -181,16 +181,16 @@ public class SalespersonAdminAddEditProductsState : State
         }
         finally
         {
-            DownloadModel();
+            CloseLoadAndDisplay();
         }
     }
 
     private void DownloadIconFailure(string error)
     {
-        DownloadModel();
+        CloseLoadAndDisplay();
     }
 
-    private void DownloadModel()
+    private void CloseLoadAndDisplay()
     {
         AppManager.SetLoadingScreen(false);
         Display();

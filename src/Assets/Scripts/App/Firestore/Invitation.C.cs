@@ -11,8 +11,8 @@ namespace App
         {
         }
         
-        public Invitation(string FirebaseUserID): base(FirebaseUserID) {
-            this.Id = FirebaseUserID;
+        public Invitation(string id): base(id) {
+            this.Id = id;
         }
         
         public Invitation(string inviterId, string inviterCompanyId, string inviteeEmail, string inviteeFirstName = null, string inviteeLastName = null, PhoneNumber inviteePhoneNumber = null, User.UserTypes inviteeUserType = User.UserTypes.Salesperson, User.UserRoles inviteeUserRole = User.UserRoles.Regular) {

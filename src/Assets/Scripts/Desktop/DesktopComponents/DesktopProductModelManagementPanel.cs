@@ -50,9 +50,9 @@ namespace Desktop
             Close(false);
         }
 
-        private void Close(bool openModelsPanel = true)
+        private void Close(bool reopenProductPanel = true)
         {
-            _sm.SalespersonViewsAdminAddEditProductsPanel_Canvas.enabled = openModelsPanel;
+            _sm.SalespersonViewsAdminAddEditProductsPanel_Canvas.enabled = reopenProductPanel;
             _sm.SalespersonViewsAdminProductModels_Canvas.enabled = false;
 
             _sm.SalespersonViewsAdminProductModels_Button_Back.onClick.RemoveListener(OnButtonBackClicked);

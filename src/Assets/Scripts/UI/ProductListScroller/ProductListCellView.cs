@@ -18,7 +18,7 @@ namespace AdminProductListScroller
         private Data _data;
 
 
-        private StorageManager _sm;
+        private StorageManager _storageManager;
 
         void Start()
         {
@@ -49,7 +49,7 @@ namespace AdminProductListScroller
                 {
                     if (_downloadProductIconCoroutine != null)
                     {
-                        _sm.StopCoroutine(_downloadProductIconCoroutine);
+                        _storageManager.StopCoroutine(_downloadProductIconCoroutine);
                         _downloadProductIconCoroutine = null;
                     }
                     StopAllCoroutines();
@@ -57,7 +57,7 @@ namespace AdminProductListScroller
 
                     LoadingBar.SetActive(true);
 
-                    _downloadProductIconCoroutine = _sm.StartCoroutine(_sm.Download(data.Product.Icon.GetFirebaseStoragePath(), data.Product.Icon.GetLocalStoragePath(), data.Product.Icon.FileDisplayName, DownloadSuccess, DownloadFailure, Downloading));
+                    _downloadProductIconCoroutine = _storageManager.StartCoroutine(_storageManager.Download(data.Product.Icon.GetFirebaseStoragePath(), data.Product.Icon.GetLocalStoragePath(), data.Product.Icon.FileDisplayName, DownloadSuccess, DownloadFailure, Downloading));
                 }
             }
 
@@ -66,7 +66,7 @@ namespace AdminProductListScroller
 
                 GetStorageManager();
                 LoadingBar.SetActive(false);
-                ProductIcon.texture = _sm.DefaultIcon;
+                ProductIcon.texture = _storageManager.DefaultIcon;
             }
         }
 
@@ -118,7 +118,7 @@ namespace AdminProductListScroller
 
             if (!texture)
             {
-                texture = _sm.DefaultIcon;
+                texture = _storageManager.DefaultIcon;
             }
 
             _data.Texture = texture;
@@ -129,7 +129,7 @@ namespace AdminProductListScroller
         private void DownloadFailure(string error)
         {
             GetStorageManager();
-            ProductIcon.texture = _sm.DefaultIcon;
+            ProductIcon.texture = _storageManager.DefaultIcon;
             LoadingBar.SetActive(false);
         }
 
@@ -151,19 +151,19 @@ namespace AdminProductListScroller
         
         private void GetStorageManager()
         {
-            if (_sm)
+            if (_storageManager)
             {
                 return;
             }
 
-            _sm = AppManager.instance.isDesktop ? Desktop.DesktopStateMachine.Instance.StorageManager : AppStateMachine.Instance.StorageManager;
+            _storageManager = AppManager.instance.isDesktop ? Desktop.DesktopStateMachine.Instance.StorageManager : AppStateMachine.Instance.StorageManager;
         }
 
         public void WillRecycle()
         {
             if (_downloadProductIconCoroutine != null)
             {
-                _sm.StopCoroutine(_downloadProductIconCoroutine);
+                _storageManager.StopCoroutine(_downloadProductIconCoroutine);
                 _downloadProductIconCoroutine = null;
             }
         }

@@ -46,7 +46,7 @@ public class SalespersonHomeState : SalespersonMainState
 
         _sm.SalespersonViewsHome_Button_CreateNewActivity.onClick.AddListener(OnButtonCreateNewActivityClicked);
         _sm.SalespersonViewsHome_Button_FilterActivities.onClick.AddListener(OnButtonFilterActivitiesClicked);
-        _sm.SalespersonViewsHome_Button_Measure.onClick.AddListener(OnButtonFilterMeasureClicked);
+        _sm.SalespersonViewsHome_Button_Measure.onClick.AddListener(OnButtonMeasureClicked);
         _sm.SalespersonViewsHome_Button_Settings.onClick.AddListener(OnSettingsClicked);
         _sm.SalespersonViewsHome_Toggle_DotMenuToggle.onValueChanged.AddListener(OnDotMenuClicked);
 
@@ -77,7 +77,7 @@ public class SalespersonHomeState : SalespersonMainState
 
         _sm.SalespersonViewsHome_Button_CreateNewActivity.onClick.RemoveListener(OnButtonCreateNewActivityClicked);
         _sm.SalespersonViewsHome_Button_FilterActivities.onClick.RemoveListener(OnButtonFilterActivitiesClicked);
-        _sm.SalespersonViewsHome_Button_Measure.onClick.RemoveListener(OnButtonFilterMeasureClicked);
+        _sm.SalespersonViewsHome_Button_Measure.onClick.RemoveListener(OnButtonMeasureClicked);
         _sm.SalespersonViewsHome_Button_Settings.onClick.RemoveListener(OnSettingsClicked);
         _sm.SalespersonViewsHome_Toggle_DotMenuToggle.onValueChanged.RemoveListener(OnDotMenuClicked);
     }
@@ -111,7 +111,7 @@ public class SalespersonHomeState : SalespersonMainState
         App.FilterActivitiesStateMachine.Instance.ChangeState(App.FilterActivitiesStateMachine.Instance.salespersonFilterActivitiesStateON, _activityFilter, (App.FilterActivities_OnFilterApplied)OnFilterActivitiesApplied, (App.FilterActivities_OnCancel)OnFilterActivitiesCancel);
     }
 
-    private void OnButtonFilterMeasureClicked()
+    private void OnButtonMeasureClicked()
     {
         _sm.ChangeState(_sm.ARInstantMeasurementState);
     }

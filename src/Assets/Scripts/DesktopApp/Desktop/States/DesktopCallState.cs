@@ -655,29 +655,29 @@ namespace Desktop
 
         private void OnLocalVideoStateChanged(VIDEO_SOURCE_TYPE source, LOCAL_VIDEO_STREAM_STATE state, LOCAL_VIDEO_STREAM_ERROR errorCode)
         {
-            var screenSharedStopped = source == VIDEO_SOURCE_TYPE.VIDEO_SOURCE_SCREEN_PRIMARY;
+            var isScreenSource = source == VIDEO_SOURCE_TYPE.VIDEO_SOURCE_SCREEN_PRIMARY;
 
             switch (state)
             {
                 case LOCAL_VIDEO_STREAM_STATE.LOCAL_VIDEO_STREAM_STATE_STOPPED:
-                    if (!screenSharedStopped)
+                    if (!isScreenSource)
                     {
                         SetVideoSurfacesDisabled(_sm.SalespersonCall_VideoSurfaces, VideoSurfaceHelper.VideoSurfaceTypes.Local, true);
                     }
 
-                    if (screenSharedStopped && IsScreensharing)
+                    if (isScreenSource && IsScreensharing)
                     {
                         ReturnToCallState();
                         StopSharing();
                     }
                     break;
                 case LOCAL_VIDEO_STREAM_STATE.LOCAL_VIDEO_STREAM_STATE_ENCODING:
-                    if (!screenSharedStopped)
+                    if (!isScreenSource)
                     {
                         SetVideoSurfacesDisabled(_sm.SalespersonCall_VideoSurfaces, VideoSurfaceHelper.VideoSurfaceTypes.Local, _sm.SalespersonCall_Toggle_VideoControl.isOn);
                     }
 
-                    if (screenSharedStopped && IsScreensharing)
+                    if (isScreenSource && IsScreensharing)
                     {
                         BroadcastingStarted();
                     }

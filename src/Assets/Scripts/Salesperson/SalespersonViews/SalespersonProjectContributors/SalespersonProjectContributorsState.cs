@@ -83,7 +83,7 @@ public class SalespersonProjectContributorsState : State
             OnFailure
         ));
 
-        App.User gw = new App.User();
+        App.User usersGetter = new App.User();
         Dictionary<string, string> filters = new Dictionary<string, string>
         {
             { nameof(App.User.CompanyId), _sm.AuthManager.User.CompanyId },
@@ -96,7 +96,7 @@ public class SalespersonProjectContributorsState : State
             filters.Add(nameof(App.User.AssociatedUserId), _sm.AuthManager.User.AssociatedUserId);
         }
 
-        UniTaskUtility.AddToList(gw.GetAllWithTask<App.User>
+        UniTaskUtility.AddToList(usersGetter.GetAllWithTask<App.User>
         (
             OnGotUsers,
             OnFailure,
