@@ -149,7 +149,6 @@ public class SalespersonCustomerFilesState : CustomerMainState
     {
         if (_failedToGetProjectsAndFiles)
         {
-            _failedToGetProjectsAndFiles = false;
             AppManager.SetLoadingScreen(false);
             _sm.Back();
             return;
