@@ -81,7 +81,7 @@ namespace Desktop
             editingSchedule = (scheduleIdx != -1);
             if (editingSchedule)
             {
-                schedule = salesperson.AvailableSchedules[scheduleIdx];
+                schedule = salesperson.AvailableSchedules[scheduleIdx].DeepCopy();
             }
             else
             {
@@ -246,6 +246,10 @@ namespace Desktop
             if (!editingSchedule)
             {
                 salesperson.AvailableSchedules.Add(schedule);
+            }
+            else
+            {
+                salesperson.AvailableSchedules[scheduleIdx] = schedule;
             }
             salesperson.ActiveSchedule = schedule;
 
