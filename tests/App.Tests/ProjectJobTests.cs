@@ -144,6 +144,22 @@ namespace App.Tests
         }
 
         [Fact]
+        public void WizardLeavesTheContributorsStepWhenItsProjectIsGone()
+        {
+            var (admin, _, _) = people.Value;
+            var sm = StartAs<AppStateMachine>(admin, "mobile");
+            Run(sm, "click SalespersonViewsMain_Button_Projects", "click SalespersonViewsProjects_Button_CreateNewProject");
+            Tap("Window", "Button");
+            Run(sm, "type NameYourProject_InputField_ProjectName Porch door", "click NameYourProject_Button_Next");
+            Tap("Request estimate", "Toggle");
+            Run(sm, "click SalespersonProjectSetCta_NextButton");
+            sm.StartCoroutine(Saved(sm, "Porch door").DeleteFromDbWithTask()); // as from another device
+            FrameLoop.RunUntilIdle();
+            Run(sm, "click SalespersonProjectContributors_Button_Skip");
+            Assert.Same(sm.salespersonProjectSetCtaState, sm.GetCurrentState());
+        }
+
+        [Fact]
         public void CustomerFindsRenamesArchivesAndRestoresAProject()
         {
             var (_, _, customer) = people.Value;

@@ -113,7 +113,13 @@ public class SalespersonProjectContributorsState : State
 
     void OnFailure(string error)
     {
+        if (_sm.GetCurrentState() != this) return;
 
+        if (_contributorsType == App.User.UserTypes.Customer)
+        {
+            _sm.GetHistory().Peek().parameters = new object[]{_projectId, true};
+        }
+        _sm.Back();
     }
 
     void OnGotProject(App.Project project)
