@@ -61,7 +61,7 @@ namespace App
             newProduct.PhotosAllowed = this.PhotosAllowed;
             newProduct.VisualizationOption = this.VisualizationOption;
             newProduct.ConfigurationRequired = this.ConfigurationRequired;
-            newProduct.RequiredMeasurements = this.RequiredMeasurements;
+            newProduct.RequiredMeasurements = this.RequiredMeasurements.ConvertAll(measurement => measurement.DeepCopy());
             // Deep copy the models if needed
             newProduct.Model = this.Model != null ? this.Model.DeepCopy() : null;
             newProduct.Icon = this.Icon != null ? this.Icon.DeepCopy() : null;
