@@ -174,6 +174,7 @@ namespace App
         private void SendAllInvitations(List<EmailScroller.Data> emailsData)
         {
             AppManager.SetLoadingScreen(true);
+            bool failed = false;
 
             emailsData.ForEach((data) =>
             {
@@ -186,12 +187,12 @@ namespace App
                     null,
                     User.UserTypes.Salesperson,
                     User.UserRoles.Regular)
-                    .AddOrUpdateDbWithTask(new FirestoreCollection.OnAddedSuccess(() => { }), null, null));
+                    .AddOrUpdateDbWithTask(new FirestoreCollection.OnAddedSuccess(() => { }), (string error) => { failed = true; }, null));
             });
 
             UniTaskUtility.WaitAllInSequence(_sm, () =>
             {
-                SendAllInvitationsCompleted();
+                if (!failed) SendAllInvitationsCompleted();
             }).Forget();
 
         }

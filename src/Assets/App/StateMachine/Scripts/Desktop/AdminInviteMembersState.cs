@@ -156,13 +156,14 @@ namespace Desktop
         private void SendAllInvitations(List<Data> emailsData)
         {
             AppManager.SetLoadingScreen(true);
+            bool failed = false;
             emailsData.ForEach(data =>
             {
                 Invitation invitation = new Invitation(_sm.AuthManager.User.Id, _sm.AuthManager.User.CompanyId, data.Email);
-                global::Aldalix.UniTaskUtility.AddToList(invitation.AddOrUpdateDbWithTask(() => { }));
+                global::Aldalix.UniTaskUtility.AddToList(invitation.AddOrUpdateDbWithTask(() => { }, error => failed = true));
             });
 
-            global::Aldalix.UniTaskUtility.WaitAllInSequence(_sm, SendAllInvitationsCompleted).Forget();
+            global::Aldalix.UniTaskUtility.WaitAllInSequence(_sm, () => { if (!failed) SendAllInvitationsCompleted(); }).Forget();
         }
 
         private void SendAllInvitationsCompleted()
