@@ -120,7 +120,17 @@ namespace Desktop
 				{ "TimeZoneId", newTimezoneIANA },
 				{ "ActiveSchedule", _sm.AuthManager.User.ActiveSchedule },
 				{ "AvailableSchedules", _sm.AuthManager.User.AvailableSchedules }
-			}, OnUpdatedSuccess, null, true);
+			}, OnUpdatedSuccess, error =>
+			{
+				_sm.AuthManager.User.ActiveSchedule.ChangeScheduleTimezone(newTimezone, _sm.AuthManager.User.TimeZone);
+				foreach (Schedule schedule in _sm.AuthManager.User.AvailableSchedules)
+				{
+					if (schedule != _sm.AuthManager.User.ActiveSchedule)
+					{
+						schedule.ChangeScheduleTimezone(newTimezone, _sm.AuthManager.User.TimeZone);
+					}
+				}
+			}, true);
 		}
 
 		protected void OnUpdatedSuccess()

@@ -67,7 +67,17 @@ namespace App
                 {"TimeZoneId", newTimezoneIANA },
                 {"ActiveSchedule", _sm.AuthManager.User.ActiveSchedule },
                 {"AvailableSchedules", _sm.AuthManager.User.AvailableSchedules },
-            }, OnUpdatedSuccess);
+            }, OnUpdatedSuccess, error =>
+            {
+                _sm.AuthManager.User.ActiveSchedule.ChangeScheduleTimezone(newTimezone, _sm.AuthManager.User.TimeZone);
+                foreach (var schedule in _sm.AuthManager.User.AvailableSchedules)
+                {
+                    if (schedule != _sm.AuthManager.User.ActiveSchedule)
+                    {
+                        schedule.ChangeScheduleTimezone(newTimezone, _sm.AuthManager.User.TimeZone);
+                    }
+                }
+            });
         }
     }
 }
