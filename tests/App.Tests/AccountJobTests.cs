@@ -448,7 +448,8 @@ namespace App.Tests
             // An edit left with Back is not kept; one set as default is saved in the list too.
             Assert.Equal("9-to-5 work schedule", sm.AuthManager.User.AvailableSchedules[0].Description);
             Run(sm, "click edit", "type SalespersonViewsEditSchedule_InputField_Description Days", "click SalespersonViewsEditSchedule_Button_SetDefault");
-            Assert.Equal(("Days", "Days"), (Load(sm, new User(id)).ActiveSchedule.Description, Load(sm, new User(id)).AvailableSchedules[0].Description));
+            var edited = Load(sm, new User(id));
+            Assert.Equal(("Days", "Days"), (edited.ActiveSchedule.Description, edited.AvailableSchedules[0].Description));
             Run(sm, "click SalespersonViewsAvailability_Button_AddSchedule", "type SalespersonViewsEditSchedule_InputField_Description Evenings");
             sm.SalespersonViewsEditSchedule_Toggle_DayEnabled[4].isOn = true; // Friday
             Run(sm, "click SalespersonViewsEditSchedule_ListViewer_DayTimeslots4/Add", "click Popup_ConfirmationPopup_TitleTimeslot/ConfirmButtonDesign2", // another 9 to 5
